@@ -1,0 +1,75 @@
+using System;
+
+namespace App.Serialization {
+  abstract class ConnectionFailover {
+    protected internal WrappedList<ConnectionCandidate> candidates;
+    protected internal Connection currentConnection;
+    protected internal ConnectionSelector selector;
+    private ConnectionPool pool;
+
+    protected internal abstract Connection OpenConnection(string server, string database);
+
+    /// <summary>
+    /// Returns false, leaving the caller to handle the error, unless it is recognised as a refused
+    /// or lost connection.
+    /// </summary>
+    public bool TryFailover(Exception error) {
+        if(IsConnectionFailure(error)) {
+            pool.MarkIdle(currentConnection);
+            selector.Release(currentConnection);
+            this.Reconnect();
+            return true;
+        }
+        return false;
+      }
+    /// <summary>
+    /// Tries each candidate in order, retrying the same candidate until its Connect stops throwing;
+    /// the last successful connection is not stored.
+    /// </summary>
+    private void Reconnect() {
+      for(int i = 0; i < candidates.GetItemCount(); i++) {
+        Connection connection = null;
+        ConnectionCandidate candidate = candidates.GetItemAt(i);
+        while(true) {
+          try {
+            connection = candidate.Connect(currentConnection);
+          }
+          catch(ClusterChannelException channelError) {
+            // A cluster channel failure means no node is available, so it ends the failover rather
+            // than being retried.
+            throw channelError;
+          }
+          catch(Exception) {
+            if(connection != null) {
+              pool.MarkIdle(connection);
+            }
+            selector.Release(currentConnection);
+            continue;
+          }
+          break;
+        }
+      }
+    }
+
+    private static bool IsConnectionFailure(Exception error) {
+      bool result = false;
+      // Walks the whole inner-exception chain, but the message tested is always that of the
+      // outermost error.
+      for(Exception ex = error; ex != null; ex = ex.InnerException) {
+        if(ex is CategorizedException) {
+          return true;
+        }
+        if(ex is TransportException) {
+          string text = error.Message.ToLower();
+          if(text.Contains("actively refused")) {
+            return true;
+          }
+          if(text.Contains("action impossible while not connected.")) {
+            return true;
+          }
+        }
+      }
+      return result;
+    }
+  }
+}

@@ -1,0 +1,301 @@
+using System;
+using EvdeFen.Sql;
+
+namespace App.Serialization {
+  /// <summary>
+  /// Cache layer over a shared MetadataSession: each Get* throws MetadataCacheException when the
+  /// session reports the entry as expired, and each Set* stores results and marks what they cover
+  /// so later reads can be answered from the cache.
+  /// </summary>
+  internal class MetadataProvider:MetadataStorageBase {
+    public long GetCacheStamp() {
+      // The stamp is the constant mask of all cache flags; it does not change with the cache
+      // contents.
+      long val=CacheOptions.AllFlagsMask;
+      return val;
+    }
+    public void Invalidate(MetadataContext cacheKey,string catalogName,string schemaName,string tableName) {
+      MetadataSession cmdProc=GetSession();
+      if (cacheKey==MetadataContext.Catalogs) {
+        cmdProc.A(MetadataRequest.Catalogs,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Schemas) {
+        cmdProc.A(MetadataRequest.Schemas,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Tables) {
+        cmdProc.A(MetadataRequest.Tables,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Views) {
+        cmdProc.A(MetadataRequest.Views,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Procedures) {
+        cmdProc.A(MetadataRequest.Procedures,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Columns) {
+        cmdProc.A(MetadataRequest.Columns,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.Indexes) {
+        cmdProc.A(MetadataRequest.Indexes,catalogName,schemaName,tableName);
+      } else if (cacheKey==MetadataContext.SPParameters) {
+        cmdProc.A(MetadataRequest.SPParameters,catalogName,schemaName,tableName);
+      }
+    }
+    public CatalogInfo[] GetCatalogs() {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Catalogs");
+      CatalogInfo[] cis=cmdProc.f();
+      return cis;
+    }
+    public void SetCatalogs(CatalogInfo[] cis) {
+      MetadataSession cmdProc=GetSession();
+      cmdProc.M(cis);
+      cmdProc.d(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
+    }
+    public SchemaInfo[] GetSchemas(string catalogName) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Schemas");
+      SchemaInfo[] sis=cmdProc.C(catalogName);
+      return sis;
+    }
+    public void SetSchemas(string catalogName,SchemaInfo[] sis) {
+      MetadataSession cmdProc=GetSession();
+      // An empty result adds nothing to the catalog cache but still records that the schema lookup
+      // for this catalog was done.
+      if(sis.Length>0) {
+        bool sCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
+        cmdProc.C(catalogName,sis);
+        // When no catalog is given, or the connection does not support multiple catalogs, the
+        // schema list covers everything, so the catalog entry is marked complete; otherwise only
+        // this catalog is marked.
+        cmdProc.d(MetadataRequest.Catalogs,null,null,null,catalogName==null||!sCatalogs ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+      }
+      cmdProc.d(MetadataRequest.Schemas,catalogName,null,null,RefreshMode.IncludesEverything);
+    }
+    public TableInfo[] GetTables(string catalogName,string schemaName,string tableNamePattern,string[] types) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Tables");
+      TableInfo[] tis=cmdProc.v(catalogName,schemaName,tableNamePattern,types);
+      return tis;
+    }
+    public void SetTables(string catalogName,string schemaName,string tableNamePattern,string[] types,TableInfo[] tis) {
+      MetadataSession cmdProc=GetSession();
+      if(tis.Length>0) {
+        cmdProc.k(catalogName,schemaName,tis);
+        // If full metadata is queried for "Tables", the table list is taken to reveal every
+        // catalog and schema, so both are marked fully loaded.
+        if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Tables")>-1) {
+          cmdProc.d(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
+          cmdProc.d(MetadataRequest.Schemas,null,null,null,RefreshMode.IncludesEverything);
+        } else {
+          bool sCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
+          bool sSchemas=connection.xT(DbOptions.SupportsMultipleSchemas,false);
+          cmdProc.d(MetadataRequest.Catalogs,null,null,null,sCatalogs ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
+          cmdProc.d(MetadataRequest.Schemas,catalogName,null,null,sSchemas ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
+        }
+      }
+      // A null name pattern means all tables were requested, so the entry covers everything; a
+      // pattern covers only part of it.
+      cmdProc.d(MetadataRequest.Tables,catalogName,schemaName,types,tableNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+    }
+    public SpInfo[] GetProcedures(string catalogName,string schemaName,string procNamePattern) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Procedures");
+      SpInfo[] spis=cmdProc.D(catalogName,schemaName,procNamePattern);
+      return spis;
+    }
+    public void SetProcedures(string catalogName,string schemaName,string procNamePattern,SpInfo[] spis) {
+      MetadataSession cmdProc=GetSession();
+      cmdProc.J(catalogName,schemaName,spis);
+      cmdProc.d(MetadataRequest.Procedures,catalogName,schemaName,null,procNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+    }
+    public ColumnInfo[] GetColumns(string catalogName,string schemaName,string tableName) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Columns,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Columns");
+      ColumnInfo[] cis=cmdProc.M(catalogName,schemaName,tableName);
+      return cis;
+    }
+    public void SetColumns(string catalogName,string schemaName,string tableName,ColumnInfo[] cis) {
+      MetadataSession cmdProc=GetSession();
+      bool groupByTable;
+      // With full column metadata, or when extra columns may be listed, the result may hold
+      // columns of several tables, so it is split per table before caching.
+      if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Columns")>-1) {
+        groupByTable=true;
+      } else {
+        groupByTable=connection.xT(DbOptions.AllowListExtraColumns,false);
+      }
+      if(groupByTable) {
+        GetMatchingColumns(cis,cmdProc,catalogName,schemaName,tableName);
+      } else {
+        cmdProc.y(catalogName,schemaName,tableName,cis);
+      }
+    }
+    public SpParameterInfo[] GetProcedureParameters(string catalogName,string schemaName,string procName) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.SPParameters,catalogName,schemaName,procName)) throw new MetadataCacheException("Expired","Procedures");
+      SpParameterInfo[] spis=cmdProc.P(catalogName,schemaName,procName);
+      return spis;
+    }
+    public void SetProcedureParameters(string catalogName,string schemaName,string procName,SpParameterInfo[] spis) {
+      MetadataSession cmdProc=GetSession();
+      cmdProc.w(catalogName,schemaName,procName,spis);
+    }
+    public IndexInfo[] GetIndexes(string catalogName,string schemaName,string tableName) {
+      MetadataSession cmdProc=GetSession();
+      if(cmdProc.U(MetadataRequest.Indexes,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Indexes");
+      IndexInfo[] iis=cmdProc.l(catalogName,schemaName,tableName);
+      return iis;
+    }
+    public void SetIndexes(string catalogName,string schemaName,string tableName,IndexInfo[] iis) {
+      MetadataSession cmdProc=GetSession();
+      cmdProc.Q(catalogName,schemaName,tableName,iis);
+    }
+    protected internal string cachedKey;
+    /// <summary>
+    /// The key is built once and reused; a null or empty cachedKey forces a rebuild.
+    /// </summary>
+    private string GetCacheKey() {
+      if(DataConvert.tS(cachedKey)) {
+        cachedKey=BuildCacheKey();
+      }
+      return cachedKey;
+    }
+
+    /// <summary>
+    /// The key is the connection's base string plus the hash of every non-string property value,
+    /// upper-cased. Properties named "_persist_*" and string values never affect it. Properties for
+    /// which Cd is true are skipped, except, when initiateoauth is OFF, those for which Cs is also
+    /// true.
+    /// </summary>
+    private string BuildCacheKey() {
+      string key=connection.Gm();
+      bool sto=DataConvert.tp("OFF",connection.GetConnectionProperty("initiateoauth"));
+      using(ItemEnumerator<string> propNames=connection.ListConnectionPropertyNames().CreateEnumerator())
+      {
+        while(propNames.MoveNext()) {
+          string propName=propNames.Current;
+          if(propName.StartsWith("_persist_")) continue;
+          bool sKey=connection.Cs(propName);
+          if(connection.Cd(propName)&&!(sto&&sKey)) continue;
+          object propValue=connection.n(propName);
+          if(propValue is string) continue;
+          key=key+";"+propName+"="+propValue.GetHashCode();
+        }
+      }
+      return key.ToUpper();
+    }
+    
+    /// <summary>
+    /// Sessions are static, so every provider whose connection settings produce the same cache key
+    /// shares one MetadataSession and its cached metadata.
+    /// </summary>
+    private static Dictionary<string,MetadataSession> sessions=new Dictionary<string,MetadataSession>();
+    /// <summary>
+    /// Double-checked lookup: the first read skips the lock on a hit, and the check inside the lock
+    /// keeps two threads from creating separate sessions for the same key.
+    /// </summary>
+    internal MetadataSession GetSession() {
+      string key=GetCacheKey();
+      MetadataSession cmdProc0=sessions.H(key);
+      if(cmdProc0!=null) {
+        return cmdProc0;
+      }
+      lock(sessions) {
+        if(sessions.ContainsKey(key)) {
+          return sessions.H(key);
+        }
+        MetadataSession cmdProc1=new MetadataSession(connection,sessionFlags);
+        sessions.P(key,cmdProc1);
+        return cmdProc1;
+      }
+    }
+    protected internal ConnectionAdapter connection;
+    private int sessionFlags;
+    /// <summary>
+    /// Caches every table group found in cis, and returns only the columns whose catalog, schema
+    /// and table equal the requested ones; a null or empty filter matches any value.
+    /// </summary>
+    private ColumnInfo[] GetMatchingColumns(ColumnInfo[] cis,MetadataSession cmdProc,string catalogName,string schemaName,string tableName) {
+      WrappedList<ColumnInfo> matches=new WrappedList<ColumnInfo>();
+      ColumnGroups<string,WrappedList<ColumnInfo>> dic=GroupColumnsByTable(cis);
+      foreach(string key in dic.Keys) {
+        WrappedList<ColumnInfo> dslist=dic.Lh(key);
+        if(cmdProc!=null) {
+          cmdProc.y(dslist.GetItemAt(0).GetCatalogName(),dslist.GetItemAt(0).GetSchemaName(),dslist.GetItemAt(0).GetTableName(),dslist.ToTypedArray(typeof(ColumnInfo)));
+        }
+        bool match=(DataConvert.tS(catalogName)||DataConvert.tp(dslist.GetItemAt(0).GetCatalogName(),catalogName))&&(DataConvert.tS(schemaName)||DataConvert.tp(dslist.GetItemAt(0).GetSchemaName(),schemaName))&&(DataConvert.tS(tableName)||DataConvert.tp(dslist.GetItemAt(0).GetTableName(),tableName));
+        if(match) matches.AddRange(dslist);
+      }
+      return matches.ToTypedArray(typeof(ColumnInfo));
+    }
+
+    /// <summary>
+    /// Grouping is case-insensitive under the current culture. currentTableKey is a field, so its
+    /// value carries over between calls, and the key is rebuilt only when IsDifferentTable reports
+    /// a change from the previous column.
+    /// </summary>
+    private ColumnGroups<string,WrappedList<ColumnInfo>> GroupColumnsByTable(ColumnInfo[] cis) {
+      ColumnGroups<string,WrappedList<ColumnInfo>> tc=new ColumnGroups<string,WrappedList<ColumnInfo>>(StringComparer.CurrentCultureIgnoreCase);
+      foreach(ColumnInfo ci in cis) {
+        if(this.currentTableKey==null) {
+          this.currentTableKey=MetadataSession.H(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
+        } else if(IsDifferentTable(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName())) {
+          this.currentTableKey=MetadataSession.H(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
+        }
+        if(tc.ContainsKey(this.currentTableKey)) {
+          tc.Lh(this.currentTableKey).Add(ci);
+        } else {
+          WrappedList<ColumnInfo> list=new WrappedList<ColumnInfo>();
+          list.Add(ci);
+          tc.Yq(this.currentTableKey,list);
+        }
+      }
+      return tc;
+    }
+
+    private string currentTableKey;
+    /// <summary>
+    /// Walks currentTableKey backwards and compares it to the upper-cased table, schema and catalog
+    /// names in that order, skipping '\0' characters as separators between the parts. It returns
+    /// true at the first mismatch.
+    /// </summary>
+    private bool IsDifferentTable(string catalogName,string schemaName,string tableName) {
+      int i=tableName.Length-1;
+      int j=this.currentTableKey.Length-1;
+      while(i>=0) {
+        if(this.currentTableKey[j]=='\u0000') {
+          j--;
+          continue;
+        }
+        if(this.currentTableKey[j]!=char.ToUpper(tableName[i])) return true;
+        i--;
+        j--;
+      }
+      if(DataConvert.tS(schemaName)) {
+        // After the compared names are used up, any non-separator character left in the key means
+        // it holds an extra leading part, so the table differs.
+        return j>0&&this.currentTableKey[j]!=0;
+      } else {
+        i=schemaName.Length-1;
+        while(i>=0) {
+          if(this.currentTableKey[j]=='\u0000') {
+            j--;
+            continue;
+          }
+          if(this.currentTableKey[j]!=char.ToUpper(schemaName[i])) return true;
+          i--;
+          j--;
+        }
+        if(DataConvert.tS(catalogName)) {
+          return j>0&&this.currentTableKey[j]!=0;
+        } else {
+          i=catalogName.Length-1;
+          while(i>=0) {
+            if(this.currentTableKey[j]=='\u0000') {
+              j--;
+              continue;
+            }
+            if(this.currentTableKey[j]!=char.ToUpper(catalogName[i])) return true;
+            i--;
+            j--;
+          }
+          return j>0&&this.currentTableKey[j]!=0;
+        }
+      }
+    }
+  }
+}

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+
+using EvdeFen.Sql;
+
+
+namespace App.Serialization
+{
+    // Meta-Data Provider for MongoDB
+    internal sealed class MetadataProvider2 : DataTypeMapper
+    {
+        // ======================================================================
+        // Private members
+        // ======================================================================
+        private readonly DataTypeMapper metadata;
+
+        // ======================================================================
+        // Constructor(s)
+        // ======================================================================
+        public MetadataProvider2(DataContext connection, String dbalias) : base(connection, dbalias)
+        {
+            // This inner provider does the column work; this class only picks which query it
+            // should use.
+            metadata = new DefaultMetadataProvider(s, D);
+        }
+
+        // ======================================================================
+        // Public methods
+        // ======================================================================
+        // override
+        protected internal override TableInfo[] GetViews(String catalog)
+        {
+            // Servers older than 3.4, judging by the F and K version parts, return an empty list
+            // without sending any request.
+            if (o.B.F < 3 || (3 == o.B.F && o.B.K < 4))
+            {
+                return new TableInfo[0];
+            }
+            else
+            {
+                QueryRequest request = new QueryRequest(catalog, WireProtocol.chx, o.cib);
+                request.r = WireProtocol.i(o.B.F);
+                request.K = -1;
+
+                // List of Views
+                WrappedList<String> views = new WrappedList<String>();
+
+                // The same names are given twice in each FieldSpec.B call; index 0 is ok, 1 is
+                // code, 2 is errmsg and 3 is cursor.id.
+                FieldSpec[] statusFields = FieldSpec.B("ok, code, errmsg, cursor.id",
+                                                       "ok, code, errmsg, cursor.id");
+                FieldSpec firstBatch = FieldSpec.H("cursor.firstBatch", "cursor.firstBatch");
+                FieldSpec nextBatch = FieldSpec.H("cursor.nextBatch", "cursor.nextBatch");
+                // The four empty entries shift name and type to indexes 4 and 5, just after the
+                // four status fields.
+                FieldSpec[] viewFields = FieldSpec.B(",,,,name,type", ",,,,name,type");
+                IDocumentQuery firstQuery = new DocumentQuery(o, firstBatch, viewFields, statusFields);
+                IDocumentQuery nextQuery = new DocumentQuery(o, nextBatch, viewFields, statusFields);
+                // statusFields.Length - 1 is 3, the index of cursor.id, which the reader uses to
+                // fetch the following batches.
+                IResponseReader reader = new ResponseReader(s, request, firstQuery, nextQuery, (statusFields.Length - 1));
+                while (reader.Wz())
+                {
+                    // A row whose ok flag fails is passed to s.Fq with its code and message, and
+                    // reading goes on instead of throwing.
+                    if (!DataTypeMapper.v(reader, 0))
+                    {
+                        s.Fq(MessageFormatter.S("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
+                    }
+                    else
+                    {
+                        String tableType = (String)reader.qm(5);
+                        // Only entries whose type is VIEW are kept; ordinary collections are left
+                        // out.
+                        if (DataConvert.tp("VIEW", tableType))
+                        {
+                            views.Add((String)reader.qm(4));
+                        }
+                    }
+                }
+
+                TableInfo[] tables = new TableInfo[views.GetItemCount()];
+                for (Int32 i = 0; i < tables.Length; i++)
+                {
+                    String tableName = views.GetItemAt(i);
+                    TableInfo table = new TableInfo(D, catalog, tableName, "VIEW", null, null, false, DataTypeMapper.N);
+                    tables[i] = table;
+                }
+                
+                return tables;
+            }
+        }
+
+        // override
+        protected internal override ColumnInfo[] GetColumns(String cataNM, String tableName)
+        {
+            ColumnQueryBase mapping;
+            // A preset column query in chb takes priority over the choice based on o.y.
+            if (null != chb)
+            {
+                mapping = chb;
+            }
+            else
+            {
+                // When o.y is -1 the rows are read with the cursor-based reader, and any other
+                // value uses the plain ColumnQuery.
+                if (-1 == o.y)
+                {
+                    mapping = new ColumnBatchReader(s, cataNM, tableName) ;
+                }
+                else
+                {
+                    mapping = new ColumnQuery(s, cataNM, tableName);
+                }
+            }
+            // The query must be handed to the inner provider before GetColumns is called, since
+            // that call uses it.
+            metadata.Q(mapping);
+
+            return metadata.GetColumns(cataNM, tableName);
+        }
+
+        // override
+        protected internal override ColumnInfo[] GetColumnsForStatement(String catalog, Object statement)
+        {
+            SqlStatement sql = (SqlStatement)statement;
+            ColumnQueryBase mapping;
+            if (null != chb)
+            {
+                mapping = chb;
+            }
+            else
+            {
+                if (-1 == o.y)
+                {
+                    mapping = new ColumnBatchReader(s, catalog, sql.GetTableName(), sql.GetColumns());
+                }
+                else
+                {
+                    mapping = new ColumnQuery(s, catalog, sql.GetTableName(), sql.GetColumns());
+                }
+            }
+            metadata.Q(mapping);
+
+            return metadata.GetColumnsForStatement(catalog, statement);
+        }
+
+    }//end-of-<MetadataProvider2>
+}//end-of-FILE
