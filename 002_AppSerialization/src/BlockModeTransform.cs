@@ -17,7 +17,7 @@ namespace App.Serialization {
             ckd = true;
         }
 
-        protected override void TransformCore()
+        protected override void TransformBlocks()
         {
             // CFB and OFB feed the cipher output back into the stream, so they always run the
             // forward direction; only the block modes choose between the two primitives.

@@ -67,7 +67,7 @@ namespace App.Serialization
             IDataCommand command = (IDataCommand) null;
             // A non-null lookup sends SELECT and INSERT to the table commands. UPDATE and DELETE
             // on such a table throw.
-            TableLookup outputDataMap = TableLookup.S(this.statement.GetTable(), this.connection);
+            TableLookup outputDataMap = TableLookup.Find(this.statement.GetTable(), this.connection);
             if (this.statement is SqlQueryStatement)
             {
                 SqlQueryStatement query = (SqlQueryStatement) this.statement;
@@ -180,7 +180,7 @@ namespace App.Serialization
             }
 
             IDataCommand command = (IDataCommand) null;
-            TableLookup tableLookup = TableLookup.S(this.statement.GetTable(), this.connection);
+            TableLookup tableLookup = TableLookup.Find(this.statement.GetTable(), this.connection);
             if (this.statement is SqlQueryStatement)
             {
                 SqlQueryStatement query = (SqlQueryStatement) this.statement;
@@ -764,7 +764,7 @@ namespace App.Serialization
 
             if (flag)
                 return;
-            if (TableLookup.S(table, this.connection) != null)
+            if (TableLookup.Find(table, this.connection) != null)
                 return;
             try
             {
