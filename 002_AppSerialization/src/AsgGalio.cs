@@ -622,9 +622,9 @@ namespace App.Serialization
             {
                 BsonElement element = new BsonElement();
                 element.Name = name;
-                // Only the quote and helper-call checks use the trimmed text; the later literal
-                // and number checks use the value as it was buffered.
+                // Every check uses the text with the blanks around it trimmed.
                 string str = ((string)value).Trim();
+                value = str;
                 if (MarkupParser.ValueHelpers.IsQuoted(str))
                 {
                     element.TypeCode = (byte)2;
@@ -669,10 +669,11 @@ namespace App.Serialization
                         {
                             element.TypeCode = (byte)5;
                             string[] strArray = TextHelper.Split(argument, ",");
-                            // The first BinData argument must be an integer, or int.Parse throws.
-                            // Only the second argument, with its quotes removed, becomes the
-                            // value.
+                            // The first BinData argument must be an integer, or int.Parse throws;
+                            // it is the subtype. The second argument, with its quotes removed,
+                            // becomes the value.
                             int num = int.Parse(strArray[0]);
+                            element.Subtype = (byte)num;
                             string data = strArray[1].Trim();
                             element.Value = (object)MarkupParser.ValueHelpers.Unquote(data);
                         }
@@ -745,7 +746,7 @@ namespace App.Serialization
                                 if (((string)value).Length >= 2 && ((string)value).StartsWith("/") && ((string)value).EndsWith("/"))
                                 {
                                     element.TypeCode = (byte)11;
-                                    element.Value = (object)((string)value).Substring(1, ((string)value).Length - 1);
+                                    element.Value = (object)((string)value).Substring(1, ((string)value).Length - 2);
                                 }
                                 else
                                 {
@@ -836,7 +837,7 @@ namespace App.Serialization
             public static string Unquote(string text)
             {
                 if (MarkupParser.ValueHelpers.IsQuoted(text))
-                    return TextHelper.Slice(text, 1, text.Length - 1);
+                    return TextHelper.Substring(text, 1, text.Length - 1);
                 else
                     return text;
             }
@@ -854,14 +855,14 @@ namespace App.Serialization
                     int close = text.LastIndexOf(")");
                     if (1 < open && open < close)
                     {
-                        parts[0] = TextHelper.Slice(text, 0, open).Trim();
-                        string str = TextHelper.Slice(text, open + 1, close).Trim();
+                        parts[0] = TextHelper.Substring(text, 0, open).Trim();
+                        string str = TextHelper.Substring(text, open + 1, close).Trim();
                         // An empty argument, as in Foo(), has no first character, so this indexing
                         // throws.
                         char first = str[0];
                         char last = str[str.Length - 1];
                         if ((int)first == (int)last && ((int)first == 39 || (int)last == 34))
-                            str = TextHelper.Slice(str, 1, str.Length - 1);
+                            str = TextHelper.Substring(str, 1, str.Length - 1);
                         parts[1] = str;
                         return true;
                     }
@@ -909,7 +910,7 @@ namespace App.Serialization
             // other language gets the key back unchanged. A null language throws.
             if (language.Equals(Localizer.CurrentLanguage))
             {
-                string translated = this.messages.Lookup(key);
+                string translated = this.messages.Get(key);
                 if (!DataConvert.IsNullOrEmpty(translated))
                     result = translated;
             }

@@ -24,7 +24,7 @@ namespace App.Serialization
     internal class CachingDataAccess
         : EvdeFen.Sql.ProxyIDataAccess
     {
-        private readonly ConnectionProvider m_context;
+        private readonly ConnectionAdapter m_context;
         private MetadataStorageBase m_cache;
         private CacheLocator m_key;
         private EvdeFen.Sql.IDataAccess m_source;
@@ -32,7 +32,7 @@ namespace App.Serialization
         /// <summary>
         /// Constructor
         /// </summary>
-        public CachingDataAccess(ConnectionProvider context, EvdeFen.Sql.IDataAccess source)
+        public CachingDataAccess(ConnectionAdapter context, EvdeFen.Sql.IDataAccess source)
             : base(context, source)
         {
             m_context = context;
@@ -265,9 +265,9 @@ namespace App.Serialization
             {
                 EvdeFen.Sql.ILogger logger = m_context.GetLogger();
                 if (logger != null)
-                    logger.Log(EvdeFen.Sql.LOG_LEVEL.CRITICAL, "MetadataCacheContex", DataConvert.mW(ex));
+                    logger.Log(EvdeFen.Sql.LOG_LEVEL.CRITICAL, "MetadataCacheContex", DataConvert.GetExceptionMessage(ex));
                 //Catch all cleanup, hopefully to make DB Explorer/Discover Schema/Design Dialog experiences a little more intuitive
-                throw new System.Exception(DataConvert.mW(ex), ex);
+                throw new System.Exception(DataConvert.GetExceptionMessage(ex), ex);
             }
             // The locator is created after the cache because fine-grained locking depends on the
             // cache capabilities.

@@ -25,33 +25,33 @@ namespace App.Serialization
         {
             // Each request gets a fresh ID from b, and the same ID is registered with c so the
             // reply can be matched to this request.
-            Int32 requestID = b.J();
+            Int32 requestID = b.NextRequestId();
 
             // build select statement
             SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
             select.SetColumns(m);
             select.SetTable(new SqlTable(V));
             IQueryBuilder filter = new WireQueryBuilder(null, L);
-            filter.qV(select);
+            filter.Build(select);
 
             // create OP_QUERY
-            Byte[] query = WireProtocol.F(requestID, o, WireProtocol.chx, filter.WT(), filter.Wm(), 0, -1, L.cib);
-            CommandRequest request = CommandRequest.M(1, b);
-            c.n(requestID, request);
-            b.O(query);
+            Byte[] query = WireProtocol.Encode(requestID, o, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, L.cib);
+            CommandRequest request = CommandRequest.Create(1, b);
+            c.Register(requestID, request);
+            b.Send(query);
 
             // receive
-            if (b.O().l >= 3)
+            if (b.GetOptions().LogLevel >= 3)
             {
-                // Runs only when the level reported by b.O() is 3 or higher; it records the query,
+                // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,
                 // and the rows are read the same way either way.
-                b.N(requestID, o, V, L.cib, 0, -1);
+                b.LogRequest(requestID, o, V, L.cib, 0, -1);
             }
             WrappedList<BsonElement> arrays = new WrappedList<BsonElement>();
-            ResponseParser cursor = ResponseParser.y(request, requestID);
+            ResponseParser cursor = ResponseParser.Parse(request, requestID);
             BsonWriter reply = new BsonWriter((ReadOptions)null);
             J(request, reply);
-            c.H(cursor.v().H());
+            c.Release(cursor.GetHeader().GetResponseTo());
             // The first reply keeps its rows under the ColumnQuery.g node, while the later replies
             // use ColumnQuery.F.
             BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.g);
@@ -67,11 +67,11 @@ namespace App.Serialization
                 arrays.AddRange(firstBatchArray.GetChildList());
             }
 
-            if (b.O().l >= 3)
+            if (b.GetOptions().LogLevel >= 3)
             {
                 // cursorInfo is dereferenced here and below without a null check, so a reply that
                 // has a batch node must also carry the node at ColumnQuery.S.
-                b.xc(cursor.v().B(), cursor.v().H(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), firstBatchArray.GetChildCount());
+                b.xc(cursor.GetHeader().GetMessageLength(), cursor.GetHeader().GetResponseTo(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), firstBatchArray.GetChildCount());
             }
 
             // cursor.id
@@ -81,22 +81,22 @@ namespace App.Serialization
             while (0 != cursorId)
             {
                 // receive next batch
-                requestID = b.J();
+                requestID = b.NextRequestId();
 
                 // build OP_GETMORE
-                Byte[] getMore = WireProtocol.a(requestID, L.cia, V, cursorId, L.cib, L.q);
-                request = CommandRequest.M(1, b);
-                c.n(requestID, request);
-                b.O(getMore);
-                if (b.O().l >= 3)
+                Byte[] getMore = WireProtocol.a(requestID, L.DefaultDatabase, V, cursorId, L.cib, L.q);
+                request = CommandRequest.Create(1, b);
+                c.Register(requestID, request);
+                b.Send(getMore);
+                if (b.GetOptions().LogLevel >= 3)
                 {
                     b.G(requestID, o, V, cursorId, 0);
                 }
 
-                cursor = ResponseParser.y(request, requestID);
+                cursor = ResponseParser.Parse(request, requestID);
                 reply = new BsonWriter((ReadOptions)null);
                 J(request, reply);
-                c.H(cursor.v().H());
+                c.Release(cursor.GetHeader().GetResponseTo());
                 BsonElement nextBatchArray = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.F);
                 cursorInfo = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.S);
 
@@ -110,9 +110,9 @@ namespace App.Serialization
                     arrays.AddRange(nextBatchArray.GetChildList());
                 }
 
-                if (b.O().l >= 3)
+                if (b.GetOptions().LogLevel >= 3)
                 {
-                    b.xc(cursor.v().B(), cursor.v().H(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), nextBatchArray.GetChildCount());
+                    b.xc(cursor.GetHeader().GetMessageLength(), cursor.GetHeader().GetResponseTo(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), nextBatchArray.GetChildCount());
                 }
 
                 // The cursor ID is re-read from every reply, because the server's ID for the next

@@ -24,7 +24,7 @@ namespace App.Serialization
         private EvdeFen.Sql.FormulaEvaluationContext m_evaluationContext;
         private readonly bool m_includeResults;
 
-        public ColumnInfoResolver(ConnectionProvider provider, EvdeFen.Sql.SqlStatement query, NameTableMap<string, ColumnTable> processedTableMetadataCollection, bool includeResults)
+        public ColumnInfoResolver(ConnectionAdapter provider, EvdeFen.Sql.SqlStatement query, NameTableMap<string, ColumnTable> processedTableMetadataCollection, bool includeResults)
 		{
 			m_query = query;            
             m_processedTables = processedTableMetadataCollection;
@@ -108,7 +108,7 @@ namespace App.Serialization
             string tableKey = tableName.ToLower();
             if (m_processedTables.ContainsKey(tableKey))
             {
-                ColumnTable tableMetadata = m_processedTables.H(tableKey);
+                ColumnTable tableMetadata = m_processedTables.Get(tableKey);
                 string colName = expression.GetColumnName();
                 if (tableMetadata != null && tableMetadata.k(colName))
                 {
@@ -146,7 +146,7 @@ namespace App.Serialization
         private readonly NameTableMap<string, ColumnTable> m_processedTables;
         private readonly string m_tableName;
 
-        public CachedColumnMetadataProvider(ConnectionProvider context, EvdeFen.Sql.SqlTable table, EvdeFen.Sql.SqlCollection<EvdeFen.Sql.SqlColumn> columns, NameTableMap<string, ColumnTable> processedTables) : base(context, table, columns, null)
+        public CachedColumnMetadataProvider(ConnectionAdapter context, EvdeFen.Sql.SqlTable table, EvdeFen.Sql.SqlCollection<EvdeFen.Sql.SqlColumn> columns, NameTableMap<string, ColumnTable> processedTables) : base(context, table, columns, null)
         {
             // Lower-cased to match the keys of the processed-table map.
             m_tableName = table.GetValidName().ToLower();
@@ -165,7 +165,7 @@ namespace App.Serialization
             // arguments still find metadata.
             if (m_processedTables.ContainsKey(name))
             {
-                ColumnTable collection = m_processedTables.H(name);
+                ColumnTable collection = m_processedTables.Get(name);
                 int position;
                 // An alias is looked up as an alias only, never as a column name, so an aliased
                 // column whose alias is not registered is not found.

@@ -92,13 +92,13 @@ namespace App.Serialization
 
             // A value on the last line with no line end is still stored here; text left in any
             // other state is dropped.
-            if (this.text.E() > 0)
+            if (this.text.Length() > 0)
             {
                 switch (state)
                 {
                     case StateValue:
                         SetValue(text.ToString());
-                        this.text.S(0);
+                        this.text.SetLength(0);
                         this.state = StateLine;
                         break;
                 }
@@ -147,7 +147,7 @@ namespace App.Serialization
                     }
                     else
                     {
-                        this.text.Ws(ch);
+                        this.text.Append(ch);
                         state = StateCommand;
                     }
                     break;
@@ -165,13 +165,13 @@ namespace App.Serialization
                         sectionCount++;  // increase a counter.
 
                         BeginSection(this.text.ToString());
-                        this.text.S(0);
+                        this.text.SetLength(0);
 
                         this.state = StateLine;
                     }
                     else
                     {
-                        this.text.Ws(ch);
+                        this.text.Append(ch);
                     }
                     break;
                 case StateLine:
@@ -182,7 +182,7 @@ namespace App.Serialization
                     }
 
                     // Comment line.
-                    if ('#' == ch && 0 == this.text.E())
+                    if ('#' == ch && 0 == this.text.Length())
                     {
                         state = StateComment;
                         break;
@@ -206,7 +206,7 @@ namespace App.Serialization
                     }
 
                     // Tag name
-                    this.text.Ws(ch);
+                    this.text.Append(ch);
                     state = StateKey;
                     break;
 
@@ -222,7 +222,7 @@ namespace App.Serialization
                     if ('=' == ch)
                     {
                         SetKey(text.ToString());
-                        this.text.S(0);
+                        this.text.SetLength(0);
                         this.state = StateValue;
                         break;
                     }
@@ -230,12 +230,12 @@ namespace App.Serialization
                     if (ConfigFileParser.IsBlank(ch))
                     {
                         SetKey(text.ToString());
-                        this.text.S(0);
+                        this.text.SetLength(0);
                         this.state = StateAfterKey;
                         break;
                     }
 
-                    this.text.Ws(ch);
+                    this.text.Append(ch);
                     break;
 
                 case StateAfterKey:
@@ -256,7 +256,7 @@ namespace App.Serialization
 
                 case StateValue:
                     // Skip leading blanks.
-                    if (ConfigFileParser.IsSpace(ch) && 0 == this.text.E())
+                    if (ConfigFileParser.IsSpace(ch) && 0 == this.text.Length())
                     {
                         break;
                     }
@@ -281,12 +281,12 @@ namespace App.Serialization
                     if (IsLineEnd(ch))
                     {
                         SetValue(text.ToString());
-                        text.S(0);
+                        text.SetLength(0);
                         this.state = StateLine;
                     }
                     else
                     {
-                        this.text.Ws(ch);
+                        this.text.Append(ch);
                     }
                     break;
 
@@ -300,7 +300,7 @@ namespace App.Serialization
                     if (ConfigFileParser.IsSpace(ch))
                     {
                         tagName = this.text.ToString();
-                        this.text.S(0); // Clear string
+                        this.text.SetLength(0); // Clear string
 
                         // includedir has to be checked before include, in case TextHelper.H
                         // matches by prefix.
@@ -327,7 +327,7 @@ namespace App.Serialization
                         Fail("Invalid 'include' command. It expects a filename.");
                     }
 
-                    this.text.Ws(ch);
+                    this.text.Append(ch);
                     break;
 
                 case StateInclude:
@@ -335,13 +335,14 @@ namespace App.Serialization
                     if (IsLineEnd(ch))
                     {
                         tagName = this.text.ToString();
-                        this.text.S(0);	// Clear string
+                        this.text.SetLength(0);	// Clear string
 
                         IncludeFile(tagName);
+                        this.state = StateStart;  // Also when the file or folder is missing.
                     }
                     else
                     {
-                        this.text.Ws(ch);
+                        this.text.Append(ch);
                     }
                     break;
 
@@ -350,13 +351,14 @@ namespace App.Serialization
                     if (IsLineEnd(ch))
                     {
                         tagName = this.text.ToString();
-                        this.text.S(0);	// Clear string
+                        this.text.SetLength(0);	// Clear string
 
                         IncludeDirectory(tagName);
+                        this.state = StateStart;
                     }
                     else
                     {
-                        this.text.Ws(ch);
+                        this.text.Append(ch);
                     }
                     break;
 
@@ -419,7 +421,7 @@ namespace App.Serialization
             String parentDir = inclFilter.A();
             // Only a path with no folder part is looked up in the include folders; the first
             // folder that holds the file is used.
-            if (DataConvert.tS(parentDir))
+            if (DataConvert.IsNullOrEmpty(parentDir))
             { // No directory given: look in the include directories.
                 if (null != includeDirs)
                 {

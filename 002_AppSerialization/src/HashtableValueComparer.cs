@@ -7,11 +7,11 @@ namespace App.Serialization {
 		private System.Collections.Hashtable ranks = null;
 		public HashtableValueComparer(System.Collections.Hashtable ranks) : base (new string[0]) {
 			foreach (object key in ranks.Keys) {
-				e.Add((string)key);
+				items.Add((string)key);
 			}
 			this.ranks = ranks;
 		}
-		public override int Compare(string left, string right) {
+		public override int CompareTables(string left, string right) {
 			// A name not in the table gives null, and unboxing it throws NullReferenceException.
 			int leftRank = (int)ranks[left];
 			int rightRank = (int)ranks[right];
@@ -30,7 +30,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Always returns null, whatever the input.
 		/// </summary>
-		protected internal override string Normalize(string value) {
+		protected internal override string GetKeyName(string value) {
 			string normalized = null;
 			return normalized;
 		}

@@ -319,7 +319,7 @@ namespace App.Serialization {
 					catch(System.Exception ex) {
 						// Past the retry limit, or when the exception is not of the Lw kind, the
 						// error is handed to the policy and rethrown unchanged.
-						if (attempt > maxRetries || !DataConvert.mj(ex, typeof (Lw))) {
+						if (attempt > maxRetries || !DataConvert.HasCause(ex, typeof (Lw))) {
 							retryPolicy.l(ex);
 							failure = ex;
 							break;
@@ -342,7 +342,7 @@ namespace App.Serialization {
 						}
 						if (connection.GetLogger()!= null) {
 							EvdeFen.Sql.ILogger logger = connection.GetLogger();
-							logger.Log(1, "Core ", yq.J("Retrying the request attempt number [{0}] after finding error: {1}", new object[]{attempt, DataConvert.mW(retryable)}));
+							logger.Log(1, "Core ", yq.J("Retrying the request attempt number [{0}] after finding error: {1}", new object[]{attempt, DataConvert.GetExceptionMessage(retryable)}));
 						}
 						System.Threading.Thread.Sleep(delay);
 						// The policy gets the last word after the sleep; a false answer stops the

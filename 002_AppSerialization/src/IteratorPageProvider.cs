@@ -81,12 +81,12 @@ namespace App.Serialization {
 		/// </summary>
 		public static WrappedList<string> CollectConnectionKeys(EvdeFen.Sql.IDataConnection connection) {
 			string userConnection = connection.GetConnectionProperty("_userconnection");
-			if (DataConvert.tS(userConnection)) {
-				throw MessageFormatter2.M("CoreException", "Unknown connection: _userconnection is not defined", new object[0]);
+			if (DataConvert.IsNullOrEmpty(userConnection)) {
+				throw MessageFormatter.CreateException("CoreException", "Unknown connection: _userconnection is not defined", new object[0]);
 			}
 			lock (slotPools) {
 				if (slotPools.ContainsKey(userConnection)) {
-					return slotPools.H(userConnection).GetClosedSlots();
+					return slotPools.Get(userConnection).GetClosedSlots();
 				}
 			}
 			return new WrappedList<string>();
@@ -98,7 +98,7 @@ namespace App.Serialization {
 			int maxThreads = 5;
 			string value = connection.GetConnectionProperty("MaxThreads");
 			try {
-				maxThreads = DataConvert.tm(value, 5);
+				maxThreads = DataConvert.ToInt(value, 5);
 			}
 			catch(DataException) {
 				maxThreads = 5;
@@ -108,8 +108,8 @@ namespace App.Serialization {
 		private static int AcquireIterator(EvdeFen.Sql.IDataConnection connection, string queryId) {
 			System.Threading.Semaphore semaphore = null;
 			string userConnection = connection.GetConnectionProperty("_userconnection");
-			if (DataConvert.tS(userConnection)) {
-				throw MessageFormatter2.M("rsb:pageresult:acquire page", "Unknown connection: _userconnection is not defined", new object[0]);
+			if (DataConvert.IsNullOrEmpty(userConnection)) {
+				throw MessageFormatter.CreateException("rsb:pageresult:acquire page", "Unknown connection: _userconnection is not defined", new object[0]);
 			}
 			// The semaphore is per connection and query, but the slot pool is per connection only.
 			// Slot numbers are therefore unique across all queries on that connection.
@@ -120,31 +120,31 @@ namespace App.Serialization {
 					// The count is fixed when the key is first seen. Later changes to MaxThreads
 					// take effect only after the key is removed.
 					semaphore = new System.Threading.Semaphore(maxThreads, maxThreads);
-					semaphores.P(key, semaphore);
+					semaphores.Put(key, semaphore);
 				}
 				else {
-					semaphore = semaphores.H(key);
+					semaphore = semaphores.Get(key);
 				}
 			}
 			IteratorSlotPool pool = null;
 			lock (slotPools) {
 				if (!slotPools.ContainsKey(userConnection)) {
 					pool = new IteratorSlotPool();
-					slotPools.P(userConnection, pool);
+					slotPools.Put(userConnection, pool);
 				}
 				else {
-					pool = slotPools.H(userConnection);
+					pool = slotPools.Get(userConnection);
 				}
 			}
 			try {
 				if (!semaphore.WaitOne(120000)) {
-					throw MessageFormatter2.M("rsb:iterator", "Timeout when acquiring iterator semaphore.", new object[0]);
+					throw MessageFormatter.CreateException("rsb:iterator", "Timeout when acquiring iterator semaphore.", new object[0]);
 				}
 			}
 			catch(System.Exception ex) {
 				// The timeout exception raised just above is also caught here and wrapped again,
 				// so callers see "Failed to acquire" with the timeout as its inner exception.
-				throw MessageFormatter2.J("rsb:iterator", "Failed to acquire iterator semaphore.", ex, new object[0]);
+				throw MessageFormatter.CreateException("rsb:iterator", "Failed to acquire iterator semaphore.", ex, new object[0]);
 			}
 			return pool.AcquireSlot();
 		}
@@ -154,12 +154,12 @@ namespace App.Serialization {
 			string key = userConnection + ":" + queryId;
 			lock (semaphores) {
 				if (semaphores.ContainsKey(key)) {
-					semaphore = semaphores.H(key);
+					semaphore = semaphores.Get(key);
 				}
 			}
 			lock (slotPools) {
 				if (slotPools.ContainsKey(userConnection)) {
-					IteratorSlotPool pool = slotPools.H(userConnection);
+					IteratorSlotPool pool = slotPools.Get(userConnection);
 					pool.CloseSlot(slot);
 				}
 			}
@@ -174,23 +174,23 @@ namespace App.Serialization {
 			KeyCursor cursor;
 			string key;
 			lock (semaphores) {
-				cursor = semaphores.y();
-				while (cursor.WY()) {
-					key = (string)cursor.WI();
+				cursor = semaphores.GetKeyEnumerator();
+				while (cursor.MoveNext()) {
+					key = (string)cursor.GetCurrent();
 					// Semaphore keys are "connection:queryId", so the prefix match selects every
 					// query of this connection.
 					if (key.StartsWith(userConnection + ":")) {
-						semaphores.y(key);
+						semaphores.Remove(key);
 					}
 				}
 			}
 			lock (slotPools) {
-				cursor = slotPools.y();
-				while (cursor.WY()) {
-					key = (string)cursor.WI();
+				cursor = slotPools.GetKeyEnumerator();
+				while (cursor.MoveNext()) {
+					key = (string)cursor.GetCurrent();
 					// Slot pools are keyed by the bare connection name, with no ":" suffix.
 					if (key.StartsWith(userConnection + ":")) {
-						IteratorSlotPool pool = slotPools.H(key);
+						IteratorSlotPool pool = slotPools.Get(key);
 						pool.Clear();
 					}
 				}
@@ -205,12 +205,12 @@ namespace App.Serialization {
 			string key = userConnection + ":" + queryId;
 			lock (semaphores) {
 				if (semaphores.ContainsKey(key)) {
-					semaphores.y(key);
+					semaphores.Remove(key);
 				}
 			}
 			lock (slotPools) {
 				if (slotPools.ContainsKey(userConnection)) {
-					slotPools.H(userConnection).CloseAll();
+					slotPools.Get(userConnection).CloseAll();
 				}
 			}
 		}

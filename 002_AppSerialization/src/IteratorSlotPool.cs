@@ -51,7 +51,7 @@ namespace App.Serialization {
 				// The slot must come from AcquireSlot on this same pool. A pool replaced by Clear,
 				// or a stale index, lands here.
 				if (slot < 0 || slot >= slots.GetItemCount()) {
-					throw MessageFormatter2.M("RSBIterator", "Should not happen.", new object[0]);
+					throw MessageFormatter.CreateException("RSBIterator", "Should not happen.", new object[0]);
 				}
 				slots.SetItemAt(slot, Closed);
 			}

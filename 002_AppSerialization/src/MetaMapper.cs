@@ -35,7 +35,7 @@ namespace App.Serialization {
 			}
 			// A non-null value is cast to string before conversion, so an int column that holds a
 			// boxed number would throw here, not fall back to the default.
-			return DataConvert.tm((string) value, defaultValue);
+			return DataConvert.ToInt((string) value, defaultValue);
 		}
 		protected internal bool ReadBool(IResultSet resultSet, int index, bool defaultValue) {
 			object value = ReadValue(resultSet, index);
@@ -43,7 +43,7 @@ namespace App.Serialization {
 				return defaultValue;
 			}
 			// As in ReadInt, a non-null value must already be a string.
-			return DataConvert.tE((string) value, defaultValue);
+			return DataConvert.ToBoolean((string) value, defaultValue);
 		}
 		/// <summary>
 		/// A null column gives the default; an empty string is returned as it is.
@@ -60,7 +60,7 @@ namespace App.Serialization {
 		/// the "/Root/Info" path is read, so AdvancedInfo elements are not picked up here.
 		/// </summary>
 		protected internal PropertyBag BuildExtraInfo(string xml) {
-			if (DataConvert.tS(xml)) {
+			if (DataConvert.IsNullOrEmpty(xml)) {
 				return null;
 			}
 			PropertyBagBuilder builder = new PropertyBagBuilder();
@@ -73,7 +73,7 @@ namespace App.Serialization {
 		/// strings.
 		/// </summary>
 		protected internal WrappedList<string> BuildExtraInfoList(string xml) {
-			if (DataConvert.tS(xml)) {
+			if (DataConvert.IsNullOrEmpty(xml)) {
 				return null;
 			}
 			ItemListBuilder builder = new ItemListBuilder();
@@ -94,25 +94,25 @@ namespace App.Serialization {
 				return null;
 			}
 			TextBuilder xml = new TextBuilder();
-			xml.Ws("<Root>");
+			xml.Append("<Root>");
 			string[] names = extraInfo.ListExtraInfoNames();
 			foreach (string name in names) {
 				string value = extraInfo.GetExtraInfo(name);
 				// Both the attribute name and the element text go through the same conversion call
 				// before they are written into the snippet.
-				xml.Ws("<Info").Ws(" name").Ws("=")
-						.Ws("\"")
-						.Ws(DataConvert.Gj(name))
-						.Ws("\"")
-						.Ws(">");
-				xml.Ws(DataConvert.Gj(value));
-				xml.Ws("</Info>");
+				xml.Append("<Info").Append(" name").Append("=")
+						.Append("\"")
+						.Append(DataConvert.Gj(name))
+						.Append("\"")
+						.Append(">");
+				xml.Append(DataConvert.Gj(value));
+				xml.Append("</Info>");
 			}
 			// The subclass hook runs after the generic Info elements and before the closing tag,
 			// so its elements stay inside Root. Moving it after the closing tag would put them
 			// outside the root element.
 			this.WriteExtraInfo(item, xml);
-			xml.Ws("</Root>");
+			xml.Append("</Root>");
 			return xml.ToString();
 		}
 		/// <summary>
@@ -457,14 +457,14 @@ namespace App.Serialization {
 		/// &lt;AdvancedInfo name="IsRequired"&gt;True&lt;/AdvancedInfo&gt;.
 		/// </summary>
 		protected internal override void WriteExtraInfo(SpParameterInfo item, TextBuilder xml) {
-			xml.Ws("<AdvancedInfo").Ws(" name").Ws("=")
-					.Ws("\"")
-					.Ws("IsRequired")
-					.Ws("\"")
-					.Ws(">");
+			xml.Append("<AdvancedInfo").Append(" name").Append("=")
+					.Append("\"")
+					.Append("IsRequired")
+					.Append("\"")
+					.Append(">");
 			// The value is written as "True" or "False", with a capital first letter.
-			xml.Ws(item.GetIsRequired() ? "True" : "False");
-		    xml.Ws("</AdvancedInfo>");
+			xml.Append(item.GetIsRequired() ? "True" : "False");
+		    xml.Append("</AdvancedInfo>");
 		}
     }
 }
@@ -630,20 +630,20 @@ namespace App.Serialization {
 		protected internal static object SyncRoot = new object();
 		protected internal override void Prepare() {
 			base.Prepare();
-			IN(e);
+			IN(parser);
 			Table = i();
 			// The map is built from the table name alone, with an empty catalog and schema and no
 			// joins.
 			this.q = CreateJoinMap("", "", Table.GetName(), (WrappedList<SqlJoin>) null);
 			// The rewrite is skipped when the table name fails this check or when the statement
 			// has no select; in both cases the statement is left as parsed.
-			bool skipRewrite = DataConvert.tS(Table.GetName()) || e.GetSelect() == null;
+			bool skipRewrite = DataConvert.IsNullOrEmpty(Table.GetName()) || parser.GetSelect() == null;
 			if (!skipRewrite) {
-				X(QueryRewriter.M(e, (StatementBase) this));
+				X(QueryRewriter.M(parser, (StatementBase) this));
 			}
 		}
-		protected internal override IResultSet CreateResultSet() {
-			SqlQueryStatement query = e.GetSelect();
+		protected internal override IResultSet ExecuteStatement() {
+			SqlQueryStatement query = parser.GetSelect();
 			// The table name here is always "dual", whatever name the statement used. After the
 			// first call it does not matter, because the shared column list is already built.
 			ColumnTable dualColumns = GetDualColumns((string) null, (string) null, "dual");
@@ -651,18 +651,18 @@ namespace App.Serialization {
 			// Each dual column is copied into a new column entry, with its table name given twice
 			// and its column name given twice.
 			foreach (ColumnInfo column in dualColumns.J()) {
-				resultColumns.S((ColumnInfo)EvdeFen.Sql.MetaInfo.CreateFrom(column.GetOrdinal(), column.GetTableName(), column.GetTableName(), column.GetColumnName(), column.GetColumnName(), column));
+				resultColumns.Add((ColumnInfo)EvdeFen.Sql.MetaInfo.CreateFrom(column.GetOrdinal(), column.GetTableName(), column.GetTableName(), column.GetColumnName(), column.GetColumnName(), column));
 			}
 			// The dummy table always has exactly one row, and its single value is null. An
 			// expression such as 1+1 then yields one result row.
 			RowValues row = new RowValues();
 			row.Add((object) null);
-			IResultSet rows = new SelectBuilder(ays, null).E(resultColumns.J(), row).y();
-			SourceOptions options = new SourceOptions(ays, null, null, new ColumnInfo[0]);
+			IResultSet rows = new SelectBuilder(connection, null).E(resultColumns.J(), row).y();
+			SourceOptions options = new SourceOptions(connection, null, null, new ColumnInfo[0]);
 			// Functions are set not to be resolved by the source, so the executor works out any
 			// function in the select itself over the one-row table.
 			options.k(DbOptions.SourceResolvesFunctions, "Disable");
-			QueryExecutor executor = new QueryExecutor(ays, query, rows);
+			QueryExecutor executor = new QueryExecutor(connection, query, rows);
 			executor.C(new MetadataWrapper(rows.GetMetadata()));
 			executor.A(options);
 			executor.y(false);
@@ -679,7 +679,7 @@ namespace App.Serialization {
 			if (TextHelper.H(tableName, "DUAL")) {
 				// The key and the table name passed on are lower-cased, so "DUAL" and "dual" lead
 				// to the same entry.
-				map.P(tableName.ToLower(), GetDualColumns(catalogName, schemaName, tableName.ToLower()));
+				map.Put(tableName.ToLower(), GetDualColumns(catalogName, schemaName, tableName.ToLower()));
 			}
 			return map;
 		}

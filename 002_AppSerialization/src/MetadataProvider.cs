@@ -4,15 +4,21 @@ using EvdeFen.Sql;
 namespace App.Serialization {
   /// <summary>
   /// Cache layer over a shared MetadataSession: each Get* throws MetadataCacheException when the
-  /// session reports the entry as expired, and each Set* stores results and marks what they cover
+  /// session reports the entry as expired, and each Save* stores results and marks what they cover
   /// so later reads can be answered from the cache.
   /// </summary>
   internal class MetadataProvider:MetadataStorageBase {
-    public long GetCacheStamp() {
+    public long GetCapabilities() {
       // The stamp is the constant mask of all cache flags; it does not change with the cache
       // contents.
       long val=CacheOptions.AllFlagsMask;
       return val;
+    }
+    /// <summary>
+    /// The columns of a table, as a ColumnTable.
+    /// </summary>
+    public static ColumnTable GetColumnTable(IDataConnection connection,string catalogName,string schemaName,string tableName) {
+      return new ColumnTable(((ConnectionAdapter)connection).GetTableColumns(catalogName,schemaName,tableName,new LoadOptions()));
     }
     public void Invalidate(MetadataContext cacheKey,string catalogName,string schemaName,string tableName) {
       MetadataSession cmdProc=GetSession();
@@ -40,7 +46,7 @@ namespace App.Serialization {
       CatalogInfo[] cis=cmdProc.f();
       return cis;
     }
-    public void SetCatalogs(CatalogInfo[] cis) {
+    public void SaveCatalogs(CatalogInfo[] cis) {
       MetadataSession cmdProc=GetSession();
       cmdProc.M(cis);
       cmdProc.d(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
@@ -51,7 +57,7 @@ namespace App.Serialization {
       SchemaInfo[] sis=cmdProc.C(catalogName);
       return sis;
     }
-    public void SetSchemas(string catalogName,SchemaInfo[] sis) {
+    public void SaveSchemas(string catalogName,SchemaInfo[] sis) {
       MetadataSession cmdProc=GetSession();
       // An empty result adds nothing to the catalog cache but still records that the schema lookup
       // for this catalog was done.
@@ -71,7 +77,7 @@ namespace App.Serialization {
       TableInfo[] tis=cmdProc.v(catalogName,schemaName,tableNamePattern,types);
       return tis;
     }
-    public void SetTables(string catalogName,string schemaName,string tableNamePattern,string[] types,TableInfo[] tis) {
+    public void SaveTables(string catalogName,string schemaName,string tableNamePattern,string[] types,TableInfo[] tis) {
       MetadataSession cmdProc=GetSession();
       if(tis.Length>0) {
         cmdProc.k(catalogName,schemaName,tis);
@@ -97,7 +103,7 @@ namespace App.Serialization {
       SpInfo[] spis=cmdProc.D(catalogName,schemaName,procNamePattern);
       return spis;
     }
-    public void SetProcedures(string catalogName,string schemaName,string procNamePattern,SpInfo[] spis) {
+    public void SaveProcedures(string catalogName,string schemaName,string procNamePattern,SpInfo[] spis) {
       MetadataSession cmdProc=GetSession();
       cmdProc.J(catalogName,schemaName,spis);
       cmdProc.d(MetadataRequest.Procedures,catalogName,schemaName,null,procNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
@@ -108,7 +114,7 @@ namespace App.Serialization {
       ColumnInfo[] cis=cmdProc.M(catalogName,schemaName,tableName);
       return cis;
     }
-    public void SetColumns(string catalogName,string schemaName,string tableName,ColumnInfo[] cis) {
+    public void SaveColumns(string catalogName,string schemaName,string tableName,ColumnInfo[] cis) {
       MetadataSession cmdProc=GetSession();
       bool groupByTable;
       // With full column metadata, or when extra columns may be listed, the result may hold
@@ -130,7 +136,7 @@ namespace App.Serialization {
       SpParameterInfo[] spis=cmdProc.P(catalogName,schemaName,procName);
       return spis;
     }
-    public void SetProcedureParameters(string catalogName,string schemaName,string procName,SpParameterInfo[] spis) {
+    public void SaveProcedureParameters(string catalogName,string schemaName,string procName,SpParameterInfo[] spis) {
       MetadataSession cmdProc=GetSession();
       cmdProc.w(catalogName,schemaName,procName,spis);
     }
@@ -140,7 +146,7 @@ namespace App.Serialization {
       IndexInfo[] iis=cmdProc.l(catalogName,schemaName,tableName);
       return iis;
     }
-    public void SetIndexes(string catalogName,string schemaName,string tableName,IndexInfo[] iis) {
+    public void SaveIndexes(string catalogName,string schemaName,string tableName,IndexInfo[] iis) {
       MetadataSession cmdProc=GetSession();
       cmdProc.Q(catalogName,schemaName,tableName,iis);
     }
@@ -149,7 +155,7 @@ namespace App.Serialization {
     /// The key is built once and reused; a null or empty cachedKey forces a rebuild.
     /// </summary>
     private string GetCacheKey() {
-      if(DataConvert.tS(cachedKey)) {
+      if(DataConvert.IsNullOrEmpty(cachedKey)) {
         cachedKey=BuildCacheKey();
       }
       return cachedKey;
@@ -163,7 +169,7 @@ namespace App.Serialization {
     /// </summary>
     private string BuildCacheKey() {
       string key=connection.Gm();
-      bool sto=DataConvert.tp("OFF",connection.GetConnectionProperty("initiateoauth"));
+      bool sto=DataConvert.EqualsIgnoreCase("OFF",connection.GetConnectionProperty("initiateoauth"));
       using(ItemEnumerator<string> propNames=connection.ListConnectionPropertyNames().CreateEnumerator())
       {
         while(propNames.MoveNext()) {
@@ -183,23 +189,23 @@ namespace App.Serialization {
     /// Sessions are static, so every provider whose connection settings produce the same cache key
     /// shares one MetadataSession and its cached metadata.
     /// </summary>
-    private static Dictionary<string,MetadataSession> sessions=new Dictionary<string,MetadataSession>();
+    private static NameTableMap<string,MetadataSession> sessions=new NameTableMap<string,MetadataSession>();
     /// <summary>
     /// Double-checked lookup: the first read skips the lock on a hit, and the check inside the lock
     /// keeps two threads from creating separate sessions for the same key.
     /// </summary>
     internal MetadataSession GetSession() {
       string key=GetCacheKey();
-      MetadataSession cmdProc0=sessions.H(key);
+      MetadataSession cmdProc0=sessions.Get(key);
       if(cmdProc0!=null) {
         return cmdProc0;
       }
       lock(sessions) {
         if(sessions.ContainsKey(key)) {
-          return sessions.H(key);
+          return sessions.Get(key);
         }
         MetadataSession cmdProc1=new MetadataSession(connection,sessionFlags);
-        sessions.P(key,cmdProc1);
+        sessions.Put(key,cmdProc1);
         return cmdProc1;
       }
     }
@@ -217,7 +223,7 @@ namespace App.Serialization {
         if(cmdProc!=null) {
           cmdProc.y(dslist.GetItemAt(0).GetCatalogName(),dslist.GetItemAt(0).GetSchemaName(),dslist.GetItemAt(0).GetTableName(),dslist.ToTypedArray(typeof(ColumnInfo)));
         }
-        bool match=(DataConvert.tS(catalogName)||DataConvert.tp(dslist.GetItemAt(0).GetCatalogName(),catalogName))&&(DataConvert.tS(schemaName)||DataConvert.tp(dslist.GetItemAt(0).GetSchemaName(),schemaName))&&(DataConvert.tS(tableName)||DataConvert.tp(dslist.GetItemAt(0).GetTableName(),tableName));
+        bool match=(DataConvert.IsNullOrEmpty(catalogName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetCatalogName(),catalogName))&&(DataConvert.IsNullOrEmpty(schemaName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetSchemaName(),schemaName))&&(DataConvert.IsNullOrEmpty(tableName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetTableName(),tableName));
         if(match) matches.AddRange(dslist);
       }
       return matches.ToTypedArray(typeof(ColumnInfo));
@@ -265,7 +271,7 @@ namespace App.Serialization {
         i--;
         j--;
       }
-      if(DataConvert.tS(schemaName)) {
+      if(DataConvert.IsNullOrEmpty(schemaName)) {
         // After the compared names are used up, any non-separator character left in the key means
         // it holds an extra leading part, so the table differs.
         return j>0&&this.currentTableKey[j]!=0;
@@ -280,7 +286,7 @@ namespace App.Serialization {
           i--;
           j--;
         }
-        if(DataConvert.tS(catalogName)) {
+        if(DataConvert.IsNullOrEmpty(catalogName)) {
           return j>0&&this.currentTableKey[j]!=0;
         } else {
           i=catalogName.Length-1;

@@ -39,22 +39,22 @@ namespace App.Serialization
             }
             else
             {
-                QueryRequest request = new QueryRequest(catalog, WireProtocol.chx, o.cib);
-                request.r = WireProtocol.i(o.B.F);
-                request.K = -1;
+                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, o.cib);
+                request.Query = WireProtocol.i(o.B.F);
+                request.Limit = -1;
 
                 // List of Views
                 WrappedList<String> views = new WrappedList<String>();
 
-                // The same names are given twice in each FieldSpec.B call; index 0 is ok, 1 is
+                // The same names are given twice in each FieldSpec.CreateMany call; index 0 is ok, 1 is
                 // code, 2 is errmsg and 3 is cursor.id.
-                FieldSpec[] statusFields = FieldSpec.B("ok, code, errmsg, cursor.id",
+                FieldSpec[] statusFields = FieldSpec.CreateMany("ok, code, errmsg, cursor.id",
                                                        "ok, code, errmsg, cursor.id");
-                FieldSpec firstBatch = FieldSpec.H("cursor.firstBatch", "cursor.firstBatch");
-                FieldSpec nextBatch = FieldSpec.H("cursor.nextBatch", "cursor.nextBatch");
+                FieldSpec firstBatch = FieldSpec.Create("cursor.firstBatch", "cursor.firstBatch");
+                FieldSpec nextBatch = FieldSpec.Create("cursor.nextBatch", "cursor.nextBatch");
                 // The four empty entries shift name and type to indexes 4 and 5, just after the
                 // four status fields.
-                FieldSpec[] viewFields = FieldSpec.B(",,,,name,type", ",,,,name,type");
+                FieldSpec[] viewFields = FieldSpec.CreateMany(",,,,name,type", ",,,,name,type");
                 IDocumentQuery firstQuery = new DocumentQuery(o, firstBatch, viewFields, statusFields);
                 IDocumentQuery nextQuery = new DocumentQuery(o, nextBatch, viewFields, statusFields);
                 // statusFields.Length - 1 is 3, the index of cursor.id, which the reader uses to
@@ -62,18 +62,18 @@ namespace App.Serialization
                 IResponseReader reader = new ResponseReader(s, request, firstQuery, nextQuery, (statusFields.Length - 1));
                 while (reader.Wz())
                 {
-                    // A row whose ok flag fails is passed to s.Fq with its code and message, and
+                    // A row whose ok flag fails is passed to s.LogMessage with its code and message, and
                     // reading goes on instead of throwing.
                     if (!DataTypeMapper.v(reader, 0))
                     {
-                        s.Fq(MessageFormatter.S("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
+                        s.LogMessage(MessageFormatter.Format("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
                     }
                     else
                     {
                         String tableType = (String)reader.qm(5);
                         // Only entries whose type is VIEW are kept; ordinary collections are left
                         // out.
-                        if (DataConvert.tp("VIEW", tableType))
+                        if (DataConvert.EqualsIgnoreCase("VIEW", tableType))
                         {
                             views.Add((String)reader.qm(4));
                         }
@@ -116,7 +116,7 @@ namespace App.Serialization
             }
             // The query must be handed to the inner provider before GetColumns is called, since
             // that call uses it.
-            metadata.Q(mapping);
+            metadata.SetSource(mapping);
 
             return metadata.GetColumns(cataNM, tableName);
         }
@@ -141,7 +141,7 @@ namespace App.Serialization
                     mapping = new ColumnQuery(s, catalog, sql.GetTableName(), sql.GetColumns());
                 }
             }
-            metadata.Q(mapping);
+            metadata.SetSource(mapping);
 
             return metadata.GetColumnsForStatement(catalog, statement);
         }

@@ -70,7 +70,7 @@ namespace App.Serialization
 			SQLQuery query = statement.GetQuery();
 			SqlParser statements = query.GetQuery();
 			if (statements.GetSelect() == null)
-				throw ErrorFactory.g(400, MessageFormatter2.J("Only SELECT queries can be executed on metadata tables.", new object[0]));
+				throw ErrorFactory.g(400, MessageFormatter.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
 			SqlQueryStatement qs = statements.GetSelect();
 
 			//When dealing with select using metadata translation, we may need to evaluate functions. This builds the collection of ColumnInfo metadata 
@@ -79,18 +79,18 @@ namespace App.Serialization
 			NameTableMap<string, ColumnTable> metadataCollection = new NameTableMap<string, ColumnTable>();
 			// Column metadata is gathered only when the query names a table, so functions over its
 			// columns can be typed.
-			if (table != null && !DataConvert.tS(table.GetName()))
+			if (table != null && !DataConvert.IsNullOrEmpty(table.GetName()))
 			{
 				ColumnInfo[] colInfo = GetColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
-				if (!DataConvert.tS(qs.GetTableName()))
+				if (!DataConvert.IsNullOrEmpty(qs.GetTableName()))
 				{
 					// Keyed by the lower-cased table name so the resolver's lower-cased lookups
 					// match.
-					metadataCollection.P(qs.GetTableName().ToLower(), new ColumnTable(colInfo));			
+					metadataCollection.Put(qs.GetTableName().ToLower(), new ColumnTable(colInfo));			
 				}
 			}
 
-			if (PermissionChecker.A(count))
+			if (PermissionChecker.IsSchemaOnly(count))
 			{
 				// When the count check passes an empty row list is returned with metadata only,
 				// without reading the table.
@@ -177,7 +177,7 @@ namespace App.Serialization
             for (int i = 0; (i < m_metadataList.GetItemCount()); i++)
             {
                 MetadataTable current = m_metadataList.GetItemAt(i);
-                if (DataConvert.tp(current.K, tableName))
+                if (DataConvert.EqualsIgnoreCase(current.K, tableName))
                 {
                     table = current;
                     break;
@@ -202,42 +202,42 @@ namespace App.Serialization
             MetadataTable table;
             // Names are matched one by one; the first match wins and both connection-property
             // spellings map to the same table.
-            if (DataConvert.tp("sys_catalogs", tableName))
+            if (DataConvert.EqualsIgnoreCase("sys_catalogs", tableName))
                 table = new CatalogsTable();
-            else if (DataConvert.tp("sys_schemas", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_schemas", tableName))
                 table = new SchemasTable();
-            else if (DataConvert.tp("sys_tables", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_tables", tableName))
                 table = new TablesTable();
-            else if (DataConvert.tp("sys_procedures", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_procedures", tableName))
                 table = new ProceduresTable();
-            else if (DataConvert.tp("sys_tablecolumns", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_tablecolumns", tableName))
                 table = new ColumnsTable();
-            else if (DataConvert.tp("sys_keycolumns", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_keycolumns", tableName))
                 table = new KeyColumnsTable();
-            else if (DataConvert.tp("sys_foreignkeys", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_foreignkeys", tableName))
                 table = new ForeignKeysTable();
-            else if (DataConvert.tp("sys_procedureparameters", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_procedureparameters", tableName))
                 table = new ProcedureParametersTable();
-            else if (DataConvert.tp("sys_indexes", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_indexes", tableName))
                 table = new IndexesTable();
-            else if (DataConvert.tp("sys_connection_properties", tableName) || DataConvert.tp("sys_connection_props", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_connection_properties", tableName) || DataConvert.EqualsIgnoreCase("sys_connection_props", tableName))
                 table = new ConnectionPropertiesTable();
-            else if (DataConvert.tp("sys_tableTypes", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_tableTypes", tableName))
                 table = new TableTypesTable();
-            else if (DataConvert.tp("sys_sqlinfo", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_sqlinfo", tableName))
                 table = new SqlInfoTable();
-            else if (DataConvert.tp("sys_querystats", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_querystats", tableName))
                 table = new QueryStatsTable();
-            else if (DataConvert.tp("sys_syncstatus", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_syncstatus", tableName))
                 table = new SyncStatusTable();
-            else if (DataConvert.tp("sys_identity", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_identity", tableName))
                 table = new IdentityTable();
-            else if (DataConvert.tp("sys_options", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_options", tableName))
                 table = new OptionsTable();
-            else if (DataConvert.tp("sys_information", tableName))
+            else if (DataConvert.EqualsIgnoreCase("sys_information", tableName))
                 table = new InformationTable();
 			else
-                throw new DataException("", MessageFormatter2.J("The table [{0}] does not exist.", new object[] { tableName }));
+                throw new DataException("", MessageFormatter.Format("The table [{0}] does not exist.", new object[] { tableName }));
             // Every branch assigns a table or throws, so the result is never null.
             return table;
         }

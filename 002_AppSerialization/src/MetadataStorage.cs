@@ -25,7 +25,7 @@ namespace App.Serialization
         /// Any exception while obtaining the connections or the logger is swallowed. The instance
         /// can then be left with null fields, and later calls fail on those nulls rather than here.
         /// </summary>
-        public MetadataStorage(ConnectionProvider provider, IDataAccess dataAccess)
+        public MetadataStorage(ConnectionAdapter provider, IDataAccess dataAccess)
         {
             try
             {
@@ -165,18 +165,18 @@ namespace App.Serialization
                 // The log message comes from the original exception. If the rollback fails, that
                 // same message is logged a second time, and the rollback error itself is not
                 // recorded.
-                this.logger.Log(1, "DbMetadataStorage", DataConvert.mW(ex));
+                this.logger.Log(1, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
                 try
                 {
                     this.writeConnection.RollbackTransaction();
                 }
                 catch (System.Exception)
                 {
-                    this.logger.Log(1, "DbMetadataStorage", DataConvert.mW(ex));
+                    this.logger.Log(1, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
                 }
                 // The caller always receives a DataException wrapping the original exception,
                 // whether or not the rollback succeeded.
-                throw new DataException("DbMetadataStorage", DataConvert.mW(ex), ex);
+                throw new DataException("DbMetadataStorage", DataConvert.GetExceptionMessage(ex), ex);
             }
         }
 
@@ -854,7 +854,7 @@ namespace App.Serialization
                 bool flag = resultSet.Next();
                 if (flag)
                 {
-                    result = DataConvert.tp("F", (string)resultSet.GetValue(0));
+                    result = DataConvert.EqualsIgnoreCase("F", (string)resultSet.GetValue(0));
                     return result;
                 }
             }

@@ -1,6 +1,5 @@
 using App.Serialization;
 using System;
-using System.Data.CData.MongoDB;
 
 namespace App.Serialization
 {

@@ -40,7 +40,7 @@ namespace App.Serialization {
     }
 
     public void AddKey(string key) {
-      if(DataConvert.IsEmpty(key)) {
+      if(DataConvert.IsNullOrEmpty(key)) {
         return;
       }
       // usePrimary is fixed false here, so keys normally turn into page requests rather than being
@@ -229,14 +229,14 @@ namespace App.Serialization {
     private void CheckRow(WrappedList<MetadataRow> rows, int index, NameTableMap<string, string> seenKeys) {
       MetadataRow obj = rows.GetItemAt(index);
       // Schema rows carry no data keys and are never removed.
-      if(DataConvert.ToBoolean(obj.GetValue("@isschema"), false)) {
+      if(DataConvert.ToBoolean(obj.GetString("@isschema"), false)) {
         return;
       }
       bool flag = false;
       KeyBuilder builder = new KeyBuilder();
       for(int j = 0; j < this.keyColumns.GetItemCount(); j++) {
-        string text = obj.GetValue(this.keyColumns.GetItemAt(j));
-        if(!DataConvert.IsEmpty(text)) {
+        string text = obj.GetString(this.keyColumns.GetItemAt(j));
+        if(!DataConvert.IsNullOrEmpty(text)) {
           flag = true;
           builder.Append(text);
         }

@@ -49,7 +49,7 @@ namespace App.Serialization {
       catch(Exception ex) {
         // Every failure, including a failed column lookup, is wrapped so callers see only
         // DataException.
-        throw new DataException("Core", DataConvert.GetMessage(ex), ex);
+        throw new DataException("Core", DataConvert.GetExceptionMessage(ex), ex);
       }
     }
   }

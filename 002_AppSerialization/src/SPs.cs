@@ -361,7 +361,7 @@ namespace App.Serialization
         {
             lock (syncRoot)
             {
-                KeyCursor keys = statements.GetKeys();
+                KeyCursor keys = statements.GetKeyEnumerator();
                 while (keys.MoveNext())
                 {
                     CachedStatement statement = statements.Get((string)keys.GetCurrent());
@@ -536,12 +536,12 @@ namespace App.Serialization
 
         protected internal override void ThrowInvalidIndex(int index)
         {
-            throw new DataException("SqlException", MessageFormatter2.Format("Invalid table index [{0}].", new object[] { index }));
+            throw new DataException("SqlException", MessageFormatter.Format("Invalid table index [{0}].", new object[] { index }));
         }
 
         protected internal override void ThrowInvalidName(string name)
         {
-            throw new DataException("SqlException", MessageFormatter2.Format("Invalid table name '{0}'", new object[] { name }));
+            throw new DataException("SqlException", MessageFormatter.Format("Invalid table name '{0}'", new object[] { name }));
         }
     }
     #endregion
@@ -643,7 +643,7 @@ namespace App.Serialization
             // and the trailing procedure parameters are then simply not sent.
             if (arguments.Size() > procParams.GetCount())
             {
-                throw MessageFormatter2.CreateException("TableValueFunction", "Invalid parameters. The table value function {'0'} should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetCount() });
+                throw MessageFormatter.CreateException("TableValueFunction", "Invalid parameters. The table value function {'0'} should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetCount() });
             }
             QueryParameterCollection result = new QueryParameterCollection();
             for (int i = 0; i < arguments.Size(); i++)
@@ -734,7 +734,7 @@ namespace App.Serialization
 
         private ColumnTable BuildColumns(SqlCollection<SqlColumn> selectColumns)
         {
-            ProcedureParameters procParams = connection.GetProcedureParameters(table.GetCatalog(), table.GetSchema(), table.GetName());
+            ProcedureParameters procParams = connection.LoadProcedureParameters(table.GetCatalog(), table.GetSchema(), table.GetName());
             ColumnTable columns = new ColumnTable();
             foreach (SqlColumn column in selectColumns)
             {
@@ -773,7 +773,7 @@ namespace App.Serialization
                     // describe.
                     if (!found)
                     {
-                        throw MessageFormatter2.CreateException("", "The column [{0}] does not exist.", new object[] { name });
+                        throw MessageFormatter.CreateException("", "The column [{0}] does not exist.", new object[] { name });
                     }
                 }
             }

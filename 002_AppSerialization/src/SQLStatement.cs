@@ -568,7 +568,7 @@ namespace App.Serialization
 
                 if (result != null)
                 {
-                    exceptions[i] = MessageFormatter.CreateException(null, "Error Message: index:{0}, code:{1}, errmsg: \"{2}\".", new object[] { result.GetString(TableResultSet.IndexKey), result.GetString(TableResultSet.CodeKey), result.GetString(TableResultSet.MessageKey) });
+                    exceptions[i] = MessageFormatter.CreateException((Exception) null, "Error Message: index:{0}, code:{1}, errmsg: \"{2}\".", new object[] { result.GetString(TableResultSet.IndexKey), result.GetString(TableResultSet.CodeKey), result.GetString(TableResultSet.MessageKey) });
                 }
                 else
                 {
@@ -795,7 +795,7 @@ namespace App.Serialization
             }
             else
             {
-                throw MessageFormatter.CreateException(null, "This feature has not yet been implemented.", new object[0]);
+                throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
             }
 
             return result;

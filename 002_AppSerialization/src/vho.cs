@@ -27,11 +27,11 @@ namespace App.Serialization
             this.context = mongoDBConnection;
             this.parameters = parameters;
             this.sqlQuery = query;
-            string str = (string) query.GetSettings().H("collection");
+            string str = (string) query.GetSettings().Get("collection");
 
             SqlTable tableDef = query.GetQuery().GetStatement().GetTable();
-            String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.O());
-            ColumnTable dBMetaCollection = MetadataProvider.w(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
+            String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.GetOptions());
+            ColumnTable dBMetaCollection = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
             // Filter operand types are checked against the original statement, before the clone
             // below is modified.
             if (query.GetQuery().GetSelect() != null)
@@ -58,7 +58,7 @@ namespace App.Serialization
             // CREATE statements are always rejected by this factory.
             if (this.sqlQuery.GetQuery().GetStatementType() == StatementType.CREATE)
             {
-                throw MessageFormatter.B(null, "The query '{0}' is not supported.", new object[1]
+                throw MessageFormatter.CreateException((Exception) null, "The query '{0}' is not supported.", new object[1]
                 {
                     (object) this.sqlQuery.GetQuery().GetOriginal()
                 });
@@ -84,12 +84,12 @@ namespace App.Serialization
                     // straight to the view select.
                     if (this.sqlQuery.GetSettings() != null && this.sqlQuery.GetSettings().ContainsKey((object) "collection"))
                     {
-                        string collection = (string) this.sqlQuery.GetSettings().H("collection");
+                        string collection = (string) this.sqlQuery.GetSettings().Get("collection");
                         // When the table has no schema, the connection's default (cia) is used,
                         // the same fallback as ResolveSchema.
                         bool isWorkspace = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
                             ? this.statement.GetTable().GetSchema()
-                            : this.context.O().cia,
+                            : this.context.GetOptions().DefaultDatabase,
                             collection);
                         if (isWorkspace)
                             return (IDataCommand) new FindCursorSimpleCommand(this.connection, this.context, this.statement, this.parameters);
@@ -110,7 +110,7 @@ namespace App.Serialization
             else if (this.statement is SqlUpdateStatement)
             {
                 if (outputDataMap != null)
-                    throw MessageFormatter.B(null, "This feature has not yet been implemented.", new object[0]);
+                    throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlUpdateStatement) this.statement).GetSelect() != null)
                     command = (IDataCommand) new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
                 else
@@ -119,7 +119,7 @@ namespace App.Serialization
             else if (this.statement is SqlDeleteStatement)
             {
                 if (outputDataMap != null)
-                    throw MessageFormatter.B(null, "This feature has not yet been implemented.", new object[0]);
+                    throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlDeleteStatement) this.statement).GetSelect() != null)
                     command = (IDataCommand) new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
                 else
@@ -147,11 +147,11 @@ namespace App.Serialization
             this.context = mongoDBConnection;
             this.parameters = parameters;
             this.sqlQuery = query;
-            string str = (string) query.GetSettings().H("collection");
+            string str = (string) query.GetSettings().Get("collection");
 
             SqlTable tableDef = query.GetQuery().GetStatement().GetTable();
-            String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.O());
-            ColumnTable dBMetaCollection = MetadataProvider.w(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
+            String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.GetOptions());
+            ColumnTable dBMetaCollection = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
             if (query.GetQuery().GetSelect() != null)
             {
                 ConditionTypeValidator fromTableFixupQueryVisitor = new ConditionTypeValidator(dBMetaCollection);
@@ -194,10 +194,10 @@ namespace App.Serialization
                 else
                 {
                     // The setting is read without a ContainsKey check.
-                    string collection = (string) this.sqlQuery.GetSettings().H("collection");
+                    string collection = (string) this.sqlQuery.GetSettings().Get("collection");
                     bool isWorkspace = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
                         ? this.statement.GetTable().GetSchema()
-                        : this.context.O().cia, collection);
+                        : this.context.GetOptions().DefaultDatabase, collection);
                     if (isWorkspace)
                         return (IDataCommand) new FindCursorCommand(this.connection, this.context, this.statement, this.parameters);
                     command = (IDataCommand) new ViewSelectCommand(this.connection, this.context, (SqlStatement) query, this.parameters);
@@ -215,7 +215,7 @@ namespace App.Serialization
             else if (this.statement is SqlUpdateStatement)
             {
                 if (tableLookup != null)
-                    throw MessageFormatter.B(null, "This feature has not yet been implemented.", new object[0]);
+                    throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlUpdateStatement) this.statement).GetSelect() != null)
                     command = (IDataCommand) new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
                 else
@@ -224,7 +224,7 @@ namespace App.Serialization
             else if (this.statement is SqlDeleteStatement)
             {
                 if (tableLookup != null)
-                    throw MessageFormatter.B(null, "This feature has not yet been implemented.", new object[0]);
+                    throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlDeleteStatement) this.statement).GetSelect() != null)
                     command = (IDataCommand) new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
                 else
@@ -301,7 +301,7 @@ namespace App.Serialization
                         bool flag = false;
                         for (int index = 0; index < names.Length; ++index)
                         {
-                            if (DataConvert.tp(names[index], current.GetColumnName()))
+                            if (DataConvert.EqualsIgnoreCase(names[index], current.GetColumnName()))
                             {
                                 flag = true;
                                 break;
@@ -319,21 +319,22 @@ namespace App.Serialization
 
         /// <summary>
         /// Builds a 12-byte id laid out as 4 bytes of time, 3 bytes of host-name hash, 2 bytes of
-        /// process id and 3 bytes of counter. Each multi-byte field is written low byte first. The
-        /// result is then converted by DataConvert.Gy and read as ASCII text.
+        /// process id and 3 bytes of counter. The time (seconds since 1970) is written high byte first,
+        /// the other fields low byte first. The result is then converted by DataConvert.Gy and read as
+        /// ASCII text.
         /// </summary>
         public static string GenerateObjectId()
         {
             long epochTicks = 621355968000000000L;
             byte[] objectId = new byte[12];
             SystemClock clock = SystemClock.B();
-            // The tick difference is masked to its low 32 bits, so only those bits of the value
-            // are kept.
-            int timestamp = (int) (uint.MaxValue & clock.n() - epochTicks);
-            objectId[0] = (byte) (timestamp & (int) byte.MaxValue);
-            objectId[1] = (byte) (timestamp >> 8 & (int) byte.MaxValue);
-            objectId[2] = (byte) (timestamp >> 16 & (int) byte.MaxValue);
-            objectId[3] = (byte) (timestamp >> 24 & (int) byte.MaxValue);
+            // The seconds since 1970 are masked to their low 32 bits, so only those bits of the
+            // value are kept.
+            int timestamp = (int) (uint.MaxValue & (clock.n() - epochTicks) / TimeSpan.TicksPerSecond);
+            objectId[3] = (byte) (timestamp & (int) byte.MaxValue);
+            objectId[2] = (byte) (timestamp >> 8 & (int) byte.MaxValue);
+            objectId[1] = (byte) (timestamp >> 16 & (int) byte.MaxValue);
+            objectId[0] = (byte) (timestamp >> 24 & (int) byte.MaxValue);
             // Only the first three bytes of the MD5 hash are used. The hash comes back empty if
             // hashing throws, and then these reads throw.
             byte[] machineHash = QueryHelpers.HashMachineName(QueryHelpers.GetHostName());
@@ -357,13 +358,13 @@ namespace App.Serialization
 
         public static string ResolveSchema(SqlTable table, ProviderSettings connection)
         {
-            string str = table.GetSchema() != null ? table.GetSchema() : connection.cia;
+            string str = table.GetSchema() != null ? table.GetSchema() : connection.DefaultDatabase;
             return str;
         }
 
         /// <summary>
         /// With isView set, only entries whose ____INTERNAL_TYPE is ____SOURCE_VIEW are counted.
-        /// Names are compared with DataConvert.tp, and the first match ends the search.
+        /// Names are compared with DataConvert.EqualsIgnoreCase, and the first match ends the search.
         /// </summary>
         public static bool TableExists(IDataConnection connection, bool isView, string filter, string collectionName)
         {
@@ -377,7 +378,7 @@ namespace App.Serialization
             {
                 if (isView && !string.Equals("____SOURCE_VIEW", tableInfo.GetExtraInfo("____INTERNAL_TYPE")))
                     continue;
-                if (DataConvert.tp(tableInfo.GetTableName(), collectionName))
+                if (DataConvert.EqualsIgnoreCase(tableInfo.GetTableName(), collectionName))
                 {
                     flag = true;
                     break;
@@ -445,11 +446,11 @@ namespace App.Serialization
         }
 
         /// <summary>
-        /// The string is used as both inputs to FieldSpec.P, split on commas.
+        /// The string is used as both inputs to FieldSpec.Parse, split on commas.
         /// </summary>
         public static bool TreeContains(string str, char character)
         {
-            return QueryHelpers.ContainsMarker(FieldSpec.P(str, str, ",", character));
+            return QueryHelpers.ContainsMarker(FieldSpec.Parse(str, str, ",", character));
         }
 
         /// <summary>
@@ -461,7 +462,7 @@ namespace App.Serialization
                 return true;
             if (descr.civ != null)
             {
-                using (ItemEnumerator<FieldSpec> enumerator = descr.civ.v())
+                using (ItemEnumerator<FieldSpec> enumerator = descr.civ.CreateEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -485,11 +486,11 @@ namespace App.Serialization
 
         /// <summary>
         /// Returns the same array it was given, reordered in place, so the caller's buffer is
-        /// changed too. JAVA and NETLOCAL leave the bytes untouched.
+        /// changed too. PYTHON and NETLOCAL leave the bytes untouched.
         /// </summary>
         public static byte[] ReorderGuidBytes(byte[] data, GuidLayout layout)
         {
-            if (layout == GuidLayout.JAVA || layout == GuidLayout.NETLOCAL)
+            if (layout == GuidLayout.PYTHON || layout == GuidLayout.NETLOCAL)
                 return data;
             if (layout == GuidLayout.DOTNET)
             {
@@ -500,9 +501,9 @@ namespace App.Serialization
                 QueryHelpers.ReverseBytes(data, 4, 2);
                 QueryHelpers.ReverseBytes(data, 6, 2);
             }
-            else if (layout == GuidLayout.PYTHON)
+            else if (layout == GuidLayout.JAVA)
             {
-                // PYTHON reverses each 8-byte half as a whole. Any other layout falls through and
+                // JAVA reverses each 8-byte half as a whole. Any other layout falls through and
                 // the bytes come back unchanged.
                 QueryHelpers.ReverseBytes(data, 0, 8);
                 QueryHelpers.ReverseBytes(data, 8, 8);
@@ -552,7 +553,7 @@ namespace App.Serialization
     internal sealed class ValueAssigner
     {
         /// <summary>
-        /// Writes into values[spec.ciw], which must be a valid index. A missing node stores null. A
+        /// Writes into values[spec.Index], which must be a valid index. A missing node stores null. A
         /// null root leaves the slot unchanged.
         /// </summary>
         internal static void AssignValue(object[] values, BsonElement root, FieldSpec spec, bool firstOption, bool secondOption)
@@ -575,7 +576,7 @@ namespace App.Serialization
                     value = node.Value;
             }
 
-            values[spec.ciw] = value;
+            values[spec.Index] = value;
         }
 
         /// <summary>
@@ -593,7 +594,7 @@ namespace App.Serialization
                 return spec.q.Equals("$ROOT") ? pen : (BsonElement) null;
             }
 
-            FieldSpec descr = spec.civ.bo(0);
+            FieldSpec descr = spec.civ.GetItemAt(0);
             return ValueAssigner.FindNodeFor(pen.FindChildByName(descr.q), descr);
         }
     }
@@ -615,16 +616,16 @@ namespace App.Serialization
             else
             {
                 // civ is assumed to be non-null for non-leaf specs.
-                for (int index = 0; index < desc.civ.bV(); ++index)
+                for (int index = 0; index < desc.civ.GetItemCount(); ++index)
                 {
-                    FieldSpec descr = desc.civ.bo(index);
+                    FieldSpec descr = desc.civ.GetItemAt(index);
                     BsonElement pen1 = pen.FindChildByName(descr.q);
                     if (pen1 == null)
                     {
                         pen1 = new BsonElement();
                         pen1.Name = descr.q;
-                        if (descr.civ != null && descr.civ.bV() > 0)
-                            pen1.TypeCode = !FieldSpec.k(descr.civ.bo(0).q) ? (byte) 3 : (byte) 4;
+                        if (descr.civ != null && descr.civ.GetItemCount() > 0)
+                            pen1.TypeCode = !FieldSpec.k(descr.civ.GetItemAt(0).q) ? (byte) 3 : (byte) 4;
                         pen.AddChild(pen1);
                     }
 
@@ -695,7 +696,7 @@ namespace App.Serialization
             ColumnInfo column;
             // The data-map table is used only when the column has a table and the data map is
             // non-empty.
-            if (left.GetTable() == null || this.dataMapHelper.S() == 0)
+            if (left.GetTable() == null || this.dataMapHelper.GetCount() == 0)
                 column = this.helper.H(sqlCriteria.GetResolvedLeftName());
             else
                 column = this.dataMapHelper.H(sqlCriteria.GetResolvedLeftName());
@@ -707,7 +708,7 @@ namespace App.Serialization
                 typeFromName = DataTypeMapper.J(column.GetDataTypeName());
             // LIKE is allowed only for type 2.
             if (sqlCriteria.GetOperator() == ComparisonType.LIKE && typeFromName != 2)
-                throw MessageFormatter.B((Exception) null, "This feature has not yet been implemented.", new object[0]);
+                throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
             if (sqlCriteria.GetOperator() == ComparisonType.BIGGER_EQUAL ||
                 sqlCriteria.GetOperator() == ComparisonType.BIGGER ||
                 (sqlCriteria.GetOperator() == ComparisonType.SMALLER_EQUAL ||
@@ -732,7 +733,7 @@ namespace App.Serialization
                 }
 
                 if (!flag)
-                    throw MessageFormatter.B((Exception) null, "This feature has not yet been implemented.", new object[0]);
+                    throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
             }
         }
     }
@@ -756,7 +757,7 @@ namespace App.Serialization
             bool flag = false;
             try
             {
-                flag = DataConvert.tE(this.connection.GetConnectionProperty("CreateTableOnInsert"), false);
+                flag = DataConvert.ToBoolean(this.connection.GetConnectionProperty("CreateTableOnInsert"), false);
             }
             catch (Exception)
             {
@@ -773,7 +774,7 @@ namespace App.Serialization
             }
             catch (Exception)
             {
-                throw MessageFormatter2.M((Exception) null, "The table [{0}] does not exist.", new object[1]
+                throw MessageFormatter.CreateException((Exception) null, "The table [{0}] does not exist.", new object[1]
                 {
                     (object) table.GetName()
                 });
@@ -825,7 +826,7 @@ namespace App.Serialization
             ColumnInfo columnInfo = (ColumnInfo) null;
             try
             {
-                columnInfo = MetadataProvider.w(this.connection, (string) null, this.behaviours, this.dataSetName).H(column.GetColumnName());
+                columnInfo = MetadataProvider.GetColumnTable(this.connection, (string) null, this.behaviours, this.dataSetName).H(column.GetColumnName());
             }
             catch (Exception)
             {

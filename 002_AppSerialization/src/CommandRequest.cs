@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+
+namespace App.Serialization {
+	/// <summary>
+	/// A request sent on a connection, whose reply is read back from that connection.
+	/// </summary>
+	internal sealed class CommandRequest {
+		private readonly int kind;
+		private readonly IConnection connection;
+
+		private CommandRequest(int kind, IConnection connection) {
+			this.kind = kind;
+			this.connection = connection;
+		}
+
+		public static CommandRequest Create(int kind, IConnection connection) {
+			return new CommandRequest(kind, connection);
+		}
+	}
+
+	/// <summary>
+	/// The requests of a session waiting for their replies, by request id.
+	/// </summary>
+	internal sealed class RequestRegistry {
+		private readonly Dictionary<int, CommandRequest> pending = new Dictionary<int, CommandRequest>();
+
+		public void Register(int requestId, CommandRequest request) {
+			lock (pending) {
+				pending[requestId] = request;
+			}
+		}
+
+		public void Release(int requestId) {
+			lock (pending) {
+				pending.Remove(requestId);
+			}
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace App.Serialization {
+	/// <summary>
+	/// Base of the connection-settings catalogues.
+	/// </summary>
+	internal abstract class ConnectionMetadataBase {
+	}
+}

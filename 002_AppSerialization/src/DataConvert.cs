@@ -1,0 +1,188 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+
+namespace App.Serialization {
+	/// <summary>
+	/// Conversions and string tests shared by the provider. Parsing uses the invariant culture.
+	/// </summary>
+	internal static class DataConvert {
+		public static bool IsNullOrEmpty(string text) {
+			return text == null || text.Length == 0;
+		}
+		public static bool IsBlank(string text) {
+			return text == null || text.Trim().Length == 0;
+		}
+		public static bool EqualsIgnoreCase(string left, string right) {
+			return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
+		}
+		public static bool StringEquals(string left, string right) {
+			return string.Equals(left, right, StringComparison.Ordinal);
+		}
+		/// <summary>
+		/// Index of the text in the array ignoring case, or -1 (also for a null array).
+		/// </summary>
+		public static int tU(string[] values, string text) {
+			if (values == null) {
+				return -1;
+			}
+			for (int i = 0; i < values.Length; i++) {
+				if (EqualsIgnoreCase(values[i], text)) {
+					return i;
+				}
+			}
+			return -1;
+		}
+		/// <summary>
+		/// Null or empty text gives the default; text that is not a number raises DataException.
+		/// </summary>
+		public static int ToInt(string text, int defaultValue) {
+			if (IsNullOrEmpty(text)) {
+				return defaultValue;
+			}
+			int value;
+			if (!int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) {
+				throw new DataException("DataConvert", "Invalid integer value [" + text + "].");
+			}
+			return value;
+		}
+		/// <summary>
+		/// As ToInt, for 64-bit values.
+		/// </summary>
+		public static long tj(string text, long defaultValue) {
+			if (IsNullOrEmpty(text)) {
+				return defaultValue;
+			}
+			long value;
+			if (!long.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) {
+				throw new DataException("DataConvert", "Invalid integer value [" + text + "].");
+			}
+			return value;
+		}
+		/// <summary>
+		/// Accepts true/false and 1/0, ignoring case; anything else gives the default.
+		/// </summary>
+		public static bool ToBoolean(string text, bool defaultValue) {
+			if (IsNullOrEmpty(text)) {
+				return defaultValue;
+			}
+			string value = text.Trim();
+			if (EqualsIgnoreCase(value, "true") || value == "1") {
+				return true;
+			}
+			if (EqualsIgnoreCase(value, "false") || value == "0") {
+				return false;
+			}
+			return defaultValue;
+		}
+		public static string tF(int value) {
+			return value.ToString(CultureInfo.InvariantCulture);
+		}
+		public static string Format(string format, string[] args) {
+			return string.Format(CultureInfo.InvariantCulture, format, (object[])args);
+		}
+		public static string GetExceptionMessage(Exception error) {
+			return error.Message;
+		}
+		/// <summary>
+		/// True when the error or any of its inner errors is of the given type.
+		/// </summary>
+		public static bool HasCause(Exception error, Type type) {
+			for (Exception current = error; current != null; current = current.InnerException) {
+				if (type.IsInstanceOfType(current)) {
+					return true;
+				}
+			}
+			return false;
+		}
+		/// <summary>
+		/// The UTF-8 bytes of the text.
+		/// </summary>
+		public static byte[] mj(string text) {
+			return Encoding.UTF8.GetBytes(text);
+		}
+		/// <summary>
+		/// Each byte as two hex digits, given as ASCII bytes; lower case unless upperCase is set.
+		/// </summary>
+		public static byte[] Gy(byte[] data, bool upperCase) {
+			string digits = upperCase ? "0123456789ABCDEF" : "0123456789abcdef";
+			byte[] result = new byte[data.Length * 2];
+			for (int i = 0; i < data.Length; i++) {
+				result[2 * i] = (byte)digits[data[i] >> 4];
+				result[2 * i + 1] = (byte)digits[data[i] & 15];
+			}
+			return result;
+		}
+		/// <summary>
+		/// Escapes &amp;, &lt; and &gt;, and the apostrophe or double quote when asked.
+		/// </summary>
+		public static string EscapeXml(string text, bool escapeApostrophe, bool escapeQuote) {
+			if (text == null) {
+				return null;
+			}
+			StringBuilder result = new StringBuilder(text.Length);
+			foreach (char ch in text) {
+				if (ch == '&') {
+					result.Append("&amp;");
+				} else if (ch == '<') {
+					result.Append("&lt;");
+				} else if (ch == '>') {
+					result.Append("&gt;");
+				} else if (ch == '\'' && escapeApostrophe) {
+					result.Append("&apos;");
+				} else if (ch == '"' && escapeQuote) {
+					result.Append("&quot;");
+				} else {
+					result.Append(ch);
+				}
+			}
+			return result.ToString();
+		}
+		/// <summary>
+		/// XML-escapes text for an element or a double-quoted attribute; null gives "".
+		/// </summary>
+		public static string Gj(string text) {
+			if (text == null) {
+				return "";
+			}
+			return EscapeXml(text, false, true);
+		}
+		/// <summary>
+		/// A name of letters, digits, '_', '.' and '$' is kept as it is; any other is put in
+		/// brackets, with ']' doubled.
+		/// </summary>
+		public static string EscapeIdentifier(string name) {
+			foreach (char ch in name) {
+				if (!char.IsLetterOrDigit(ch) && ch != '_' && ch != '.' && ch != '$') {
+					return "[" + name.Replace("]", "]]") + "]";
+				}
+			}
+			return name;
+		}
+		/// <summary>
+		/// The separator the path uses last ("/" or "\"), or the system's when it has none.
+		/// </summary>
+		public static string GetPathSeparator(string path) {
+			if (path.LastIndexOf('\\') > path.LastIndexOf('/')) {
+				return "\\";
+			}
+			if (path.LastIndexOf('/') >= 0) {
+				return "/";
+			}
+			return Path.DirectorySeparatorChar.ToString();
+		}
+		/// <summary>
+		/// The part of the path after its last "/" or "\".
+		/// </summary>
+		public static string GetFileName(string path) {
+			return path.Substring(Math.Max(path.LastIndexOf('/'), path.LastIndexOf('\\')) + 1);
+		}
+		public static string D(string directory, string fileName) {
+			return Path.Combine(directory, fileName);
+		}
+		public static void WriteFile(string content, string path) {
+			File.WriteAllText(path, content);
+		}
+	}
+}

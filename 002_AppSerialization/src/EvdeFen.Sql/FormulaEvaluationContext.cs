@@ -1,0 +1,10 @@
+using System;
+
+namespace EvdeFen.Sql {
+	/// <summary>
+	/// What a formula is typed and evaluated against: the source of the metadata of the columns a
+	/// formula reads. The provider's contexts derive from it (SourceOptions).
+	/// </summary>
+	internal abstract class FormulaEvaluationContext {
+	}
+}

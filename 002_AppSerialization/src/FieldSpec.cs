@@ -1,0 +1,96 @@
+using System;
+
+namespace App.Serialization {
+	/// <summary>
+	/// A tree of document paths. A spec built from "a, b.c" is a root without a name whose children
+	/// are "a" (a leaf) and "b" (with the leaf "c"); paths with a common start share its nodes.
+	/// </summary>
+	internal sealed class FieldSpec {
+		/// <summary>The name of this node (null at the root).</summary>
+		internal string q;
+		/// <summary>The children, or null for a leaf.</summary>
+		internal WrappedList<FieldSpec> civ;
+		/// <summary>True for a leaf.</summary>
+		internal bool N;
+		/// <summary>The index of the value the spec fills in a row.</summary>
+		public int Index;
+		private string alias;
+
+		private FieldSpec(string name) {
+			q = name;
+			N = true;
+		}
+
+		/// <summary>One path, its parts separated by '.'.</summary>
+		public static FieldSpec Create(string name, string alias) {
+			return Parse(name, alias, ",", '.');
+		}
+
+		/// <summary>One spec per name of the comma-separated list; Index is the position in the list.</summary>
+		public static FieldSpec[] CreateMany(string names, string aliases) {
+			string[] nameList = names.Split(',');
+			string[] aliasList = aliases.Split(',');
+			FieldSpec[] specs = new FieldSpec[nameList.Length];
+			for (int i = 0; i < nameList.Length; i++) {
+				string name = nameList[i].Trim();
+				specs[i] = Create(name, i < aliasList.Length ? aliasList[i].Trim() : name);
+				specs[i].Index = i;
+			}
+			return specs;
+		}
+
+		/// <summary>
+		/// The paths of a list separated by listSeparator, the parts of each path separated by
+		/// pathSeparator, as one tree.
+		/// </summary>
+		public static FieldSpec Parse(string names, string aliases, string listSeparator, char pathSeparator) {
+			FieldSpec root = new FieldSpec(null);
+			root.alias = aliases;
+			foreach (string path in names.Split(new string[] { listSeparator }, StringSplitOptions.None)) {
+				FieldSpec node = root;
+				foreach (string part in path.Trim().Split(pathSeparator)) {
+					node = node.GetOrAddChild(part);
+				}
+			}
+			return root;
+		}
+
+		/// <summary>The names along the first path, joined by separator ("a.b.c" gives "a_b_c" for "_").</summary>
+		public static string GetFlatName(FieldSpec spec, string separator) {
+			string name = null;
+			for (FieldSpec node = spec; node.civ != null; ) {
+				node = node.civ.GetItemAt(0);
+				name = name == null ? node.q : name + separator + node.q;
+			}
+			return name;
+		}
+
+		/// <summary>True when the name is an array position (digits only).</summary>
+		public static bool k(string name) {
+			if (string.IsNullOrEmpty(name)) {
+				return false;
+			}
+			foreach (char c in name) {
+				if (c < '0' || c > '9') {
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private FieldSpec GetOrAddChild(string name) {
+			if (civ == null) {
+				civ = new WrappedList<FieldSpec>();
+				N = false;
+			}
+			for (int i = 0; i < civ.GetItemCount(); i++) {
+				if (string.Equals(civ.GetItemAt(i).q, name)) {
+					return civ.GetItemAt(i);
+				}
+			}
+			FieldSpec child = new FieldSpec(name);
+			civ.Add(child);
+			return child;
+		}
+	}
+}

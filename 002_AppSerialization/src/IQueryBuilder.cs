@@ -1,0 +1,67 @@
+using System;
+using EvdeFen.Sql;
+
+namespace App.Serialization {
+	/// <summary>
+	/// Builds the query document and the projection of a statement.
+	/// </summary>
+	internal interface IQueryBuilder {
+		void Build(SqlStatement statement);
+		BsonElement GetQuery();
+		BsonElement GetProjection();
+	}
+
+	/// <summary>
+	/// Builds the find command (filter and projection) of a SELECT.
+	/// </summary>
+	internal sealed class WireQueryBuilder : IQueryBuilder {
+		private readonly IDataConnection connection;
+		private readonly ProviderSettings options;
+		private BsonElement query;
+		private BsonElement projection;
+
+		public WireQueryBuilder(IDataConnection connection, ProviderSettings options) {
+			this.connection = connection;
+			this.options = options;
+		}
+
+		public void Build(SqlStatement statement) {
+			throw new NotImplementedException("issue 6: discovery (the find command of a SELECT)");
+		}
+
+		public BsonElement GetQuery() {
+			return query;
+		}
+
+		public BsonElement GetProjection() {
+			return projection;
+		}
+	}
+
+	/// <summary>
+	/// Builds the eval command of a CALL eval(...).
+	/// </summary>
+	internal sealed class EvalQueryBuilder : IQueryBuilder {
+		private readonly IDataConnection connection;
+		private readonly ProviderSettings options;
+		private BsonElement query;
+		private BsonElement projection;
+
+		public EvalQueryBuilder(IDataConnection connection, ProviderSettings options) {
+			this.connection = connection;
+			this.options = options;
+		}
+
+		public void Build(SqlStatement statement) {
+			throw new NotImplementedException("issue 9: the built-in procedure eval");
+		}
+
+		public BsonElement GetQuery() {
+			return query;
+		}
+
+		public BsonElement GetProjection() {
+			return projection;
+		}
+	}
+}

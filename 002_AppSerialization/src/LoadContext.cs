@@ -1,0 +1,102 @@
+using System.Collections;
+
+namespace App.Serialization {
+	/// <summary>
+	/// A load request: the inputs a loader reads (GetObject, GetString) and the row it is filling
+	/// (SetValue), which NextRow publishes.
+	/// </summary>
+	internal abstract class LoadContext {
+		public abstract object GetObject(string name);
+		public abstract string GetString(string name);
+		public abstract void SetValue(string name, string value);
+		public abstract void NextRow();
+	}
+
+	/// <summary>
+	/// The LoadContext of the engine: inputs from a table, rows published to the listeners of P().
+	/// </summary>
+	internal sealed class PPa : LoadContext {
+		private readonly Hashtable inputs;
+		private readonly PPaListeners listeners = new PPaListeners();
+		private MetadataRow row;
+		public PPa(Hashtable inputs) {
+			this.inputs = inputs;
+		}
+		public PPaListeners P() {
+			return listeners;
+		}
+		public override object GetObject(string name) {
+			return inputs[name];
+		}
+		public override string GetString(string name) {
+			object value = inputs[name];
+			return value == null ? null : value.ToString();
+		}
+		public override void SetValue(string name, string value) {
+			if (row == null) {
+				row = RowFactory.Create();
+			}
+			row.SetString(name, value);
+		}
+		/// <summary>
+		/// Publishes the values set since the last call as one row; the next SetValue starts a new
+		/// row.
+		/// </summary>
+		public override void NextRow() {
+			if (row == null) {
+				row = RowFactory.Create();
+			}
+			listeners.Publish(row);
+			row = null;
+		}
+	}
+
+	/// <summary>
+	/// The listeners of a PPa request; wj adds one.
+	/// </summary>
+	internal sealed class PPaListeners {
+		private readonly WrappedList<PLt> items = new WrappedList<PLt>();
+		public void wj(PLt listener) {
+			items.Add(listener);
+		}
+		internal void Publish(MetadataRow row) {
+			for (int i = 0; i < items.GetItemCount(); i++) {
+				items.GetItemAt(i).OnRow(row);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Forwards each published row into a cD collector.
+	/// </summary>
+	internal sealed class PLt {
+		private readonly cD collector;
+		public PLt(cD collector) {
+			this.collector = collector;
+		}
+		public void OnRow(MetadataRow row) {
+			collector.Add(row);
+		}
+	}
+
+	/// <summary>
+	/// Collects rows; g() returns them.
+	/// </summary>
+	internal sealed class cD {
+		private readonly WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
+		public void Add(MetadataRow row) {
+			rows.Add(row);
+		}
+		public WrappedList<MetadataRow> g() {
+			return rows;
+		}
+	}
+
+	/// <summary>
+	/// A row source run by code rather than by a named definition, such as PrimaryKeyMetadataLoader.
+	/// </summary>
+	internal interface IMetadataLoader {
+		string GetTypeName();
+		void LoadPrimaryKeys(LoadContext context);
+	}
+}

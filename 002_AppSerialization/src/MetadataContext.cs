@@ -1,0 +1,37 @@
+namespace App.Serialization {
+	/// <summary>
+	/// The kinds of metadata a cache holds.
+	/// </summary>
+	internal enum MetadataContext {
+		Catalogs,
+		Schemas,
+		Tables,
+		Views,
+		Procedures,
+		Columns,
+		Indexes,
+		SPParameters
+	}
+
+	/// <summary>
+	/// The kinds of metadata a MetadataSession is asked for.
+	/// </summary>
+	internal enum MetadataRequest {
+		Catalogs,
+		Schemas,
+		Tables,
+		Views,
+		Procedures,
+		Columns,
+		Indexes,
+		SPParameters
+	}
+
+	/// <summary>
+	/// What a stored list covers: everything, or one catalog.
+	/// </summary>
+	internal enum RefreshMode {
+		IncludesEverything,
+		IncludesCatalog
+	}
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections;
+using System.Xml;
+
+namespace App.Serialization {
+	/// <summary>
+	/// Named option values.
+	/// </summary>
+	internal class PropertyBag : Hashtable {
+		/// <summary>
+		/// Sets a value, replacing any value under that name.
+		/// </summary>
+		public void w(string name, object value) {
+			this[name] = value;
+		}
+	}
+
+	/// <summary>
+	/// Reads the elements at a path of an XML snippet (e.g. &lt;Root&gt;&lt;Info name="n"&gt;v&lt;/Info&gt;&lt;/Root&gt;)
+	/// into a PropertyBag: name attribute -> element text.
+	/// </summary>
+	internal class PropertyBagBuilder {
+		private string path;
+		private readonly PropertyBag bag = new PropertyBag();
+		/// <summary>
+		/// Sets the element path, e.g. "/Root/Info".
+		/// </summary>
+		public void R(string path) {
+			this.path = path;
+		}
+		/// <summary>
+		/// Reads the snippet.
+		/// </summary>
+		public void B(string xml) {
+			XmlDocument document = new XmlDocument();
+			document.LoadXml(xml);
+			foreach (XmlElement element in document.SelectNodes(path)) {
+				bag.w(element.GetAttribute("name"), element.InnerText);
+			}
+		}
+		/// <summary>
+		/// The values read.
+		/// </summary>
+		public PropertyBag E() {
+			return bag;
+		}
+	}
+
+	/// <summary>
+	/// Like PropertyBagBuilder, but keeps the order: the result is [name1, value1, name2, value2, ...].
+	/// </summary>
+	internal class ItemListBuilder {
+		private string path;
+		private readonly WrappedList<string> items = new WrappedList<string>();
+		public void R(string path) {
+			this.path = path;
+		}
+		public void B(string xml) {
+			XmlDocument document = new XmlDocument();
+			document.LoadXml(xml);
+			foreach (XmlElement element in document.SelectNodes(path)) {
+				items.Add(element.GetAttribute("name"));
+				items.Add(element.InnerText);
+			}
+		}
+		public WrappedList<string> y() {
+			return items;
+		}
+	}
+}

@@ -1,0 +1,35 @@
+namespace App.Serialization {
+	/// <summary>
+	/// The settings of a document-database session (what DataContext.GetOptions() returns). The
+	/// short names are the ones the calling files use; the connection fills the values from its
+	/// properties.
+	/// </summary>
+	internal sealed class ProviderSettings {
+		public int LogLevel;
+		/// <summary>The database of a table that names no schema.</summary>
+		public string DefaultDatabase;
+		/// <summary>The flag every query and getMore is encoded and logged with (false for eval).</summary>
+		public bool cib;
+		/// <summary>The batch size of a getMore request.</summary>
+		public int q;
+		/// <summary>The number of documents sampled for columns; -1 reads every document through a cursor.</summary>
+		public int y;
+		/// <summary>The server version.</summary>
+		public ServerVersion B = new ServerVersion();
+		public int BatchSize;
+		public bool EnableAggregateCount;
+		public bool UseFindCommand;
+		public char[] ColumnDelimiters = new char[] { '.' };
+		public bool FlattenObjects;
+		public bool FlattenArrays;
+		public string NameSeparator = ".";
+	}
+
+	/// <summary>
+	/// A server version: F is the major and K the minor number.
+	/// </summary>
+	internal sealed class ServerVersion {
+		public int F;
+		public int K;
+	}
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Globalization;
+using EvdeFen.Sql;
+
+namespace App.Serialization {
+	/// <summary>
+	/// An in-memory result: its columns and its rows.
+	/// </summary>
+	internal class ResultTable {
+		public readonly ColumnInfo[] Columns;
+		public readonly WrappedList<MetadataRow> Rows = new WrappedList<MetadataRow>();
+		public ResultTable(ColumnInfo[] columns) {
+			Columns = columns;
+		}
+	}
+
+	/// <summary>
+	/// Reads a ResultTable row by row; a value is the row's text under the column's name.
+	/// </summary>
+	internal class TableResultSet : IResultSet {
+		/// <summary>
+		/// Keys of a write-error row: the failed item's index, the error code and its message.
+		/// </summary>
+		public static readonly string IndexKey = "index";
+		public static readonly string CodeKey = "code";
+		public static readonly string MessageKey = "errmsg";
+		private readonly ResultTable table;
+		private int position = -1;
+		public TableResultSet(ResultTable table) {
+			this.table = table;
+		}
+		public bool Next() {
+			if (position < table.Rows.GetItemCount()) {
+				position++;
+			}
+			return position < table.Rows.GetItemCount();
+		}
+		public object GetValue(int index) {
+			return table.Rows.GetItemAt(position).GetString(table.Columns[index].GetColumnName());
+		}
+		public object GetValue(int index, int dataType) {
+			// The value as the type the code names: text for String, a number for Integer; other
+			// codes leave it as it is.
+			object value = GetValue(index);
+			if (value == null) {
+				return null;
+			}
+			if (dataType == DataTypeEnum.String) {
+				return Convert.ToString(value, CultureInfo.InvariantCulture);
+			}
+			if (dataType == DataTypeEnum.Integer) {
+				return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+			}
+			return value;
+		}
+		public ColumnInfo[] GetMetadata() {
+			return table.Columns;
+		}
+		public void Close() {
+			position = table.Rows.GetItemCount();
+		}
+	}
+
+	/// <summary>
+	/// A result with no columns and no rows.
+	/// </summary>
+	internal class EmptyResultSet : IResultSet {
+		public bool Next() {
+			return false;
+		}
+		public object GetValue(int index) {
+			throw new InvalidOperationException("The result has no rows.");
+		}
+		public object GetValue(int index, int dataType) {
+			return GetValue(index);
+		}
+		public ColumnInfo[] GetMetadata() {
+			return new ColumnInfo[0];
+		}
+		public void Close() {
+		}
+	}
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Globalization;
+
+using EvdeFen.Sql;
+
+namespace App.Serialization {
+	/// <summary>
+	/// Builds an in-memory result: its columns and its rows, each value kept as text under its
+	/// column's name.
+	/// </summary>
+	internal sealed class SelectBuilder {
+		private readonly ConnectionAdapter connection;
+		private readonly object context;
+		private ResultTable result;
+
+		public SelectBuilder(ConnectionAdapter connection, object context) {
+			this.connection = connection;
+			this.context = context;
+		}
+
+		/// <summary>
+		/// Adds a row of values, by position, under these columns.
+		/// </summary>
+		public SelectBuilder E(ColumnInfo[] columns, RowValues row) {
+			if (result == null) {
+				result = new ResultTable(columns);
+			}
+			MetadataRow values = RowFactory.Create();
+			for (int i = 0; i < columns.Length; i++) {
+				object value = row.GetItemAt(i);
+				values.SetString(columns[i].GetColumnName(), value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
+			}
+			result.Rows.Add(values);
+			return this;
+		}
+
+		/// <summary>
+		/// The result of the rows added.
+		/// </summary>
+		public IResultSet y() {
+			return new TableResultSet(result);
+		}
+
+		/// <summary>
+		/// A result with these columns and these rows (none when rows is null).
+		/// </summary>
+		public IResultSet Build(ColumnTable columns, WrappedList<RowValues> rows, SqlTable table) {
+			result = new ResultTable(columns.J());
+			if (rows != null) {
+				foreach (RowValues row in rows) {
+					E(result.Columns, row);
+				}
+			}
+			return y();
+		}
+	}
+}
