@@ -8,7 +8,7 @@ namespace App.Serialization {
 	/// It answers the properties of the string, the provider's options, and the metadata calls the
 	/// files make on it.
 	/// </summary>
-	internal class ConnectionAdapter : IDataConnection {
+	internal partial class ConnectionAdapter : IDataConnection {
 		private readonly Dictionary<string, string> properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, object> options = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -42,21 +42,6 @@ namespace App.Serialization {
 		/// <summary>The value of a property typed as the settings catalogue declares it.</summary>
 		public object n(string name) {
 			throw new NotImplementedException("issue 6: ConnectionAdapter (the settings catalogue)");
-		}
-
-		/// <summary>The base of the metadata cache key of the connection.</summary>
-		public string Gm() {
-			throw new NotImplementedException("issue 10: metadata cache (the cache key of a connection)");
-		}
-
-		/// <summary>True for a property of the OAuth sign-in.</summary>
-		public bool Cs(string name) {
-			throw new NotImplementedException("issue 10: metadata cache (the cache key of a connection)");
-		}
-
-		/// <summary>True for a property left out of the cache key.</summary>
-		public bool Cd(string name) {
-			throw new NotImplementedException("issue 10: metadata cache (the cache key of a connection)");
 		}
 
 		// ---- provider options (DbOptions keys); an option not set gives the default ----
@@ -94,11 +79,6 @@ namespace App.Serialization {
 		/// <summary>The SQL dialect of the provider's statements: none.</summary>
 		public Dialect GetParserContext() {
 			return null;
-		}
-
-		/// <summary>The connection to the metadata cache store.</summary>
-		public MetadataConnection uq(bool create) {
-			throw new NotImplementedException("issue 10: metadata cache (the cache store)");
 		}
 
 		// ---- metadata ----
