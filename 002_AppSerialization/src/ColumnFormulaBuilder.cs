@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 
 using EvdeFen.Sql;
 
@@ -17,6 +18,36 @@ namespace App.Serialization {
 			}
 			return null;
 		}
+
+		/// <summary>
+		/// The type code of an expression: an operation or a function by its formula, a value or a
+		/// constant by its value, a column by the context's metadata (String when it has none).
+		/// </summary>
+		internal static int GetDataType(SqlExpression expression, FormulaEvaluationContext context) {
+			if (expression is SqlOperationColumn) {
+				return new OperationFormula((SqlOperationColumn)expression).GetResultDataType(context).DataType;
+			}
+			if (expression is SqlFormulaColumn) {
+				return new FormulaDefinition((SqlFormulaColumn)expression).GetResultDataType(context).DataType;
+			}
+			if (expression is SqlConstantColumn || expression is SqlValueExpression) {
+				return expression.Evaluate().GetDataType();
+			}
+			ColumnInfo info = context.GetMetadata((SqlColumn)expression);
+			return info == null ? (int)DbType.String : info.GetDataType();
+		}
+
+		/// <summary>
+		/// A result type with the default size, precision and scale of its type code.
+		/// </summary>
+		internal static ResultDataType CreateResultType(int dataType) {
+			ResultDataType result = new ResultDataType();
+			result.DataType = dataType;
+			result.ColumnSize = TypeSizeMapper.v(dataType);
+			result.Precision = TypeSizeMapper.S(dataType, result.ColumnSize);
+			result.Scale = TypeSizeMapper.X(dataType);
+			return result;
+		}
 	}
 
 	/// <summary>
@@ -30,7 +61,9 @@ namespace App.Serialization {
 		}
 
 		public ResultDataType GetResultDataType(FormulaEvaluationContext context) {
-			throw new NotImplementedException("issue 11: result type of an operation column");
+			int left = ColumnFormulaBuilder.GetDataType(column.GetLeft(), context);
+			int right = ColumnFormulaBuilder.GetDataType(column.GetRight(), context);
+			return ColumnFormulaBuilder.CreateResultType(column.GetResultType(left, right));
 		}
 	}
 
@@ -45,7 +78,11 @@ namespace App.Serialization {
 		}
 
 		public ResultDataType GetResultDataType(FormulaEvaluationContext context) {
-			throw new NotImplementedException("issue 11: result type of a function column");
+			SqlCollection<SqlExpression> arguments = column.GetParameters();
+			// A wildcard argument (COUNT(*)) has no type of its own.
+			bool typed = arguments.Size() > 0 && !(arguments.Get(0) is SqlWildcardColumn);
+			int argumentType = typed ? ColumnFormulaBuilder.GetDataType(arguments.Get(0), context) : (int)DbType.Object;
+			return ColumnFormulaBuilder.CreateResultType(column.GetResultType(argumentType));
 		}
 	}
 }

@@ -12,5 +12,9 @@ namespace App.Serialization {
 		public MetadataWrapper(ColumnInfo[] columns) {
 			this.columns = columns;
 		}
+
+		public ColumnInfo[] GetColumns() {
+			return columns;
+		}
 	}
 }

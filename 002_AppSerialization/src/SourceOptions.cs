@@ -33,7 +33,7 @@ namespace App.Serialization {
 		/// The metadata of a source column: the first column of the source metadata whose name
 		/// equals the column's name, ignoring case; null when there is none.
 		/// </summary>
-		public virtual ColumnInfo GetMetadata(SqlColumn column) {
+		public override ColumnInfo GetMetadata(SqlColumn column) {
 			if (metadata == null) {
 				return null;
 			}

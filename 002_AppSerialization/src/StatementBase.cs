@@ -51,6 +51,20 @@ namespace App.Serialization {
 		protected internal abstract IResultSet ExecuteStatement();
 
 		/// <summary>
+		/// Runs a parsed statement on a connection: takes the statement, its parameters and the
+		/// behaviour flags, then Prepare, then ExecuteStatement, its result passed through
+		/// PassThroughResult.
+		/// </summary>
+		public IResultSet Execute(ConnectionAdapter connection, SqlParser statement, QueryParameterCollection parameters, int behavior) {
+			this.connection = connection;
+			this.parameters = parameters;
+			this.behavior = behavior;
+			IN(statement);
+			Prepare();
+			return PassThroughResult(ExecuteStatement());
+		}
+
+		/// <summary>
 		/// Takes the parsed statement and resolves its main table (the table of its select; none
 		/// for a statement without a select).
 		/// </summary>

@@ -6,5 +6,9 @@ namespace EvdeFen.Sql {
 	/// formula reads. The provider's contexts derive from it (SourceOptions).
 	/// </summary>
 	internal abstract class FormulaEvaluationContext {
+		/// <summary>
+		/// The metadata of a column a formula reads; null when the source has none for it.
+		/// </summary>
+		public abstract ColumnInfo GetMetadata(SqlColumn column);
 	}
 }

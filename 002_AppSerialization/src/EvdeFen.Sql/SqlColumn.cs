@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Globalization;
 
 namespace EvdeFen.Sql {
 	/// <summary>
@@ -23,6 +25,7 @@ namespace EvdeFen.Sql {
 		protected string alias;
 		protected SqlTable table;
 		private ISqlColumnMeta metadata;
+		private SqlValue rowValue;
 
 		protected SqlColumn(string name, string alias) {
 			this.name = name;
@@ -62,10 +65,20 @@ namespace EvdeFen.Sql {
 		}
 
 		/// <summary>
-		/// A column's value comes from a row, which formula evaluation supplies.
+		/// Gives the column its value in the row being evaluated.
+		/// </summary>
+		public void SetRowValue(SqlValue value) {
+			rowValue = value;
+		}
+
+		/// <summary>
+		/// A column's value comes from a row, which the select being run supplies (SetRowValue).
 		/// </summary>
 		public override SqlValue Evaluate() {
-			throw new NotImplementedException("issue 11: evaluating a column over a row");
+			if (rowValue == null) {
+				throw new EvaluateException("The column " + name + " has no value outside a row.");
+			}
+			return rowValue;
 		}
 
 		public override object Clone() {
@@ -132,8 +145,41 @@ namespace EvdeFen.Sql {
 			return parameters;
 		}
 
+		/// <summary>
+		/// The function over the one row it is evaluated on: COUNT gives 1 (0 for a NULL argument),
+		/// SUM, MIN, MAX and AVG give their argument. Other functions (DOCUMENT) run in the source only.
+		/// </summary>
 		public override SqlValue Evaluate() {
-			throw new NotImplementedException("issue 11: evaluating the function " + name);
+			switch (name.ToUpperInvariant()) {
+				case "COUNT":
+				case "COUNT_DISTINCT":
+					SqlExpression argument = parameters.Size() > 0 ? parameters.Get(0) : null;
+					bool counted = argument == null || argument is SqlWildcardColumn || argument.Evaluate().GetValueType() != SqlValueType.NULL;
+					return new SqlValue(SqlValueType.NUMBER, counted ? 1 : 0);
+				case "SUM":
+				case "MIN":
+				case "MAX":
+				case "AVG":
+					return parameters.Get(0).Evaluate();
+			}
+			throw new EvaluateException("The function " + name + " cannot be evaluated here.");
+		}
+
+		/// <summary>
+		/// The type code of the function's result, given its first argument's type code.
+		/// </summary>
+		public int GetResultType(int argumentType) {
+			switch (name.ToUpperInvariant()) {
+				case "COUNT":
+				case "COUNT_DISTINCT":
+					return (int)DbType.Int32;
+				case "SUM":
+				case "MIN":
+				case "MAX":
+				case "AVG":
+					return argumentType;
+			}
+			return (int)DbType.String;
 		}
 
 		public override object Clone() {
@@ -184,8 +230,86 @@ namespace EvdeFen.Sql {
 			return right;
 		}
 
+		/// <summary>
+		/// left operation right: + - * / % over numbers, in the type GetResultType gives (integer
+		/// division for integers); text joined by || or by + when an operand is text. A NULL operand
+		/// gives NULL.
+		/// </summary>
 		public override SqlValue Evaluate() {
-			throw new NotImplementedException("issue 11: evaluating the operation " + operation);
+			SqlValue l = left.Evaluate();
+			SqlValue r = right.Evaluate();
+			if (l.GetValueType() == SqlValueType.NULL || r.GetValueType() == SqlValueType.NULL) {
+				return new SqlValue(SqlValueType.NULL, null);
+			}
+			int type = GetResultType(l.GetDataType(), r.GetDataType());
+			if (type == (int)DbType.String) {
+				return new SqlValue(SqlValueType.STRING, l.GetValueAsString("") + r.GetValueAsString(""));
+			}
+			if (type == (int)DbType.Double) {
+				double a = Convert.ToDouble(l.GetNumber(), CultureInfo.InvariantCulture);
+				double b = Convert.ToDouble(r.GetNumber(), CultureInfo.InvariantCulture);
+				switch (operation) {
+					case "+": return new SqlValue(SqlValueType.NUMBER, a + b);
+					case "-": return new SqlValue(SqlValueType.NUMBER, a - b);
+					case "*": return new SqlValue(SqlValueType.NUMBER, a * b);
+					case "/": return new SqlValue(SqlValueType.NUMBER, a / b);
+					case "%": return new SqlValue(SqlValueType.NUMBER, a % b);
+				}
+				throw new EvaluateException("Unknown operator " + operation + ".");
+			}
+			decimal x = Convert.ToDecimal(l.GetNumber(), CultureInfo.InvariantCulture);
+			decimal y = Convert.ToDecimal(r.GetNumber(), CultureInfo.InvariantCulture);
+			decimal result;
+			switch (operation) {
+				case "+": result = x + y; break;
+				case "-": result = x - y; break;
+				case "*": result = x * y; break;
+				case "/": result = type == (int)DbType.Decimal ? x / y : decimal.Truncate(x / y); break;
+				case "%": result = x % y; break;
+				default: throw new EvaluateException("Unknown operator " + operation + ".");
+			}
+			if (type == (int)DbType.Int32) {
+				return new SqlValue(SqlValueType.NUMBER, decimal.ToInt32(result));
+			}
+			if (type == (int)DbType.Int64) {
+				return new SqlValue(SqlValueType.NUMBER, decimal.ToInt64(result));
+			}
+			return new SqlValue(SqlValueType.NUMBER, result);
+		}
+
+		/// <summary>
+		/// The type code of the result over operands of these type codes: String for || and for +
+		/// with a text operand; otherwise the widest of Int32, Int64, Decimal and Double the operands
+		/// take (text reads as Decimal); a NULL operand (Object) takes the other's type.
+		/// </summary>
+		public int GetResultType(int leftType, int rightType) {
+			if (operation == "||" || (operation == "+" && (leftType == (int)DbType.String || rightType == (int)DbType.String))) {
+				return (int)DbType.String;
+			}
+			int l = NumberRank(leftType);
+			int r = NumberRank(rightType);
+			return NumberTypes[Math.Max(l, r) + 1];
+		}
+
+		/// <summary>
+		/// Object (NULL) first, then the number types from the narrowest.
+		/// </summary>
+		private static readonly int[] NumberTypes = new int[] { (int)DbType.Object, (int)DbType.Int32, (int)DbType.Int64, (int)DbType.Decimal, (int)DbType.Double };
+
+		private static int NumberRank(int type) {
+			switch ((DbType)type) {
+				case DbType.Object: return -1;
+				case DbType.Int64:
+				case DbType.UInt32:
+				case DbType.UInt64: return 1;
+				case DbType.Decimal:
+				case DbType.Currency:
+				case DbType.VarNumeric:
+				case DbType.String: return 2;
+				case DbType.Single:
+				case DbType.Double: return 3;
+				default: return 0;
+			}
 		}
 
 		public override object Clone() {

@@ -68,19 +68,62 @@ namespace EvdeFen.Sql {
 				case SqlValueType.BINARY:
 					return (int)DbType.Binary;
 				case SqlValueType.NUMBER:
-					if (value is long || value is ulong || value is uint) {
+					object number = GetNumber();
+					if (number is long) {
 						return (int)DbType.Int64;
 					}
-					if (value is double || value is float) {
+					if (number is double) {
 						return (int)DbType.Double;
 					}
-					if (value is decimal) {
+					if (number is decimal) {
 						return (int)DbType.Decimal;
 					}
 					return (int)DbType.Int32;
 				default:
 					return (int)DbType.Object;
 			}
+		}
+
+		/// <summary>
+		/// The value as a number: an int, a long, a decimal or a double. Text (a literal's digits) is
+		/// read as the first of these that holds it; a boolean is 1 or 0.
+		/// </summary>
+		public object GetNumber() {
+			string text = value as string;
+			if (text != null) {
+				int i;
+				long l;
+				decimal d;
+				double f;
+				if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) {
+					return i;
+				}
+				if (long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out l)) {
+					return l;
+				}
+				if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) {
+					return d;
+				}
+				if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out f)) {
+					return f;
+				}
+			}
+			else if (value is bool) {
+				return (bool)value ? 1 : 0;
+			}
+			else if (value is int || value is long || value is decimal || value is double) {
+				return value;
+			}
+			else if (value is sbyte || value is byte || value is short || value is ushort) {
+				return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+			}
+			else if (value is uint || value is ulong) {
+				return Convert.ToInt64(value, CultureInfo.InvariantCulture);
+			}
+			else if (value is float) {
+				return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+			}
+			throw new EvaluateException("The value '" + GetValueAsString("NULL") + "' is not a number.");
 		}
 
 		/// <summary>
