@@ -7,6 +7,10 @@ namespace App.Serialization {
     protected internal ConnectionSelector selector;
     private ConnectionPool pool;
 
+    protected ConnectionFailover(ConnectionPool pool) {
+      this.pool = pool;
+    }
+
     protected internal abstract Connection OpenConnection(string server, string database);
 
     /// <summary>
@@ -23,10 +27,11 @@ namespace App.Serialization {
         return false;
       }
     /// <summary>
-    /// Tries each candidate in order, retrying the same candidate until its Connect stops throwing;
-    /// the last successful connection is not stored.
+    /// Tries each candidate in order; the first that connects becomes the current, active connection.
+    /// When none can be reached the failover ends with a cluster channel failure.
     /// </summary>
     private void Reconnect() {
+      Exception lastError = null;
       for(int i = 0; i < candidates.GetItemCount(); i++) {
         Connection connection = null;
         ConnectionCandidate candidate = candidates.GetItemAt(i);
@@ -39,16 +44,20 @@ namespace App.Serialization {
             // than being retried.
             throw channelError;
           }
-          catch(Exception) {
+          catch(Exception error) {
             if(connection != null) {
               pool.MarkIdle(connection);
             }
             selector.Release(currentConnection);
-            continue;
+            lastError = error;
+            break;
           }
-          break;
+          pool.GetActive().Add(connection);
+          currentConnection = connection;
+          return;
         }
       }
+      throw new ClusterChannelException(lastError);
     }
 
     private static bool IsConnectionFailure(Exception error) {

@@ -13,18 +13,18 @@ namespace App.Serialization {
     }
 
     /// <summary>
-    /// A connection is added to idle even if it was never active, and may be added more than once.
+    /// A connection is added to idle even if it was never active.
     /// </summary>
     public void MarkIdle(Connection connection) {
       if(this.active.Contains(connection)) {
         this.active.Remove(connection);
       }
-      if(!this.active.Contains(connection)) {
+      if(!this.idle.Contains(connection)) {
         this.idle.Add(connection);
       }
     }
-    private WrappedList<Connection> active;
-    private WrappedList<Connection> idle;
+    private WrappedList<Connection> active = new WrappedList<Connection>();
+    private WrappedList<Connection> idle = new WrappedList<Connection>();
   }
 
   abstract class ConnectionSelector {
@@ -61,8 +61,7 @@ namespace App.Serialization {
         // failure.
         throw new ClusterChannelException(null);
       }
-      // position is never advanced, so every call returns the same index modulo the active count.
-      this.current = active.GetItemAt(this.position % active.GetItemCount());
+      this.current = active.GetItemAt(this.position++ % active.GetItemCount());
       return this.current;
     }
   }
