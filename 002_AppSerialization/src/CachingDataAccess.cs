@@ -363,7 +363,36 @@ namespace App.Serialization
             }
             private readonly bool m_UseFine;
             private readonly NameTableMap<string, object> CacheTable = new NameTableMap<string, object>();
+            private static readonly object WriteLock = new object();
 
+            /// <summary>
+            /// With fine locking, one lock object per key, made on first use; otherwise the table
+            /// itself serves every key.
+            /// </summary>
+            public override object GetLockObject(string name, string catalog, string schema, string table)
+            {
+                if (!m_UseFine)
+                    return CacheTable;
+                string key = BuildCacheKey(name, catalog, schema, table);
+                lock (CacheTable)
+                {
+                    object lockObject = CacheTable.Get(key);
+                    if (lockObject == null)
+                    {
+                        lockObject = new object();
+                        CacheTable.Put(key, lockObject);
+                    }
+                    return lockObject;
+                }
+            }
+
+            /// <summary>
+            /// One lock for the writes of every connection, which share the cache database.
+            /// </summary>
+            public override object GetGlobalLockObject()
+            {
+                return WriteLock;
+            }
         }
     }
 }

@@ -84,7 +84,7 @@ namespace App.Serialization
                 requestID = b.NextRequestId();
 
                 // build OP_GETMORE
-                Byte[] getMore = WireProtocol.a(requestID, L.DefaultDatabase, V, cursorId, L.cib, L.q);
+                Byte[] getMore = WireProtocol.a(requestID, o, V, cursorId, L.cib, L.q);
                 request = CommandRequest.Create(1, b);
                 c.Register(requestID, request);
                 b.Send(getMore);

@@ -40,8 +40,28 @@ namespace App.Serialization {
 			L = context.GetOptions();
 		}
 
+		/// <summary>
+		/// The sample: one batch of the find command on the collection, at most L.y documents
+		/// (RowScanDepth; 0 takes them all).
+		/// </summary>
 		protected internal virtual WrappedList<BsonElement> ReadRows() {
-			throw new NotImplementedException("issue 6: discovery (sampling documents)");
+			SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
+			select.SetColumns(m);
+			select.SetTable(new SqlTable(V));
+			IQueryBuilder filter = new WireQueryBuilder(null, L);
+			filter.Build(select);
+			BsonElement command = filter.GetQuery();
+			if (L.y > 0) {
+				command.AddChild(WireProtocol.Element("limit", 16, L.y));
+			}
+			command.AddChild(WireProtocol.Element("singleBatch", 8, true));
+			BsonElement batch = ValueAssigner.FindNodeFor(b.RunCommand(o, command), g);
+			WrappedList<BsonElement> rows = new WrappedList<BsonElement>();
+			if (batch != null && batch.GetChildCount() > 0) {
+				J(batch);
+				rows.AddRange(batch.GetChildList());
+			}
+			return rows;
 		}
 
 		public bool MoveNext() {
@@ -57,7 +77,9 @@ namespace App.Serialization {
 
 		/// <summary>Prepares the documents of a batch array to be read as rows.</summary>
 		internal static void J(BsonElement batch) {
-			throw new NotImplementedException("issue 6: discovery (rows of a batch)");
+			for (int i = 0; i < batch.GetChildCount(); i++) {
+				batch.GetChildAt(i).Name = null;
+			}
 		}
 
 		/// <summary>Reads the documents of the reply to request into reply.</summary>

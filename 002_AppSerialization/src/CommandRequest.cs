@@ -7,6 +7,8 @@ namespace App.Serialization {
 	internal sealed class CommandRequest {
 		private readonly int kind;
 		private readonly IConnection connection;
+		/// <summary>The bytes of the reply's documents not read yet.</summary>
+		internal int remaining;
 
 		private CommandRequest(int kind, IConnection connection) {
 			this.kind = kind;
@@ -15,6 +17,10 @@ namespace App.Serialization {
 
 		public static CommandRequest Create(int kind, IConnection connection) {
 			return new CommandRequest(kind, connection);
+		}
+
+		public IConnection GetConnection() {
+			return connection;
 		}
 	}
 

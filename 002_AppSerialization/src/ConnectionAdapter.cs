@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using EvdeFen.Sql;
 
 namespace App.Serialization {
@@ -9,8 +10,12 @@ namespace App.Serialization {
 	/// files make on it.
 	/// </summary>
 	internal partial class ConnectionAdapter : IDataConnection {
+		private const string CatalogName = "DocumentStore";
 		private readonly Dictionary<string, string> properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, object> options = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+		private ILogger logger;
+		private ProviderSettings settings;
+		private DataContext context;
 
 		public ConnectionAdapter(string connectionString) {
 			foreach (string part in connectionString.Split(';')) {
@@ -28,20 +33,36 @@ namespace App.Serialization {
 			if (properties.TryGetValue(name, out value)) {
 				return value;
 			}
-			throw new NotImplementedException("issue 6: ConnectionAdapter (defaults from the settings catalogue)");
+			return CatalogueSlot(name, 3);
 		}
 
 		public bool GetBooleanProperty(string name, bool defaultValue) {
 			return DataConvert.ToBoolean(GetConnectionProperty(name), defaultValue);
 		}
 
+		/// <summary>The properties of the settings catalogue, then those of the string it does not hold.</summary>
 		public WrappedList<string> ListConnectionPropertyNames() {
-			throw new NotImplementedException("issue 6: ConnectionAdapter (the settings catalogue)");
+			WrappedList<string> names = new WrappedList<string>();
+			string[] entries = new ConnectionPropertyCatalog().GetConnectionProperties();
+			for (int i = 0; i < entries.Length; i += 15) {
+				names.Add(entries[i]);
+			}
+			foreach (string name in properties.Keys) {
+				if (CatalogueSlot(name, 0) == null) {
+					names.Add(name);
+				}
+			}
+			return names;
 		}
 
-		/// <summary>The value of a property typed as the settings catalogue declares it.</summary>
+		/// <summary>The value of a property typed as the settings catalogue declares it (bool, int, else the text).</summary>
 		public object n(string name) {
-			throw new NotImplementedException("issue 6: ConnectionAdapter (the settings catalogue)");
+			string value = GetConnectionProperty(name);
+			switch (CatalogueSlot(name, 2)) {
+				case "bool": return DataConvert.ToBoolean(value, false);
+				case "int": return DataConvert.ToInt(value, 0);
+				default: return value;
+			}
 		}
 
 		// ---- provider options (DbOptions keys); an option not set gives the default ----
@@ -72,8 +93,72 @@ namespace App.Serialization {
 
 		// ---- session, logging, parsing ----
 
+		/// <summary>The connection's logger: messages up to the Verbosity level, appended to the Logfile.</summary>
 		public ILogger GetLogger() {
-			throw new NotImplementedException("issue 6: ConnectionAdapter (the connection's logger)");
+			if (logger == null) {
+				logger = new FileLogger(DataConvert.ToInt(GetConnectionProperty("Verbosity"), 1), GetConnectionProperty("Logfile"));
+			}
+			return logger;
+		}
+
+		/// <summary>
+		/// Opens the wire session on Server:Port with the settings of the properties. A property
+		/// the catalogue marks required, whose condition holds, must not be empty.
+		/// </summary>
+		public void Open() {
+			string[] entries = new ConnectionPropertyCatalog().GetConnectionProperties();
+			for (int i = 0; i < entries.Length; i += 15) {
+				if (DataConvert.EqualsIgnoreCase(entries[i + 6], "true") && ConditionHolds(entries[i + 12]) && DataConvert.IsNullOrEmpty(GetConnectionProperty(entries[i]))) {
+					throw new DataException("Connection", MessageFormatter.Format("The connection property {0} is required.", entries[i]));
+				}
+			}
+			settings = new ProviderSettings();
+			settings.LogLevel = DataConvert.ToInt(GetConnectionProperty("Verbosity"), 1);
+			settings.DefaultDatabase = GetConnectionProperty("Database");
+			settings.cib = GetBooleanProperty("SlaveOK", false);
+			settings.BatchSize = DataConvert.ToInt(GetConnectionProperty("Pagesize"), 4096);
+			settings.q = settings.BatchSize;
+			settings.y = DataConvert.ToInt(GetConnectionProperty("RowScanDepth"), 100);
+			settings.UseFindCommand = GetBooleanProperty("UseFindAPI", false);
+			settings.FlattenObjects = GetBooleanProperty("FlattenObjects", true);
+			settings.FlattenArrayCount = DataConvert.ToInt(GetConnectionProperty("FlattenArrays"), 0);
+			settings.FlattenArrays = settings.FlattenArrayCount > 0;
+			context = new DataContext(settings, GetLogger());
+			context.Open(GetConnectionProperty("Server"), DataConvert.ToInt(GetConnectionProperty("Port"), 27017));
+			BsonElement command = WireProtocol.Element(null, 3, null);
+			command.AddChild(WireProtocol.Element("buildInfo", 16, 1));
+			BsonElement version = context.RunCommand("admin", command).FindChildByName("versionArray");
+			settings.B.F = Convert.ToInt32(version.GetChildAt(0).Value);
+			settings.B.K = Convert.ToInt32(version.GetChildAt(1).Value);
+		}
+
+		public void Close() {
+			if (context != null) {
+				context.Close();
+				context = null;
+			}
+		}
+
+		/// <summary>The wire session, opened on first use.</summary>
+		public DataContext GetContext() {
+			if (context == null) {
+				Open();
+			}
+			return context;
+		}
+
+		/// <summary>A condition of the catalogue: empty, "Key=NotEmpty", or "Key=v1,v2" (the value of Key is one of them).</summary>
+		private bool ConditionHolds(string condition) {
+			int eq = condition.IndexOf('=');
+			if (eq < 0) {
+				return true;
+			}
+			string value = GetConnectionProperty(condition.Substring(0, eq));
+			string expected = condition.Substring(eq + 1);
+			if (expected == "NotEmpty") {
+				return !DataConvert.IsNullOrEmpty(value);
+			}
+			return value != null && DataConvert.tU(expected.Split(','), value) >= 0;
 		}
 
 		/// <summary>The SQL dialect of the provider's statements: none.</summary>
@@ -83,25 +168,68 @@ namespace App.Serialization {
 
 		// ---- metadata ----
 
+		/// <summary>The one catalog; the databases are its schemas.</summary>
 		public string GetCatalogName() {
-			throw new NotImplementedException("issue 6: discovery (catalog name)");
+			return CatalogName;
 		}
 
+		/// <summary>The collections of a database (schema; none named: the default database), or the one named table.</summary>
 		public TableInfo[] GetTables(string catalog, string schema, string table) {
-			throw new NotImplementedException("issue 6: discovery (collections of a database)");
+			DataContext session = GetContext();
+			string database = schema != null ? schema : settings.DefaultDatabase;
+			QueryRequest request = new QueryRequest(database, WireProtocol.OpQuery, settings.cib);
+			request.Query = WireProtocol.i(settings.B.F);
+			request.Limit = -1;
+			FieldSpec[] statusFields = FieldSpec.CreateMany("ok, code, errmsg, cursor.id", "ok, code, errmsg, cursor.id");
+			FieldSpec[] fields = FieldSpec.CreateMany(",,,,name,type", ",,,,name,type");
+			IResponseReader reader = new ResponseReader(session, request, new DocumentQuery(settings, ColumnQuery.g, fields, statusFields), new DocumentQuery(settings, ColumnQuery.F, fields, statusFields), statusFields.Length - 1);
+			List<TableInfo> tables = new List<TableInfo>();
+			while (reader.Wz()) {
+				if (!DataTypeMapper.v(reader, 0)) {
+					throw new DataException("Command", string.Concat(reader.qm(2)));
+				}
+				string name = (string)reader.qm(4);
+				if (DataConvert.EqualsIgnoreCase("collection", (string)reader.qm(5)) && (table == null || DataConvert.EqualsIgnoreCase(table, name))) {
+					tables.Add(new TableInfo(CatalogName, database, name, "TABLE", null, null, false, null));
+				}
+			}
+			return tables.ToArray();
 		}
 
+		/// <summary>The views of a database, or the one named view.</summary>
 		public TableInfo[] GetViews(string catalog, string schema, string table) {
-			throw new NotImplementedException("issue 6: discovery (views of a database)");
+			DataContext session = GetContext();
+			string database = schema != null ? schema : settings.DefaultDatabase;
+			List<TableInfo> views = new List<TableInfo>();
+			foreach (TableInfo view in new MetadataProvider2(session, CatalogName).GetViews(database)) {
+				if (table == null || DataConvert.EqualsIgnoreCase(table, view.GetTableName())) {
+					views.Add(view);
+				}
+			}
+			return views.ToArray();
 		}
 
+		/// <summary>The columns of a collection or view, found by sampling its documents.</summary>
 		public ColumnInfo[] GetTableColumns(string catalog, string schema, string table, LoadOptions loadOptions) {
-			throw new NotImplementedException("issue 6: discovery (columns of a collection)");
+			DataContext session = GetContext();
+			string database = schema != null ? schema : settings.DefaultDatabase;
+			return new MetadataProvider2(session, CatalogName).GetColumns(database, table);
 		}
 
-		/// <summary>The key columns of each table of a statement, by table name.</summary>
+		/// <summary>The key columns (_id) of each table of a statement, by table name.</summary>
 		public NameTableMap<string, ColumnTable> GetKeyColumns(SqlStatement statement) {
-			throw new NotImplementedException("issue 6: discovery (key columns)");
+			NameTableMap<string, ColumnTable> keys = new NameTableMap<string, ColumnTable>();
+			for (int i = 0; i < statement.GetTables().Size(); i++) {
+				SqlTable table = statement.GetTables().Get(i);
+				ColumnTable columns = new ColumnTable();
+				foreach (ColumnInfo column in GetTableColumns(table.GetCatalog(), table.GetSchema(), table.GetName(), new LoadOptions())) {
+					if (column.GetIsKey()) {
+						columns.Add(column);
+					}
+				}
+				keys.Put(table.GetName(), columns);
+			}
+			return keys;
 		}
 
 		public bool SkipKeyDetection() {
@@ -110,6 +238,25 @@ namespace App.Serialization {
 
 		public ProcedureParameters LoadProcedureParameters(string catalog, string schema, string procedure) {
 			throw new NotImplementedException("issue 9: procedures (parameters of a procedure)");
+		}
+
+		/// <summary>Appends the messages up to a level to a file (none when no file is named).</summary>
+		private sealed class FileLogger : ILogger {
+			private readonly int level;
+			private readonly string file;
+
+			public FileLogger(int level, string file) {
+				this.level = level;
+				this.file = file;
+			}
+
+			public void Log(int level, string component, string message) {
+				if (level <= this.level && !DataConvert.IsNullOrEmpty(file)) {
+					lock (this) {
+						File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + component + "] " + message + Environment.NewLine);
+					}
+				}
+			}
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using EvdeFen.Sql;
 
@@ -7,6 +8,8 @@ namespace App.Serialization {
 	/// Marks the connection a CommandRequest reads its reply from.
 	/// </summary>
 	internal interface IConnection {
+		/// <summary>Reads exactly count bytes of the replies.</summary>
+		void ReadExactly(byte[] buffer, int offset, int count);
 	}
 
 	/// <summary>
@@ -17,14 +20,17 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// The wire session with the document server: request ids, the request registry, sending, and
-	/// logging through the connection's logger.
+	/// The wire session with the document server: a socket to the server, request ids, the request
+	/// registry, sending, reading each reply for its request, and logging through the connection's
+	/// logger.
 	/// </summary>
 	internal sealed class DataContext : IConnection, IMessageLog {
 		private readonly ProviderSettings options;
 		private readonly ILogger logger;
 		private readonly RequestRegistry registry = new RequestRegistry();
 		private int lastRequestId;
+		private Connection connection;
+		private readonly byte[] buffer = new byte[4096];
 
 		public DataContext(ProviderSettings options, ILogger logger) {
 			this.options = options;
@@ -43,8 +49,65 @@ namespace App.Serialization {
 			return Interlocked.Increment(ref lastRequestId);
 		}
 
+		/// <summary>Opens the socket to the server.</summary>
+		public void Open(string host, int port) {
+			connection = new Connection(host, port);
+			LogMessage(string.Format("Connected to {0}:{1}", host, port), 2);
+		}
+
+		public void Close() {
+			if (connection != null) {
+				connection.Close();
+				connection = null;
+			}
+		}
+
 		public void Send(byte[] buffer) {
-			throw new NotImplementedException("issue 6: the wire session (sending a request)");
+			connection.Write(buffer, 0, buffer.Length);
+		}
+
+		public void ReadExactly(byte[] buffer, int offset, int count) {
+			connection.ReadExactly(buffer, offset, count);
+		}
+
+		/// <summary>
+		/// Sends a message built for requestId and reads its reply; a query-failure reply is raised
+		/// with the server's message. Gives the reply's first document (null when it has none).
+		/// </summary>
+		public BsonElement Exchange(int requestId, byte[] message) {
+			CommandRequest request = CommandRequest.Create(1, this);
+			registry.Register(requestId, request);
+			Send(message);
+			ResponseParser response = ResponseParser.Parse(request, requestId);
+			BsonWriter reply = new BsonWriter((ReadOptions)null);
+			ReplyReader.ReadDocuments(request, reply, buffer);
+			registry.Release(response.GetHeader().GetResponseTo());
+			if (options.LogLevel >= 3) {
+				LogResponse(response.GetHeader().GetMessageLength(), response.GetHeader().GetResponseTo(), response.GetFlags(), response.GetDocumentCount());
+			}
+			if (response.HasQueryFailure()) {
+				ReplyReader.ThrowServerError(reply);
+			}
+			WrappedList<BsonElement> documents = reply.GetChildren();
+			return documents == null || documents.GetItemCount() == 0 ? null : documents.GetItemAt(0);
+		}
+
+		/// <summary>
+		/// Runs a command on database.$cmd and gives its reply document; a reply with ok:0 is raised
+		/// with the server's errmsg.
+		/// </summary>
+		public BsonElement RunCommand(string database, BsonElement command) {
+			int requestId = NextRequestId();
+			if (options.LogLevel >= 3) {
+				LogRequest(requestId, database, WireProtocol.OpQuery, options.cib, 0, -1);
+			}
+			BsonElement reply = Exchange(requestId, WireProtocol.Encode(requestId, database, WireProtocol.OpQuery, command, null, 0, -1, options.cib));
+			BsonElement ok = reply.FindChildByName("ok");
+			if (ok == null || Convert.ToDouble(ok.Value, CultureInfo.InvariantCulture) == 0d) {
+				BsonElement errmsg = reply.FindChildByName("errmsg");
+				throw new DataException("Command", errmsg == null ? "The command failed." : string.Concat(errmsg.Value));
+			}
+			return reply;
 		}
 
 		public void LogMessage(string message, int level) {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using EvdeFen.Sql;
@@ -71,12 +72,70 @@ namespace App.Serialization {
 		public DefaultMetadataProvider(DataContext context, string dbAlias) : base(context, dbAlias) {
 		}
 
+		/// <summary>
+		/// The columns of the sampled documents in the order first met: nested objects give a.b
+		/// columns (FlattenObjects), the first FlattenArrayCount items of an array give arr.0, ...
+		/// beside the array itself. A column takes the BSON type of its values; null gives way to
+		/// any type, and differing types make it a string. _id is the key.
+		/// </summary>
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
-			throw new NotImplementedException("issue 6: discovery (columns from sampled documents)");
+			ColumnQueryBase rows = chb != null ? chb : new ColumnQuery(s, database, collection);
+			List<string> names = new List<string>();
+			Dictionary<string, int> types = new Dictionary<string, int>();
+			while (rows.MoveNext()) {
+				BsonElement document = rows.GetCurrent();
+				for (int i = 0; i < document.GetChildCount(); i++) {
+					AddColumn(document.GetChildAt(i), document.GetChildAt(i).Name, names, types);
+				}
+			}
+			ColumnInfo[] columns = new ColumnInfo[names.Count];
+			for (int i = 0; i < columns.Length; i++) {
+				bool key = names[i] == "_id";
+				columns[i] = new ColumnInfo(i, D, database, collection, names[i], ToDataType(types[names[i]]), 0, 0, 0, false, false, false, !key, false, key, false, null, null, (Hashtable)null);
+			}
+			return columns;
 		}
 
 		protected internal override ColumnInfo[] GetColumnsForStatement(string database, object statement) {
-			throw new NotImplementedException("issue 6: discovery (columns from sampled documents)");
+			return GetColumns(database, ((SqlStatement)statement).GetTableName());
+		}
+
+		private void AddColumn(BsonElement value, string name, List<string> names, Dictionary<string, int> types) {
+			string separator = o.ColumnDelimiters[0].ToString();
+			if (value.TypeCode == 3 && o.FlattenObjects && value.GetChildCount() > 0) {
+				for (int i = 0; i < value.GetChildCount(); i++) {
+					AddColumn(value.GetChildAt(i), name + separator + value.GetChildAt(i).Name, names, types);
+				}
+				return;
+			}
+			int type;
+			if (!types.TryGetValue(name, out type)) {
+				names.Add(name);
+				types[name] = value.TypeCode;
+			} else if (type == 10) {
+				types[name] = value.TypeCode;
+			} else if (type != value.TypeCode && value.TypeCode != 10) {
+				types[name] = 2;
+			}
+			if (value.TypeCode == 4) {
+				for (int i = 0; i < Math.Min(o.FlattenArrayCount, value.GetChildCount()); i++) {
+					AddColumn(value.GetChildAt(i), name + separator + i.ToString(CultureInfo.InvariantCulture), names, types);
+				}
+			}
+		}
+
+		/// <summary>The data type code (DbType numbering) of a BSON type code.</summary>
+		private static int ToDataType(int bsonType) {
+			switch (bsonType) {
+				case 1: return 8;
+				case 5: return 1;
+				case 8: return 3;
+				case 9: case 17: return 6;
+				case 16: return DataTypeEnum.Integer;
+				case 18: return 12;
+				case 19: return 7;
+				default: return DataTypeEnum.String;
+			}
 		}
 	}
 }

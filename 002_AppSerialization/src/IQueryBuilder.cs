@@ -25,8 +25,28 @@ namespace App.Serialization {
 			this.options = options;
 		}
 
+		/// <summary>
+		/// The find command on the statement's table; named columns (no *) give the projection,
+		/// which the command carries too.
+		/// </summary>
 		public void Build(SqlStatement statement) {
-			throw new NotImplementedException("issue 6: discovery (the find command of a SELECT)");
+			query = WireProtocol.Element(null, 3, null);
+			query.AddChild(WireProtocol.Element("find", 2, statement.GetTableName()));
+			projection = null;
+			SqlCollection<SqlColumn> columns = statement.GetColumns();
+			for (int i = 0; columns != null && i < columns.Size(); i++) {
+				if (columns.Get(i) is SqlWildcardColumn) {
+					projection = null;
+					break;
+				}
+				if (projection == null) {
+					projection = WireProtocol.Element("projection", 3, null);
+				}
+				projection.AddChild(WireProtocol.Element(columns.Get(i).GetColumnName(), 16, 1));
+			}
+			if (projection != null) {
+				query.AddChild(projection);
+			}
 		}
 
 		public BsonElement GetQuery() {

@@ -8,6 +8,13 @@ namespace App.Serialization {
 	internal class InterceptedDataAccess : EvdeFen.Sql.IDataAccess {
 		private EvdeFen.Sql.IDataAccess inner;
 		private RetryInvoker retryInvoker;
+		/// <summary>
+		/// A null retry invoker passes every call straight to the inner layer.
+		/// </summary>
+		public InterceptedDataAccess(EvdeFen.Sql.IDataAccess inner, RetryInvoker retryInvoker) {
+			this.inner = inner;
+			this.retryInvoker = retryInvoker;
+		}
 		private delegate int IsolationLevelCall();
 		public int GetIsolationLevel() {
 			IsolationLevelCall call;
@@ -297,9 +304,20 @@ namespace App.Serialization {
 			private int retryDelay;
 			private int maxRetries;
 			/// <summary>
+			/// retryDelay is the wait in milliseconds before a retry when the error gives none;
+			/// maxRetries the number of retries after the first attempt.
+			/// </summary>
+			public RetryInvoker(es retryPolicy, EvdeFen.Sql.IDataConnection connection, int retryDelay, int maxRetries) {
+				this.retryPolicy = retryPolicy;
+				this.connection = connection;
+				this.retryDelay = retryDelay;
+				this.maxRetries = maxRetries;
+			}
+			/// <summary>
 			/// Args must match the delegate's parameters in count and type; null is passed for
 			/// parameterless delegates. Failures come out wrapped in TargetInvocationException from
-			/// DynamicInvoke, which is why the Lw search walks inner exceptions.
+			/// DynamicInvoke, which is why the Lw search walks inner exceptions; the error rethrown is
+			/// the unwrapped one.
 			/// </summary>
 			public object InvokeWithRetry(System.Delegate method, object[] args) {
 				object result = null;
@@ -354,8 +372,12 @@ namespace App.Serialization {
 					}
 				}
 				if (failure!= null) {
-					// Rethrowing with throw failure resets the stack trace to this point.
-					throw failure;
+					// DynamicInvoke wraps the call's error; the caller gets the error itself, with
+					// its stack trace.
+					if (failure is System.Reflection.TargetInvocationException && failure.InnerException != null) {
+						failure = failure.InnerException;
+					}
+					System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
 				}
 				object value = result;
 				return value;

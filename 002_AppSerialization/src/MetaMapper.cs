@@ -271,14 +271,15 @@ namespace App.Serialization {
 		public static FieldDescriptor DescriptionColumn = new FieldDescriptor("Description",16);
 		public static FieldDescriptor ReferenceColumn = new FieldDescriptor("Reference",17);
 		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",18,16,65535);
-		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn};
+		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",19);
+		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
 			FieldDescriptor[] columns = Columns;
 			return columns;
 		}
 		/// <summary>
-		/// There is no ElementType column here, so the row has exactly 19 values, matching the 19
-		/// columns in Columns.
+		/// The row has 20 values, matching the 20 columns in Columns; the ElementType "Column" keeps
+		/// column rows apart from the index and parameter rows of the same table.
 		/// </summary>
 		public override RowValues ToRow(object item) {
 			ColumnInfo info = (ColumnInfo)((object) item);
@@ -302,6 +303,7 @@ namespace App.Serialization {
 			row.Add(info.GetDescription());
 			row.Add(info.GetReference());
 			row.Add(BuildExtraInfoXml(info));
+			row.Add("Column");
 			return row;
 		}
 		public override ColumnInfo FromResultSet(IResultSet resultSet) {
@@ -577,15 +579,15 @@ namespace App.Serialization {
 	using System.Collections;
 	using EvdeFen.Sql;
 	/// <summary>
-	/// Column layout only. TableSchemaNameColumn shares the name "SchemaName" with SchemaNameColumn
-	/// but has its own ordinal, 4.
+	/// Column layout only: the columns that the column, procedure-parameter and index mappers
+	/// write.
 	/// </summary>
 	internal sealed class ColumnDetailColumns {
 		public static FieldDescriptor OrdinalColumn = new FieldDescriptor("Ordinal",0);
 		public static FieldDescriptor IdColumn = new FieldDescriptor("Id",1);
 		public static FieldDescriptor CatalogNameColumn = new FieldDescriptor("CatalogName",2);
 		public static FieldDescriptor SchemaNameColumn = new FieldDescriptor("SchemaName",3);
-		public static FieldDescriptor TableSchemaNameColumn = new FieldDescriptor("SchemaName",4);
+		public static FieldDescriptor TableNameColumn = new FieldDescriptor("TableName",4);
 		public static FieldDescriptor NameColumn = new FieldDescriptor("Name",5);
 		public static FieldDescriptor ColumnSizeColumn = new FieldDescriptor("ColumnSize",6);
 		public static FieldDescriptor PrecisionColumn = new FieldDescriptor("Precision",7);
@@ -606,11 +608,16 @@ namespace App.Serialization {
 		public static FieldDescriptor CreateTimeColumn = new FieldDescriptor("CreateTime",22);
 		public static FieldDescriptor VersionColumn = new FieldDescriptor("Version",23);
 		public static FieldDescriptor EditionColumn = new FieldDescriptor("Edition",24);
-		/// <summary>
-		/// The array is not in ordinal order, so do not treat an entry's position in it as that
-		/// column's ordinal.
-		/// </summary>
-		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,IdColumn,CatalogNameColumn,SchemaNameColumn,NameColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,DataTypeColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DataTypeNameColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn,ElementTypeColumn,CreateTimeColumn,VersionColumn,EditionColumn};
+		public static FieldDescriptor ProcedureNameColumn = new FieldDescriptor("ProcedureName",25);
+		public static FieldDescriptor ParameterNameColumn = new FieldDescriptor("ParameterName",26);
+		public static FieldDescriptor ParamTypeColumn = new FieldDescriptor("ParamType",27);
+		public static FieldDescriptor IsRequiredColumn = new FieldDescriptor("IsRequired",28);
+		public static FieldDescriptor ColumnNameColumn = new FieldDescriptor("ColumnName",29);
+		public static FieldDescriptor IsUniqueColumn = new FieldDescriptor("IsUnique",30);
+		public static FieldDescriptor IsPrimaryColumn = new FieldDescriptor("IsPrimary",31);
+		public static FieldDescriptor TypeColumn = new FieldDescriptor("Type",32);
+		public static FieldDescriptor SortOrderColumn = new FieldDescriptor("SortOrder",33);
+		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,IdColumn,CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,DataTypeColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DataTypeNameColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn,ElementTypeColumn,CreateTimeColumn,VersionColumn,EditionColumn,ProcedureNameColumn,ParameterNameColumn,ParamTypeColumn,IsRequiredColumn,ColumnNameColumn,IsUniqueColumn,IsPrimaryColumn,TypeColumn,SortOrderColumn};
 	}
 }
 

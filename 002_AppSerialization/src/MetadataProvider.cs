@@ -8,6 +8,13 @@ namespace App.Serialization {
   /// so later reads can be answered from the cache.
   /// </summary>
   internal class MetadataProvider:MetadataStorageBase {
+    /// <summary>
+    /// A cache over the session shared by the connections whose settings give the same key.
+    /// </summary>
+    public MetadataProvider(ConnectionAdapter connection,int sessionFlags) {
+      this.connection=connection;
+      this.sessionFlags=sessionFlags;
+    }
     public long GetCapabilities() {
       // The stamp is the constant mask of all cache flags; it does not change with the cache
       // contents.
@@ -53,7 +60,7 @@ namespace App.Serialization {
     }
     public SchemaInfo[] GetSchemas(string catalogName) {
       MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Schemas");
+      if(cmdProc.U(MetadataRequest.Schemas,catalogName,null,null)) throw new MetadataCacheException("Expired","Schemas");
       SchemaInfo[] sis=cmdProc.C(catalogName);
       return sis;
     }
@@ -73,7 +80,7 @@ namespace App.Serialization {
     }
     public TableInfo[] GetTables(string catalogName,string schemaName,string tableNamePattern,string[] types) {
       MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Tables");
+      if(cmdProc.U(MetadataRequest.Tables,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Tables");
       TableInfo[] tis=cmdProc.v(catalogName,schemaName,tableNamePattern,types);
       return tis;
     }
@@ -99,7 +106,7 @@ namespace App.Serialization {
     }
     public SpInfo[] GetProcedures(string catalogName,string schemaName,string procNamePattern) {
       MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Procedures");
+      if(cmdProc.U(MetadataRequest.Procedures,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Procedures");
       SpInfo[] spis=cmdProc.D(catalogName,schemaName,procNamePattern);
       return spis;
     }
@@ -257,12 +264,13 @@ namespace App.Serialization {
     /// <summary>
     /// Walks currentTableKey backwards and compares it to the upper-cased table, schema and catalog
     /// names in that order, skipping '\0' characters as separators between the parts. It returns
-    /// true at the first mismatch.
+    /// true at the first mismatch, or when the key runs out before the names do.
     /// </summary>
     private bool IsDifferentTable(string catalogName,string schemaName,string tableName) {
       int i=tableName.Length-1;
       int j=this.currentTableKey.Length-1;
       while(i>=0) {
+        if(j<0) return true;
         if(this.currentTableKey[j]=='\u0000') {
           j--;
           continue;
@@ -278,6 +286,7 @@ namespace App.Serialization {
       } else {
         i=schemaName.Length-1;
         while(i>=0) {
+          if(j<0) return true;
           if(this.currentTableKey[j]=='\u0000') {
             j--;
             continue;
@@ -291,6 +300,7 @@ namespace App.Serialization {
         } else {
           i=catalogName.Length-1;
           while(i>=0) {
+            if(j<0) return true;
             if(this.currentTableKey[j]=='\u0000') {
               j--;
               continue;

@@ -552,19 +552,20 @@ namespace App.Serialization
                 ColumnMapper columnMapper = new ColumnMapper();
                 SqlSelectStatement sqlSelectStatement = new SqlSelectStatement(null);
                 sqlSelectStatement.SetColumns(MetadataStorage.ToSelectColumns(columnMapper.GetColumns()));
-                // Column rows carry no element type condition. Parameter or index rows in the same
-                // columns table that match the same catalog, schema and name values would also be
-                // selected here.
+                // The element type keeps the index and parameter rows of the shared columns table
+                // out.
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
                     ColumnMapper.CatalogNameColumn.a,
                     ColumnMapper.SchemaNameColumn.a,
-                    ColumnMapper.TableNameColumn.a
+                    ColumnMapper.TableNameColumn.a,
+                    ColumnMapper.ElementTypeColumn.a
                 }, new string[]
                 {
                     catalog,
                     schema,
-                    table
+                    table,
+                    "Column"
                 }));
                 sqlSelectStatement.SetTable(new SqlTable(ColumnsTable));
                 IResultSet resultSet = null;

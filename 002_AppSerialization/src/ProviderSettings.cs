@@ -8,7 +8,7 @@ namespace App.Serialization {
 		public int LogLevel;
 		/// <summary>The database of a table that names no schema.</summary>
 		public string DefaultDatabase;
-		/// <summary>The flag every query and getMore is encoded and logged with (false for eval).</summary>
+		/// <summary>The flag every query and getMore is encoded and logged with (false for eval): SlaveOk.</summary>
 		public bool cib;
 		/// <summary>The batch size of a getMore request.</summary>
 		public int q;
@@ -22,6 +22,8 @@ namespace App.Serialization {
 		public char[] ColumnDelimiters = new char[] { '.' };
 		public bool FlattenObjects;
 		public bool FlattenArrays;
+		/// <summary>The number of array elements flattened into columns of their own (FlattenArrays).</summary>
+		public int FlattenArrayCount;
 		public string NameSeparator = ".";
 	}
 

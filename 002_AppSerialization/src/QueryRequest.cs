@@ -1,3 +1,5 @@
+using System;
+
 namespace App.Serialization {
 	/// <summary>
 	/// A query on a collection (or a command on the command collection): the query document, the
@@ -30,6 +32,9 @@ namespace App.Serialization {
 	/// What a reply reader takes from each document of a batch.
 	/// </summary>
 	internal interface IDocumentQuery {
+		BsonElement FindBatch(BsonElement reply);
+		object[] ReadStatus(BsonElement reply);
+		object[] ReadRow(BsonElement document, object[] status);
 	}
 
 	/// <summary>
@@ -47,6 +52,39 @@ namespace App.Serialization {
 			this.batch = batch;
 			this.fields = fields;
 			this.statusFields = statusFields;
+		}
+
+		/// <summary>The batch array of a reply, or null when the reply has none.</summary>
+		public BsonElement FindBatch(BsonElement reply) {
+			return ValueAssigner.FindNodeFor(reply, batch);
+		}
+
+		/// <summary>A row holding the status values of a reply at their indexes.</summary>
+		public object[] ReadStatus(BsonElement reply) {
+			int size = 0;
+			foreach (FieldSpec field in fields) {
+				size = Math.Max(size, field.Index + 1);
+			}
+			foreach (FieldSpec field in statusFields) {
+				size = Math.Max(size, field.Index + 1);
+			}
+			object[] row = new object[size];
+			foreach (FieldSpec field in statusFields) {
+				ValueAssigner.AssignValue(row, reply, field, options.FlattenObjects, options.FlattenArrays);
+			}
+			return row;
+		}
+
+		/// <summary>The row of a batch document: its field values, then the reply's status values.</summary>
+		public object[] ReadRow(BsonElement document, object[] status) {
+			object[] row = new object[status.Length];
+			foreach (FieldSpec field in fields) {
+				ValueAssigner.AssignValue(row, document, field, options.FlattenObjects, options.FlattenArrays);
+			}
+			foreach (FieldSpec field in statusFields) {
+				row[field.Index] = status[field.Index];
+			}
+			return row;
 		}
 	}
 }

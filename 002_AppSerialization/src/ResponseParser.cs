@@ -38,8 +38,25 @@ namespace App.Serialization {
 			this.documentCount = documentCount;
 		}
 
+		/// <summary>
+		/// Reads from the request's connection the header and the fixed fields of the reply to
+		/// requestId (messageLength, requestID, responseTo, opCode, responseFlags, cursorID,
+		/// startingFrom, numberReturned); a reply to another request is read past. The documents are
+		/// left for ReplyReader.ReadDocuments.
+		/// </summary>
 		public static ResponseParser Parse(CommandRequest request, int requestId) {
-			throw new NotImplementedException("issue 6: the wire session (reading a reply)");
+			IConnection connection = request.GetConnection();
+			byte[] fixedPart = new byte[36];
+			while (true) {
+				connection.ReadExactly(fixedPart, 0, fixedPart.Length);
+				int messageLength = BitConverter.ToInt32(fixedPart, 0);
+				int responseTo = BitConverter.ToInt32(fixedPart, 8);
+				request.remaining = messageLength - fixedPart.Length;
+				if (responseTo == requestId) {
+					return new ResponseParser(new ReplyHeader(messageLength, responseTo), BitConverter.ToInt32(fixedPart, 16), BitConverter.ToInt32(fixedPart, 32));
+				}
+				ReplyReader.ReadDocuments(request, new BsonWriter(), new byte[4096]);
+			}
 		}
 
 		public ReplyHeader GetHeader() {
@@ -63,12 +80,21 @@ namespace App.Serialization {
 	/// Reads the documents of a reply into a document tree.
 	/// </summary>
 	internal static class ReplyReader {
+		/// <summary>Reads the rest of the reply, a buffer at a time, into the writer.</summary>
 		public static void ReadDocuments(CommandRequest request, BsonWriter writer, byte[] buffer) {
-			throw new NotImplementedException("issue 6: the wire session (reading reply documents)");
+			IConnection connection = request.GetConnection();
+			while (request.remaining > 0) {
+				int count = Math.Min(buffer.Length, request.remaining);
+				connection.ReadExactly(buffer, 0, count);
+				writer.WriteBytes(buffer, 0, count);
+				request.remaining -= count;
+			}
 		}
 
+		/// <summary>Raises the error of a query-failure reply: the "$err" of its document.</summary>
 		public static void ThrowServerError(BsonWriter writer) {
-			throw new NotImplementedException("issue 6: the wire session (query-failure replies)");
+			BsonElement error = writer.GetChildren().GetItemAt(0).FindChildByName("$err");
+			throw new DataException("QueryFailure", string.Concat(error.Value));
 		}
 	}
 }

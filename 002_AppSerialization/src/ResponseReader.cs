@@ -19,6 +19,13 @@ namespace App.Serialization {
 		private readonly IDocumentQuery first;
 		private readonly IDocumentQuery next;
 		private readonly int cursorIdIndex;
+		private bool started;
+		private long cursorId;
+		private object[] status;
+		private WrappedList<BsonElement> batch;
+		private int position;
+		private object[] row;
+		private IDocumentQuery current;
 
 		public ResponseReader(DataContext context, QueryRequest request, IDocumentQuery first, IDocumentQuery next, int cursorIdIndex) {
 			this.context = context;
@@ -28,12 +35,50 @@ namespace App.Serialization {
 			this.cursorIdIndex = cursorIdIndex;
 		}
 
+		/// <summary>
+		/// Moves to the next document, sending the query first and a getMore whenever a batch is
+		/// used up and the cursor is open. A reply without a batch (an error) gives one row of its
+		/// status values.
+		/// </summary>
 		public bool Wz() {
-			throw new NotImplementedException("issue 6: the wire session (reading cursor batches)");
+			while (batch == null || position + 1 >= batch.GetItemCount()) {
+				BsonElement reply;
+				int requestId = context.NextRequestId();
+				if (!started) {
+					started = true;
+					current = first;
+					if (context.GetOptions().LogLevel >= 3) {
+						context.LogRequest(requestId, request.database, request.collection, request.flag, 0, request.Limit);
+					}
+					reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.OpQuery, request.Query, request.Projection, 0, request.Limit, request.flag));
+				} else if (cursorId != 0) {
+					current = next;
+					if (context.GetOptions().LogLevel >= 3) {
+						context.G(requestId, request.database, request.collection, cursorId, request.batchSize);
+					}
+					reply = context.Exchange(requestId, WireProtocol.a(requestId, request.database, request.collection, cursorId, request.flag, request.batchSize));
+				} else {
+					return false;
+				}
+				status = current.ReadStatus(reply);
+				cursorId = DataConvert.tj(string.Concat(status[cursorIdIndex]), 0L);
+				BsonElement batchNode = current.FindBatch(reply);
+				if (batchNode == null) {
+					cursorId = 0;
+					batch = null;
+					row = status;
+					return true;
+				}
+				batch = batchNode.GetChildList() ?? new WrappedList<BsonElement>();
+				position = -1;
+			}
+			position++;
+			row = current.ReadRow(batch.GetItemAt(position), status);
+			return true;
 		}
 
 		public object qm(int index) {
-			throw new NotImplementedException("issue 6: the wire session (reading cursor batches)");
+			return row[index];
 		}
 	}
 

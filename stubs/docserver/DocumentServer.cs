@@ -381,6 +381,10 @@ namespace DocServer {
 					}
 					ns = cursors[id].Namespace;
 				}
+				// A cursor is read only from the database it belongs to.
+				if (!ns.StartsWith(database + ".", StringComparison.Ordinal)) {
+					return Error("Requested getMore on namespace '" + database + "." + command["collection"].AsString + "', but cursor belongs to a different namespace " + ns, 13);
+				}
 				var batch = TakeBatch(id, Int(command, "batchSize", 0), out long nextId);
 				return Ok(new BsonDocument { { "cursor", new BsonDocument { { "id", nextId }, { "ns", ns }, { "nextBatch", new BsonArray(batch) } } } });
 			}

@@ -1,0 +1,40 @@
+using App.Serialization;
+using Xunit;
+
+namespace DataAccess.Tests {
+	public class ConnectionTests {
+		[Fact]
+		public void CatalogueGivesThePropertiesTheStringLacks() {
+			ConnectionAdapter connection = new ConnectionAdapter("Server=127.0.0.1;Database=db;RowScanDepth=5");
+			Assert.Equal("27017", connection.GetConnectionProperty("Port"));
+			Assert.Equal(5, connection.n("RowScanDepth"));
+			Assert.Equal(true, connection.n("FlattenObjects"));
+			Assert.Null(connection.GetConnectionProperty("CreateTableOnInsert"));
+			using (ServerFixture fixture = new ServerFixture()) {
+				ProviderSettings settings = fixture.Open("Database=db").GetContext().GetOptions();
+				Assert.Equal(100, settings.y);
+				Assert.True(settings.FlattenObjects);
+				Assert.Equal("db", settings.DefaultDatabase);
+			}
+		}
+
+		[Fact]
+		public void RequiredPropertyLeftEmptyIsAnError() {
+			DataException error = Assert.Throws<DataException>(() => new ConnectionAdapter("Server=127.0.0.1;Database=").Open());
+			Assert.Contains("Database", error.Message);
+		}
+
+		[Fact]
+		public void ServerErrorsAreRaisedWithTheServerMessage() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("db", "items", new MongoDB.Bson.BsonDocument("a", 1));
+				DataContext context = fixture.Open("Database=db").GetContext();
+				DataException failed = Assert.Throws<DataException>(() => context.RunCommand("db", BsonElement.Parse("{\"nosuch\": 1}")));
+				Assert.Contains("no such command", failed.Message);
+				int id = context.NextRequestId();
+				DataException query = Assert.Throws<DataException>(() => context.Exchange(id, WireProtocol.Encode(id, "db", "items", BsonElement.Parse("{\"a\": {\"$bogus\": 1}}"), null, 0, 0, false)));
+				Assert.Contains("unknown operator: $bogus", query.Message);
+			}
+		}
+	}
+}
