@@ -17,6 +17,23 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void SessionFailsOverToTheNextMemberAndEndsWithTheClusterError() {
+			using (ServerFixture first = new ServerFixture())
+			using (ServerFixture second = new ServerFixture()) {
+				first.Server.Insert("db", "items", new MongoDB.Bson.BsonDocument("_id", 1));
+				second.Server.Insert("db", "items", new MongoDB.Bson.BsonDocument("_id", 1));
+				DataContext context = first.Open("Database=db;ReplicaSet=127.0.0.1:" + second.Server.Port).GetContext();
+				Assert.Equal("1", string.Concat(context.RunCommand("db", BsonElement.Parse("{\"count\": \"items\"}")).FindChildByName("n").Value));
+				first.Server.Stop();
+				context.RunCommand("db", BsonElement.Parse("{\"insert\": \"items\", \"documents\": [{\"a\": 2}]}"));
+				Assert.Equal(2, second.Server.Documents("db", "items").Count);
+				Assert.Single(first.Server.Documents("db", "items"));
+				second.Server.Stop();
+				Assert.Throws<ClusterChannelException>(() => context.RunCommand("db", BsonElement.Parse("{\"count\": \"items\"}")));
+			}
+		}
+
+		[Fact]
 		public void SelectionRotatesOverTheActiveNodes() {
 			TcpListener node = StartNode();
 			try {

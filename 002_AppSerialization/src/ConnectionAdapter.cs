@@ -123,6 +123,7 @@ namespace App.Serialization {
 			settings.FlattenObjects = GetBooleanProperty("FlattenObjects", true);
 			settings.FlattenArrayCount = DataConvert.ToInt(GetConnectionProperty("FlattenArrays"), 0);
 			settings.FlattenArrays = settings.FlattenArrayCount > 0;
+			settings.ReplicaSet = GetConnectionProperty("ReplicaSet");
 			context = new DataContext(settings, GetLogger());
 			context.Open(GetConnectionProperty("Server"), DataConvert.ToInt(GetConnectionProperty("Port"), 27017));
 			BsonElement command = WireProtocol.Element(null, 3, null);

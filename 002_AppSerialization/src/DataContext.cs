@@ -30,6 +30,8 @@ namespace App.Serialization {
 		private readonly RequestRegistry registry = new RequestRegistry();
 		private int lastRequestId;
 		private Connection connection;
+		private ConnectionPool pool;
+		private ConnectionFailover failover;
 		private readonly byte[] buffer = new byte[4096];
 
 		public DataContext(ProviderSettings options, ILogger logger) {
@@ -49,10 +51,31 @@ namespace App.Serialization {
 			return Interlocked.Increment(ref lastRequestId);
 		}
 
-		/// <summary>Opens the socket to the server.</summary>
+		/// <summary>
+		/// Opens the socket to the server. With ReplicaSet set, the connection is kept in a pool and
+		/// the members are host:port followed by those of ReplicaSet.
+		/// </summary>
 		public void Open(string host, int port) {
 			connection = new Connection(host, port);
+			if (!DataConvert.IsNullOrEmpty(options.ReplicaSet)) {
+				pool = new ConnectionPool();
+				pool.GetActive().Add(connection);
+				failover = new ReplicaSetFailover(pool, connection, host + ":" + port + "," + options.ReplicaSet);
+				connection = ConnectionSelector.Default.Select(pool);
+			}
 			LogMessage(string.Format("Connected to {0}:{1}", host, port), 2);
+		}
+
+		/// <summary>
+		/// Replaces the node connection lost by error with the next reachable member (a cluster
+		/// error when none is left); without ReplicaSet the error is raised.
+		/// </summary>
+		private void Failover(TransportException error) {
+			if (failover == null || !failover.TryFailover(error)) {
+				throw error;
+			}
+			connection = ConnectionSelector.Default.Select(pool);
+			LogMessage(string.Format("Failed over to {0}:{1}", connection.GetHost(), connection.GetPort()), 2);
 		}
 
 		public void Close() {
@@ -72,9 +95,21 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// Sends a message built for requestId and reads its reply; a query-failure reply is raised
-		/// with the server's message. Gives the reply's first document (null when it has none).
+		/// with the server's message. Gives the reply's first document (null when it has none). On
+		/// a transport failure the session fails over and the message is sent once more.
 		/// </summary>
 		public BsonElement Exchange(int requestId, byte[] message) {
+			try {
+				return ExchangeOnce(requestId, message);
+			}
+			catch (TransportException error) {
+				registry.Release(requestId);
+				Failover(error);
+				return ExchangeOnce(requestId, message);
+			}
+		}
+
+		private BsonElement ExchangeOnce(int requestId, byte[] message) {
 			CommandRequest request = CommandRequest.Create(1, this);
 			registry.Register(requestId, request);
 			Send(message);

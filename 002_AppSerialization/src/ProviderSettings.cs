@@ -25,6 +25,8 @@ namespace App.Serialization {
 		/// <summary>The number of array elements flattened into columns of their own (FlattenArrays).</summary>
 		public int FlattenArrayCount;
 		public string NameSeparator = ".";
+		/// <summary>The members besides Server:Port, as "host:port,host:port" (ReplicaSet); empty for a single server.</summary>
+		public string ReplicaSet;
 	}
 
 	/// <summary>

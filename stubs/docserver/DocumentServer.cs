@@ -461,7 +461,7 @@ namespace DocServer {
 					if (!document.Contains("_id")) {
 						document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
 					}
-					if (target.Documents.Any(d => Query.Compare(d["_id"], document["_id"]) == 0)) {
+					if (target.Documents.Any(d => d.Contains("_id") && Query.Compare(d["_id"], document["_id"]) == 0)) {
 						writeErrors.Add(new BsonDocument { { "index", i }, { "code", 11000 }, { "errmsg", "E11000 duplicate key error collection: " + database + "." + collection + " index: _id_ dup key: { _id: " + document["_id"].ToJson() + " }" } });
 						if (ordered) {
 							break;
