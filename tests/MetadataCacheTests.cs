@@ -4,22 +4,17 @@ using System.IO;
 using System.Threading;
 using App.Serialization;
 using EvdeFen.Sql;
+using MongoDB.Bson;
 using Xunit;
 
 namespace DataAccess.Tests {
 	public class MetadataCacheTests {
-		/// <summary>A source that only creates statements, and counts and answers table lists.</summary>
+		/// <summary>A source that only creates statements.</summary>
 		private sealed class Source : ProxyIDataAccess {
-			public int tableCalls;
-			public TableInfo[] tables;
 			public Source() : base(null, null) {
 			}
 			public override IDataStatement CreateStatement(SQLQuery query) {
 				return new MetadataStatement(null, query);
-			}
-			public override TableInfo[] GetTables(string catalog, string schema, string table, string[] types) {
-				tableCalls++;
-				return tables;
 			}
 		}
 
@@ -63,15 +58,15 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
-		public void CachingDataAccessAsksTheSourceOnce() {
-			Source source = new Source();
-			source.tables = new[] { new TableInfo("db", "main", "orders", "TABLE", null, null, false, null) };
-			CachingDataAccess access = new CachingDataAccess(CacheConnection(), source);
-			access.Connect();
-			access.GetTables("db", "main", null, null);
-			TableInfo[] cached = access.GetTables("db", "main", null, null);
-			Assert.Equal(1, source.tableCalls);
-			Assert.Equal("orders", cached[0].GetTableName());
+		public void ConnectionWithCacheMetadataAsksTheServerOnce() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("db", "orders", new BsonDocument("total", 5));
+				string file = Path.Combine(Path.GetTempPath(), "metacache-" + Guid.NewGuid().ToString("N") + ".db");
+				IDataAccess access = fixture.Open("Database=db;CacheMetadata=true;CacheConnection=Data Source=" + file).GetDataAccess();
+				Assert.Equal("orders", Assert.Single(access.GetTables(null, "db", null, null)).GetTableName());
+				fixture.Server.Insert("db", "customers", new BsonDocument("name", "a"));
+				Assert.Equal("orders", Assert.Single(access.GetTables(null, "db", null, null)).GetTableName());
+			}
 		}
 
 		[Fact]

@@ -16,6 +16,7 @@ namespace App.Serialization {
 		private ILogger logger;
 		private ProviderSettings settings;
 		private DataContext context;
+		private IDataAccess dataAccess;
 
 		public ConnectionAdapter(string connectionString) {
 			foreach (string part in connectionString.Split(';')) {
@@ -131,6 +132,33 @@ namespace App.Serialization {
 			BsonElement version = context.RunCommand("admin", command).FindChildByName("versionArray");
 			settings.B.F = Convert.ToInt32(version.GetChildAt(0).Value);
 			settings.B.K = Convert.ToInt32(version.GetChildAt(1).Value);
+			OpenDataAccess();
+		}
+
+		/// <summary>
+		/// The data-access chain: retries over the metadata cache (CacheMetadata) over the
+		/// table-valued functions over the document data access.
+		/// </summary>
+		private void OpenDataAccess() {
+			IDataAccess access = new TableValuedFunctionDataAccess(this, new DocumentDataAccess(this));
+			if (GetBooleanProperty("CacheMetadata", false)) {
+				access = new CachingDataAccess(this, access);
+			}
+			dataAccess = new InterceptedDataAccess(access, new InterceptedDataAccess.RetryInvoker(new es(), this, 1000, 3));
+			dataAccess.Connect();
+		}
+
+		/// <summary>The data-access chain, opened on first use.</summary>
+		public IDataAccess GetDataAccess() {
+			if (dataAccess == null) {
+				Open();
+			}
+			return dataAccess;
+		}
+
+		/// <summary>Runs a statement through the data-access chain.</summary>
+		public IResultSet ExecuteQuery(SqlStatement statement, QueryParameterCollection parameters) {
+			return GetDataAccess().ExecuteQuery(GetDataAccess().CreateStatement(new SQLQuery(new SqlParser(statement), 0)), parameters, 0);
 		}
 
 		public void Close() {
@@ -138,6 +166,7 @@ namespace App.Serialization {
 				context.Close();
 				context = null;
 			}
+			dataAccess = null;
 		}
 
 		/// <summary>The wire session, opened on first use.</summary>
@@ -210,11 +239,9 @@ namespace App.Serialization {
 			return views.ToArray();
 		}
 
-		/// <summary>The columns of a collection or view, found by sampling its documents.</summary>
+		/// <summary>The columns of a collection or view, through the data-access chain (found by sampling its documents).</summary>
 		public ColumnInfo[] GetTableColumns(string catalog, string schema, string table, LoadOptions loadOptions) {
-			DataContext session = GetContext();
-			string database = schema != null ? schema : settings.DefaultDatabase;
-			return new MetadataProvider2(session, CatalogName).GetColumns(database, table);
+			return GetDataAccess().GetColumns(catalog, schema, table);
 		}
 
 		/// <summary>The key columns (_id) of each table of a statement, by table name.</summary>
