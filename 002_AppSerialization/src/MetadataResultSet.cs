@@ -12,6 +12,7 @@ namespace App.Serialization {
 		private readonly SqlQueryStatement query;
 		private readonly WrappedList<MetadataRow> rows;
 		private NameTableMap<string, ColumnTable> tables;
+		private QueryExecutor executor;
 
 		public MetadataResultSet(ConnectionAdapter connection, SqlQueryStatement query, WrappedList<MetadataRow> rows) {
 			this.connection = connection;
@@ -26,24 +27,95 @@ namespace App.Serialization {
 			this.tables = tables;
 		}
 
+		/// <summary>
+		/// The select run over the table's rows: QueryExecutor applies the WHERE, evaluates the
+		/// select's columns and types them through ColumnInfoResolver; a '*' stands for the
+		/// table's columns.
+		/// </summary>
+		private QueryExecutor Executor() {
+			if (executor == null) {
+				ColumnInfo[] columns = tables.Get(query.GetTableName().ToLower()).J();
+				SqlQueryStatement select = (SqlQueryStatement)query.Clone();
+				SqlCollection<SqlColumn> selected = new SqlCollection<SqlColumn>();
+				foreach (SqlColumn column in select.GetColumns()) {
+					if (column is SqlWildcardColumn) {
+						foreach (ColumnInfo info in columns) {
+							selected.Add(new SqlGeneralColumn(info.GetColumnName()));
+						}
+					}
+					else {
+						selected.Add(column);
+					}
+				}
+				select.SetColumns(selected);
+				IResultSet source = new TypedRows(columns, rows);
+				executor = new QueryExecutor(connection, select, source);
+				executor.C(new MetadataWrapper(columns));
+				executor.A(new SourceOptions(connection, select.GetTable(), selected, columns));
+				executor.f();
+			}
+			return executor;
+		}
+
 		public bool Next() {
-			throw new NotImplementedException("issue 11: rows of a select on a sys_* table");
+			return Executor().Next();
 		}
 
 		public object GetValue(int index) {
-			throw new NotImplementedException("issue 11: values of a select on a sys_* table");
+			return Executor().GetValue(index);
 		}
 
 		public object GetValue(int index, int dataType) {
-			throw new NotImplementedException("issue 11: values of a select on a sys_* table");
+			return Executor().GetValue(index, dataType);
 		}
 
 		public ColumnInfo[] GetMetadata() {
-			throw new NotImplementedException("issue 11: columns of a select on a sys_* table");
+			return Executor().GetMetadata();
 		}
 
 		public void Close() {
 			rows.Clear();
+		}
+
+		/// <summary>
+		/// The table's rows as a source: each value typed as its column (int, bool, else text).
+		/// </summary>
+		private sealed class TypedRows : IResultSet {
+			private readonly ColumnInfo[] columns;
+			private readonly WrappedList<MetadataRow> rows;
+			private int position = -1;
+
+			public TypedRows(ColumnInfo[] columns, WrappedList<MetadataRow> rows) {
+				this.columns = columns;
+				this.rows = rows;
+			}
+
+			public bool Next() {
+				return ++position < rows.GetItemCount();
+			}
+
+			public object GetValue(int index) {
+				string text = rows.GetItemAt(position).GetString(columns[index].GetColumnName());
+				if (text == null) {
+					return null;
+				}
+				switch (columns[index].GetDataType()) {
+					case (int)System.Data.DbType.Int32: return DataConvert.ToInt(text, 0);
+					case (int)System.Data.DbType.Boolean: return DataConvert.ToBoolean(text, false);
+					default: return text;
+				}
+			}
+
+			public object GetValue(int index, int dataType) {
+				return GetValue(index);
+			}
+
+			public ColumnInfo[] GetMetadata() {
+				return columns;
+			}
+
+			public void Close() {
+			}
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using EvdeFen.Sql;
 
@@ -40,7 +41,38 @@ namespace App.Serialization {
 		/// The table's rows for a select on it.
 		/// </summary>
 		public virtual WrappedList<MetadataRow> xq(MetadataQueryDataAccess access, SqlQueryStatement query, QueryParameterCollection parameters) {
-			throw new NotImplementedException("issue 11: rows of " + K);
+			WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
+			Fill((ConnectionAdapter)access.GetConnection(), rows);
+			return rows;
+		}
+
+		/// <summary>
+		/// Adds the table's rows, read through the connection's data-access chain; a table the
+		/// connection records nothing for adds none.
+		/// </summary>
+		protected virtual void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+		}
+
+		/// <summary>
+		/// Adds one row: the values by column position, kept as text.
+		/// </summary>
+		protected void Add(WrappedList<MetadataRow> rows, params object[] values) {
+			MetadataRow row = RowFactory.Create();
+			for (int i = 0; i < values.Length; i++) {
+				row.SetString(columns[i].GetColumnName(), values[i] == null ? null : Convert.ToString(values[i], CultureInfo.InvariantCulture));
+			}
+			rows.Add(row);
+		}
+
+		/// <summary>
+		/// The tables and views of every schema.
+		/// </summary>
+		protected static WrappedList<TableInfo> Tables(ConnectionAdapter connection) {
+			WrappedList<TableInfo> tables = new WrappedList<TableInfo>();
+			foreach (SchemaInfo schema in connection.GetDataAccess().GetSchemas(connection.GetCatalogName())) {
+				tables.AddRange(connection.GetDataAccess().GetTables(connection.GetCatalogName(), schema.GetSchemaName(), null, null));
+			}
+			return tables;
 		}
 	}
 
@@ -51,6 +83,10 @@ namespace App.Serialization {
 		public CatalogsTable()
 			: base("sys_catalogs", new string[] { "CatalogName" }, new int[] { S }) {
 		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			Add(rows, connection.GetCatalogName());
+		}
 	}
 
 	/// <summary>
@@ -59,6 +95,12 @@ namespace App.Serialization {
 	internal sealed class SchemasTable : MetadataTable {
 		public SchemasTable()
 			: base("sys_schemas", new string[] { "CatalogName", "SchemaName" }, new int[] { S, S }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (SchemaInfo schema in connection.GetDataAccess().GetSchemas(connection.GetCatalogName())) {
+				Add(rows, schema.GetCatalogName(), schema.GetSchemaName());
+			}
 		}
 	}
 
@@ -69,6 +111,12 @@ namespace App.Serialization {
 		public TablesTable()
 			: base("sys_tables", new string[] { "CatalogName", "SchemaName", "TableName", "TableType", "Description", "IsHidden" }, new int[] { S, S, S, S, S, B }) {
 		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (TableInfo table in Tables(connection)) {
+				Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), table.GetTableType(), table.GetRemark(), table.GetIsHidden());
+			}
+		}
 	}
 
 	/// <summary>
@@ -77,6 +125,12 @@ namespace App.Serialization {
 	internal sealed class ProceduresTable : MetadataTable {
 		public ProceduresTable()
 			: base("sys_procedures", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ProcedureType", "Description" }, new int[] { S, S, S, S, S }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (SpInfo procedure in connection.GetDataAccess().GetProcedures(connection.GetCatalogName(), null, null)) {
+				Add(rows, procedure.GetCatalogName(), procedure.GetSchemaName(), procedure.GetProcedureName(), procedure.GetProcedureType(), procedure.GetDescription());
+			}
 		}
 	}
 
@@ -87,6 +141,14 @@ namespace App.Serialization {
 		public ColumnsTable()
 			: base("sys_tablecolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsReadonly", "IsKey", "IsAutoIncrement", "Ordinal", "Description" }, new int[] { S, S, S, S, I, S, I, I, I, B, B, B, B, I, S }) {
 		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (TableInfo table in Tables(connection)) {
+				foreach (ColumnInfo c in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
+					Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), c.GetColumnName(), c.GetDataType(), c.GetDataTypeName(), c.GetColumnSize(), c.GetPrecision(), c.GetScale(), c.GetIsNullable(), c.GetIsReadonly(), c.GetIsKey(), c.GetIsAutoIncrement(), c.GetOrdinal(), c.GetDescription());
+				}
+			}
+		}
 	}
 
 	/// <summary>
@@ -95,6 +157,17 @@ namespace App.Serialization {
 	internal sealed class KeyColumnsTable : MetadataTable {
 		public KeyColumnsTable()
 			: base("sys_keycolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "IsKey", "KeyName", "KeySeq" }, new int[] { S, S, S, S, B, S, I }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (TableInfo table in Tables(connection)) {
+				int seq = 0;
+				foreach (ColumnInfo c in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
+					if (c.GetIsKey()) {
+						Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), c.GetColumnName(), true, null, ++seq);
+					}
+				}
+			}
 		}
 	}
 
@@ -114,6 +187,14 @@ namespace App.Serialization {
 		public ProcedureParametersTable()
 			: base("sys_procedureparameters", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ParameterName", "ParamType", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsRequired", "Ordinal", "Description" }, new int[] { S, S, S, S, I, I, S, I, I, I, B, B, I, S }) {
 		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (SpInfo procedure in connection.GetDataAccess().GetProcedures(connection.GetCatalogName(), null, null)) {
+				foreach (SpParameterInfo p in connection.GetDataAccess().GetProcedureParameters(procedure.GetCatalogName(), procedure.GetSchemaName(), procedure.GetProcedureName())) {
+					Add(rows, p.GetCatalogName(), p.GetSchemaName(), p.GetProcedureName(), p.GetParameterName(), p.GetParamType(), p.GetDataType(), p.GetDataTypeName(), p.GetColumnSize(), p.GetPrecision(), p.GetScale(), p.GetIsNullable(), p.GetIsRequired(), p.GetOrdinal(), p.GetDescription());
+				}
+			}
+		}
 	}
 
 	/// <summary>
@@ -122,6 +203,14 @@ namespace App.Serialization {
 	internal sealed class IndexesTable : MetadataTable {
 		public IndexesTable()
 			: base("sys_indexes", new string[] { "CatalogName", "SchemaName", "TableName", "IndexName", "ColumnName", "IsUnique", "IsPrimary", "Type", "SortOrder", "Ordinal" }, new int[] { S, S, S, S, S, B, B, I, S, I }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (TableInfo table in Tables(connection)) {
+				foreach (IndexInfo index in connection.GetDataAccess().GetIndexes(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
+					Add(rows, index.GetCatalogName(), index.GetSchemaName(), index.GetTableName(), index.GetIndexName(), index.GetColumnName(), index.GetIsUnique(), index.GetIsprimary(), index.GetType(), index.GetSortOrder(), index.GetOrdinal());
+				}
+			}
 		}
 	}
 
@@ -132,6 +221,16 @@ namespace App.Serialization {
 		public ConnectionPropertiesTable()
 			: base("sys_connection_props", new string[] { "Name", "DisplayName", "Type", "Default", "Values", "Value", "Description", "Required", "Category", "IsSessionProperty", "Sensitivity", "PropertyOrdinal", "CategoryOrdinal", "Condition", "Editor" }, new int[] { S, S, S, S, S, S, S, B, S, B, S, I, I, S, S }) {
 		}
+
+		/// <summary>
+		/// One row per setting of the catalogue (15 slots each), with the connection's value of it.
+		/// </summary>
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			string[] e = new ConnectionPropertyCatalog().GetConnectionProperties();
+			for (int i = 0; i < e.Length; i += 15) {
+				Add(rows, e[i], e[i + 1], e[i + 2], e[i + 3], e[i + 4], connection.GetConnectionProperty(e[i]), e[i + 5], e[i + 6], e[i + 7], e[i + 8], e[i + 9], e[i + 10], e[i + 11], e[i + 12], e[i + 14]);
+			}
+		}
 	}
 
 	/// <summary>
@@ -140,6 +239,11 @@ namespace App.Serialization {
 	internal sealed class TableTypesTable : MetadataTable {
 		public TableTypesTable()
 			: base("sys_tableTypes", new string[] { "TableType" }, new int[] { S }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			Add(rows, "TABLE");
+			Add(rows, "VIEW");
 		}
 	}
 
@@ -186,6 +290,15 @@ namespace App.Serialization {
 		public OptionsTable()
 			: base("sys_options", new string[] { "Name", "Value", "Description" }, new int[] { S, S, S }) {
 		}
+
+		/// <summary>
+		/// The database options (DbOptions) with the connection's value of each.
+		/// </summary>
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (string option in new string[] { DbOptions.SupportsMultipleCatalogs, DbOptions.SupportsMultipleSchemas, DbOptions.QueryFullMetadata, DbOptions.AllowListExtraColumns, DbOptions.SourceResolvesFunctions, DbOptions.SourceResolvesAliases, DbOptions.SourceDatetimeStringFormat, DbOptions.ParallelPageProviderQueueSize }) {
+				Add(rows, option, connection.GetOption(option, null), null);
+			}
+		}
 	}
 
 	/// <summary>
@@ -194,6 +307,17 @@ namespace App.Serialization {
 	internal sealed class InformationTable : MetadataTable {
 		public InformationTable()
 			: base("sys_information", new string[] { "Product", "Version", "Datasource", "NodeId", "Location", "Environment" }, new int[] { S, S, S, S, S, S }) {
+		}
+
+		/// <summary>
+		/// One row: the catalog, the server's version (buildInfo), the server, its node and the database.
+		/// </summary>
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			BsonElement command = WireProtocol.Element(null, 3, null);
+			command.AddChild(WireProtocol.Element("buildInfo", 16, 1));
+			object version = connection.GetContext().RunCommand("admin", command).FindChildByName("version").Value;
+			string server = connection.GetConnectionProperty("Server");
+			Add(rows, connection.GetCatalogName(), version, server, server + ":" + connection.GetConnectionProperty("Port"), connection.GetConnectionProperty("Database"), Environment.OSVersion.VersionString);
 		}
 	}
 }
