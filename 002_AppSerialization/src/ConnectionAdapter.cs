@@ -260,8 +260,9 @@ namespace App.Serialization {
 			return keys;
 		}
 
+		/// <summary>True when the SkipKeyDetection property turns off the paged cursor's duplicate-key detection.</summary>
 		public bool SkipKeyDetection() {
-			throw new NotImplementedException("issue 12: paged cursor (key detection)");
+			return GetBooleanProperty("SkipKeyDetection", false);
 		}
 
 		public ProcedureParameters LoadProcedureParameters(string catalog, string schema, string procedure) {

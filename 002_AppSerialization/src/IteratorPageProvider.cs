@@ -189,7 +189,7 @@ namespace App.Serialization {
 				while (cursor.MoveNext()) {
 					key = (string)cursor.GetCurrent();
 					// Slot pools are keyed by the bare connection name, with no ":" suffix.
-					if (key.StartsWith(userConnection + ":")) {
+					if (key == userConnection) {
 						IteratorSlotPool pool = slotPools.Get(key);
 						pool.Clear();
 					}

@@ -67,15 +67,23 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Forwards each published row into a cD collector.
+	/// Forwards each published row into a cD collector, or into the queue of a POF pager.
 	/// </summary>
 	internal sealed class PLt {
 		private readonly cD collector;
+		private readonly POF pager;
 		public PLt(cD collector) {
 			this.collector = collector;
 		}
+		public PLt(POF pager) {
+			this.pager = pager;
+		}
 		public void OnRow(MetadataRow row) {
-			collector.Add(row);
+			if (collector != null) {
+				collector.Add(row);
+			} else {
+				pager.Put(row);
+			}
 		}
 	}
 

@@ -27,7 +27,7 @@ namespace App.Serialization {
 
     public PagedCursor(ConnectionAdapter connection, IPageProvider primary, IPageProvider paged) {
       this.offset = 0;
-      this.pageSize = -1;
+      this.pageSize = DataConvert.ToInt(connection.GetConnectionProperty("Pagesize"), -1);
       this.primaryProvider = primary;
       this.primaryProvider.Attributes.Put("pageprovider", this);
       this.pagedProvider = paged;
@@ -139,8 +139,8 @@ namespace App.Serialization {
     }
 
     private void RequestPage(IPageProvider provider) {
-      // Produces keys like "CLIENTPAGE=0:-1"; offset advances by pageSize after each request, so
-      // with the default pageSize of -1 it moves backwards.
+      // Produces keys like "CLIENTPAGE=0:4096"; offset advances by pageSize (the Pagesize property)
+      // after each request.
       string pageKey = DataConvert.Format(ClientPagePrefix + "{0}:{1}", new string[] { this.offset.ToString(), this.pageSize.ToString() });
       provider.AddKey(pageKey);
       this.offset += this.pageSize;
@@ -180,9 +180,9 @@ namespace App.Serialization {
                 flag = true;
               }
               else if(sqlColumn is EvdeFen.Sql.SqlGeneralColumn && DataConvert.EqualsIgnoreCase(text, sqlColumn.GetColumnName())) {
-                if(this.connection.HasOption(EvdeFen.Sql.DbOptions.SourceResolvesAliases)) {
-                  // The alias replaces the name in keyNames, but the unaliased text is what gets
-                  // added to keyColumns.
+                if(this.connection.HasOption(EvdeFen.Sql.DbOptions.SourceResolvesAliases) && sqlColumn.HasAlias()) {
+                  // The alias replaces the name in keyNames, and that is what gets added to
+                  // keyColumns.
                   keyNames.SetAt(sqlColumn.GetAlias(), i);
                 }
                 flag = true;
@@ -195,7 +195,7 @@ namespace App.Serialization {
               resolved = false;
               break;
             }
-            this.keyColumns.Add(text);
+            this.keyColumns.Add(keyNames.GetAt(i));
           }
         }
       }
@@ -206,11 +206,12 @@ namespace App.Serialization {
         return;
       }
       NameTableMap<string, string> seenKeys = new NameTableMap<string, string>();
+      WrappedList<MetadataRow> duplicates = new WrappedList<MetadataRow>();
       int i;
       // Only the first and last duplicateCheckCount/2 rows are checked, since repeats occur at
       // page boundaries; with 100 and a 300-row page, rows 0-49 and 250-299.
       for(i = 0; i < rows.GetItemCount() && i < this.duplicateCheckCount / 2; i++) {
-        this.CheckRow(rows, i, seenKeys);
+        this.CheckRow(rows, i, seenKeys, duplicates);
       }
       i = this.duplicateCheckCount / 2;
       // With fewer rows than the half-count the tail pass starts at the half-count and so overlaps
@@ -219,14 +220,17 @@ namespace App.Serialization {
         i = rows.GetItemCount() - i;
       }
       while(i < rows.GetItemCount()) {
-        this.CheckRow(rows, i, seenKeys);
+        this.CheckRow(rows, i, seenKeys, duplicates);
         i++;
+      }
+      for(i = 0; i < duplicates.GetItemCount(); i++) {
+        rows.Remove(duplicates.GetItemAt(i));
       }
       // Keys from this page become the comparison set for the next page only.
       this.previousKeys = seenKeys;
     }
 
-    private void CheckRow(WrappedList<MetadataRow> rows, int index, NameTableMap<string, string> seenKeys) {
+    private void CheckRow(WrappedList<MetadataRow> rows, int index, NameTableMap<string, string> seenKeys, WrappedList<MetadataRow> duplicates) {
       MetadataRow obj = rows.GetItemAt(index);
       // Schema rows carry no data keys and are never removed.
       if(DataConvert.ToBoolean(obj.GetString("@isschema"), false)) {
@@ -247,9 +251,8 @@ namespace App.Serialization {
       }
       string text2 = builder.Build();
       if(this.previousKeys.ContainsKey(text2)) {
-        // Removing shifts later rows down, so the row after a removed one is skipped by the
-        // index-based loops.
-        rows.Remove(obj);
+        // Removed once both passes are done, so no row is skipped by the index-based loops.
+        duplicates.Add(obj);
       }
       seenKeys.Put(text2, text2);
     }
