@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using EvdeFen.Sql;
 
 namespace App.Serialization {
@@ -19,20 +20,55 @@ namespace App.Serialization {
 			this.parameters = parameters;
 			this.options = options;
 		}
+		private bool closed;
+		/// <summary>
+		/// Moves to the next row; a reply whose ok status is 0 is raised with its errmsg.
+		/// </summary>
 		public bool Next() {
-			throw new NotImplementedException("issue 8: next row of a server cursor");
+			if (closed || !reader.Wz()) {
+				closed = true;
+				return false;
+			}
+			if (!DataTypeMapper.v(reader, 0)) {
+				closed = true;
+				throw new DataException("Cursor", string.Concat(reader.qm(2)));
+			}
+			return true;
 		}
+		/// <summary>
+		/// The value of a column in the row: as the document holds it (ObjectId as hex text, a date
+		/// as milliseconds since 1970), a document or array as JSON text.
+		/// </summary>
 		public object GetValue(int index) {
-			throw new NotImplementedException("issue 8: value of a server cursor row");
+			return reader.qm(statusCount + index);
 		}
+		/// <summary>
+		/// The value converted to a data type code (DbType numbering); a date code turns
+		/// milliseconds into a UTC DateTime; other codes leave it as it is.
+		/// </summary>
 		public object GetValue(int index, int dataType) {
-			throw new NotImplementedException("issue 8: value of a server cursor row");
+			object value = GetValue(index);
+			if (value == null) {
+				return null;
+			}
+			CultureInfo invariant = CultureInfo.InvariantCulture;
+			switch (dataType) {
+				case 3: return Convert.ToBoolean(value, invariant);
+				case 6: return value is long ? (object)new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds((long)value) : value;
+				case 7: return Convert.ToDecimal(value, invariant);
+				case 8: return Convert.ToDouble(value, invariant);
+				case 11: return Convert.ToInt32(value, invariant);
+				case 12: return Convert.ToInt64(value, invariant);
+				case 16: return Convert.ToString(value, invariant);
+			}
+			return value;
 		}
 		public ColumnInfo[] GetMetadata() {
 			return columns;
 		}
+		/// <summary>Stops reading: Next gives false from now on.</summary>
 		public void Close() {
-			throw new NotImplementedException("issue 8: close a server cursor");
+			closed = true;
 		}
 	}
 }

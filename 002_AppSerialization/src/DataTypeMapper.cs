@@ -92,6 +92,7 @@ namespace App.Serialization {
 			for (int i = 0; i < columns.Length; i++) {
 				bool key = names[i] == "_id";
 				columns[i] = new ColumnInfo(i, D, database, collection, names[i], ToDataType(types[names[i]]), 0, 0, 0, false, false, false, !key, false, key, false, null, null, (Hashtable)null);
+				columns[i].dataTypeName = TypeName(types[names[i]]);
 			}
 			return columns;
 		}
@@ -121,6 +122,25 @@ namespace App.Serialization {
 				for (int i = 0; i < Math.Min(o.FlattenArrayCount, value.GetChildCount()); i++) {
 					AddColumn(value.GetChildAt(i), name + separator + i.ToString(CultureInfo.InvariantCulture), names, types);
 				}
+			}
+		}
+
+		/// <summary>The BSON type name of a type code (the name DataTypeMapper.J reads back).</summary>
+		private static string TypeName(int bsonType) {
+			switch (bsonType) {
+				case 1: return "double";
+				case 3: return "object";
+				case 4: return "array";
+				case 5: return "binData";
+				case 7: return "objectId";
+				case 8: return "bool";
+				case 9: return "date";
+				case 10: return "null";
+				case 16: return "int";
+				case 17: return "timestamp";
+				case 18: return "long";
+				case 19: return "decimal";
+				default: return "string";
 			}
 		}
 

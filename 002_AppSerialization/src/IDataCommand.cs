@@ -13,8 +13,41 @@ namespace App.Serialization {
 		protected internal IDataCommand(IDataConnection connection, DataContext context, SqlStatement statement, QueryParameterCollection parameters) {
 			this.connection = connection;
 			this.context = context;
-			this.statement = statement;
+			// The command works on its own copy: binding the parameters and expanding * leave
+			// the caller's statement as it is.
+			this.statement = statement == null ? null : (SqlStatement)statement.Clone();
 			this.parameters = parameters;
+			statement = this.statement;
+			if (statement != null && parameters != null) {
+				Bind(statement.GetCriteria(), parameters);
+				for (int i = 0; i < statement.GetParameterList().Size(); i++) {
+					statement.GetParameterList().Get(i).Bind(parameters);
+				}
+			}
+		}
+		/// <summary>
+		/// Gives the '?' and named parameters of a condition (the right sides of its criteria,
+		/// IN lists included) their values from the parameters.
+		/// </summary>
+		internal static void Bind(SqlConditionNode node, QueryParameterCollection parameters) {
+			SqlCondition condition = node as SqlCondition;
+			if (condition != null) {
+				Bind(condition.GetLeft(), parameters);
+				Bind(condition.GetRight(), parameters);
+				return;
+			}
+			SqlCriteria criteria = node as SqlCriteria;
+			SqlExpression right = criteria == null ? null : criteria.GetRight();
+			if (right is SqlValueExpression) {
+				((SqlValueExpression)right).Bind(parameters);
+			} else if (right is SqlListExpression) {
+				SqlCollection<SqlExpression> items = ((SqlListExpression)right).GetItems();
+				for (int i = 0; i < items.Size(); i++) {
+					if (items.Get(i) is SqlValueExpression) {
+						((SqlValueExpression)items.Get(i)).Bind(parameters);
+					}
+				}
+			}
 		}
 		protected internal IDataConnection Connection {
 			get { return connection; }

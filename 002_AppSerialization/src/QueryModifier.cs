@@ -12,8 +12,20 @@ namespace App.Serialization {
 			this.columns = columns;
 			this.collection = collection;
 		}
+		/// <summary>
+		/// With a "collection" setting, the statement's table becomes that collection (same
+		/// schema, alias and join); without one the statement stays as it is.
+		/// </summary>
 		public void Modify(SqlParser parser) {
-			throw new NotImplementedException("issue 8: rewrite the query for its collection");
+			SqlStatement statement = parser.GetStatement();
+			SqlTable table = statement.GetTable();
+			if (DataConvert.IsNullOrEmpty(collection) || table == null) {
+				return;
+			}
+			SqlTable renamed = new SqlTable(table.GetCatalog(), table.GetSchema(), collection);
+			renamed.SetAlias(table.GetAlias());
+			renamed.SetJoin(table.GetJoin());
+			statement.SetTable(renamed);
 		}
 	}
 }

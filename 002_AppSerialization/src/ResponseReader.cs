@@ -98,12 +98,43 @@ namespace App.Serialization {
 			this.cursorIdIndex = cursorIdIndex;
 		}
 
+		private bool started;
+		private WrappedList<BsonElement> batch;
+		private int position;
+		private object[] row;
+
+		/// <summary>
+		/// Moves to the next document of the first batch, sending the query first. A reply without
+		/// a batch (an error) gives one row of its status values.
+		/// </summary>
 		public bool Wz() {
-			throw new NotImplementedException("issue 8: SELECT through server cursors (single-batch reading)");
+			if (!started) {
+				started = true;
+				int requestId = context.NextRequestId();
+				if (context.GetOptions().LogLevel >= 3) {
+					context.LogRequest(requestId, request.database, request.collection, request.flag, 0, request.Limit);
+				}
+				BsonElement reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.OpQuery, request.Query, request.Projection, 0, request.Limit, request.flag));
+				object[] status = query.ReadStatus(reply);
+				BsonElement batchNode = query.FindBatch(reply);
+				if (batchNode == null) {
+					row = status;
+					return true;
+				}
+				batch = batchNode.GetChildList() ?? new WrappedList<BsonElement>();
+				position = -1;
+				row = status;
+			}
+			if (batch == null || position + 1 >= batch.GetItemCount()) {
+				return false;
+			}
+			position++;
+			row = query.ReadRow(batch.GetItemAt(position), row);
+			return true;
 		}
 
 		public object qm(int index) {
-			throw new NotImplementedException("issue 8: SELECT through server cursors (single-batch reading)");
+			return row[index];
 		}
 	}
 }

@@ -700,6 +700,9 @@ namespace App.Serialization
                 column = this.helper.H(sqlCriteria.GetResolvedLeftName());
             else
                 column = this.dataMapHelper.H(sqlCriteria.GetResolvedLeftName());
+            // A column the table's metadata lacks (a child table's column) has no type to check.
+            if (column == null)
+                return;
             int typeFromName;
             // The data-source type name takes priority over the declared type name.
             if (column.GetExtraInfo("other:datasourcedatatype") != null)

@@ -312,15 +312,21 @@ namespace DocServer {
 					rows = new List<BsonDocument> { new BsonDocument(element.Value.AsString, rows.Count) };
 					break;
 				case "$unwind":
-					string path = element.Value.AsString.Substring(1);
+					// "$path", or {path: "$path", includeArrayIndex: name} (the item's position as a long).
+					var unwind = element.Value.IsBsonDocument ? element.Value.AsBsonDocument : new BsonDocument("path", element.Value);
+					string path = unwind["path"].AsString.Substring(1);
+					string indexName = unwind.Contains("includeArrayIndex") ? unwind["includeArrayIndex"].AsString : null;
 					rows = rows.SelectMany(d => {
 						var array = First(d, path);
 						if (array == null || !array.IsBsonArray) {
 							return array == null ? new BsonDocument[0] : new[] { d };
 						}
-						return array.AsBsonArray.Select(item => {
+						return array.AsBsonArray.Select((item, position) => {
 							var copy = d.DeepClone().AsBsonDocument;
 							Set(copy, path, item);
+							if (indexName != null) {
+								copy[indexName] = (long)position;
+							}
 							return copy;
 						});
 					}).ToList();
@@ -363,6 +369,20 @@ namespace DocServer {
 		private static BsonValue Expression(BsonDocument document, BsonValue expression) {
 			if (expression.IsString && expression.AsString.StartsWith("$")) {
 				return First(document, expression.AsString.Substring(1)) ?? BsonNull.Value;
+			}
+			if (expression.IsBsonDocument && expression.AsBsonDocument.ElementCount == 1 && expression.AsBsonDocument.GetElement(0).Name == "$cond") {
+				var arguments = expression["$cond"].AsBsonArray;
+				var test = Expression(document, arguments[0]);
+				return Expression(document, test.IsBoolean ? (test.AsBoolean ? arguments[1] : arguments[2]) : (test.IsBsonNull || (test.IsNumeric && test.ToDouble() == 0) ? arguments[2] : arguments[1]));
+			}
+			if (expression.IsBsonDocument && expression.AsBsonDocument.ElementCount == 1 && expression.AsBsonDocument.GetElement(0).Name == "$gt") {
+				// Null and missing values are below every other value.
+				var left = Expression(document, expression["$gt"][0]);
+				var right = Expression(document, expression["$gt"][1]);
+				return left.IsBsonNull || right.IsBsonNull ? !left.IsBsonNull && right.IsBsonNull : Compare(left, right) > 0;
+			}
+			if (expression.IsBsonDocument && expression.AsBsonDocument.ElementCount == 1 && expression.AsBsonDocument.GetElement(0).Name == "$size") {
+				return Expression(document, expression["$size"]).AsBsonArray.Count;
 			}
 			if (expression.IsBsonDocument && !IsOperatorDocument(expression)) {
 				var result = new BsonDocument();

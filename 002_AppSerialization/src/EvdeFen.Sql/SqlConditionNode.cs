@@ -7,7 +7,12 @@ namespace EvdeFen.Sql {
 		BIGGER,
 		BIGGER_EQUAL,
 		SMALLER,
-		SMALLER_EQUAL
+		SMALLER_EQUAL,
+		NOT_EQUAL,
+		/// <summary>left IN (list): the right side is a SqlListExpression.</summary>
+		IN,
+		/// <summary>left IS NULL: the right side is null.</summary>
+		IS_NULL
 	}
 
 	internal enum SqlLogicalOperator {
@@ -68,7 +73,32 @@ namespace EvdeFen.Sql {
 		public override object Clone() {
 			SqlCriteria copy = (SqlCriteria)base.Clone();
 			copy.left = (SqlExpression)left.Clone();
-			copy.right = (SqlExpression)right.Clone();
+			copy.right = right == null ? null : (SqlExpression)right.Clone();
+			return copy;
+		}
+	}
+
+	/// <summary>
+	/// The value list of an IN criterion.
+	/// </summary>
+	internal sealed class SqlListExpression : SqlExpression {
+		private SqlCollection<SqlExpression> items;
+
+		public SqlListExpression(SqlCollection<SqlExpression> items) {
+			this.items = items;
+		}
+
+		public SqlCollection<SqlExpression> GetItems() {
+			return items;
+		}
+
+		public override SqlValue Evaluate() {
+			throw new System.Data.EvaluateException("A value list has no single value.");
+		}
+
+		public override object Clone() {
+			SqlListExpression copy = (SqlListExpression)base.Clone();
+			copy.items = items.CloneItems();
 			return copy;
 		}
 	}
