@@ -62,21 +62,27 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
-		public void AQueryReadPageByPageGivesEveryRowOnceThoughPagesOverlap() {
+		public void AQueryReadPageByPageGivesEveryMatchingRowOnceThoughPagesOverlap() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				for (int id = 10; id <= 70; id += 10) {
-					fixture.Server.Insert("db", "items", new BsonDocument { { "_id", id }, { "n", "x" } });
+					fixture.Server.Insert("db", "items", new BsonDocument { { "_id", id }, { "n", "x" }, { "extra", "e" } }, new BsonDocument { { "_id", id + 5 }, { "n", "y" } });
 				}
 				ConnectionAdapter connection = fixture.Open("Database=db;Pagesize=3");
-				SQLQuery query = new SQLQuery(new SqlParser(SelectFrom("items", new SqlWildcardColumn())), 0);
+				// SELECT _id, n FROM items WHERE n = 'x'
+				SqlSelectStatement select = SelectFrom("items", new SqlGeneralColumn("_id"));
+				select.GetColumns().Add(new SqlGeneralColumn("n"));
+				select.SetCriteria(SelectTests.Where("n", ComparisonType.EQUAL, SelectTests.Text("x")));
+				SQLQuery query = new SQLQuery(new SqlParser(select), 0);
 				PagedCursor cursor = new PagedCursor(connection, new SyncedProvider(connection, query, 2), new SyncedProvider(connection, query, 2));
 				List<string> ids = new List<string>();
 				cursor.AddKey("next");
 				while (cursor.HasMore()) {
-					ids.AddRange(Values(cursor.FetchPage(), "_id"));
+					WrappedList<MetadataRow> rows = cursor.FetchPage();
+					ids.AddRange(Values(rows, "_id"));
+					Assert.All(Values(rows, "extra"), Assert.Null);
 					if (ids.Count == 3) {
-						// Two rows sorted first shift the later pages: the next page repeats the last two rows read.
-						fixture.Server.Insert("db", "items", new BsonDocument("_id", 1), new BsonDocument("_id", 2));
+						// Two matching rows sorted first shift the later pages: the next page repeats the last two rows read.
+						fixture.Server.Insert("db", "items", new BsonDocument { { "_id", 1 }, { "n", "x" } }, new BsonDocument { { "_id", 2 }, { "n", "x" } });
 					}
 					cursor.AddKey("next");
 				}

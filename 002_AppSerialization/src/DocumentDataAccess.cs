@@ -16,8 +16,9 @@ namespace App.Serialization {
 		private static readonly string[][] Procedures = {
 			new string[] { "GetDocument", "The documents of a collection matching a query, with a projection.", "Collection", "Query", "Projection" },
 			new string[] { "SearchDocument", "The document of a collection with the given _id.", "Collection", "Id" },
-			new string[] { "eval", "The value of a server-side function for its arguments.", "Function", "Args" },
-			new string[] { "CreateSchema", "Writes the column schema file of a collection.", "Schema", "Table", "FileName" }
+			new string[] { "eval", "The value of a server-side function (its code) for the arguments that follow it.", "Function", "Args" },
+			new string[] { "CreateSchema", "Writes the column schema file of a collection.", "Schema", "Collection", "FileName" },
+			new string[] { "AddDocument", "Inserts a JSON document, or each document of a JSON array, into a collection.", "Collection", "Document" }
 		};
 		private readonly ConnectionAdapter connection;
 		private readonly MetadataQueryDataAccess metadata;

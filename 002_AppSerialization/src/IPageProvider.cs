@@ -31,9 +31,10 @@ namespace App.Serialization {
 
 	/// <summary>
 	/// The page provider of a query on a collection: it holds up to Capacity pending page keys
-	/// ("CLIENTPAGE=offset:size") and each FetchPage loads the first one, the documents of the
-	/// query's table at that offset in _id order, through the connection's session. A page shorter
-	/// than its size ends the pages. Users lock on it while they read Capacity and Pending.
+	/// ("CLIENTPAGE=offset:size") and each FetchPage loads the first one: the rows of the query
+	/// (its WHERE and columns, in its ORDER BY or else _id order) at that offset, run through the
+	/// connection. A page shorter than its size ends the pages. Users lock on it while they read
+	/// Capacity and Pending.
 	/// </summary>
 	internal sealed class SyncedProvider : IPageProvider {
 		private readonly ConnectionAdapter connection;
@@ -102,26 +103,23 @@ namespace App.Serialization {
 			string[] page = key.Substring(key.IndexOf('=') + 1).Split(':');
 			int offset = DataConvert.ToInt(page[0], 0);
 			int size = DataConvert.ToInt(page[1], 0);
-			EvdeFen.Sql.SqlTable table = request.GetQuery().GetStatement().GetTable();
-			BsonElement command = WireProtocol.Element(null, 3, null);
-			command.AddChild(WireProtocol.Element("find", 2, table.GetName()));
-			BsonElement sort = WireProtocol.Element("sort", 3, null);
-			sort.AddChild(WireProtocol.Element("_id", 16, 1));
-			command.AddChild(sort);
-			command.AddChild(WireProtocol.Element("skip", 16, offset));
-			command.AddChild(WireProtocol.Element("limit", 16, size));
-			command.AddChild(WireProtocol.Element("singleBatch", 8, true));
-			string database = table.GetSchema() != null ? table.GetSchema() : connection.GetConnectionProperty("Database");
-			BsonElement documents = connection.GetContext().RunCommand(database, command).FindChildByName("cursor").FindChildByName("firstBatch");
+			EvdeFen.Sql.SqlQueryStatement select = (EvdeFen.Sql.SqlQueryStatement)request.GetQuery().GetStatement().Clone();
+			if (select.GetOrderBy().Size() == 0) {
+				select.GetOrderBy().Add(new EvdeFen.Sql.SqlOrderSpec(new EvdeFen.Sql.SqlGeneralColumn("_id"), false));
+			}
+			select.SetOffset(offset);
+			select.SetLimit(size);
+			EvdeFen.Sql.IResultSet result = connection.ExecuteQuery(select, null);
+			EvdeFen.Sql.ColumnInfo[] columns = result.GetMetadata();
 			WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
-			for (int i = 0; i < documents.GetChildCount(); i++) {
+			while (result.Next()) {
 				MetadataRow row = RowFactory.Create();
-				BsonElement document = documents.GetChildAt(i);
-				for (int j = 0; j < document.GetChildCount(); j++) {
-					row.SetString(document.GetChildAt(j).Name, string.Concat(document.GetChildAt(j).Value));
+				for (int i = 0; i < columns.Length; i++) {
+					row.SetString(columns[i].GetColumnName(), string.Concat(result.GetValue(i)));
 				}
 				rows.Add(row);
 			}
+			result.Close();
 			if (fetch && rows.GetItemCount() < size) {
 				lock (this) {
 					ended = true;

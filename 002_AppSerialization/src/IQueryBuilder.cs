@@ -30,7 +30,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// The find command on the statement's table: the WHERE condition as its filter, named
 		/// columns (no *, no function such as DOCUMENT(*)) as its projection, which the command
-		/// carries too, ORDER BY as its sort, the row limit and the batch size of the settings.
+		/// carries too, ORDER BY as its sort, the offset as skip, the row limit and the batch size of the settings.
 		/// </summary>
 		public void Build(SqlStatement statement) {
 			query = WireProtocol.Element(null, 3, null);
@@ -63,6 +63,9 @@ namespace App.Serialization {
 					sort.AddChild(WireProtocol.Element(Path(order.GetColumn()), 16, order.IsDescending() ? -1 : 1));
 				}
 				query.AddChild(sort);
+			}
+			if (select != null && select.GetOffset() > 0) {
+				query.AddChild(WireProtocol.Element("skip", 16, select.GetOffset()));
 			}
 			if (select != null && select.GetLimit() > 0) {
 				query.AddChild(WireProtocol.Element("limit", 16, select.GetLimit()));
@@ -131,7 +134,7 @@ namespace App.Serialization {
 		/// A value as a named element of its BSON type; a 24-digit hex text compared with _id is
 		/// an ObjectId.
 		/// </summary>
-		private static BsonElement Value(string name, SqlValue value, string path) {
+		internal static BsonElement Value(string name, SqlValue value, string path) {
 			object raw = value.GetOriginalValue();
 			switch (value.GetValueType()) {
 				case SqlValueType.NULL:
@@ -185,8 +188,20 @@ namespace App.Serialization {
 			this.options = options;
 		}
 
+		/// <summary>
+		/// The eval command: the CALL's first argument is the function's code, the others its
+		/// arguments, each as a value of its type.
+		/// </summary>
 		public void Build(SqlStatement statement) {
-			throw new NotImplementedException("issue 9: the built-in procedure eval");
+			SqlCollection<SqlValueExpression> arguments = statement.GetParameterList();
+			query = WireProtocol.Element(null, 3, null);
+			query.AddChild(WireProtocol.Element("eval", 13, arguments.Get(0).Evaluate().GetValueAsString("")));
+			BsonElement args = WireProtocol.Element("args", 4, null);
+			for (int i = 1; i < arguments.Size(); i++) {
+				args.AddChild(WireQueryBuilder.Value(null, arguments.Get(i).Evaluate(), null));
+			}
+			query.AddChild(args);
+			projection = null;
 		}
 
 		public BsonElement GetQuery() {

@@ -99,7 +99,7 @@ namespace App.Serialization
                 column.Index = i;
                 ValueAssigner.AssignValue(valueArray, document, column, Options.FlattenObjects, Options.FlattenArrays);
                 String key = DataConvert.EscapeIdentifier(info.GetColumnName());
-                doc.SetString(key, (String)(valueArray[i]));
+                doc.SetString(key, valueArray[i] == null ? null : Convert.ToString(valueArray[i], System.Globalization.CultureInfo.InvariantCulture));
             }
             ResultTable table = new ResultTable(infos);
             table.Rows.Add(doc);
@@ -426,9 +426,10 @@ namespace App.Serialization
             if (!statement_.HasTable("LastResultInfo"))
             {
                 ColumnInfo newCol_docKindName = new ColumnInfo("_id", DataTypeEnum.String, 2000);
-                statement_.AddTable(new ColumnInfo[]
+                statement_.AddTable("LastResultInfo", new ColumnInfo[]
                 {
-                    newCol_docKindName
+                    newCol_docKindName, new ColumnInfo("Success", DataTypeEnum.String, 2000), new ColumnInfo("AffectedRows", DataTypeEnum.Integer, 4),
+                    new ColumnInfo("ErrorStatusCode", DataTypeEnum.String, 2000), new ColumnInfo("ErrorDescription", DataTypeEnum.String, 2000)
                 });
             }
             for (int i = 0; i < retb.Length; ++i)

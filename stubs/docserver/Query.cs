@@ -258,7 +258,7 @@ namespace DocServer {
 			current.Remove(parts[parts.Length - 1]);
 		}
 
-		/// <summary>Applies an update: $set, $unset and $inc operators, or a whole replacement that keeps _id.</summary>
+		/// <summary>Applies an update: $set, $unset, $inc and $push operators, or a whole replacement that keeps _id.</summary>
 		public static void Apply(BsonDocument document, BsonDocument change) {
 			if (change.ElementCount == 0 || !change.GetElement(0).Name.StartsWith("$")) {
 				var id = document.Contains("_id") ? document["_id"] : null;
@@ -283,6 +283,14 @@ namespace DocServer {
 					case "$inc":
 						var old = First(document, field.Name);
 						Set(document, field.Name, old == null ? field.Value : (BsonValue)(old.IsInt32 && field.Value.IsInt32 ? (BsonValue)(old.AsInt32 + field.Value.AsInt32) : old.ToDouble() + field.Value.ToDouble()));
+						break;
+					case "$push":
+						var array = First(document, field.Name);
+						if (array == null || !array.IsBsonArray) {
+							array = new BsonArray();
+							Set(document, field.Name, array);
+						}
+						array.AsBsonArray.Add(field.Value);
 						break;
 					default:
 						throw new InvalidOperationException("unknown update operator: " + op.Name);

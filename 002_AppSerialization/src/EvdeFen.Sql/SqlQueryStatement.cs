@@ -9,6 +9,7 @@ namespace EvdeFen.Sql {
 		private SqlCollection<SqlColumn> groupBy = new SqlCollection<SqlColumn>();
 		private SqlCollection<SqlOrderSpec> orderBy = new SqlCollection<SqlOrderSpec>();
 		private int limit = -1;
+		private int offset;
 
 		protected SqlQueryStatement(Dialect dialect) : base(dialect) {
 		}
@@ -45,6 +46,17 @@ namespace EvdeFen.Sql {
 
 		public void SetLimit(int limit) {
 			this.limit = limit;
+		}
+
+		/// <summary>
+		/// The rows skipped before the first one returned (a page's offset); 0 for none.
+		/// </summary>
+		public int GetOffset() {
+			return offset;
+		}
+
+		public void SetOffset(int offset) {
+			this.offset = offset;
 		}
 
 		public override object Clone() {
