@@ -265,8 +265,9 @@ namespace App.Serialization {
 			return GetBooleanProperty("SkipKeyDetection", false);
 		}
 
+		/// <summary>The parameters of a procedure, through the data-access chain.</summary>
 		public ProcedureParameters LoadProcedureParameters(string catalog, string schema, string procedure) {
-			throw new NotImplementedException("issue 9: procedures (parameters of a procedure)");
+			return new ProcedureParameters(GetDataAccess().GetProcedureParameters(catalog, schema, procedure));
 		}
 
 		/// <summary>Appends the messages up to a level to a file (none when no file is named).</summary>

@@ -95,13 +95,17 @@ namespace App.Serialization {
 			return procedures.ToArray();
 		}
 
-		/// <summary>The input parameters (text) of a built-in procedure.</summary>
+		/// <summary>The input parameters (text) of a built-in procedure, then its result column (type 6) where it has a fixed one.</summary>
 		public override SpParameterInfo[] GetProcedureParameters(string catalog, string schema, string procedure) {
 			List<SpParameterInfo> parameters = new List<SpParameterInfo>();
 			foreach (string[] entry in Procedures) {
 				if (DataConvert.EqualsIgnoreCase(procedure, entry[0])) {
 					for (int i = 2; i < entry.Length; i++) {
 						parameters.Add(new SpParameterInfo(i - 1, entry[0] + "." + entry[i], connection.GetCatalogName(), Database(schema), entry[0], entry[i], 1, DataTypeEnum.String, 2000, 0, 0, true, false, "VARCHAR", null, null));
+					}
+					if (entry[0] == "GetDocument" || entry[0] == "SearchDocument") {
+						// The result column (type 6): each document as JSON text.
+						parameters.Add(new SpParameterInfo(entry.Length - 1, entry[0] + ".DOCUMENT", connection.GetCatalogName(), Database(schema), entry[0], "DOCUMENT", 6, DataTypeEnum.String, 2000, 0, 0, true, false, "VARCHAR", null, null));
 					}
 				}
 			}

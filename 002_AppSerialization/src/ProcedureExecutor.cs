@@ -4,12 +4,14 @@ using EvdeFen.Sql;
 
 namespace App.Serialization {
 	/// <summary>
-	/// Runs a CALL statement on a connection with its parameters bound.
+	/// Runs a CALL statement on a connection with its parameters bound: the statement goes
+	/// through the connection's data-access chain, the execution mode as its command type.
 	/// </summary>
 	internal sealed class ProcedureExecutor {
 		private ConnectionAdapter connection;
 		private SqlParser query;
 		private int executionMode;
+		private IDataStatement statement;
 
 		public ProcedureExecutor() {
 		}
@@ -27,11 +29,11 @@ namespace App.Serialization {
 		}
 
 		public void Prepare() {
-			throw new NotImplementedException("issue 11: preparing a procedure call");
+			statement = connection.GetDataAccess().CreateStatement(new SQLQuery(query, executionMode));
 		}
 
 		public IResultSet ExecuteQuery(QueryParameterCollection parameters) {
-			throw new NotImplementedException("issue 11: running a procedure call");
+			return connection.GetDataAccess().ExecuteQuery(statement, parameters, 0);
 		}
 	}
 }

@@ -643,7 +643,7 @@ namespace App.Serialization
             // and the trailing procedure parameters are then simply not sent.
             if (arguments.Size() > procParams.GetCount())
             {
-                throw MessageFormatter.CreateException("TableValueFunction", "Invalid parameters. The table value function {'0'} should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetCount() });
+                throw MessageFormatter.CreateException("TableValueFunction", "Invalid parameters. The table value function '{0}' should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetCount() });
             }
             QueryParameterCollection result = new QueryParameterCollection();
             for (int i = 0; i < arguments.Size(); i++)
@@ -663,10 +663,8 @@ namespace App.Serialization
 
         private ProcedureParameters GetProcedureParameters(SqlTable functionTable)
         {
-            // Parameters are loaded once per instance and reused for every later call, even for a
-            // different table. A failed load is wrapped and not stored, so the next call tries
-            // again.
-            if (procedureParameters == null)
+            // The parameters of this table's procedure, loaded for each call (the chain keeps one
+            // instance for the connection's life). A failed load is wrapped.
             {
                 try
                 {
@@ -685,12 +683,9 @@ namespace App.Serialization
 
         private SqlTable GetTable(SqlParser parser)
         {
-            // The table is taken from the first parser that has a select. Later calls keep
-            // returning that same table whatever parser they pass.
-            if (this.table == null && parser.GetSelect() != null)
-            {
-                this.table = parser.GetSelect().GetTable();
-            }
+            // The table of this parser's select, none for a statement without a select (the
+            // CALL the rewrite sends on).
+            this.table = parser.GetSelect() != null ? parser.GetSelect().GetTable() : null;
             return this.table;
         }
     }
@@ -754,9 +749,9 @@ namespace App.Serialization
                 }
                 else
                 {
-                    // Both the name and the alias come from GetAlias. The name is matched
-                    // case-insensitively against type-6 parameter names, and the first match wins.
-                    string name = column.GetAlias();
+                    // The name is matched case-insensitively against type-6 parameter names, and
+                    // the first match wins.
+                    string name = column.GetColumnName();
                     string alias = column.GetAlias();
                     bool found = false;
                     for (int i = 0; i < procParams.GetCount(); i++)
