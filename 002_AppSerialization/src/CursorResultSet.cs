@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using EvdeFen.Sql;
 
 namespace App.Serialization {
@@ -42,26 +41,9 @@ namespace App.Serialization {
 		public object GetValue(int index) {
 			return reader.qm(statusCount + index);
 		}
-		/// <summary>
-		/// The value converted to a data type code (DbType numbering); a date code turns
-		/// milliseconds into a UTC DateTime; other codes leave it as it is.
-		/// </summary>
+		/// <summary>The value converted to a data type code (see DataConvert.ToDataType).</summary>
 		public object GetValue(int index, int dataType) {
-			object value = GetValue(index);
-			if (value == null) {
-				return null;
-			}
-			CultureInfo invariant = CultureInfo.InvariantCulture;
-			switch (dataType) {
-				case 3: return Convert.ToBoolean(value, invariant);
-				case 6: return value is long ? (object)new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds((long)value) : value;
-				case 7: return Convert.ToDecimal(value, invariant);
-				case 8: return Convert.ToDouble(value, invariant);
-				case 11: return Convert.ToInt32(value, invariant);
-				case 12: return Convert.ToInt64(value, invariant);
-				case 16: return Convert.ToString(value, invariant);
-			}
-			return value;
+			return DataConvert.ToDataType(GetValue(index), dataType);
 		}
 		public ColumnInfo[] GetMetadata() {
 			return columns;

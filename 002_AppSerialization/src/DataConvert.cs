@@ -184,5 +184,26 @@ namespace App.Serialization {
 		public static void WriteFile(string content, string path) {
 			File.WriteAllText(path, content);
 		}
+
+		/// <summary>
+		/// A result value converted to a data type code (DbType numbering); a date code turns
+		/// milliseconds into a UTC DateTime; other codes leave it as it is.
+		/// </summary>
+		public static object ToDataType(object value, int dataType) {
+			if (value == null) {
+				return null;
+			}
+			CultureInfo invariant = CultureInfo.InvariantCulture;
+			switch (dataType) {
+				case 3: return Convert.ToBoolean(value, invariant);
+				case 6: return value is long ? (object)new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds((long)value) : value;
+				case 7: return Convert.ToDecimal(value, invariant);
+				case 8: return Convert.ToDouble(value, invariant);
+				case 11: return Convert.ToInt32(value, invariant);
+				case 12: return Convert.ToInt64(value, invariant);
+				case 16: return Convert.ToString(value, invariant);
+			}
+			return value;
+		}
 	}
 }

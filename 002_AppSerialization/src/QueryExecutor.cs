@@ -161,22 +161,9 @@ namespace App.Serialization {
 			return value.GetValueType() == SqlValueType.NUMBER ? value.GetNumber() : value.GetOriginalValue();
 		}
 
-		/// <summary>
-		/// The value as the type the code names: text for String, a number for Integer; other codes
-		/// leave it as it is.
-		/// </summary>
+		/// <summary>The value converted to a data type code (see DataConvert.ToDataType).</summary>
 		public object GetValue(int index, int dataType) {
-			object value = GetValue(index);
-			if (value == null) {
-				return null;
-			}
-			if (dataType == DataTypeEnum.String) {
-				return Convert.ToString(value, CultureInfo.InvariantCulture);
-			}
-			if (dataType == DataTypeEnum.Integer) {
-				return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-			}
-			return value;
+			return DataConvert.ToDataType(GetValue(index), dataType);
 		}
 
 		public ColumnInfo[] GetMetadata() {

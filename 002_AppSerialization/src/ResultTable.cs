@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using EvdeFen.Sql;
 
 namespace App.Serialization {
@@ -39,19 +38,7 @@ namespace App.Serialization {
 			return table.Rows.GetItemAt(position).GetString(table.Columns[index].GetColumnName());
 		}
 		public object GetValue(int index, int dataType) {
-			// The value as the type the code names: text for String, a number for Integer; other
-			// codes leave it as it is.
-			object value = GetValue(index);
-			if (value == null) {
-				return null;
-			}
-			if (dataType == DataTypeEnum.String) {
-				return Convert.ToString(value, CultureInfo.InvariantCulture);
-			}
-			if (dataType == DataTypeEnum.Integer) {
-				return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-			}
-			return value;
+			return DataConvert.ToDataType(GetValue(index), dataType);
 		}
 		public ColumnInfo[] GetMetadata() {
 			return table.Columns;
