@@ -47,6 +47,26 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void ColumnMetadataVisitorAnnotatesTheColumnsOfTheSelectAndItsCriteria() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("shop", "items", new BsonDocument { { "a", 1 }, { "b", "x" } });
+				ConnectionAdapter connection = fixture.Open("Database=shop");
+				SqlSelectStatement select = new SqlSelectStatement(null);
+				select.SetTable(new SqlTable("items"));
+				SqlColumn a = new SqlGeneralColumn("a"), b = new SqlGeneralColumn("b"), c = new SqlGeneralColumn("c");
+				ISqlColumnMeta given = new SqlColumnMeta(null);
+				c.SetMetadata(given);
+				select.GetColumns().Add(a);
+				select.GetColumns().Add(c);
+				select.SetCriteria(new SqlCriteria(b, ComparisonType.EQUAL, new SqlValueExpression(SqlValueType.STRING, "x")));
+				select.Accept(new ColumnMetadataVisitor(connection, "shop", "items"));
+				Assert.NotNull(a.GetMetadata());
+				Assert.NotNull(b.GetMetadata());
+				Assert.Same(given, c.GetMetadata());
+			}
+		}
+
+		[Fact]
 		public void CursorSampleReadsEveryBatchOfItsOwnDatabase() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				// More documents than the server's first batch (101), the last one with a field of its own.
