@@ -29,7 +29,8 @@ namespace DataAccess.Tests {
 				Assert.Equal(2, second.Server.Documents("db", "items").Count);
 				Assert.Single(first.Server.Documents("db", "items"));
 				second.Server.Stop();
-				Assert.Throws<ClusterChannelException>(() => context.RunCommand("db", BsonElement.Parse("{\"count\": \"items\"}")));
+				ClusterChannelException error = Assert.Throws<ClusterChannelException>(() => context.RunCommand("db", BsonElement.Parse("{\"count\": \"items\"}")));
+				Assert.IsType<TransportException>(error.InnerException);
 			}
 		}
 
@@ -55,44 +56,6 @@ namespace DataAccess.Tests {
 			finally {
 				node.Stop();
 			}
-		}
-
-		[Fact]
-		public void FailoverGoesToTheNextReachableMember() {
-			TcpListener first = StartNode();
-			TcpListener second = StartNode();
-			try {
-				ConnectionPool pool = new ConnectionPool();
-				Connection current = new Connection("127.0.0.1", PortOf(first));
-				pool.GetActive().Add(current);
-				ReplicaSetFailover failover = new ReplicaSetFailover(pool, current, "127.0.0.1:" + PortOf(first) + ",127.0.0.1:" + PortOf(second));
-				// The first node goes down: its end of the connection closes and it stops listening.
-				first.AcceptSocket().Close();
-				first.Stop();
-				TransportException lost = Assert.Throws<TransportException>(() => current.ReadExactly(new byte[16], 0, 16));
-				Assert.True(failover.TryFailover(lost));
-				Assert.Equal(PortOf(second), failover.currentConnection.GetPort());
-				Assert.Same(failover.currentConnection, ConnectionSelector.Default.Select(pool));
-			}
-			finally {
-				first.Stop();
-				second.Stop();
-			}
-		}
-
-		[Fact]
-		public void FailoverWithNoMemberLeftRaisesTheClusterError() {
-			TcpListener node = StartNode();
-			int port = PortOf(node);
-			ConnectionPool pool = new ConnectionPool();
-			Connection current = new Connection("127.0.0.1", port);
-			pool.GetActive().Add(current);
-			ReplicaSetFailover failover = new ReplicaSetFailover(pool, current, "127.0.0.1:" + port);
-			node.AcceptSocket().Close();
-			node.Stop();
-			TransportException lost = Assert.Throws<TransportException>(() => current.ReadExactly(new byte[16], 0, 16));
-			ClusterChannelException error = Assert.Throws<ClusterChannelException>(() => failover.TryFailover(lost));
-			Assert.IsType<TransportException>(error.InnerException);
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace DataAccess.Tests {
 			Assert.True(tables.IsRowVisible(hidden, 0, "ORD%", "TableName"));
 			Assert.False(tables.IsRowVisible(totals, 0, "ORD%", "TableName"));
 			Assert.False(tables.IsRowVisible(hidden, 1001, null, null));
-			ITableTypeExtension types = new TableTypeExtension(new[] { "TABLE" }, new[] { "VIEW" });
+			TableTypeExtension types = new TableTypeExtension(new[] { "TABLE" }, new[] { "VIEW" });
 			Assert.Equal(new[] { totals }, Array.FindAll(sorted, t => Array.IndexOf(types.GetViewTypes(), t.GetTableType()) >= 0));
 		}
 

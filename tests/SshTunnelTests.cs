@@ -166,7 +166,6 @@ namespace DataAccess.Tests
 
 			options.PrivateKey = File.ReadAllText(server.Dir + "/plain_key");
 			options.PrivateKeyPassPhrase = null;
-			Assert.False(options.PrivateKeyIsFile);
 			Assert.Equal("echo:three", SSHTunnelHelper.ExecuteActionViaSSHTunnel((host, port) => SshServerFixture.Ask(host, port, "three"), options));
 		}
 

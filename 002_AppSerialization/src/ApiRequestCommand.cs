@@ -36,15 +36,4 @@ namespace App.Serialization {
 			return Cursors.Open(this, new ColumnInfo[] { new ColumnInfo("DOCUMENT", DataTypeEnum.String, 0) }, Cursors.Fields(columns, Options));
 		}
 	}
-
-	/// <summary>An ApiRequest of CommandFactoryBasic: as ApiRequestCommand.</summary>
-	internal sealed class ApiRequestBasicCommand : IDataCommand {
-		private readonly ApiRequest apiRequest;
-		public ApiRequestBasicCommand(IDataConnection connection, DataContext context, ApiRequest apiRequest) : base(connection, context, null, null) {
-			this.apiRequest = apiRequest;
-		}
-		protected internal override IResultSet Execute() {
-			return new ApiRequestCommand(Connection, Context, apiRequest).Execute();
-		}
-	}
 }

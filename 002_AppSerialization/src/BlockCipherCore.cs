@@ -31,13 +31,7 @@ namespace App.Serialization {
 		}
 
 		private static byte Mul(byte a, byte b) {
-			int r = 0, x = a;
-			for (; b != 0; b >>= 1) {
-				if ((b & 1) != 0)
-					r ^= x;
-				x = (x & 0x80) != 0 ? (x << 1) ^ 0x11B : x << 1;
-			}
-			return (byte)r;
+			return (byte)CipherPrimitives.Mul(a, b, 0x11B);
 		}
 
 		/// <summary>Row shifts of ShiftRows for Nb = 4..8 (index Nb - 4).</summary>

@@ -44,7 +44,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Multiplication in GF(2^8) modulo the given polynomial.</summary>
-		private static int Mul(int a, int b, int poly) {
+		internal static int Mul(int a, int b, int poly) {
 			int r = 0;
 			for (; b != 0; b >>= 1) {
 				if ((b & 1) != 0)

@@ -27,8 +27,7 @@ namespace App.Serialization {
 		}
 		/// <summary>
 		/// A column from its description. typeName is an XSD type name (an unknown one reads as
-		/// string); size, precision and scale are numbers as text (empty or not a number reads as 0);
-		/// dataTypeName is the source's own type name.
+		/// string); size, precision and scale are numbers as text (empty reads as 0).
 		/// </summary>
 		public static ColumnInfo A(string catalogName, string schemaName, string tableName, string columnName, string size, int ordinal, string typeName, bool isKey, bool isNullable, string description, string precision, string scale, string reference, bool isReadonly, string dataTypeName, bool isAutoIncrement) {
 			int dataType = 16;
@@ -38,13 +37,7 @@ namespace App.Serialization {
 					break;
 				}
 			}
-			ColumnInfo column = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, ToInt(size), ToInt(precision), ToInt(scale), false, false, false, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) null);
-			column.dataTypeName = dataTypeName;
-			return column;
-		}
-		private static int ToInt(string text) {
-			int value;
-			return int.TryParse(text, out value) ? value : 0;
+			return new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, DataConvert.ToInt(size, 0), DataConvert.ToInt(precision, 0), DataConvert.ToInt(scale, 0), false, false, false, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) null);
 		}
 	}
 }

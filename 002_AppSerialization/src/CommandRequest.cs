@@ -5,18 +5,16 @@ namespace App.Serialization {
 	/// A request sent on a connection, whose reply is read back from that connection.
 	/// </summary>
 	internal sealed class CommandRequest {
-		private readonly int kind;
 		private readonly IConnection connection;
 		/// <summary>The bytes of the reply's documents not read yet.</summary>
 		internal int remaining;
 
-		private CommandRequest(int kind, IConnection connection) {
-			this.kind = kind;
+		private CommandRequest(IConnection connection) {
 			this.connection = connection;
 		}
 
 		public static CommandRequest Create(int kind, IConnection connection) {
-			return new CommandRequest(kind, connection);
+			return new CommandRequest(connection);
 		}
 
 		public IConnection GetConnection() {

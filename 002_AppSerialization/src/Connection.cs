@@ -37,14 +37,6 @@ namespace App.Serialization {
 			return port;
 		}
 
-		public Socket GetSocket() {
-			return client.Client;
-		}
-
-		public NetworkStream GetStream() {
-			return stream;
-		}
-
 		public void Write(byte[] buffer, int offset, int count) {
 			try {
 				stream.Write(buffer, offset, count);

@@ -8,9 +8,7 @@ namespace App.Serialization {
 	/// collection's for *. The collection is sampled as MetadataProvider2 does (RowScanDepth).
 	/// </summary>
 	internal sealed class CursorMetadataProvider : DataTypeMapper {
-		private readonly IDataConnection connection;
 		public CursorMetadataProvider(IDataConnection connection, DataContext context, string catalog) : base(context, catalog) {
-			this.connection = connection;
 		}
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
 			return new MetadataProvider2(s, D).GetColumns(database, collection);
@@ -53,9 +51,7 @@ namespace App.Serialization {
 	/// sampled from one batch.
 	/// </summary>
 	internal sealed class SimpleCursorMetadataProvider : DataTypeMapper {
-		private readonly IDataConnection connection;
 		public SimpleCursorMetadataProvider(IDataConnection connection, DataContext context, string catalog) : base(context, catalog) {
-			this.connection = connection;
 		}
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
 			return new DefaultMetadataProvider(s, D).GetColumns(database, collection);

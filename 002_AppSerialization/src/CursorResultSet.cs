@@ -10,14 +10,10 @@ namespace App.Serialization {
 		private readonly ColumnInfo[] columns;
 		private readonly IResponseReader reader;
 		private readonly int statusCount;
-		private readonly QueryParameterCollection parameters;
-		private readonly ProviderSettings options;
 		public CursorResultSet(ColumnInfo[] columns, IResponseReader reader, int statusCount, QueryParameterCollection parameters, ProviderSettings options) {
 			this.columns = columns;
 			this.reader = reader;
 			this.statusCount = statusCount;
-			this.parameters = parameters;
-			this.options = options;
 		}
 		private bool closed;
 		/// <summary>

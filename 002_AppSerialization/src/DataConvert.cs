@@ -9,10 +9,10 @@ namespace App.Serialization {
 	/// </summary>
 	internal static class DataConvert {
 		public static bool IsNullOrEmpty(string text) {
-			return text == null || text.Length == 0;
+			return string.IsNullOrEmpty(text);
 		}
 		public static bool IsBlank(string text) {
-			return text == null || text.Trim().Length == 0;
+			return string.IsNullOrWhiteSpace(text);
 		}
 		public static bool EqualsIgnoreCase(string left, string right) {
 			return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
@@ -79,9 +79,6 @@ namespace App.Serialization {
 		public static string tF(int value) {
 			return value.ToString(CultureInfo.InvariantCulture);
 		}
-		public static string Format(string format, string[] args) {
-			return string.Format(CultureInfo.InvariantCulture, format, (object[])args);
-		}
 		public static string GetExceptionMessage(Exception error) {
 			return error.Message;
 		}
@@ -106,13 +103,7 @@ namespace App.Serialization {
 		/// Each byte as two hex digits, given as ASCII bytes; lower case unless upperCase is set.
 		/// </summary>
 		public static byte[] Gy(byte[] data, bool upperCase) {
-			string digits = upperCase ? "0123456789ABCDEF" : "0123456789abcdef";
-			byte[] result = new byte[data.Length * 2];
-			for (int i = 0; i < data.Length; i++) {
-				result[2 * i] = (byte)digits[data[i] >> 4];
-				result[2 * i + 1] = (byte)digits[data[i] & 15];
-			}
-			return result;
+			return Encoding.ASCII.GetBytes(upperCase ? Convert.ToHexString(data) : Convert.ToHexStringLower(data));
 		}
 		/// <summary>
 		/// Escapes &amp;, &lt; and &gt;, and the apostrophe or double quote when asked.
@@ -155,7 +146,7 @@ namespace App.Serialization {
 		public static string EscapeIdentifier(string name) {
 			foreach (char ch in name) {
 				if (!char.IsLetterOrDigit(ch) && ch != '_' && ch != '.' && ch != '$') {
-					return "[" + name.Replace("]", "]]") + "]";
+					return Dornetor.SqlTools.ToSafeIdentifier(name);
 				}
 			}
 			return name;

@@ -14,7 +14,6 @@ namespace App.Serialization {
 		internal bool N;
 		/// <summary>The index of the value the spec fills in a row.</summary>
 		public int Index;
-		private string alias;
 
 		private FieldSpec(string name) {
 			q = name;
@@ -29,11 +28,10 @@ namespace App.Serialization {
 		/// <summary>One spec per name of the comma-separated list; Index is the position in the list.</summary>
 		public static FieldSpec[] CreateMany(string names, string aliases) {
 			string[] nameList = names.Split(',');
-			string[] aliasList = aliases.Split(',');
 			FieldSpec[] specs = new FieldSpec[nameList.Length];
 			for (int i = 0; i < nameList.Length; i++) {
 				string name = nameList[i].Trim();
-				specs[i] = Create(name, i < aliasList.Length ? aliasList[i].Trim() : name);
+				specs[i] = Create(name, name);
 				specs[i].Index = i;
 			}
 			return specs;
@@ -45,7 +43,6 @@ namespace App.Serialization {
 		/// </summary>
 		public static FieldSpec Parse(string names, string aliases, string listSeparator, char pathSeparator) {
 			FieldSpec root = new FieldSpec(null);
-			root.alias = aliases;
 			foreach (string path in names.Split(new string[] { listSeparator }, StringSplitOptions.None)) {
 				FieldSpec node = root;
 				foreach (string part in path.Trim().Split(pathSeparator)) {

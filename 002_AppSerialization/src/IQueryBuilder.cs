@@ -17,13 +17,11 @@ namespace App.Serialization {
 	/// Builds the find command (filter and projection) of a SELECT.
 	/// </summary>
 	internal sealed class WireQueryBuilder : IQueryBuilder {
-		private readonly IDataConnection connection;
 		private readonly ProviderSettings options;
 		private BsonElement query;
 		private BsonElement projection;
 
 		public WireQueryBuilder(IDataConnection connection, ProviderSettings options) {
-			this.connection = connection;
 			this.options = options;
 		}
 
@@ -178,14 +176,9 @@ namespace App.Serialization {
 	/// Builds the eval command of a CALL eval(...).
 	/// </summary>
 	internal sealed class EvalQueryBuilder : IQueryBuilder {
-		private readonly IDataConnection connection;
-		private readonly ProviderSettings options;
 		private BsonElement query;
-		private BsonElement projection;
 
 		public EvalQueryBuilder(IDataConnection connection, ProviderSettings options) {
-			this.connection = connection;
-			this.options = options;
 		}
 
 		/// <summary>
@@ -201,15 +194,15 @@ namespace App.Serialization {
 				args.AddChild(WireQueryBuilder.Value(null, arguments.Get(i).Evaluate(), null));
 			}
 			query.AddChild(args);
-			projection = null;
 		}
 
 		public BsonElement GetQuery() {
 			return query;
 		}
 
+		/// <summary>An eval command has no projection.</summary>
 		public BsonElement GetProjection() {
-			return projection;
+			return null;
 		}
 	}
 }

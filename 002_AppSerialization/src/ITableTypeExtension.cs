@@ -3,7 +3,5 @@ namespace App.Serialization {
 	/// The table types and the view types a source reports.
 	/// </summary>
 	internal interface ITableTypeExtension {
-		string[] GetTableTypes();
-		string[] GetViewTypes();
 	}
 }

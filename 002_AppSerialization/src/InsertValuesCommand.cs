@@ -79,15 +79,6 @@ namespace App.Serialization {
 		}
 	}
 
-	/// <summary>INSERT ... SELECT of CommandFactoryBasic: as InsertSelectCommand.</summary>
-	internal sealed class InsertSelectBasicCommand : IDataCommand {
-		public InsertSelectBasicCommand(IDataConnection connection, DataContext context, SqlInsertStatement statement) : base(connection, context, statement, null) {
-		}
-		protected internal override IResultSet Execute() {
-			return new InsertSelectCommand(Connection, Context, Statement).Execute();
-		}
-	}
-
 	/// <summary>
 	/// CALL AddDocument(collection, json): the JSON document, or each document of a JSON array,
 	/// inserted; LastResultInfo has a row per document.
@@ -200,10 +191,10 @@ namespace App.Serialization {
 			update.AddChild(WireProtocol.Element("multi", 8, multi));
 			BsonElement updates = WireProtocol.Element("updates", 4, null);
 			updates.AddChild(update);
-			BsonElement command_ = WireProtocol.Element(null, 3, null);
-			command_.AddChild(WireProtocol.Element("update", 2, collection));
-			command_.AddChild(updates);
-			return Affected(command.Context.RunCommand(command.DatabaseName, command_));
+			BsonElement request = WireProtocol.Element(null, 3, null);
+			request.AddChild(WireProtocol.Element("update", 2, collection));
+			request.AddChild(updates);
+			return Affected(command.Context.RunCommand(command.DatabaseName, request));
 		}
 
 		/// <summary>LastResultInfo with one row: success and the reply's number of documents (n).</summary>

@@ -3,19 +3,15 @@ namespace App.Serialization {
 	/// Steps over a list of documents: MoveNext first, then GetCurrent.
 	/// </summary>
 	internal sealed class ListCursor {
-		private WrappedList<BsonElement> rows;
-		private int position = -1;
+		private ItemEnumerator<BsonElement> rows;
 		public ListCursor(WrappedList<BsonElement> rows) {
-			this.rows = rows;
+			this.rows = rows.CreateEnumerator();
 		}
 		public bool MoveNext() {
-			if (position < rows.GetItemCount()) {
-				position++;
-			}
-			return position < rows.GetItemCount();
+			return rows.MoveNext();
 		}
 		public BsonElement GetCurrent() {
-			return rows.GetItemAt(position);
+			return rows.Current;
 		}
 	}
 }

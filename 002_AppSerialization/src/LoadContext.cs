@@ -104,7 +104,6 @@ namespace App.Serialization {
 	/// A row source run by code rather than by a named definition, such as PrimaryKeyMetadataLoader.
 	/// </summary>
 	internal interface IMetadataLoader {
-		string GetTypeName();
 		void LoadPrimaryKeys(LoadContext context);
 	}
 }

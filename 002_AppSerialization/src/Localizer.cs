@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace App.Serialization {
 	/// <summary>
 	/// The language of the messages, and errors made from a catalogue's text.
@@ -13,7 +11,7 @@ namespace App.Serialization {
 		/// </summary>
 		public static DataException CreateError(ErrorCatalogBase catalog, string language, string key, object[] args) {
 			string text = catalog.Translate(language, key);
-			return new DataException(catalog.GetType().Name, string.Format(CultureInfo.InvariantCulture, text, args));
+			return new DataException(catalog.GetType().Name, MessageFormatter.Format(text, args));
 		}
 	}
 }

@@ -27,23 +27,23 @@ namespace App.Serialization {
     public static ColumnTable GetColumnTable(IDataConnection connection,string catalogName,string schemaName,string tableName) {
       return new ColumnTable(((ConnectionAdapter)connection).GetTableColumns(catalogName,schemaName,tableName,new LoadOptions()));
     }
-    public void Invalidate(MetadataContext cacheKey,string catalogName,string schemaName,string tableName) {
+    public void Invalidate(MetadataRequest cacheKey,string catalogName,string schemaName,string tableName) {
       MetadataSession cmdProc=GetSession();
-      if (cacheKey==MetadataContext.Catalogs) {
+      if (cacheKey==MetadataRequest.Catalogs) {
         cmdProc.A(MetadataRequest.Catalogs,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Schemas) {
+      } else if (cacheKey==MetadataRequest.Schemas) {
         cmdProc.A(MetadataRequest.Schemas,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Tables) {
+      } else if (cacheKey==MetadataRequest.Tables) {
         cmdProc.A(MetadataRequest.Tables,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Views) {
+      } else if (cacheKey==MetadataRequest.Views) {
         cmdProc.A(MetadataRequest.Views,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Procedures) {
+      } else if (cacheKey==MetadataRequest.Procedures) {
         cmdProc.A(MetadataRequest.Procedures,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Columns) {
+      } else if (cacheKey==MetadataRequest.Columns) {
         cmdProc.A(MetadataRequest.Columns,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.Indexes) {
+      } else if (cacheKey==MetadataRequest.Indexes) {
         cmdProc.A(MetadataRequest.Indexes,catalogName,schemaName,tableName);
-      } else if (cacheKey==MetadataContext.SPParameters) {
+      } else if (cacheKey==MetadataRequest.SPParameters) {
         cmdProc.A(MetadataRequest.SPParameters,catalogName,schemaName,tableName);
       }
     }

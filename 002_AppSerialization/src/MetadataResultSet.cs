@@ -36,22 +36,10 @@ namespace App.Serialization {
 			if (executor == null) {
 				ColumnInfo[] columns = tables.Get(query.GetTableName().ToLower()).J();
 				SqlQueryStatement select = (SqlQueryStatement)query.Clone();
-				SqlCollection<SqlColumn> selected = new SqlCollection<SqlColumn>();
-				foreach (SqlColumn column in select.GetColumns()) {
-					if (column is SqlWildcardColumn) {
-						foreach (ColumnInfo info in columns) {
-							selected.Add(new SqlGeneralColumn(info.GetColumnName()));
-						}
-					}
-					else {
-						selected.Add(column);
-					}
-				}
-				select.SetColumns(selected);
+				select.SetColumns(QueryRewriter.ExpandWildcard(select.GetColumns(), columns));
 				IResultSet source = new TypedRows(columns, rows);
 				executor = new QueryExecutor(connection, select, source);
 				executor.C(new MetadataWrapper(columns));
-				executor.A(new SourceOptions(connection, select.GetTable(), selected, columns));
 				executor.f();
 			}
 			return executor;

@@ -175,7 +175,7 @@ namespace App.Serialization {
 				WrappedList<object> matches = new WrappedList<object>();
 				foreach (object item in items) {
 					string tableType = item is TableInfo ? ((TableInfo)item).GetTableType() : null;
-					if ((pattern == null || Like(ItemName(item), pattern)) && (types == null || types.Length == 0 || Array.IndexOf(types, tableType) >= 0)) {
+					if ((pattern == null || QueryExecutor.Like(ItemName(item), pattern)) && (types == null || types.Length == 0 || Array.IndexOf(types, tableType) >= 0)) {
 						matches.Add(item);
 					}
 				}
@@ -199,11 +199,6 @@ namespace App.Serialization {
 				}
 			}
 			return -1;
-		}
-
-		private static bool Like(string name, string pattern) {
-			string regex = "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$";
-			return System.Text.RegularExpressions.Regex.IsMatch(name, regex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 		}
 	}
 }

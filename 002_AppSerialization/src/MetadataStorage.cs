@@ -836,7 +836,7 @@ namespace App.Serialization
             return result;
         }
 
-        public void Prepare(MetadataContext context, string catalog, string schema, string table)
+        public void Prepare(MetadataRequest context, string catalog, string schema, string table)
         {
         }
 

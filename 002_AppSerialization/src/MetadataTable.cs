@@ -11,9 +11,9 @@ namespace App.Serialization {
 	/// are type codes (16 string, 11 int, 3 bool); sizes come from TypeSizeMapper.
 	/// </summary>
 	internal abstract class MetadataTable {
-		protected const int S = 16;
-		protected const int I = 11;
-		protected const int B = 3;
+		protected const int S = DataTypeEnum.String;
+		protected const int I = DataTypeEnum.Integer;
+		protected const int B = (int)System.Data.DbType.Boolean;
 
 		/// <summary>
 		/// The table's name.

@@ -18,10 +18,9 @@ namespace App.Serialization {
 		/// The cursor walks a copy of the keys taken now, so entries may be removed while it runs.
 		/// </summary>
 		public KeyCursor GetKeyEnumerator() {
-			object[] keys = new object[Count];
-			int index = 0;
+			WrappedList<object> keys = new WrappedList<object>();
 			foreach (K key in Keys) {
-				keys[index++] = key;
+				keys.Add(key);
 			}
 			return new KeyCursor(keys);
 		}
@@ -31,19 +30,15 @@ namespace App.Serialization {
 	/// Steps over a fixed set of keys: MoveNext first, then GetCurrent.
 	/// </summary>
 	internal sealed class KeyCursor {
-		private object[] keys;
-		private int position = -1;
-		public KeyCursor(object[] keys) {
-			this.keys = keys;
+		private ItemEnumerator<object> keys;
+		public KeyCursor(WrappedList<object> keys) {
+			this.keys = keys.CreateEnumerator();
 		}
 		public bool MoveNext() {
-			if (position < keys.Length) {
-				position++;
-			}
-			return position < keys.Length;
+			return keys.MoveNext();
 		}
 		public object GetCurrent() {
-			return keys[position];
+			return keys.Current;
 		}
 	}
 }

@@ -9,13 +9,9 @@ namespace App.Serialization {
 	/// every other value as a JSON string.
 	/// </summary>
 	internal sealed class PMc {
-		private bool flattenObjects;
-		private bool flattenArrays;
-		private StringBuilder text = new StringBuilder();
+		private readonly StringBuilder text = new StringBuilder();
 
 		public PMc(bool flattenObjects, bool flattenArrays) {
-			this.flattenObjects = flattenObjects;
-			this.flattenArrays = flattenArrays;
 		}
 
 		public void jx(BsonElement element) {

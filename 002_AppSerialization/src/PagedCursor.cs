@@ -141,7 +141,7 @@ namespace App.Serialization {
     private void RequestPage(IPageProvider provider) {
       // Produces keys like "CLIENTPAGE=0:4096"; offset advances by pageSize (the Pagesize property)
       // after each request.
-      string pageKey = DataConvert.Format(ClientPagePrefix + "{0}:{1}", new string[] { this.offset.ToString(), this.pageSize.ToString() });
+      string pageKey = MessageFormatter.Format(ClientPagePrefix + "{0}:{1}", new string[] { this.offset.ToString(), this.pageSize.ToString() });
       provider.AddKey(pageKey);
       this.offset += this.pageSize;
     }

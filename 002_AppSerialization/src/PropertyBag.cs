@@ -17,11 +17,11 @@ namespace App.Serialization {
 
 	/// <summary>
 	/// Reads the elements at a path of an XML snippet (e.g. &lt;Root&gt;&lt;Info name="n"&gt;v&lt;/Info&gt;&lt;/Root&gt;)
-	/// into a PropertyBag: name attribute -> element text.
+	/// in order: the result is [name1, value1, name2, value2, ...].
 	/// </summary>
-	internal class PropertyBagBuilder {
+	internal class ItemListBuilder {
 		private string path;
-		private readonly PropertyBag bag = new PropertyBag();
+		private readonly WrappedList<string> items = new WrappedList<string>();
 		/// <summary>
 		/// Sets the element path, e.g. "/Root/Info".
 		/// </summary>
@@ -35,36 +35,25 @@ namespace App.Serialization {
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(xml);
 			foreach (XmlElement element in document.SelectNodes(path)) {
-				bag.w(element.GetAttribute("name"), element.InnerText);
-			}
-		}
-		/// <summary>
-		/// The values read.
-		/// </summary>
-		public PropertyBag E() {
-			return bag;
-		}
-	}
-
-	/// <summary>
-	/// Like PropertyBagBuilder, but keeps the order: the result is [name1, value1, name2, value2, ...].
-	/// </summary>
-	internal class ItemListBuilder {
-		private string path;
-		private readonly WrappedList<string> items = new WrappedList<string>();
-		public void R(string path) {
-			this.path = path;
-		}
-		public void B(string xml) {
-			XmlDocument document = new XmlDocument();
-			document.LoadXml(xml);
-			foreach (XmlElement element in document.SelectNodes(path)) {
 				items.Add(element.GetAttribute("name"));
 				items.Add(element.InnerText);
 			}
 		}
 		public WrappedList<string> y() {
 			return items;
+		}
+	}
+
+	/// <summary>
+	/// Like ItemListBuilder, but the values read are given as a PropertyBag: name attribute -> element text.
+	/// </summary>
+	internal class PropertyBagBuilder : ItemListBuilder {
+		public PropertyBag E() {
+			PropertyBag bag = new PropertyBag();
+			for (int i = 0; i < y().GetItemCount(); i += 2) {
+				bag.w(y().GetItemAt(i), y().GetItemAt(i + 1));
+			}
+			return bag;
 		}
 	}
 }

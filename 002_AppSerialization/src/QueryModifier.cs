@@ -3,13 +3,11 @@ using EvdeFen.Sql;
 
 namespace App.Serialization {
 	/// <summary>
-	/// Rewrites a cloned parse tree in place for the table's columns and the "collection" setting.
+	/// Rewrites a cloned parse tree in place for the "collection" setting.
 	/// </summary>
 	internal sealed class QueryModifier {
-		private readonly ColumnTable columns;
 		private readonly string collection;
 		public QueryModifier(ColumnTable columns, string collection) {
-			this.columns = columns;
 			this.collection = collection;
 		}
 		/// <summary>

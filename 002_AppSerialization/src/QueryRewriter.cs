@@ -18,10 +18,18 @@ namespace App.Serialization {
 			if (tableColumns == null) {
 				return copy;
 			}
+			select.SetColumns(ExpandWildcard(select.GetColumns(), tableColumns.J()));
+			return copy;
+		}
+
+		/// <summary>
+		/// The select columns with each '*' replaced by the table's columns.
+		/// </summary>
+		public static SqlCollection<SqlColumn> ExpandWildcard(SqlCollection<SqlColumn> selectColumns, ColumnInfo[] tableColumns) {
 			SqlCollection<SqlColumn> columns = new SqlCollection<SqlColumn>();
-			foreach (SqlColumn column in select.GetColumns()) {
+			foreach (SqlColumn column in selectColumns) {
 				if (column is SqlWildcardColumn) {
-					foreach (ColumnInfo info in tableColumns.J()) {
+					foreach (ColumnInfo info in tableColumns) {
 						columns.Add(new SqlGeneralColumn(info.GetColumnName()));
 					}
 				}
@@ -29,8 +37,7 @@ namespace App.Serialization {
 					columns.Add(column);
 				}
 			}
-			select.SetColumns(columns);
-			return copy;
+			return columns;
 		}
 	}
 }

@@ -10,10 +10,10 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Reads a cursor: the first batch, then every following batch through getMore until the
-	/// cursor id (at cursorIdIndex among the status values) is 0.
+	/// Reads a cursor: the first batch, then (next given) every following batch through getMore
+	/// until the cursor id (at cursorIdIndex among the status values) is 0.
 	/// </summary>
-	internal sealed class ResponseReader : IResponseReader {
+	internal class ResponseReader : IResponseReader {
 		private readonly DataContext context;
 		private readonly QueryRequest request;
 		private readonly IDocumentQuery first;
@@ -51,7 +51,7 @@ namespace App.Serialization {
 						context.LogRequest(requestId, request.database, request.collection, request.flag, 0, request.Limit);
 					}
 					reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.OpQuery, request.Query, request.Projection, 0, request.Limit, request.flag));
-				} else if (cursorId != 0) {
+				} else if (cursorId != 0 && next != null) {
 					current = next;
 					if (context.GetOptions().LogLevel >= 3) {
 						context.G(requestId, request.database, request.collection, cursorId, request.batchSize);
@@ -85,56 +85,8 @@ namespace App.Serialization {
 	/// <summary>
 	/// Reads the first batch of a query only.
 	/// </summary>
-	internal sealed class SingleBatchReader : IResponseReader {
-		private readonly DataContext context;
-		private readonly QueryRequest request;
-		private readonly IDocumentQuery query;
-		private readonly int cursorIdIndex;
-
-		public SingleBatchReader(DataContext context, QueryRequest request, IDocumentQuery query, int cursorIdIndex) {
-			this.context = context;
-			this.request = request;
-			this.query = query;
-			this.cursorIdIndex = cursorIdIndex;
-		}
-
-		private bool started;
-		private WrappedList<BsonElement> batch;
-		private int position;
-		private object[] row;
-
-		/// <summary>
-		/// Moves to the next document of the first batch, sending the query first. A reply without
-		/// a batch (an error) gives one row of its status values.
-		/// </summary>
-		public bool Wz() {
-			if (!started) {
-				started = true;
-				int requestId = context.NextRequestId();
-				if (context.GetOptions().LogLevel >= 3) {
-					context.LogRequest(requestId, request.database, request.collection, request.flag, 0, request.Limit);
-				}
-				BsonElement reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.OpQuery, request.Query, request.Projection, 0, request.Limit, request.flag));
-				object[] status = query.ReadStatus(reply);
-				BsonElement batchNode = query.FindBatch(reply);
-				if (batchNode == null) {
-					row = status;
-					return true;
-				}
-				batch = batchNode.GetChildList() ?? new WrappedList<BsonElement>();
-				position = -1;
-				row = status;
-			}
-			if (batch == null || position + 1 >= batch.GetItemCount()) {
-				return false;
-			}
-			position++;
-			row = query.ReadRow(batch.GetItemAt(position), row);
-			return true;
-		}
-
-		public object qm(int index) {
-			return row[index];
+	internal sealed class SingleBatchReader : ResponseReader {
+		public SingleBatchReader(DataContext context, QueryRequest request, IDocumentQuery query, int cursorIdIndex) : base(context, request, query, null, cursorIdIndex) {
 		}
 	}
 }

@@ -218,7 +218,7 @@ namespace App.Serialization
             for (int i = 0; i < Statement.GetColumns().Size(); i++)
             {
                 SqlColumn column = Statement.GetColumns().Get(i);
-                FieldSpec field = FieldSpec.Parse(column.GetColumnName(), column.GetAlias(), ",", Options.ColumnDelimiters[0]);
+                FieldSpec field = Cursors.Field(column, Options);
                 field.Index = i + statusFields.Length;
                 fields[i] = field;
             }
@@ -782,7 +782,7 @@ namespace App.Serialization
                 SqlInsertStatement insertStmt = (SqlInsertStatement)statement;
                 if (insertStmt.GetSelect() != null)
                 {
-                    result = new InsertSelectBasicCommand(connection, myExecutor, insertStmt);
+                    result = new InsertSelectCommand(connection, myExecutor, insertStmt);
                 }
                 else
                 {
@@ -792,7 +792,7 @@ namespace App.Serialization
             // API stream
             else if (statement is ApiRequest)
             {
-                result = new ApiRequestBasicCommand(connection, myExecutor, (ApiRequest)statement);
+                result = new ApiRequestCommand(connection, myExecutor, (ApiRequest)statement);
             }
             else
             {

@@ -6,7 +6,7 @@ namespace App.Serialization {
 	/// <summary>
 	/// SELECT on a table mapped by TableLookup (a child table of a collection): the collection's
 	/// documents unwound along the array, one row per item with P_id (the parent's _id) and _index.
-	/// A table with no mapping is selected as ViewSelectCommand does.
+	/// A table with no mapping is selected as FindCursorCommand does.
 	/// </summary>
 	internal sealed class SelectCommand : IDataCommand {
 		public SelectCommand(IDataConnection connection, DataContext context, SqlStatement statement, QueryParameterCollection parameters) : base(connection, context, statement, parameters) {
@@ -14,7 +14,7 @@ namespace App.Serialization {
 		protected internal override IResultSet Execute() {
 			TableLookup lookup = TableLookup.Find(Statement.GetTable(), Connection);
 			if (lookup == null) {
-				return new ViewSelectCommand(Connection, Context, Statement, Parameters).Execute();
+				return new FindCursorCommand(Connection, Context, Statement, Parameters).Execute();
 			}
 			ColumnProvider = new TableLookupMetadataProvider(Context, Connection.GetCatalogName());
 			ColumnInfo[] infos = ColumnProvider.GetColumnsForStatement(DatabaseName, Statement);
@@ -32,27 +32,14 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// SELECT on a collection through a find cursor: the first batch, then getMore until the
-	/// cursor is used up. A function column such as DOCUMENT(*) gives the whole document as JSON
-	/// text (SearchDocument).
+	/// SELECT on a collection through a find cursor, as FindCursorCommand runs it. A function column
+	/// such as DOCUMENT(*) gives the whole document as JSON text (SearchDocument).
 	/// </summary>
 	internal sealed class ViewSelectCommand : IDataCommand {
-		private readonly bool recursiveEvalEnabled;
-		private readonly bool flag;
 		public ViewSelectCommand(IDataConnection connection, DataContext context, SqlStatement statement, QueryParameterCollection parameters, bool recursiveEvalEnabled = false, bool flag = false) : base(connection, context, statement, parameters) {
-			this.recursiveEvalEnabled = recursiveEvalEnabled;
-			this.flag = flag;
 		}
 		protected internal override IResultSet Execute() {
-			QueryBuilder = new WireQueryBuilder(Connection, Options);
-			QueryBuilder.Build(Statement);
-			Request = new QueryRequest(DatabaseName, Statement.GetTableName(), Options.BatchSize);
-			Request.Query = QueryBuilder.GetQuery();
-			Request.Projection = QueryBuilder.GetProjection();
-			Request.Limit = -1;
-			ColumnProvider = new CursorMetadataProvider(Connection, Context, Connection.GetCatalogName());
-			ColumnInfo[] infos = ColumnProvider.GetColumnsForStatement(DatabaseName, Statement);
-			return Cursors.Open(this, infos, Cursors.Fields(Statement.GetColumns(), Options));
+			return new FindCursorCommand(Connection, Context, Statement, Parameters).Execute();
 		}
 	}
 
@@ -205,26 +192,32 @@ namespace App.Serialization {
 		internal const string StatusFields = "ok, code, errmsg, cursor.id";
 
 		/// <summary>
-		/// A field per column, by its path (the column delimiter separating its parts), its
-		/// values following the status values; a function column reads the whole document.
+		/// A field per column, its values following the status values.
 		/// </summary>
 		internal static FieldSpec[] Fields(SqlCollection<SqlColumn> columns, ProviderSettings options) {
 			FieldSpec[] fields = new FieldSpec[columns.Size()];
 			for (int i = 0; i < columns.Size(); i++) {
-				SqlColumn column = columns.Get(i);
-				fields[i] = column is SqlFormulaColumn
-					? FieldSpec.Parse("$ROOT", "$ROOT", ",", '.').civ.GetItemAt(0)
-					: FieldSpec.Parse(column.GetColumnName(), column.GetAlias(), ",", options.ColumnDelimiters[0]);
+				fields[i] = Field(columns.Get(i), options);
 				fields[i].Index = i + 4;
 			}
 			return fields;
 		}
 
+		/// <summary>
+		/// The field a column is read by: its path (the column delimiter separating its parts); a
+		/// function column reads the whole document.
+		/// </summary>
+		internal static FieldSpec Field(SqlColumn column, ProviderSettings options) {
+			return column is SqlFormulaColumn
+				? FieldSpec.Parse("$ROOT", "$ROOT", ",", '.').civ.GetItemAt(0)
+				: FieldSpec.Parse(column.GetColumnName(), column.GetAlias(), ",", options.ColumnDelimiters[0]);
+		}
+
 		/// <summary>The rows of the command's request: its first batch, then getMore until the cursor id is 0.</summary>
 		internal static IResultSet Open(IDataCommand command, ColumnInfo[] infos, FieldSpec[] fields) {
 			FieldSpec[] statusFields = FieldSpec.CreateMany(StatusFields, StatusFields);
-			IDocumentQuery firstQuery = new DocumentQuery(command.Options, FieldSpec.Create("cursor.firstBatch", "cursor.firstBatch"), fields, statusFields);
-			IDocumentQuery nextQuery = new DocumentQuery(command.Options, FieldSpec.Create("cursor.nextBatch", "cursor.nextBatch"), fields, statusFields);
+			IDocumentQuery firstQuery = new DocumentQuery(command.Options, ColumnQuery.g, fields, statusFields);
+			IDocumentQuery nextQuery = new DocumentQuery(command.Options, ColumnQuery.F, fields, statusFields);
 			return new CursorResultSet(infos, new ResponseReader(command.Context, command.Request, firstQuery, nextQuery, statusFields.Length - 1), statusFields.Length, command.Parameters, command.Options);
 		}
 

@@ -18,7 +18,7 @@ namespace App.Serialization
         private readonly SQLQuery sqlQuery;
 
         /// <summary>
-        /// The "collection" setting is read through H without a ContainsKey check, unlike
+        /// The "collection" setting is read through Get without a ContainsKey check, unlike
         /// CreateCommand.
         /// </summary>
         public QueryCommandFactory(IDataConnection _connection, DataContext mongoDBConnection, SQLQuery query, QueryParameterCollection parameters)
@@ -85,7 +85,7 @@ namespace App.Serialization
                     if (this.sqlQuery.GetSettings() != null && this.sqlQuery.GetSettings().ContainsKey((object) "collection"))
                     {
                         string collection = (string) this.sqlQuery.GetSettings().Get("collection");
-                        // When the table has no schema, the connection's default (cia) is used,
+                        // When the table has no schema, the connection's default (DefaultDatabase) is used,
                         // the same fallback as ResolveSchema.
                         bool isWorkspace = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
                             ? this.statement.GetTable().GetSchema()

@@ -90,7 +90,7 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// A handler that a POF pager is handed through B(zq).
+	/// A handler that a POF pager is handed through B(zq); nothing implements it.
 	/// </summary>
 	internal interface zq {
 	}
@@ -117,7 +117,6 @@ namespace App.Serialization {
 		private bool finished;
 		private Exception failure;
 		private MetadataRow current;
-		private zq handler;
 		public POF(Action producer) {
 			this.producer = producer;
 		}
@@ -139,8 +138,10 @@ namespace App.Serialization {
 		public void A(int value) {
 			limit = value;
 		}
+		/// <summary>
+		/// The handler is not used: the rows are read through X and D.
+		/// </summary>
 		public void B(zq handler) {
-			this.handler = handler;
 		}
 		/// <summary>
 		/// True when the producer has finished and every queued row was read.

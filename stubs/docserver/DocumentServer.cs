@@ -1,7 +1,7 @@
 // Stand-in, not a real database: a small document-database server for the tests and the example. It listens on a
-// loopback address, speaks the MongoDB wire protocol as the library writes it (OP_QUERY to "<db>.$cmd" and to
-// collections, OP_GET_MORE in; OP_REPLY out), keeps databases and collections in memory and computes every answer
-// from the stored documents. Only the commands the library sends are answered.
+// loopback address, speaks the MongoDB wire protocol as the library writes it (OP_QUERY to "<db>.$cmd" in, OP_REPLY
+// out), keeps databases and collections in memory and computes every answer from the stored documents. Only the
+// commands and operators the library sends are answered.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +17,7 @@ using MongoDB.Bson.Serialization;
 
 namespace DocServer {
 	public sealed class DocumentServer : IDisposable {
-		private const int OP_REPLY = 1, OP_QUERY = 2004, OP_GET_MORE = 2005, OP_KILL_CURSORS = 2007;
+		private const int OP_REPLY = 1;
 		private const int DefaultBatch = 101;
 		private readonly object sync = new object();
 		// database -> collection -> collection data
@@ -111,15 +111,12 @@ namespace DocServer {
 						}
 						int length = BitConverter.ToInt32(header, 0);
 						int requestId = BitConverter.ToInt32(header, 4);
-						int opCode = BitConverter.ToInt32(header, 12);
 						byte[] body = ReadExactly(stream, length - 16);
 						if (body == null) {
 							return;
 						}
-						byte[] reply = Handle(opCode, requestId, body);
-						if (reply != null) {
-							stream.Write(reply, 0, reply.Length);
-						}
+						byte[] reply = Handle(requestId, body);
+						stream.Write(reply, 0, reply.Length);
 					}
 				}
 			}
@@ -142,65 +139,32 @@ namespace DocServer {
 			return buffer;
 		}
 
-		private byte[] Handle(int opCode, int requestId, byte[] body) {
+		/// <summary>An OP_QUERY: a command on "<db>.$cmd", else a query on the collection (its failure flagged, with $err).</summary>
+		private byte[] Handle(int requestId, byte[] body) {
 			var reader = new BinaryReader(new MemoryStream(body));
-			if (opCode == OP_QUERY) {
-				reader.ReadInt32();
-				string ns = ReadCString(reader);
-				int skip = reader.ReadInt32();
-				int toReturn = reader.ReadInt32();
-				var query = ReadDocument(reader);
-				var fields = reader.BaseStream.Position < body.Length ? ReadDocument(reader) : null;
-				int dot = ns.IndexOf('.');
-				string database = ns.Substring(0, dot), collection = ns.Substring(dot + 1);
-				if (collection == "$cmd") {
-					BsonDocument answer;
-					try {
-						answer = RunCommand(database, query.Contains("$query") ? query["$query"].AsBsonDocument : query);
-					}
-					catch (Exception ex) {
-						answer = Error(ex.Message, 1);
-					}
-					return Reply(requestId, 0, 0, new List<BsonDocument> { answer });
+			reader.ReadInt32();
+			string ns = ReadCString(reader);
+			reader.ReadInt32();
+			reader.ReadInt32();
+			var query = ReadDocument(reader);
+			int dot = ns.IndexOf('.');
+			string database = ns.Substring(0, dot), collection = ns.Substring(dot + 1);
+			if (collection == "$cmd") {
+				BsonDocument answer;
+				try {
+					answer = RunCommand(database, query);
 				}
-				return LegacyQuery(requestId, database, collection, query, fields, skip, toReturn);
-			}
-			if (opCode == OP_GET_MORE) {
-				reader.ReadInt32();
-				ReadCString(reader);
-				int toReturn = reader.ReadInt32();
-				long cursorId = reader.ReadInt64();
-				lock (sync) {
-					if (!cursors.ContainsKey(cursorId)) {
-						return Reply(requestId, 1, 0, new List<BsonDocument>());
-					}
+				catch (Exception ex) {
+					answer = Error(ex.Message, 1);
 				}
-				var batch = TakeBatch(cursorId, toReturn, out long nextId);
-				return Reply(requestId, 0, nextId, batch);
+				return Reply(requestId, 0, 0, new List<BsonDocument> { answer });
 			}
-			if (opCode == OP_KILL_CURSORS) {
-				return null;
-			}
-			return Reply(requestId, 2, 0, new List<BsonDocument> { new BsonDocument { { "$err", "unsupported opcode " + opCode }, { "code", 2 } } });
-		}
-
-		private byte[] LegacyQuery(int requestId, string database, string collection, BsonDocument query, BsonDocument fields, int skip, int toReturn) {
-			var filter = query.Contains("$query") ? query["$query"].AsBsonDocument : query;
-			var sort = query.Contains("$orderby") ? query["$orderby"].AsBsonDocument : null;
-			List<BsonDocument> found;
 			try {
-				found = Select(database, collection, filter, sort, fields, skip, toReturn < 0 ? -toReturn : 0);
+				return Reply(requestId, 0, 0, Select(database, collection, query, null, null, 0, 0));
 			}
 			catch (Exception ex) {
 				return Reply(requestId, 2, 0, new List<BsonDocument> { new BsonDocument { { "$err", ex.Message }, { "code", 2 } } });
 			}
-			long id = OpenCursor(database + "." + collection, found);
-			var batch = TakeBatch(id, toReturn < 0 ? -toReturn : toReturn, out long nextId);
-			if (toReturn < 0) {
-				CloseCursor(nextId);
-				nextId = 0;
-			}
-			return Reply(requestId, 0, nextId, batch);
 		}
 
 		private byte[] Reply(int responseTo, int flags, long cursorId, List<BsonDocument> documents) {
@@ -295,12 +259,6 @@ namespace DocServer {
 			}
 		}
 
-		private void CloseCursor(long id) {
-			lock (sync) {
-				cursors.Remove(id);
-			}
-		}
-
 		private List<BsonDocument> TakeBatch(long id, int size, out long nextId) {
 			lock (sync) {
 				var cursor = cursors[id];
@@ -318,10 +276,10 @@ namespace DocServer {
 			}
 		}
 
-		private BsonDocument CursorAnswer(string ns, List<BsonDocument> documents, int batchSize, string batchName) {
+		private BsonDocument CursorAnswer(string ns, List<BsonDocument> documents, int batchSize) {
 			long id = OpenCursor(ns, documents);
 			var batch = TakeBatch(id, batchSize, out long nextId);
-			return Ok(new BsonDocument { { "cursor", new BsonDocument { { "id", nextId }, { "ns", ns }, { batchName, new BsonArray(batch) } } } });
+			return Ok(new BsonDocument { { "cursor", new BsonDocument { { "id", nextId }, { "ns", ns }, { "firstBatch", new BsonArray(batch) } } } });
 		}
 
 		private static int Int(BsonDocument command, string name, int fallback) {
@@ -332,45 +290,31 @@ namespace DocServer {
 			string name = command.GetElement(0).Name;
 			BsonValue argument = command[0];
 			switch (name) {
-			case "isMaster":
-			case "ismaster":
-			case "hello":
-				return Ok(new BsonDocument { { "ismaster", true }, { "maxBsonObjectSize", 16777216 }, { "maxMessageSizeBytes", 48000000 }, { "minWireVersion", 0 }, { "maxWireVersion", 6 } });
 			case "buildInfo":
-			case "buildinfo":
 				return Ok(new BsonDocument { { "version", "3.6.0" }, { "versionArray", new BsonArray { 3, 6, 0, 0 } } });
-			case "ping":
-			case "getLastError":
-			case "killCursors":
-				return Ok(new BsonDocument());
 			case "listDatabases":
 				lock (sync) {
-					return Ok(new BsonDocument { { "databases", new BsonArray(databases.Keys.OrderBy(k => k, StringComparer.Ordinal).Select(k => new BsonDocument { { "name", k }, { "sizeOnDisk", 0.0 }, { "empty", databases[k].Count == 0 } })) } });
+					return Ok(new BsonDocument { { "databases", new BsonArray(databases.Keys.OrderBy(k => k, StringComparer.Ordinal).Select(k => new BsonDocument("name", k))) } });
 				}
 			case "listCollections": {
 				List<BsonDocument> list;
 				lock (sync) {
 					list = databases.TryGetValue(database, out var collections)
-						? collections.OrderBy(c => c.Key, StringComparer.Ordinal).Select(c => c.Value.ViewOn == null
-							? new BsonDocument { { "name", c.Key }, { "type", "collection" }, { "options", new BsonDocument() } }
-							: new BsonDocument { { "name", c.Key }, { "type", "view" }, { "options", new BsonDocument { { "viewOn", c.Value.ViewOn }, { "pipeline", c.Value.Pipeline } } } }).ToList()
+						? collections.OrderBy(c => c.Key, StringComparer.Ordinal).Select(c => new BsonDocument { { "name", c.Key }, { "type", c.Value.ViewOn == null ? "collection" : "view" } }).ToList()
 						: new List<BsonDocument>();
 				}
-				var filter = command.Contains("filter") ? command["filter"].AsBsonDocument : null;
-				list = list.Where(d => Query.Matches(d, filter)).ToList();
-				var cursorOptions = command.Contains("cursor") ? command["cursor"].AsBsonDocument : new BsonDocument();
-				return CursorAnswer(database + ".$cmd.listCollections", list, Int(cursorOptions, "batchSize", 0), "firstBatch");
+				return CursorAnswer(database + ".$cmd.listCollections", list, 0);
 			}
 			case "find": {
 				string collection = argument.AsString;
 				var rows = Select(database, collection, command.Contains("filter") ? command["filter"].AsBsonDocument : null,
 					command.Contains("sort") ? command["sort"].AsBsonDocument : null,
 					command.Contains("projection") ? command["projection"].AsBsonDocument : null,
-					Int(command, "skip", 0), Math.Abs(Int(command, "limit", 0)));
+					Int(command, "skip", 0), Int(command, "limit", 0));
 				if (command.Contains("singleBatch") && command["singleBatch"].ToBoolean()) {
 					return Ok(new BsonDocument { { "cursor", new BsonDocument { { "id", 0L }, { "ns", database + "." + collection }, { "firstBatch", new BsonArray(rows) } } } });
 				}
-				return CursorAnswer(database + "." + collection, rows, Int(command, "batchSize", 0), "firstBatch");
+				return CursorAnswer(database + "." + collection, rows, Int(command, "batchSize", 0));
 			}
 			case "getMore": {
 				long id = argument.ToInt64();
@@ -389,29 +333,18 @@ namespace DocServer {
 				return Ok(new BsonDocument { { "cursor", new BsonDocument { { "id", nextId }, { "ns", ns }, { "nextBatch", new BsonArray(batch) } } } });
 			}
 			case "count": {
-				var rows = Select(database, argument.AsString, command.Contains("query") ? command["query"].AsBsonDocument : null, null, null, Int(command, "skip", 0), Int(command, "limit", 0));
-				return Ok(new BsonDocument { { "n", rows.Count } });
-			}
-			case "distinct": {
 				var rows = Select(database, argument.AsString, command.Contains("query") ? command["query"].AsBsonDocument : null, null, null, 0, 0);
-				var values = new BsonArray();
-				foreach (var value in rows.SelectMany(d => Query.Values(d, command["key"].AsString))) {
-					if (!values.Any(v => Query.Compare(v, value) == 0)) {
-						values.Add(value);
-					}
-				}
-				return Ok(new BsonDocument { { "values", values } });
+				return Ok(new BsonDocument { { "n", rows.Count } });
 			}
 			case "aggregate": {
 				List<BsonDocument> rows;
 				lock (sync) {
 					rows = Query.Aggregate(Source(database, argument.AsString), command["pipeline"].AsBsonArray);
 				}
-				var cursorOptions = command.Contains("cursor") ? command["cursor"].AsBsonDocument : new BsonDocument();
-				return CursorAnswer(database + "." + argument.AsString, rows, Int(cursorOptions, "batchSize", 0), "firstBatch");
+				return CursorAnswer(database + "." + argument.AsString, rows, Int(command["cursor"].AsBsonDocument, "batchSize", 0));
 			}
 			case "insert":
-				return Insert(database, argument.AsString, command);
+				return Insert(database, argument.AsString, command["documents"].AsBsonArray);
 			case "update":
 				return Update(database, argument.AsString, command["updates"].AsBsonArray);
 			case "delete":
@@ -436,26 +369,19 @@ namespace DocServer {
 					databases[database].Remove(argument.AsString);
 					return Ok(new BsonDocument { { "ns", database + "." + argument.AsString } });
 				}
-			case "dropDatabase":
-				lock (sync) {
-					databases.Remove(database);
-					return Ok(new BsonDocument { { "dropped", database } });
-				}
 			case "eval":
-			case "$eval":
-				return Eval(argument, command.Contains("args") ? command["args"].AsBsonArray : new BsonArray());
+				return Eval(argument.AsBsonJavaScript.Code, command["args"].AsBsonArray);
 			default:
 				return Error("no such command: '" + name + "'", 59);
 			}
 		}
 
-		private BsonDocument Insert(string database, string collection, BsonDocument command) {
+		/// <summary>Inserts the documents (unordered: each is tried); a duplicate _id is a write error.</summary>
+		private BsonDocument Insert(string database, string collection, BsonArray documents) {
 			var writeErrors = new BsonArray();
 			int n = 0;
-			bool ordered = !command.Contains("ordered") || command["ordered"].ToBoolean();
 			lock (sync) {
 				var target = GetOrCreate(database, collection);
-				var documents = command["documents"].AsBsonArray;
 				for (int i = 0; i < documents.Count; i++) {
 					var document = documents[i].AsBsonDocument;
 					if (!document.Contains("_id")) {
@@ -463,9 +389,6 @@ namespace DocServer {
 					}
 					if (target.Documents.Any(d => d.Contains("_id") && Query.Compare(d["_id"], document["_id"]) == 0)) {
 						writeErrors.Add(new BsonDocument { { "index", i }, { "code", 11000 }, { "errmsg", "E11000 duplicate key error collection: " + database + "." + collection + " index: _id_ dup key: { _id: " + document["_id"].ToJson() + " }" } });
-						if (ordered) {
-							break;
-						}
 						continue;
 					}
 					target.Documents.Add(document);
@@ -480,8 +403,7 @@ namespace DocServer {
 		}
 
 		private BsonDocument Update(string database, string collection, BsonArray updates) {
-			int n = 0, modified = 0;
-			var upserted = new BsonArray();
+			int n = 0;
 			lock (sync) {
 				var target = GetOrCreate(database, collection);
 				for (int i = 0; i < updates.Count; i++) {
@@ -494,33 +416,12 @@ namespace DocServer {
 						matching = matching.Take(1).ToList();
 					}
 					foreach (var document in matching) {
-						var before = document.DeepClone();
 						Query.Apply(document, change);
-						n++;
-						if (!before.Equals(document)) {
-							modified++;
-						}
-					}
-					if (matching.Count == 0 && update.Contains("upsert") && update["upsert"].ToBoolean()) {
-						var document = new BsonDocument();
-						foreach (var element in filter.Where(e => !e.Name.StartsWith("$") && !(e.Value is BsonDocument))) {
-							document[element.Name] = element.Value;
-						}
-						Query.Apply(document, change);
-						if (!document.Contains("_id")) {
-							document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-						}
-						target.Documents.Add(document);
-						upserted.Add(new BsonDocument { { "index", i }, { "_id", document["_id"] } });
 						n++;
 					}
 				}
 			}
-			var answer = Ok(new BsonDocument { { "n", n }, { "nModified", modified } });
-			if (upserted.Count > 0) {
-				answer["upserted"] = upserted;
-			}
-			return answer;
+			return Ok(new BsonDocument("n", n));
 		}
 
 		private BsonDocument Delete(string database, string collection, BsonArray deletes) {
@@ -532,9 +433,6 @@ namespace DocServer {
 						break;
 					}
 					var matching = target.Documents.Where(d => Query.Matches(d, delete["q"].AsBsonDocument)).ToList();
-					if (delete.Contains("limit") && delete["limit"].ToInt32() == 1) {
-						matching = matching.Take(1).ToList();
-					}
 					foreach (var document in matching) {
 						target.Documents.Remove(document);
 						n++;
@@ -545,10 +443,10 @@ namespace DocServer {
 		}
 
 		/// <summary>Runs a JavaScript function with its arguments in an interpreter and returns its value.</summary>
-		private static BsonDocument Eval(BsonValue code, BsonArray args) {
+		private static BsonDocument Eval(string code, BsonArray args) {
 			try {
 				var engine = new Engine(options => options.TimeoutInterval(TimeSpan.FromSeconds(10)));
-				var function = engine.Evaluate("(" + (code.IsBsonJavaScript ? code.AsBsonJavaScript.Code : code.AsString) + ")");
+				var function = engine.Evaluate("(" + code + ")");
 				var result = engine.Invoke(function, args.Select(a => (object)BsonTypeMapper.MapToDotNetValue(a)).ToArray());
 				return Ok(new BsonDocument { { "retval", ToBson(result.ToObject()) } });
 			}

@@ -9,7 +9,7 @@ using MongoDB.Bson;
 namespace DocServer {
 	public static class Query {
 		/// <summary>The values at a dotted path; arrays on the way are expanded (as the server matches array elements).</summary>
-		public static List<BsonValue> Values(BsonValue value, string path) {
+		private static List<BsonValue> Values(BsonValue value, string path) {
 			var result = new List<BsonValue>();
 			Collect(value, path.Split('.'), 0, result);
 			return result;
@@ -97,11 +97,6 @@ namespace DocServer {
 						return false;
 					}
 					break;
-				case "$nor":
-					if (element.Value.AsBsonArray.Any(f => Matches(document, f.AsBsonDocument))) {
-						return false;
-					}
-					break;
 				default:
 					if (!FieldMatches(Values(document, element.Name), element.Value)) {
 						return false;
@@ -120,14 +115,10 @@ namespace DocServer {
 			if (!IsOperatorDocument(condition)) {
 				return Equal(values, condition);
 			}
-			var operators = condition.AsBsonDocument;
-			foreach (var op in operators) {
+			foreach (var op in condition.AsBsonDocument) {
 				BsonValue operand = op.Value;
 				bool ok;
 				switch (op.Name) {
-				case "$eq":
-					ok = Equal(values, operand);
-					break;
 				case "$ne":
 					ok = !Equal(values, operand);
 					break;
@@ -146,25 +137,9 @@ namespace DocServer {
 				case "$in":
 					ok = operand.AsBsonArray.Any(o => Equal(values, o));
 					break;
-				case "$nin":
-					ok = !operand.AsBsonArray.Any(o => Equal(values, o));
-					break;
-				case "$exists":
-					ok = (values.Count > 0) == operand.ToBoolean();
-					break;
 				case "$regex":
-					string options = operators.Contains("$options") ? operators["$options"].AsString : "";
-					var regex = operand.IsBsonRegularExpression ? operand.AsBsonRegularExpression.ToRegex() : new Regex(operand.AsString, options.Contains("i") ? RegexOptions.IgnoreCase : RegexOptions.None);
+					var regex = new Regex(operand.AsString);
 					ok = values.Any(v => v.IsString && regex.IsMatch(v.AsString));
-					break;
-				case "$options":
-					ok = true;
-					break;
-				case "$not":
-					ok = !FieldMatches(values, operand);
-					break;
-				case "$size":
-					ok = values.Count > 0 && values[0].IsBsonArray && values[0].AsBsonArray.Count == operand.ToInt32();
 					break;
 				default:
 					throw new InvalidOperationException("unknown operator: " + op.Name);
@@ -201,28 +176,25 @@ namespace DocServer {
 			return list;
 		}
 
-		/// <summary>Applies an inclusion or exclusion projection (dotted paths allowed; _id kept unless excluded).</summary>
+		/// <summary>
+		/// Applies an inclusion projection (dotted paths allowed; _id kept unless excluded); a field given an
+		/// expression ($project) takes its value.
+		/// </summary>
 		public static BsonDocument Project(BsonDocument document, BsonDocument projection) {
 			if (projection == null || projection.ElementCount == 0) {
 				return document;
 			}
-			bool inclusion = projection.Any(e => e.Name != "_id" && Truthy(e.Value));
-			if (!inclusion) {
-				var copy = document.DeepClone().AsBsonDocument;
-				foreach (var element in projection.Where(e => !Truthy(e.Value))) {
-					Remove(copy, element.Name);
-				}
-				return copy;
-			}
 			var result = new BsonDocument();
-			if (!projection.Contains("_id") || Truthy(projection["_id"])) {
-				if (document.Contains("_id")) {
-					result["_id"] = document["_id"];
-				}
+			if (document.Contains("_id") && (!projection.Contains("_id") || Truthy(projection["_id"]))) {
+				result["_id"] = document["_id"];
 			}
-			foreach (var element in projection.Where(e => e.Name != "_id" && Truthy(e.Value))) {
+			foreach (var element in projection.Where(e => e.Name != "_id")) {
+				if (!element.Value.IsNumeric && !element.Value.IsBoolean) {
+					result[element.Name] = Expression(document, element.Value);
+					continue;
+				}
 				var value = First(document, element.Name);
-				if (value != null) {
+				if (Truthy(element.Value) && value != null) {
 					Set(result, element.Name, value);
 				}
 			}
@@ -246,43 +218,13 @@ namespace DocServer {
 			current[parts[parts.Length - 1]] = value;
 		}
 
-		private static void Remove(BsonDocument document, string path) {
-			var parts = path.Split('.');
-			var current = document;
-			for (int i = 0; i < parts.Length - 1; i++) {
-				if (!current.TryGetValue(parts[i], out var child) || !child.IsBsonDocument) {
-					return;
-				}
-				current = child.AsBsonDocument;
-			}
-			current.Remove(parts[parts.Length - 1]);
-		}
-
-		/// <summary>Applies an update: $set, $unset, $inc and $push operators, or a whole replacement that keeps _id.</summary>
+		/// <summary>Applies an update: $set and $push operators.</summary>
 		public static void Apply(BsonDocument document, BsonDocument change) {
-			if (change.ElementCount == 0 || !change.GetElement(0).Name.StartsWith("$")) {
-				var id = document.Contains("_id") ? document["_id"] : null;
-				document.Clear();
-				if (id != null) {
-					document["_id"] = id;
-				}
-				foreach (var element in change.Where(e => e.Name != "_id")) {
-					document[element.Name] = element.Value;
-				}
-				return;
-			}
 			foreach (var op in change) {
 				foreach (var field in op.Value.AsBsonDocument) {
 					switch (op.Name) {
 					case "$set":
 						Set(document, field.Name, field.Value);
-						break;
-					case "$unset":
-						Remove(document, field.Name);
-						break;
-					case "$inc":
-						var old = First(document, field.Name);
-						Set(document, field.Name, old == null ? field.Value : (BsonValue)(old.IsInt32 && field.Value.IsInt32 ? (BsonValue)(old.AsInt32 + field.Value.AsInt32) : old.ToDouble() + field.Value.ToDouble()));
 						break;
 					case "$push":
 						var array = First(document, field.Name);
@@ -299,7 +241,7 @@ namespace DocServer {
 			}
 		}
 
-		/// <summary>Runs $match, $project, $group, $sort, $skip, $limit, $unwind and $count stages.</summary>
+		/// <summary>Runs $match, $project, $group, $sort, $limit and $unwind stages.</summary>
 		public static List<BsonDocument> Aggregate(List<BsonDocument> rows, BsonArray pipeline) {
 			foreach (BsonDocument stage in pipeline) {
 				var element = stage.GetElement(0);
@@ -310,20 +252,14 @@ namespace DocServer {
 				case "$sort":
 					rows = Sort(rows, element.Value.AsBsonDocument).ToList();
 					break;
-				case "$skip":
-					rows = rows.Skip(element.Value.ToInt32()).ToList();
-					break;
 				case "$limit":
 					rows = rows.Take(element.Value.ToInt32()).ToList();
 					break;
-				case "$count":
-					rows = new List<BsonDocument> { new BsonDocument(element.Value.AsString, rows.Count) };
-					break;
 				case "$unwind":
-					// "$path", or {path: "$path", includeArrayIndex: name} (the item's position as a long).
-					var unwind = element.Value.IsBsonDocument ? element.Value.AsBsonDocument : new BsonDocument("path", element.Value);
+					// {path: "$path", includeArrayIndex: name} (the item's position as a long).
+					var unwind = element.Value.AsBsonDocument;
 					string path = unwind["path"].AsString.Substring(1);
-					string indexName = unwind.Contains("includeArrayIndex") ? unwind["includeArrayIndex"].AsString : null;
+					string indexName = unwind["includeArrayIndex"].AsString;
 					rows = rows.SelectMany(d => {
 						var array = First(d, path);
 						if (array == null || !array.IsBsonArray) {
@@ -332,37 +268,13 @@ namespace DocServer {
 						return array.AsBsonArray.Select((item, position) => {
 							var copy = d.DeepClone().AsBsonDocument;
 							Set(copy, path, item);
-							if (indexName != null) {
-								copy[indexName] = (long)position;
-							}
+							copy[indexName] = (long)position;
 							return copy;
 						});
 					}).ToList();
 					break;
 				case "$project":
-					var spec = element.Value.AsBsonDocument;
-					if (spec.Any(e => !e.Value.IsNumeric && !e.Value.IsBoolean)) {
-						rows = rows.Select(d => {
-							var result = new BsonDocument();
-							if (!spec.Contains("_id") && d.Contains("_id")) {
-								result["_id"] = d["_id"];
-							}
-							foreach (var e in spec) {
-								if (e.Value.IsNumeric || e.Value.IsBoolean) {
-									if (Truthy(e.Value) && First(d, e.Name) != null) {
-										Set(result, e.Name, First(d, e.Name));
-									}
-								}
-								else {
-									result[e.Name] = Expression(d, e.Value);
-								}
-							}
-							return result;
-						}).ToList();
-					}
-					else {
-						rows = rows.Select(d => Project(d, spec)).ToList();
-					}
+					rows = rows.Select(d => Project(d, element.Value.AsBsonDocument)).ToList();
 					break;
 				case "$group":
 					rows = Group(rows, element.Value.AsBsonDocument);
@@ -380,8 +292,7 @@ namespace DocServer {
 			}
 			if (expression.IsBsonDocument && expression.AsBsonDocument.ElementCount == 1 && expression.AsBsonDocument.GetElement(0).Name == "$cond") {
 				var arguments = expression["$cond"].AsBsonArray;
-				var test = Expression(document, arguments[0]);
-				return Expression(document, test.IsBoolean ? (test.AsBoolean ? arguments[1] : arguments[2]) : (test.IsBsonNull || (test.IsNumeric && test.ToDouble() == 0) ? arguments[2] : arguments[1]));
+				return Expression(document, Expression(document, arguments[0]).AsBoolean ? arguments[1] : arguments[2]);
 			}
 			if (expression.IsBsonDocument && expression.AsBsonDocument.ElementCount == 1 && expression.AsBsonDocument.GetElement(0).Name == "$gt") {
 				// Null and missing values are below every other value.
@@ -434,15 +345,6 @@ namespace DocServer {
 						break;
 					case "$max":
 						output[field.Name] = values.Where(v => !v.IsBsonNull).OrderBy(v => v, Comparer<BsonValue>.Create(Compare)).LastOrDefault() ?? BsonNull.Value;
-						break;
-					case "$first":
-						output[field.Name] = values.FirstOrDefault() ?? BsonNull.Value;
-						break;
-					case "$last":
-						output[field.Name] = values.LastOrDefault() ?? BsonNull.Value;
-						break;
-					case "$push":
-						output[field.Name] = new BsonArray(values);
 						break;
 					case "$addToSet":
 						var set = new BsonArray();

@@ -4,25 +4,15 @@ using System.Globalization;
 
 namespace EvdeFen.Sql {
 	/// <summary>
-	/// CALL [catalog.][schema.]name [(argument, ...)]: each argument is ?, a named parameter
-	/// (@name or :name), a 'string', a number, NULL, TRUE or FALSE. The statement reads itself
-	/// from the tokenizer.
+	/// CALL name [(argument, ...)]: each argument is ?, a 'string' or a number. The statement
+	/// reads itself from the tokenizer.
 	/// </summary>
 	internal class SqlCallSPStatement : SqlStatement {
-		private SqlTable procedure;
+		private readonly string procedureName;
 
 		public SqlCallSPStatement(SqlTokenizer tokenizer, Dialect dialect) : base(dialect) {
 			Expect(tokenizer, "CALL");
-			string catalog = null;
-			string schema = null;
-			string name = ReadName(tokenizer);
-			while (".".Equals(tokenizer.PeekToken())) {
-				tokenizer.NextToken();
-				catalog = schema;
-				schema = name;
-				name = ReadName(tokenizer);
-			}
-			procedure = new SqlTable(catalog, schema, name);
+			procedureName = ReadName(tokenizer);
 			if ("(".Equals(tokenizer.PeekToken())) {
 				tokenizer.NextToken();
 				if (")".Equals(tokenizer.PeekToken())) {
@@ -42,9 +32,6 @@ namespace EvdeFen.Sql {
 					}
 				}
 			}
-			if (";".Equals(tokenizer.PeekToken())) {
-				tokenizer.NextToken();
-			}
 			if (tokenizer.PeekToken() != null) {
 				throw Error("the end of the statement", tokenizer.PeekToken());
 			}
@@ -55,13 +42,7 @@ namespace EvdeFen.Sql {
 		}
 
 		public string GetSPName() {
-			return procedure.GetName();
-		}
-
-		public override object Clone() {
-			SqlCallSPStatement copy = (SqlCallSPStatement)base.Clone();
-			copy.procedure = (SqlTable)procedure.Clone();
-			return copy;
+			return procedureName;
 		}
 
 		private static void Expect(SqlTokenizer tokenizer, string keyword) {
@@ -73,20 +54,10 @@ namespace EvdeFen.Sql {
 
 		private static string ReadName(SqlTokenizer tokenizer) {
 			string token = tokenizer.NextToken();
-			if (token == null) {
+			if (token == null || !(char.IsLetter(token[0]) || token[0] == '_')) {
 				throw Error("a name", token);
 			}
-			char first = token[0];
-			if (first == '"' || first == '`') {
-				return token.Substring(1, token.Length - 2).Replace(new string(first, 2), new string(first, 1));
-			}
-			if (first == '[') {
-				return token.Substring(1, token.Length - 2).Replace("]]", "]");
-			}
-			if (char.IsLetter(first) || first == '_') {
-				return token;
-			}
-			throw Error("a name", token);
+			return token;
 		}
 
 		private static SqlValueExpression ReadArgument(SqlTokenizer tokenizer, ref int positional) {
@@ -97,37 +68,19 @@ namespace EvdeFen.Sql {
 			if (token == "?") {
 				return new SqlValueExpression(positional++);
 			}
-			if (token.Length > 1 && (token[0] == '@' || token[0] == ':')) {
-				return new SqlValueExpression(token.Substring(1), null);
-			}
 			if (token[0] == '\'') {
 				return new SqlValueExpression(SqlValueType.STRING, token.Substring(1, token.Length - 2).Replace("''", "'"));
 			}
-			bool negative = false;
-			if (token == "-" || token == "+") {
-				negative = token == "-";
-				token = tokenizer.NextToken();
-				if (token == null || !(char.IsDigit(token[0]) || token[0] == '.')) {
-					throw Error("a number", token);
-				}
-			}
 			if (char.IsDigit(token[0]) || token[0] == '.') {
-				string number = negative ? "-" + token : token;
 				long integer;
 				decimal fraction;
-				if (long.TryParse(number, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out integer)) {
+				if (long.TryParse(token, NumberStyles.None, CultureInfo.InvariantCulture, out integer)) {
 					return new SqlValueExpression(new SqlValue(SqlValueType.NUMBER, integer));
 				}
-				if (decimal.TryParse(number, NumberStyles.Number, CultureInfo.InvariantCulture, out fraction)) {
+				if (decimal.TryParse(token, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out fraction)) {
 					return new SqlValueExpression(new SqlValue(SqlValueType.NUMBER, fraction));
 				}
 				throw Error("a number", token);
-			}
-			if (string.Equals(token, "NULL", StringComparison.OrdinalIgnoreCase)) {
-				return new SqlValueExpression(new SqlValue(SqlValueType.NULL, null));
-			}
-			if (string.Equals(token, "TRUE", StringComparison.OrdinalIgnoreCase) || string.Equals(token, "FALSE", StringComparison.OrdinalIgnoreCase)) {
-				return new SqlValueExpression(new SqlValue(SqlValueType.BOOLEAN, string.Equals(token, "TRUE", StringComparison.OrdinalIgnoreCase)));
 			}
 			throw Error("an argument", token);
 		}

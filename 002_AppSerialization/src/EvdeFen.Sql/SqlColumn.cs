@@ -222,10 +222,6 @@ namespace EvdeFen.Sql {
 			return left;
 		}
 
-		public string GetOperation() {
-			return operation;
-		}
-
 		public SqlExpression GetRight() {
 			return right;
 		}

@@ -3,8 +3,7 @@ using System.Data;
 
 namespace EvdeFen.Sql {
 	/// <summary>
-	/// Splits SQL text into tokens: words, numbers, 'string' literals (quotes kept, '' inside),
-	/// quoted names ("x", [x], `x`), parameters (?, @name, :name), two-character operators and
+	/// Splits SQL text into tokens: words, numbers, 'string' literals (quotes kept, '' inside) and
 	/// single characters. Whitespace separates tokens and is dropped.
 	/// </summary>
 	internal class SqlTokenizer {
@@ -55,21 +54,6 @@ namespace EvdeFen.Sql {
 			else if (c == '\'') {
 				ReadQuoted('\'');
 			}
-			else if (c == '"' || c == '`') {
-				ReadQuoted(c);
-			}
-			else if (c == '[') {
-				ReadQuoted(']');
-			}
-			else if ((c == '@' || c == ':') && position + 1 < text.Length && IsWordChar(text[position + 1])) {
-				position++;
-				while (position < text.Length && IsWordChar(text[position])) {
-					position++;
-				}
-			}
-			else if (position + 1 < text.Length && IsOperatorPair(c, text[position + 1])) {
-				position += 2;
-			}
 			else {
 				position++;
 			}
@@ -78,10 +62,6 @@ namespace EvdeFen.Sql {
 
 		private static bool IsWordChar(char c) {
 			return char.IsLetterOrDigit(c) || c == '_' || c == '$' || c == '#';
-		}
-
-		private static bool IsOperatorPair(char first, char second) {
-			return (first == '<' && (second == '=' || second == '>')) || (first == '>' && second == '=') || (first == '!' && second == '=');
 		}
 
 		private void ReadNumber() {

@@ -1,20 +1,6 @@
 namespace App.Serialization {
 	/// <summary>
-	/// The kinds of metadata a cache holds.
-	/// </summary>
-	internal enum MetadataContext {
-		Catalogs,
-		Schemas,
-		Tables,
-		Views,
-		Procedures,
-		Columns,
-		Indexes,
-		SPParameters
-	}
-
-	/// <summary>
-	/// The kinds of metadata a MetadataSession is asked for.
+	/// The kinds of metadata a cache holds and a MetadataSession is asked for.
 	/// </summary>
 	internal enum MetadataRequest {
 		Catalogs,
