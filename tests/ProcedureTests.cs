@@ -53,10 +53,10 @@ namespace DataAccess.Tests {
 		public void EvalGivesTheFunctionsValueForItsArgumentsAndRaisesItsError() {
 			using (ServerFixture f = new ServerFixture()) {
 				ConnectionAdapter c = Open(f);
-				IResultSet result = c.ExecuteQuery(Call("CALL eval('function (a, b) { return { sum: a + b, text: b + \"!\" }; }', ?, 'x')"), Parameters(2));
+				IResultSet result = c.ExecuteQuery(Call("CALL eval('function (a, b) { return { \"the sum\": a + b, text: b + \"!\" }; }', ?, 'x')"), Parameters(2));
 				List<object[]> rows = SelectTests.Rows(result);
 
-				Assert.Equal(new[] { "sum", "text" }, Array.ConvertAll(result.GetMetadata(), m => m.GetColumnName()));
+				Assert.Equal(new[] { "the sum", "text" }, Array.ConvertAll(result.GetMetadata(), m => m.GetColumnName()));
 				Assert.Equal(new object[] { "2x", "x!" }, rows[0]);
 				Assert.Equal("7", SelectTests.Rows(c.ExecuteQuery(Call("CALL eval('function (a, b) { return a + b; }', 3, 4)"), null))[0][0]);
 

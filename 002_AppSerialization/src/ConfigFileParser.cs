@@ -302,13 +302,13 @@ namespace App.Serialization
                         tagName = this.text.ToString();
                         this.text.SetLength(0); // Clear string
 
-                        // includedir has to be checked before include, in case TextHelper.H
+                        // includedir has to be checked before include, in case DataConvert.EqualsIgnoreCase
                         // matches by prefix.
-                        if (TextHelper.H(tagName, "includedir"))
+                        if (DataConvert.EqualsIgnoreCase(tagName, "includedir"))
                         {
                             this.state = StateIncludeDir;
                         }
-                        else if (TextHelper.H(tagName, "include"))
+                        else if (DataConvert.EqualsIgnoreCase(tagName, "include"))
                         {   //  It's a include option.
                             this.state = StateInclude;
                         }

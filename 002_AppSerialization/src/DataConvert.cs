@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace App.Serialization {
 	/// <summary>
@@ -195,6 +196,16 @@ namespace App.Serialization {
 				case 16: return Convert.ToString(value, invariant);
 			}
 			return value;
+		}
+
+		/// <summary>The anchored regular expression of a LIKE pattern ('%' any run of characters, '_' one).</summary>
+		public static string LikePattern(string like) {
+			return "^" + Regex.Escape(like).Replace("%", ".*").Replace("_", ".") + "$";
+		}
+
+		/// <summary>Whether the text matches the LIKE pattern, ignoring case.</summary>
+		public static bool Like(string value, string pattern) {
+			return Regex.IsMatch(value, LikePattern(pattern), RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		}
 	}
 }

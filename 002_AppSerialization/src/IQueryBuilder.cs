@@ -114,7 +114,7 @@ namespace App.Serialization {
 					break;
 				case ComparisonType.LIKE:
 					test = WireProtocol.Element(path, 3, null);
-					test.AddChild(WireProtocol.Element("$regex", 2, LikePattern(criteria.GetRight().Evaluate().GetValueAsString(""))));
+					test.AddChild(WireProtocol.Element("$regex", 2, DataConvert.LikePattern(criteria.GetRight().Evaluate().GetValueAsString(""))));
 					break;
 				default:
 					test = WireProtocol.Element(path, 3, null);
@@ -152,15 +152,6 @@ namespace App.Serialization {
 				return WireProtocol.Element(name, 7, text);
 			}
 			return WireProtocol.Element(name, 2, text);
-		}
-
-		/// <summary>The anchored regular expression of a LIKE pattern.</summary>
-		private static string LikePattern(string like) {
-			StringBuilder pattern = new StringBuilder("^");
-			foreach (char ch in like) {
-				pattern.Append(ch == '%' ? ".*" : ch == '_' ? "." : Regex.Escape(ch.ToString()));
-			}
-			return pattern.Append('$').ToString();
 		}
 
 		public BsonElement GetQuery() {

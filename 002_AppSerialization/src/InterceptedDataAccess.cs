@@ -360,7 +360,7 @@ namespace App.Serialization {
 						}
 						if (connection.GetLogger()!= null) {
 							EvdeFen.Sql.ILogger logger = connection.GetLogger();
-							logger.Log(1, "Core ", yq.J("Retrying the request attempt number [{0}] after finding error: {1}", new object[]{attempt, DataConvert.GetExceptionMessage(retryable)}));
+							logger.Log(1, "Core ", MessageFormatter.Format("Retrying the request attempt number [{0}] after finding error: {1}", new object[]{attempt, DataConvert.GetExceptionMessage(retryable)}));
 						}
 						System.Threading.Thread.Sleep(delay);
 						// The policy gets the last word after the sleep; a false answer stops the

@@ -23,16 +23,4 @@ namespace App.Serialization {
 			return new DataException("", Format(format, args), inner);
 		}
 	}
-
-	internal static class yq {
-		public static string J(string format, object[] args) {
-			return MessageFormatter.Format(format, args);
-		}
-	}
-
-	internal static class ExceptionFormatter {
-		public static string GetMessage(Exception error) {
-			return DataConvert.GetExceptionMessage(error);
-		}
-	}
 }

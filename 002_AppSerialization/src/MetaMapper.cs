@@ -683,7 +683,7 @@ namespace App.Serialization {
 			NameTableMap<string, ColumnTable> map = new NameTableMap<string, ColumnTable>();
 			// Only a table name that passes this check gets an entry in the map; for any other
 			// name the map comes back empty.
-			if (TextHelper.H(tableName, "DUAL")) {
+			if (DataConvert.EqualsIgnoreCase(tableName, "DUAL")) {
 				// The key and the table name passed on are lower-cased, so "DUAL" and "dual" lead
 				// to the same entry.
 				map.Put(tableName.ToLower(), GetDualColumns(catalogName, schemaName, tableName.ToLower()));

@@ -175,7 +175,7 @@ namespace App.Serialization {
 				WrappedList<object> matches = new WrappedList<object>();
 				foreach (object item in items) {
 					string tableType = item is TableInfo ? ((TableInfo)item).GetTableType() : null;
-					if ((pattern == null || QueryExecutor.Like(ItemName(item), pattern)) && (types == null || types.Length == 0 || Array.IndexOf(types, tableType) >= 0)) {
+					if ((pattern == null || DataConvert.Like(ItemName(item), pattern)) && (types == null || types.Length == 0 || Array.IndexOf(types, tableType) >= 0)) {
 						matches.Add(item);
 					}
 				}

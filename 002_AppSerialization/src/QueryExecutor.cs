@@ -124,7 +124,7 @@ namespace App.Serialization {
 				return false;
 			}
 			if (criteria.GetOperator() == ComparisonType.LIKE) {
-				return Like(l.GetValueAsString(""), r.GetValueAsString(""));
+				return DataConvert.Like(l.GetValueAsString(""), r.GetValueAsString(""));
 			}
 			int order;
 			if (l.GetValueType() == SqlValueType.NUMBER && r.GetValueType() == SqlValueType.NUMBER) {
@@ -140,13 +140,6 @@ namespace App.Serialization {
 				case ComparisonType.SMALLER: return order < 0;
 				default: return order <= 0;
 			}
-		}
-
-		/// <summary>
-		/// Whether the text matches the LIKE pattern (% any run, _ one character), ignoring case.
-		/// </summary>
-		internal static bool Like(string value, string pattern) {
-			return Regex.IsMatch(value, "^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		}
 
 		public bool Next() {

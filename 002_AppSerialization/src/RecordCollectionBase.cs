@@ -52,25 +52,7 @@ namespace App.Serialization {
 				return true;
 			}
 			string value = GetFieldValue(item, fieldName);
-			return value != null && MatchesPattern(value, 0, pattern.ToUpperInvariant(), 0);
-		}
-		private static bool MatchesPattern(string value, int position, string pattern, int patternPosition) {
-			if (patternPosition == pattern.Length) {
-				return position == value.Length;
-			}
-			char ch = pattern[patternPosition];
-			if (ch == '%') {
-				for (int i = position; i <= value.Length; i++) {
-					if (MatchesPattern(value, i, pattern, patternPosition + 1)) {
-						return true;
-					}
-				}
-				return false;
-			}
-			if (position == value.Length || (ch != '_' && ch != char.ToUpperInvariant(value[position]))) {
-				return false;
-			}
-			return MatchesPattern(value, position + 1, pattern, patternPosition + 1);
+			return value != null && DataConvert.Like(value, pattern);
 		}
 		protected internal virtual string GetFieldValue(T item, string fieldName) {
 			return GetKeyName(item);

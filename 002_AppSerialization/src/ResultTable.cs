@@ -14,7 +14,8 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Reads a ResultTable row by row; a value is the row's text under the column's name.
+	/// Reads a ResultTable row by row; a value is the row's text under the column's name as
+	/// DataConvert.EscapeIdentifier writes it.
 	/// </summary>
 	internal class TableResultSet : IResultSet {
 		/// <summary>
@@ -35,7 +36,7 @@ namespace App.Serialization {
 			return position < table.Rows.GetItemCount();
 		}
 		public object GetValue(int index) {
-			return table.Rows.GetItemAt(position).GetString(table.Columns[index].GetColumnName());
+			return table.Rows.GetItemAt(position).GetString(DataConvert.EscapeIdentifier(table.Columns[index].GetColumnName()));
 		}
 		public object GetValue(int index, int dataType) {
 			return DataConvert.ToDataType(GetValue(index), dataType);

@@ -373,7 +373,7 @@ namespace App.Serialization
                     {
                         if (logger != null)
                         {
-                            logger.Log(4, "", ExceptionFormatter.GetMessage(ex));
+                            logger.Log(4, "", DataConvert.GetExceptionMessage(ex));
                         }
                     }
                 }
@@ -675,7 +675,7 @@ namespace App.Serialization
                 }
                 catch (Exception ex)
                 {
-                    throw new DataException("StoredProcedureStatement", ExceptionFormatter.GetMessage(ex), ex);
+                    throw new DataException("StoredProcedureStatement", DataConvert.GetExceptionMessage(ex), ex);
                 }
             }
             return procedureParameters;

@@ -28,7 +28,7 @@ namespace App.Serialization {
 			MetadataRow values = RowFactory.Create();
 			for (int i = 0; i < columns.Length; i++) {
 				object value = row.GetItemAt(i);
-				values.SetString(columns[i].GetColumnName(), value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
+				values.SetString(DataConvert.EscapeIdentifier(columns[i].GetColumnName()), value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
 			}
 			result.Rows.Add(values);
 			return this;

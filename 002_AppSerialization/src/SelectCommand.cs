@@ -176,7 +176,7 @@ namespace App.Serialization {
 			BsonElement reply = Context.RunCommand(DatabaseName, command);
 			ColumnInfo info = new ColumnInfo(count.HasAlias() ? count.GetAlias() : count.GetColumnName(), DataTypeEnum.Integer, 0);
 			MetadataRow row = RowFactory.Create();
-			row.SetString(info.GetColumnName(), string.Concat(reply.FindChildByName("n").Value));
+			row.SetString(DataConvert.EscapeIdentifier(info.GetColumnName()), string.Concat(reply.FindChildByName("n").Value));
 			ResultTable table = new ResultTable(new ColumnInfo[] { info });
 			table.Rows.Add(row);
 			return new TableResultSet(table);

@@ -1,11 +1,5 @@
 namespace App.Serialization {
 	internal static class TextHelper {
-		/// <summary>
-		/// Case-insensitive equality.
-		/// </summary>
-		public static bool H(string left, string right) {
-			return DataConvert.EqualsIgnoreCase(left, right);
-		}
 		public static string[] Split(string text, string separator) {
 			return text.Split(new string[] { separator }, System.StringSplitOptions.None);
 		}
