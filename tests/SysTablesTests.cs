@@ -59,6 +59,76 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void WhereOperatorsParametersAndAggregatesFilterSysTablesAsOnACollection() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				foreach (string table in new[] { "items", "orders", "people" }) {
+					fixture.Server.Insert("shop", table, new BsonDocument("a", 1));
+				}
+				ConnectionAdapter connection = fixture.Open("Database=shop");
+				SqlGeneralColumn name = new SqlGeneralColumn("TableName");
+				Func<SqlConditionNode, QueryParameterCollection, SqlColumn, List<string>> run = (where, parameters, column) => Rows(connection.ExecuteQuery(Statement("sys_tables", where, column), parameters));
+				SqlCollection<SqlExpression> list = new SqlCollection<SqlExpression>();
+				list.Add(new SqlValueExpression(SqlValueType.STRING, "people"));
+				list.Add(new SqlValueExpression(SqlValueType.STRING, "orders"));
+				QueryParameterCollection parameters = new QueryParameterCollection();
+				parameters.Add(new QueryParameter(null, "people"));
+				Assert.Equal(new[] { "items", "orders" }, run(new SqlCriteria(name, ComparisonType.NOT_EQUAL, new SqlValueExpression(SqlValueType.STRING, "people")), null, name));
+				Assert.Equal(new[] { "orders", "people" }, run(new SqlCriteria(name, ComparisonType.IN, new SqlListExpression(list)), null, name));
+				Assert.Equal(3, run(new SqlCriteria(new SqlGeneralColumn("Description"), ComparisonType.IS_NULL, null), null, name).Count);
+				Assert.Equal(new[] { "people" }, run(new SqlCriteria(name, ComparisonType.EQUAL, new SqlValueExpression(0)), parameters, name));
+				SqlCollection<SqlExpression> star = new SqlCollection<SqlExpression>();
+				star.Add(new SqlWildcardColumn());
+				Assert.Equal(new[] { "3" }, run(null, null, new SqlFormulaColumn("COUNT", null, star)));
+				Assert.Equal(new[] { "0" }, run(Equal("TableName", "none"), null, new SqlFormulaColumn("COUNT", null, star)));
+				SqlCollection<SqlExpression> names = new SqlCollection<SqlExpression>();
+				names.Add(name);
+				Assert.Equal(new[] { "orders" }, run(new SqlCriteria(name, ComparisonType.SMALLER, new SqlValueExpression(SqlValueType.STRING, "p")), null, new SqlFormulaColumn("MAX", null, names)));
+				// SELECT ? + 1, :name || '!' FROM DUAL
+				parameters = new QueryParameterCollection();
+				parameters.Add(new QueryParameter(null, 41));
+				parameters.Add(new QueryParameter("name", "hi"));
+				SqlSelectStatement dual = Statement("DUAL", null, new SqlOperationColumn("? + 1", null, new SqlValueExpression(0), "+", new SqlValueExpression(SqlValueType.NUMBER, "1")),
+					new SqlOperationColumn(":name || '!'", null, new SqlValueExpression("name", null), "||", new SqlValueExpression(SqlValueType.STRING, "!")));
+				Assert.Equal(new[] { "42|hi!" }, Rows(connection.ExecuteQuery(dual, parameters)));
+			}
+		}
+
+		[Fact]
+		public void SysIdentityListsTheIdsOfTheLastInsert() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("shop", "people", new BsonDocument("_id", 0));
+				ConnectionAdapter connection = fixture.Open("Database=shop");
+				foreach (string id in new[] { "a", "b" }) {
+					SqlInsertStatement insert = new SqlInsertStatement(null);
+					insert.SetTable(new SqlTable("people"));
+					insert.GetColumns().Add(new SqlGeneralColumn("_id", new SqlValueExpression(SqlValueType.STRING, id)));
+					connection.ExecuteQuery(insert, null);
+				}
+				Assert.Equal(new[] { "b|INSERT" }, Rows(connection.ExecuteQuery(Statement("sys_identity", null, new SqlGeneralColumn("Id"), new SqlGeneralColumn("Operation")), null)));
+			}
+		}
+
+		[Fact]
+		public void SysQueryStatsListsTheStatementsRunOnTheConnection() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("shop", "people", new BsonDocument("_id", 0));
+				ConnectionAdapter connection = fixture.Open("Database=shop");
+				SqlInsertStatement insert = new SqlInsertStatement(null);
+				insert.SetTable(new SqlTable("people"));
+				insert.GetColumns().Add(new SqlGeneralColumn("name", new SqlValueExpression(SqlValueType.STRING, "ann")));
+				connection.ExecuteQuery(insert, null);
+				SqlDropStatement drop = new SqlDropStatement(null);
+				drop.SetTable(new SqlTable("nothing"));
+				Assert.ThrowsAny<Exception>(() => connection.ExecuteQuery(drop, null));
+				List<string> rows = Rows(connection.ExecuteQuery(Statement("sys_querystats", null, new SqlGeneralColumn("QueryId"), new SqlGeneralColumn("Query"), new SqlGeneralColumn("RowsAffected"), new SqlGeneralColumn("Success"), new SqlGeneralColumn("Error")), null));
+				Assert.Equal("1|INSERT people|1|True|", rows[0]);
+				Assert.StartsWith("2|DROP nothing|0|False|", rows[1]);
+				Assert.Contains("ns not found", rows[1]);
+				Assert.Equal(2, rows.Count);
+			}
+		}
+
+		[Fact]
 		public void SysTableColumnsGivesTheSampledColumnsTypedAsTheResolverWorksThemOut() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				fixture.Server.Insert("shop", "people", new BsonDocument { { "_id", 1 }, { "name", "Ann" } });
@@ -71,7 +141,7 @@ namespace DataAccess.Tests {
 					new SqlGeneralColumn("ColumnName"), new SqlGeneralColumn("DataType"), new SqlGeneralColumn("IsKey"),
 					new SqlFormulaColumn("MAX", "m", ordinal), new SqlConstantColumn("'x'", null, new SqlValue(SqlValueType.STRING, "x")));
 				Assert.Equal(new[] { (int)DbType.String, (int)DbType.Int32, (int)DbType.Boolean, (int)DbType.Int32, (int)DbType.String }, Array.ConvertAll(result.GetMetadata(), c => c.GetDataType()));
-				Assert.Equal(new[] { "_id|11|True|0|x", "name|16|False|1|x" }, Rows(result));
+				Assert.Equal(new[] { "_id|11|True|1|x" }, Rows(result));
 			}
 		}
 

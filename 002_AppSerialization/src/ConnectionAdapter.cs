@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using EvdeFen.Sql;
 
@@ -17,6 +18,13 @@ namespace App.Serialization {
 		private ProviderSettings settings;
 		private DataContext context;
 		private IDataAccess dataAccess;
+		/// <summary>The _ids the last INSERT on the connection produced (sys_identity).</summary>
+		internal string[] LastInsertIds = new string[0];
+		/// <summary>
+		/// The statements run on the connection (sys_querystats): id, text, rows affected (-1 for
+		/// a result of rows), run time in ms, start time, success and error.
+		/// </summary>
+		internal readonly List<object[]> QueryStats = new List<object[]>();
 
 		public ConnectionAdapter(string connectionString) {
 			foreach (string part in connectionString.Split(';')) {
@@ -156,9 +164,29 @@ namespace App.Serialization {
 			return dataAccess;
 		}
 
-		/// <summary>Runs a statement through the data-access chain.</summary>
+		/// <summary>
+		/// Runs a statement through the data-access chain; its statistics are kept (QueryStats), its
+		/// text being its kind and its table or procedure.
+		/// </summary>
 		public IResultSet ExecuteQuery(SqlStatement statement, QueryParameterCollection parameters) {
-			return GetDataAccess().ExecuteQuery(GetDataAccess().CreateStatement(new SQLQuery(new SqlParser(statement), 0)), parameters, 0);
+			string text = statement.GetStatementType() + " " + (statement is SqlCallSPStatement ? ((SqlCallSPStatement)statement).GetSPName() : statement.GetTableName());
+			DateTime start = DateTime.Now;
+			Stopwatch watch = Stopwatch.StartNew();
+			try {
+				IResultSet result = GetDataAccess().ExecuteQuery(GetDataAccess().CreateStatement(new SQLQuery(new SqlParser(statement), 0)), parameters, 0);
+				AddQueryStats(text, result is TableResultSet ? ((TableResultSet)result).AffectedRows() : -1, watch, start, null);
+				return result;
+			}
+			catch (Exception e) {
+				AddQueryStats(text, 0, watch, start, e.Message);
+				throw;
+			}
+		}
+
+		private void AddQueryStats(string text, int affected, Stopwatch watch, DateTime start, string error) {
+			lock (QueryStats) {
+				QueryStats.Add(new object[] { QueryStats.Count + 1, text, affected, watch.ElapsedMilliseconds, start.ToString("yyyy-MM-dd HH:mm:ss.fff"), error == null, error });
+			}
 		}
 
 		public void Close() {

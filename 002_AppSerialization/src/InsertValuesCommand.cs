@@ -148,7 +148,8 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// Inserts the documents (each tried: unordered), the server's write errors (index, code,
-		/// errmsg) logged and gathered into errors; a row with the _id of each document.
+		/// errmsg) logged and gathered into errors; a row with the _id of each document. The _ids
+		/// of those inserted are the connection's LastInsertIds.
 		/// </summary>
 		internal static MetadataRow[] Insert(IDataCommand command, string collection, WrappedList<BsonElement> documents, WrappedList<MetadataRow> errors) {
 			BsonElement insert = WireProtocol.Element(null, 3, null);
@@ -166,6 +167,11 @@ namespace App.Serialization {
 			if (writeErrors != null) {
 				ResultInfoWriter.CollectErrors(command.Context, new WriteErrors(writeErrors), errors);
 			}
+			string[] ids = Array.ConvertAll(rows, row => row.GetString("_id"));
+			foreach (MetadataRow error in errors) {
+				ids[DataConvert.ToInt(error.GetString(TableResultSet.IndexKey), 0)] = null;
+			}
+			((ConnectionAdapter)command.Connection).LastInsertIds = Array.FindAll(ids, id => id != null);
 			return rows;
 		}
 

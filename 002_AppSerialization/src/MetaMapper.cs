@@ -669,7 +669,7 @@ namespace App.Serialization {
 			// Functions are set not to be resolved by the source, so the executor works out any
 			// function in the select itself over the one-row table.
 			options.k(DbOptions.SourceResolvesFunctions, "Disable");
-			QueryExecutor executor = new QueryExecutor(connection, query, rows);
+			QueryExecutor executor = new QueryExecutor(connection, query, rows, parameters);
 			executor.C(new MetadataWrapper(rows.GetMetadata()));
 			executor.A(options);
 			executor.y(false);

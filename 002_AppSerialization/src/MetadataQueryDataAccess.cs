@@ -106,7 +106,7 @@ namespace App.Serialization
 				
 				WrappedList<MetadataRow> results_ = table_.xq(this, qs, parms);
 				
-				MetadataResultSet results = new MetadataResultSet(m_connection, qs, results_);
+				MetadataResultSet results = new MetadataResultSet(m_connection, qs, results_, parms);
                 results.bx(metadataCollection);
 
 				return results;

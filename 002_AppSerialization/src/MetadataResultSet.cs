@@ -11,13 +11,15 @@ namespace App.Serialization {
 		private readonly ConnectionAdapter connection;
 		private readonly SqlQueryStatement query;
 		private readonly WrappedList<MetadataRow> rows;
+		private readonly QueryParameterCollection parameters;
 		private NameTableMap<string, ColumnTable> tables;
 		private QueryExecutor executor;
 
-		public MetadataResultSet(ConnectionAdapter connection, SqlQueryStatement query, WrappedList<MetadataRow> rows) {
+		public MetadataResultSet(ConnectionAdapter connection, SqlQueryStatement query, WrappedList<MetadataRow> rows, QueryParameterCollection parameters = null) {
 			this.connection = connection;
 			this.query = query;
 			this.rows = rows;
+			this.parameters = parameters;
 		}
 
 		/// <summary>
@@ -38,7 +40,7 @@ namespace App.Serialization {
 				SqlQueryStatement select = (SqlQueryStatement)query.Clone();
 				select.SetColumns(QueryRewriter.ExpandWildcard(select.GetColumns(), columns));
 				IResultSet source = new TypedRows(columns, rows);
-				executor = new QueryExecutor(connection, select, source);
+				executor = new QueryExecutor(connection, select, source, parameters);
 				executor.C(new MetadataWrapper(columns));
 				executor.f();
 			}

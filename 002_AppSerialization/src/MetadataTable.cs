@@ -263,6 +263,14 @@ namespace App.Serialization {
 		public QueryStatsTable()
 			: base("sys_querystats", new string[] { "QueryId", "Query", "RowsAffected", "Runtime", "ExecutionTime", "Success", "Error" }, new int[] { S, S, I, I, S, B, S }) {
 		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			lock (connection.QueryStats) {
+				foreach (object[] stats in connection.QueryStats) {
+					Add(rows, stats);
+				}
+			}
+		}
 	}
 
 	/// <summary>
@@ -280,6 +288,12 @@ namespace App.Serialization {
 	internal sealed class IdentityTable : MetadataTable {
 		public IdentityTable()
 			: base("sys_identity", new string[] { "Id", "Batch", "Operation", "Message" }, new int[] { S, S, S, S }) {
+		}
+
+		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
+			foreach (string id in connection.LastInsertIds) {
+				Add(rows, id, null, "INSERT", null);
+			}
 		}
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -14,6 +15,7 @@ namespace App.Serialization {
 		private readonly ConnectionAdapter connection;
 		private readonly SqlQueryStatement query;
 		private readonly IResultSet source;
+		private readonly QueryParameterCollection parameters;
 		private MetadataWrapper sourceMetadata;
 		private SourceOptions options;
 		private bool schemaOnly;
@@ -21,10 +23,11 @@ namespace App.Serialization {
 		private readonly WrappedList<SqlValue[]> rows = new WrappedList<SqlValue[]>();
 		private int position = -1;
 
-		public QueryExecutor(ConnectionAdapter connection, SqlQueryStatement query, IResultSet source) {
+		public QueryExecutor(ConnectionAdapter connection, SqlQueryStatement query, IResultSet source, QueryParameterCollection parameters) {
 			this.connection = connection;
 			this.query = query;
 			this.source = source;
+			this.parameters = parameters;
 		}
 
 		/// <summary>
@@ -51,7 +54,9 @@ namespace App.Serialization {
 		/// <summary>
 		/// Runs the select over the source: the result columns are typed by ColumnInfoResolver over
 		/// the source's columns; each source row that meets the WHERE condition gives one row of the
-		/// select's expressions, evaluated with the columns they read bound to that row.
+		/// select's expressions, evaluated with the columns they read bound to that row and the
+		/// parameters bound to the statement's parameters. An aggregate select list gives one row
+		/// over the matching rows.
 		/// </summary>
 		public void f() {
 			ColumnTable sourceColumns = new ColumnTable(sourceMetadata.GetColumns());
@@ -66,6 +71,7 @@ namespace App.Serialization {
 			if (schemaOnly) {
 				return;
 			}
+			bool aggregate = QueryHelpers.HasColumnMatching(query, QueryHelpers.AggregateFunctionNames);
 			while (source.Next()) {
 				for (int i = 0; i < columns.Size(); i++) {
 					Bind(columns.Get(i), sourceColumns);
@@ -75,14 +81,70 @@ namespace App.Serialization {
 				}
 				SqlValue[] values = new SqlValue[columns.Size()];
 				for (int i = 0; i < columns.Size(); i++) {
-					values[i] = columns.Get(i).Evaluate();
+					values[i] = aggregate && Argument(columns.Get(i)) != null ? Argument(columns.Get(i)).Evaluate() : columns.Get(i).Evaluate();
 				}
 				rows.Add(values);
+			}
+			if (aggregate) {
+				SqlValue[] total = new SqlValue[columns.Size()];
+				for (int i = 0; i < columns.Size(); i++) {
+					total[i] = Aggregate(columns.Get(i), i);
+				}
+				rows.Clear();
+				rows.Add(total);
 			}
 		}
 
 		/// <summary>
-		/// Gives each source column the expression reads its value in the current source row.
+		/// The argument an aggregate function reads in each row; null for another column and for
+		/// COUNT(*), whose value in a row is 1.
+		/// </summary>
+		private static SqlExpression Argument(SqlColumn column) {
+			SqlFormulaColumn function = column as SqlFormulaColumn;
+			if (function == null || Array.IndexOf(QueryHelpers.AggregateFunctionNames, column.GetColumnName().ToUpperInvariant()) < 0 || function.GetParameters().Size() == 0 || function.GetParameters().Get(0) is SqlWildcardColumn) {
+				return null;
+			}
+			return function.GetParameters().Get(0);
+		}
+
+		/// <summary>
+		/// A column's value over the rows read: COUNT the non-NULL values, COUNT_DISTINCT the
+		/// different ones, SUM, AVG, MIN and MAX over the non-NULL values (NULL over none); another
+		/// column its value in the first row.
+		/// </summary>
+		private SqlValue Aggregate(SqlColumn column, int index) {
+			string function = column is SqlFormulaColumn ? column.GetColumnName().ToUpperInvariant() : null;
+			SqlValue result = SqlValue.FromObject(null);
+			decimal sum = 0;
+			HashSet<string> distinct = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			int count = 0;
+			for (int i = 0; i < rows.GetItemCount(); i++) {
+				SqlValue value = rows.GetItemAt(i)[index];
+				if (function == null || value.GetValueType() == SqlValueType.NULL) {
+					result = function == null && i == 0 ? value : result;
+					continue;
+				}
+				count++;
+				distinct.Add(value.GetValueAsString(""));
+				if (function == "SUM" || function == "AVG") {
+					sum += Convert.ToDecimal(value.GetNumber(), CultureInfo.InvariantCulture);
+				}
+				else if (result.GetValueType() == SqlValueType.NULL || (function == "MIN" ? Compare(value, result) < 0 : Compare(value, result) > 0)) {
+					result = value;
+				}
+			}
+			switch (function) {
+				case "COUNT": return new SqlValue(SqlValueType.NUMBER, count);
+				case "COUNT_DISTINCT": return new SqlValue(SqlValueType.NUMBER, distinct.Count);
+				case "SUM": return count == 0 ? result : new SqlValue(SqlValueType.NUMBER, sum);
+				case "AVG": return count == 0 ? result : new SqlValue(SqlValueType.NUMBER, sum / count);
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Gives each source column the expression reads its value in the current source row, and
+		/// each parameter its value.
 		/// </summary>
 		private void Bind(SqlExpression expression, ColumnTable sourceColumns) {
 			if (expression is SqlOperationColumn) {
@@ -93,6 +155,14 @@ namespace App.Serialization {
 				foreach (SqlExpression argument in ((SqlFormulaColumn)expression).GetParameters()) {
 					Bind(argument, sourceColumns);
 				}
+			}
+			else if (expression is SqlListExpression) {
+				foreach (SqlExpression item in ((SqlListExpression)expression).GetItems()) {
+					Bind(item, sourceColumns);
+				}
+			}
+			else if (expression is SqlValueExpression && parameters != null) {
+				((SqlValueExpression)expression).Bind(parameters);
 			}
 			else if (expression is SqlGeneralColumn) {
 				SqlColumn column = (SqlColumn)expression;
@@ -106,7 +176,8 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// Whether the current row meets the condition: values compare as numbers when both are
-		/// numbers, otherwise as text ignoring case (LIKE with % and _); NULL meets nothing.
+		/// numbers, otherwise as text ignoring case (LIKE with % and _); IS NULL meets NULL, IN
+		/// a value equal to one of the list; otherwise NULL meets nothing.
 		/// </summary>
 		private bool Matches(SqlConditionNode node, ColumnTable sourceColumns) {
 			if (node is SqlCondition) {
@@ -119,27 +190,43 @@ namespace App.Serialization {
 			Bind(criteria.GetLeft(), sourceColumns);
 			Bind(criteria.GetRight(), sourceColumns);
 			SqlValue l = criteria.GetLeft().Evaluate();
+			if (criteria.GetOperator() == ComparisonType.IS_NULL || l.GetValueType() == SqlValueType.NULL) {
+				return criteria.GetOperator() == ComparisonType.IS_NULL && l.GetValueType() == SqlValueType.NULL;
+			}
+			if (criteria.GetOperator() == ComparisonType.IN) {
+				foreach (SqlExpression item in ((SqlListExpression)criteria.GetRight()).GetItems()) {
+					if (item.Evaluate().GetValueType() != SqlValueType.NULL && Compare(l, item.Evaluate()) == 0) {
+						return true;
+					}
+				}
+				return false;
+			}
 			SqlValue r = criteria.GetRight().Evaluate();
-			if (l.GetValueType() == SqlValueType.NULL || r.GetValueType() == SqlValueType.NULL) {
+			if (r.GetValueType() == SqlValueType.NULL) {
 				return false;
 			}
 			if (criteria.GetOperator() == ComparisonType.LIKE) {
 				return DataConvert.Like(l.GetValueAsString(""), r.GetValueAsString(""));
 			}
-			int order;
-			if (l.GetValueType() == SqlValueType.NUMBER && r.GetValueType() == SqlValueType.NUMBER) {
-				order = Convert.ToDecimal(l.GetNumber(), CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(r.GetNumber(), CultureInfo.InvariantCulture));
-			}
-			else {
-				order = string.Compare(l.GetValueAsString(""), r.GetValueAsString(""), StringComparison.OrdinalIgnoreCase);
-			}
+			int order = Compare(l, r);
 			switch (criteria.GetOperator()) {
 				case ComparisonType.EQUAL: return order == 0;
+				case ComparisonType.NOT_EQUAL: return order != 0;
 				case ComparisonType.BIGGER: return order > 0;
 				case ComparisonType.BIGGER_EQUAL: return order >= 0;
 				case ComparisonType.SMALLER: return order < 0;
 				default: return order <= 0;
 			}
+		}
+
+		/// <summary>
+		/// The order of two values: as numbers when both are numbers, otherwise as text ignoring case.
+		/// </summary>
+		private static int Compare(SqlValue l, SqlValue r) {
+			if (l.GetValueType() == SqlValueType.NUMBER && r.GetValueType() == SqlValueType.NUMBER) {
+				return Convert.ToDecimal(l.GetNumber(), CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(r.GetNumber(), CultureInfo.InvariantCulture));
+			}
+			return string.Compare(l.GetValueAsString(""), r.GetValueAsString(""), StringComparison.OrdinalIgnoreCase);
 		}
 
 		public bool Next() {

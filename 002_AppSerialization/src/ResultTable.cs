@@ -44,6 +44,17 @@ namespace App.Serialization {
 		public ColumnInfo[] GetMetadata() {
 			return table.Columns;
 		}
+		/// <summary>The sum of the AffectedRows column (LastResultInfo); -1 for a table without it.</summary>
+		public int AffectedRows() {
+			if (Array.FindIndex(table.Columns, column => column.GetColumnName() == "AffectedRows") < 0) {
+				return -1;
+			}
+			int affected = 0;
+			for (int i = 0; i < table.Rows.GetItemCount(); i++) {
+				affected += DataConvert.ToInt(table.Rows.GetItemAt(i).GetString("AffectedRows"), 0);
+			}
+			return affected;
+		}
 		public void Close() {
 			position = table.Rows.GetItemCount();
 		}
