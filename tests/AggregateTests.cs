@@ -41,6 +41,9 @@ namespace DataAccess.Tests {
 				select.SetCriteria(Where("amount", ComparisonType.BIGGER, new SqlValueExpression(SqlValueType.NUMBER, "5")));
 				List<object[]> rows = Run(c, select);
 				Assert.Equal(new object[] { 4, 3, 90, 22.5, 10, 40, 3 }, Assert.Single(rows));
+				// Over no documents, through the connection: one row, the counts 0 and the others null.
+				select.SetCriteria(Where("amount", ComparisonType.BIGGER, new SqlValueExpression(SqlValueType.NUMBER, "1000")));
+				Assert.Equal(new object[] { 0, 0, null, null, null, null, 0 }, Assert.Single(Rows(c.ExecuteQuery(select, null))));
 			}
 		}
 

@@ -77,6 +77,18 @@ namespace DataAccess.Tests {
 				Assert.Equal(new object[] { 1, 0L, "a", 2 }, rows[0]);
 				Assert.Equal(new object[] { 2, 0L, "a", 5 }, rows[1]);
 				Assert.Equal(2, rows.Count);
+				// Through the connection: INSERT INTO orders_items (P_id, sku) VALUES (2, 'a') adds an item to order 2, then selected.
+				SqlInsertStatement insert = new SqlInsertStatement(null);
+				insert.SetTable(new SqlTable("orders_items"));
+				insert.GetColumns().Add(new SqlGeneralColumn("P_id", new SqlValueExpression(new SqlValue(SqlValueType.NUMBER, 2))));
+				insert.GetColumns().Add(new SqlGeneralColumn("sku", Text("a")));
+				c.ExecuteQuery(insert, null);
+				Assert.Equal("a", f.Server.Documents("db", "orders")[1]["items"][1]["sku"].AsString);
+				Assert.Equal(3, Rows(c.ExecuteQuery(select, null)).Count);
+				// A table with no mapping is inserted into and counted as without the relational model.
+				insert.SetTable(new SqlTable("orders"));
+				c.ExecuteQuery(insert, null);
+				Assert.Equal(3, Rows(c.ExecuteQuery(Select("orders", Function("COUNT", new SqlWildcardColumn())), null))[0][0]);
 				// Without the relational model the name is no child table.
 				Assert.Null(TableLookup.Find(new SqlTable("orders_items"), f.Open("Database=db")));
 			}

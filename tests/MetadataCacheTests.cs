@@ -85,6 +85,12 @@ namespace DataAccess.Tests {
 			Thread.Sleep(1100);
 			Assert.Throws<MetadataCacheException>(() => cache.GetColumns("db", "main", "orders"));
 			Assert.Throws<MetadataCacheException>(() => cache.GetProcedures("db", "main", null));
+			// Refreshed for the whole schema, the list is replaced; saved for one name, it is added to.
+			SpInfo[] refreshed = { new SpInfo("db", "main", "eval", "PROCEDURE", null, null) };
+			cache.SaveProcedures("db", "main", null, refreshed);
+			Assert.Equal(refreshed, cache.GetProcedures("db", "main", null));
+			cache.SaveProcedures("db", "main", "GetDocument", procedures);
+			Assert.Equal(2, cache.GetProcedures("db", "main", null).Length);
 		}
 	}
 }

@@ -66,6 +66,14 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void AnUnknownProcedureIsAStatementThatIsNotSupported() {
+			using (ServerFixture f = new ServerFixture()) {
+				Exception error = Assert.Throws<App.Serialization.DataException>(() => f.Open("Database=db").ExecuteQuery(Call("CALL NoSuchProcedure('books')"), null));
+				Assert.Contains("The query 'CALL NoSuchProcedure' is not supported.", error.Message);
+			}
+		}
+
+		[Fact]
 		public void CreateSchemaWritesAFileWithTheCollectionsColumns() {
 			using (ServerFixture f = new ServerFixture()) {
 				ConnectionAdapter c = Open(f);

@@ -45,10 +45,22 @@ namespace DataAccess.Tests {
 				ConnectionAdapter connection = fixture.Open("Database=db");
 				// Another function first, on the same connection: its parameters are not the ones checked.
 				connection.ExecuteQuery(FromFunction("GetDocument", new[] { "people", "{}", "{}" }, new SqlWildcardColumn()), null);
-				SqlSelectStatement select = FromFunction("SearchDocument", new[] { "people", "1", "x", "y", "z" }, new SqlWildcardColumn());
+				// Its two inputs are counted, not its result column DOCUMENT.
+				SqlSelectStatement select = FromFunction("SearchDocument", new[] { "people", "1", "x" }, new SqlWildcardColumn());
 				App.Serialization.DataException error = Assert.Throws<App.Serialization.DataException>(() => connection.ExecuteQuery(select, null));
-				int declared = connection.LoadProcedureParameters(null, null, "SearchDocument").GetCount();
-				Assert.Contains("'SearchDocument' should have no more than " + declared + " parameters", error.Message);
+				Assert.Contains("'SearchDocument' should have no more than 2 parameters", error.Message);
+			}
+		}
+
+		[Fact]
+		public void ANumberArgumentReachesTheProcedureAsANumber() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				// SELECT * FROM eval('function (a) { return a + 1; }', 41)
+				SqlSelectStatement select = FromFunction("eval", new[] { "function (a) { return a + 1; }" }, new SqlWildcardColumn());
+				select.GetTable().GetTableValueFunction().GetParameters().Add(new SqlValueExpression(SqlValueType.NUMBER, "41"));
+				IResultSet result = fixture.Open("Database=db").ExecuteQuery(select, null);
+				Assert.True(result.Next());
+				Assert.Equal("42", result.GetValue(0));
 			}
 		}
 

@@ -8,8 +8,9 @@ namespace App.Serialization {
 	/// The innermost layer of the connection's data-access chain: metadata from the document
 	/// server (the one catalog, databases as schemas, collections and views as tables, columns by
 	/// sampling, the _id key as the index, the built-in procedures), and statements run through
-	/// the command factory; a statement on DUAL runs through DualTableQuery, one on a sys_* table
-	/// through MetadataQueryDataAccess.
+	/// the command factory (SELECT and INSERT through CommandFactoryBasic with the RELATIONAL data
+	/// model); a statement on DUAL runs through DualTableQuery, one on a sys_* table through
+	/// MetadataQueryDataAccess.
 	/// </summary>
 	internal sealed class DocumentDataAccess : ProxyIDataAccess {
 		/// <summary>The built-in procedures: name, description, then the names of its parameters.</summary>
@@ -126,7 +127,14 @@ namespace App.Serialization {
 			if (name != null && name.StartsWith("sys_", StringComparison.OrdinalIgnoreCase)) {
 				return metadata.ExecuteQuery(statement, parameters, flags);
 			}
-			return new CommandFactory(connection, connection.GetContext(), parser.GetStatement(), parameters, false).CreateCommand().Execute();
+			IDataCommand command = DataConvert.EqualsIgnoreCase("RELATIONAL", connection.GetConnectionProperty("DataModel")) && (parser.GetStatement() is SqlQueryStatement || parser.GetStatement() is SqlInsertStatement)
+				? new CommandFactoryBasic(connection, connection.GetContext(), parser.GetStatement(), parameters).CreateCommand()
+				: new CommandFactory(connection, connection.GetContext(), parser.GetStatement(), parameters, false).CreateCommand();
+			if (command == null) {
+				// A CALL of a procedure the factory does not know.
+				throw MessageFormatter.CreateException((Exception)null, "The query '{0}' is not supported.", new object[] { parser.GetOriginal() ?? "CALL " + ((SqlCallSPStatement)parser.GetStatement()).GetSPName() });
+			}
+			return command.Execute();
 		}
 
 		private string Database(string schema) {

@@ -54,13 +54,17 @@ namespace App.Serialization {
 
 	/// <summary>
 	/// INSERT into a table mapped by TableLookup: the row (its P_id naming the parent document)
-	/// is added as an item at the end of the parent's array.
+	/// is added as an item at the end of the parent's array. A table with no mapping is inserted
+	/// into as CommandFactory runs it (InsertValuesCommand).
 	/// </summary>
 	internal sealed class TableInsertCommand : IDataCommand {
 		public TableInsertCommand(IDataConnection connection, DataContext context, SqlStatement statement, QueryParameterCollection parameters) : base(connection, context, statement, parameters) {
 		}
 		protected internal override IResultSet Execute() {
 			TableLookup lookup = TableLookup.Find(Statement.GetTable(), Connection);
+			if (lookup == null) {
+				return new CommandFactory(Connection, Context, Statement, Parameters, false).CreateCommand().Execute();
+			}
 			string[] names = Writes.Names(Statement.GetColumns());
 			SqlValue[] values = Writes.Values(this);
 			BsonElement filter = WireProtocol.Element("q", 3, null);

@@ -87,7 +87,7 @@ namespace App.Serialization {
     public void SaveTables(string catalogName,string schemaName,string tableNamePattern,string[] types,TableInfo[] tis) {
       MetadataSession cmdProc=GetSession();
       if(tis.Length>0) {
-        cmdProc.k(catalogName,schemaName,tis);
+        cmdProc.k(catalogName,schemaName,tableNamePattern,tis);
         // If full metadata is queried for "Tables", the table list is taken to reveal every
         // catalog and schema, so both are marked fully loaded.
         if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Tables")>-1) {
@@ -112,7 +112,7 @@ namespace App.Serialization {
     }
     public void SaveProcedures(string catalogName,string schemaName,string procNamePattern,SpInfo[] spis) {
       MetadataSession cmdProc=GetSession();
-      cmdProc.J(catalogName,schemaName,spis);
+      cmdProc.J(catalogName,schemaName,procNamePattern,spis);
       cmdProc.d(MetadataRequest.Procedures,catalogName,schemaName,null,procNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
     }
     public ColumnInfo[] GetColumns(string catalogName,string schemaName,string tableName) {

@@ -75,16 +75,16 @@ namespace App.Serialization {
 			return (TableInfo[])Covered(MetadataRequest.Tables, catalog, schema, tablePattern, typeof(TableInfo), types);
 		}
 
-		public void k(string catalog, string schema, TableInfo[] tables) {
-			Store(MetadataRequest.Tables, catalog, schema, null, tables, false);
+		public void k(string catalog, string schema, string pattern, TableInfo[] tables) {
+			Store(MetadataRequest.Tables, catalog, schema, null, tables, false, pattern != null);
 		}
 
 		public SpInfo[] D(string catalog, string schema, string procedurePattern) {
 			return (SpInfo[])Covered(MetadataRequest.Procedures, catalog, schema, procedurePattern, typeof(SpInfo));
 		}
 
-		public void J(string catalog, string schema, SpInfo[] procedures) {
-			Store(MetadataRequest.Procedures, catalog, schema, null, procedures, false);
+		public void J(string catalog, string schema, string pattern, SpInfo[] procedures) {
+			Store(MetadataRequest.Procedures, catalog, schema, null, procedures, false, pattern != null);
 		}
 
 		public ColumnInfo[] M(string catalog, string schema, string table) {
@@ -130,13 +130,14 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// Stores a list; a list of one object (columns, parameters, indexes) covers it from now.
-		/// Tables and procedures are added to those of the schema, replacing any of the same name.
+		/// Tables and procedures of a name pattern (merge) are added to those of the schema, replacing
+		/// any of the same name; those of the whole schema replace them.
 		/// </summary>
-		private void Store(MetadataRequest request, string catalog, string schema, string name, Array items, bool stamp) {
+		private void Store(MetadataRequest request, string catalog, string schema, string name, Array items, bool stamp, bool merge = false) {
 			lock (this) {
 				string key = Key(request, catalog, schema, name);
 				Array old = lists.Get(key);
-				if (old != null && (request == MetadataRequest.Tables || request == MetadataRequest.Procedures)) {
+				if (old != null && merge) {
 					WrappedList<object> merged = new WrappedList<object>();
 					foreach (object item in old) {
 						if (IndexOf(items, ItemName(item)) < 0) {

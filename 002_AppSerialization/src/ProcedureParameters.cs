@@ -17,6 +17,11 @@ namespace App.Serialization {
 			return parameters.Length;
 		}
 
+		/// <summary>The number of input parameters: those that are no result column.</summary>
+		public int GetInputCount() {
+			return Array.FindAll(parameters, p => p.GetParamType() != 6).Length;
+		}
+
 		public SpParameterInfo GetItem(int index) {
 			return parameters[index];
 		}

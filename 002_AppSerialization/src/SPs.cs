@@ -639,19 +639,19 @@ namespace App.Serialization
             SqlFormulaColumn function = functionTable.GetTableValueFunction();
             SqlCollection<SqlExpression> arguments = function.GetParameters();
             ProcedureParameters procParams = GetProcedureParameters(functionTable);
-            // Passing more arguments than the procedure declares throws. Passing fewer is allowed,
+            // Passing more arguments than the procedure has inputs throws. Passing fewer is allowed,
             // and the trailing procedure parameters are then simply not sent.
-            if (arguments.Size() > procParams.GetCount())
+            if (arguments.Size() > procParams.GetInputCount())
             {
-                throw MessageFormatter.CreateException("TableValueFunction", "Invalid parameters. The table value function '{0}' should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetCount() });
+                throw MessageFormatter.CreateException("TableValueFunction", "Invalid parameters. The table value function '{0}' should have no more than {1} parameters.", new object[] { functionTable.GetName(), procParams.GetInputCount() });
             }
             QueryParameterCollection result = new QueryParameterCollection();
             for (int i = 0; i < arguments.Size(); i++)
             {
                 SqlExpression argument = arguments.Get(i);
                 SqlValue value = argument.Evaluate();
-                // A SQL NULL argument is bound as a null object rather than as its original value.
-                object data = value.GetValueType() == SqlValueType.NULL ? null : value.GetOriginalValue();
+                // A SQL NULL argument is bound as a null object, a number as a number (as CALL passes it).
+                object data = value.GetValueType() == SqlValueType.NULL ? null : value.GetValueType() == SqlValueType.NUMBER ? value.GetNumber() : value.GetOriginalValue();
                 // Binding is positional, so argument i takes the name of procedure parameter i.
                 // The argument order must match the procedure's parameter order.
                 QueryParameter parameter = new QueryParameter(procParams.GetParameterName(i), data);

@@ -6,7 +6,7 @@ namespace App.Serialization {
 	/// <summary>
 	/// SELECT on a table mapped by TableLookup (a child table of a collection): the collection's
 	/// documents unwound along the array, one row per item with P_id (the parent's _id) and _index.
-	/// A table with no mapping is selected as FindCursorCommand does.
+	/// A table with no mapping is selected as CommandFactory runs it.
 	/// </summary>
 	internal sealed class SelectCommand : IDataCommand {
 		public SelectCommand(IDataConnection connection, DataContext context, SqlStatement statement, QueryParameterCollection parameters) : base(connection, context, statement, parameters) {
@@ -14,7 +14,7 @@ namespace App.Serialization {
 		protected internal override IResultSet Execute() {
 			TableLookup lookup = TableLookup.Find(Statement.GetTable(), Connection);
 			if (lookup == null) {
-				return new FindCursorCommand(Connection, Context, Statement, Parameters).Execute();
+				return Writes.Select(this, (SqlQueryStatement)Statement);
 			}
 			ColumnProvider = new TableLookupMetadataProvider(Context, Connection.GetCatalogName());
 			ColumnInfo[] infos = ColumnProvider.GetColumnsForStatement(DatabaseName, Statement);
@@ -47,7 +47,8 @@ namespace App.Serialization {
 	/// SELECT with DISTINCT, GROUP BY or aggregate functions, through the server's aggregate: the
 	/// WHERE as $match, a $group on the plain columns (and the GROUP BY ones) with an accumulator
 	/// per function, a $project naming the output columns c0, c1, ... by position, then ORDER BY
-	/// and the row limit.
+	/// and the row limit. Aggregates with no group key give one row over no documents too: COUNT
+	/// 0, the others null.
 	/// </summary>
 	internal sealed class DistinctCommand : IDataCommand {
 		public DistinctCommand(IDataConnection connection, DataContext context, SqlQueryStatement statement, QueryParameterCollection parameters) : base(connection, context, statement, parameters) {
@@ -68,6 +69,7 @@ namespace App.Serialization {
 			project.AddChild(WireProtocol.Element("_id", 16, 0));
 			SqlCollection<SqlColumn> columns = select.GetColumns();
 			ColumnInfo[] infos = new ColumnInfo[columns.Size()];
+			object[] none = new object[columns.Size()];
 			SqlCollection<SqlColumn> outputs = new SqlCollection<SqlColumn>();
 			for (int i = 0; i < columns.Size(); i++) {
 				SqlColumn column = columns.Get(i);
@@ -97,6 +99,7 @@ namespace App.Serialization {
 					ColumnInfo source = argument == null ? null : sampled.H(argument.GetColumnName());
 					int type = fn.StartsWith("COUNT") ? DataTypeEnum.Integer : fn == "AVG" ? 8 : function.GetResultType(source != null ? source.GetDataType() : DataTypeEnum.String);
 					infos[i] = new ColumnInfo(title, type, 0);
+					none[i] = fn.StartsWith("COUNT") ? (object)0 : null;
 				} else {
 					key.AddChild(WireProtocol.Element(name, 2, "$" + builder.Path(column)));
 					project.AddChild(WireProtocol.Element(name, 2, "$_id." + name));
@@ -124,7 +127,8 @@ namespace App.Serialization {
 			if (select.GetLimit() > 0) {
 				pipeline.AddChild(Cursors.Stage(WireProtocol.Element("$limit", 16, select.GetLimit())));
 			}
-			return Cursors.Aggregate(this, Statement.GetTableName(), pipeline, infos, Cursors.Fields(outputs, Options));
+			IResultSet rows = Cursors.Aggregate(this, Statement.GetTableName(), pipeline, infos, Cursors.Fields(outputs, Options));
+			return key.TypeCode == 10 ? new RowsOrOne(rows, none) : rows;
 		}
 
 		/// <summary>The output name (c0, c1, ...) of the select column an ORDER BY column names by name or alias.</summary>
@@ -135,6 +139,35 @@ namespace App.Serialization {
 				}
 			}
 			return order.GetColumnName();
+		}
+	}
+
+	/// <summary>The rows of a result; where it has none, one row of the given values.</summary>
+	internal sealed class RowsOrOne : IResultSet {
+		private readonly IResultSet rows;
+		private readonly object[] values;
+		/// <summary>0 before the first row, 1 on a row of the result, 2 on the given row, 3 past the end.</summary>
+		private int state;
+		public RowsOrOne(IResultSet rows, object[] values) {
+			this.rows = rows;
+			this.values = values;
+		}
+		public bool Next() {
+			state = state == 0 ? (rows.Next() ? 1 : 2) : state == 1 && rows.Next() ? 1 : 3;
+			return state < 3;
+		}
+		public object GetValue(int index) {
+			return state == 1 ? rows.GetValue(index) : values[index];
+		}
+		public object GetValue(int index, int dataType) {
+			return DataConvert.ToDataType(GetValue(index), dataType);
+		}
+		public ColumnInfo[] GetMetadata() {
+			return rows.GetMetadata();
+		}
+		public void Close() {
+			rows.Close();
+			state = 3;
 		}
 	}
 
