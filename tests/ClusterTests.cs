@@ -35,6 +35,16 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void EvalIsAnsweredByTheNextMemberAfterTheFirstStops() {
+			using (ServerFixture first = new ServerFixture())
+			using (ServerFixture second = new ServerFixture()) {
+				ConnectionAdapter connection = first.Open("Database=db;ReplicaSet=127.0.0.1:" + second.Server.Port);
+				first.Server.Stop();
+				Assert.Equal("7", SelectTests.Rows(connection.ExecuteQuery(ProcedureTests.Call("CALL eval('function (a, b) { return a + b; }', 3, 4)"), null))[0][0]);
+			}
+		}
+
+		[Fact]
 		public void SelectionRotatesOverTheActiveNodes() {
 			TcpListener node = StartNode();
 			try {

@@ -1,4 +1,9 @@
+using System.Linq;
+using System.Threading.Tasks;
 using App.Serialization;
+using EvdeFen.Sql;
+using MongoDB.Bson;
+using BsonElement = App.Serialization.BsonElement;
 using Xunit;
 
 namespace DataAccess.Tests {
@@ -34,6 +39,18 @@ namespace DataAccess.Tests {
 				int id = context.NextRequestId();
 				DataException query = Assert.Throws<DataException>(() => context.Exchange(id, WireProtocol.Encode(id, "db", "items", BsonElement.Parse("{\"a\": {\"$bogus\": 1}}"), null, 0, 0, false)));
 				Assert.Contains("unknown operator: $bogus", query.Message);
+			}
+		}
+
+		[Fact]
+		public void TwoThreadsReadingOneConnectionEachGetTheirOwnRows() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("db", "a", Enumerable.Range(0, 30).Select(i => new BsonDocument("x", i)).ToArray());
+				fixture.Server.Insert("db", "b", Enumerable.Range(0, 40).Select(i => new BsonDocument("x", i)).ToArray());
+				ConnectionAdapter c = fixture.Open("Database=db");
+				Task<int>[] reads = new[] { "a", "b" }.Select(table => Task.Factory.StartNew(() => Enumerable.Range(0, 10).Sum(i => SelectTests.Rows(c.ExecuteQuery(SelectTests.Select(table, new SqlGeneralColumn("x")), null)).Count), TaskCreationOptions.LongRunning)).ToArray();
+				Assert.True(Task.WaitAll(reads, 10000));
+				Assert.Equal(new[] { 300, 400 }, reads.Select(read => read.Result));
 			}
 		}
 	}

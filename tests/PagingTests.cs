@@ -97,10 +97,16 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
-		public void AConnectionWithoutAUserConnectionCannotIterate() {
-			wK engine = new wK(new ConnectionAdapter("Server=127.0.0.1"));
-			IteratorPageProvider provider = new IteratorPageProvider(engine, new PPa(new Hashtable()), "nope", null, null, null);
-			Assert.Throws<DataException>(() => provider.Load());
+		public void EachPlainConnectionIteratesUnderItsOwnName() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				ConnectionAdapter first = OpenOrders(fixture, "");
+				ConnectionAdapter second = fixture.Open("Database=db");
+				IteratorPageProvider provider = new IteratorPageProvider(new wK(first), KeyRequest(first), new PrimaryKeyMetadataLoader(), null, null, null);
+				provider.Load();
+				Assert.Single(provider.GetResults());
+				Assert.Empty(IteratorPageProvider.CollectConnectionKeys(second));
+				Assert.Equal(new[] { "0" }, IteratorPageProvider.CollectConnectionKeys(first));
+			}
 		}
 	}
 }

@@ -16,7 +16,7 @@ namespace DataAccess.Tests {
 			return f.Open("Database=db");
 		}
 
-		private static SqlStatement Call(string text) {
+		internal static SqlStatement Call(string text) {
 			return new SqlCallSPStatement(new SqlTokenizer(text), null);
 		}
 

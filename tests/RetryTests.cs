@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using App.Serialization;
 using EvdeFen.Sql;
 using Xunit;
@@ -42,6 +43,23 @@ namespace DataAccess.Tests {
 			FailingOnce source = new FailingOnce(error);
 			Assert.Same(error, Assert.Throws<DataException>(() => Retrying(source).GetCatalogs()));
 			Assert.Equal(1, source.calls);
+		}
+
+		[Fact]
+		public void AServerBackAfterAStopIsReachedByTheRetryAndACommandErrorIsNotRetried() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("db", "items", new MongoDB.Bson.BsonDocument("a", 1));
+				ConnectionAdapter connection = fixture.Open("Database=db");
+				fixture.Server.Stop();
+				Task restart = Task.Factory.StartNew(() => { System.Threading.Thread.Sleep(1500); fixture.Server.Start(); }, TaskCreationOptions.LongRunning);
+				Assert.Single(connection.GetDataAccess().GetTables(null, "db", null, null));
+				restart.Wait();
+				SqlDropStatement drop = new SqlDropStatement(null);
+				drop.SetTable(new SqlTable("missing"));
+				Stopwatch watch = Stopwatch.StartNew();
+				Assert.Contains("ns not found", Assert.ThrowsAny<Exception>(() => connection.ExecuteQuery(drop, null)).Message);
+				Assert.True(watch.ElapsedMilliseconds < 900);
+			}
 		}
 	}
 }

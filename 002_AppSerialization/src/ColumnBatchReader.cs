@@ -23,8 +23,7 @@ namespace App.Serialization
         // override
         protected internal override WrappedList<BsonElement> ReadRows()
         {
-            // Each request gets a fresh ID from b, and the same ID is registered with c so the
-            // reply can be matched to this request.
+            // Each request gets a fresh ID from b, and b.Exchange reads the reply to that ID.
             Int32 requestID = b.NextRequestId();
 
             // build select statement
@@ -36,11 +35,6 @@ namespace App.Serialization
 
             // create OP_QUERY
             Byte[] query = WireProtocol.Encode(requestID, o, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, L.cib);
-            CommandRequest request = CommandRequest.Create(1, b);
-            c.Register(requestID, request);
-            b.Send(query);
-
-            // receive
             if (b.GetOptions().LogLevel >= 3)
             {
                 // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,
@@ -48,14 +42,11 @@ namespace App.Serialization
                 b.LogRequest(requestID, o, V, L.cib, 0, -1);
             }
             WrappedList<BsonElement> arrays = new WrappedList<BsonElement>();
-            ResponseParser cursor = ResponseParser.Parse(request, requestID);
-            BsonWriter reply = new BsonWriter((ReadOptions)null);
-            J(request, reply);
-            c.Release(cursor.GetHeader().GetResponseTo());
+            BsonElement reply = b.Exchange(requestID, query);
             // The first reply keeps its rows under the ColumnQuery.g node, while the later replies
             // use ColumnQuery.F.
-            BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.g);
-            BsonElement cursorInfo = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.S);
+            BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.g);
+            BsonElement cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.S);
 
             // If a reply has no first-batch node, the result is an empty list and no follow-up
             // request is sent.
@@ -67,14 +58,8 @@ namespace App.Serialization
                 arrays.AddRange(firstBatchArray.GetChildList());
             }
 
-            if (b.GetOptions().LogLevel >= 3)
-            {
-                // cursorInfo is dereferenced here and below without a null check, so a reply that
-                // has a batch node must also carry the node at ColumnQuery.S.
-                b.xc(cursor.GetHeader().GetMessageLength(), cursor.GetHeader().GetResponseTo(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), firstBatchArray.GetChildCount());
-            }
-
-            // cursor.id
+            // cursor.id: cursorInfo is dereferenced here and below without a null check, so a reply
+            // that has a batch node must also carry the node at ColumnQuery.S.
             Int64 cursorId = DataConvert.tj(String.Concat(cursorInfo.Value), 0L);
             // A cursor ID of 0 means the server has no more rows; every other value is sent back
             // in the next getMore request.
@@ -85,20 +70,14 @@ namespace App.Serialization
 
                 // build OP_GETMORE
                 Byte[] getMore = WireProtocol.a(requestID, o, V, cursorId, L.cib, L.q);
-                request = CommandRequest.Create(1, b);
-                c.Register(requestID, request);
-                b.Send(getMore);
                 if (b.GetOptions().LogLevel >= 3)
                 {
                     b.G(requestID, o, V, cursorId, 0);
                 }
 
-                cursor = ResponseParser.Parse(request, requestID);
-                reply = new BsonWriter((ReadOptions)null);
-                J(request, reply);
-                c.Release(cursor.GetHeader().GetResponseTo());
-                BsonElement nextBatchArray = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.F);
-                cursorInfo = ValueAssigner.FindNodeFor(reply.GetChildren().GetItemAt(0), ColumnQuery.S);
+                reply = b.Exchange(requestID, getMore);
+                BsonElement nextBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.F);
+                cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.S);
 
                 // If a reply has no next-batch node, the loop stops even when the last cursor ID
                 // was not 0, and the rows gathered so far are returned.
@@ -108,11 +87,6 @@ namespace App.Serialization
                 if (nextBatchArray.GetChildCount() > 0)
                 {
                     arrays.AddRange(nextBatchArray.GetChildList());
-                }
-
-                if (b.GetOptions().LogLevel >= 3)
-                {
-                    b.xc(cursor.GetHeader().GetMessageLength(), cursor.GetHeader().GetResponseTo(), DataConvert.tj(String.Concat(cursorInfo.Value), 0L), nextBatchArray.GetChildCount());
                 }
 
                 // The cursor ID is re-read from every reply, because the server's ID for the next

@@ -12,7 +12,7 @@ namespace App.Serialization {
 
 	/// <summary>
 	/// Reads documents of a collection for column discovery. The short names are the ones
-	/// ColumnBatchReader uses: b the session, c its request registry, o the database, V the
+	/// ColumnBatchReader uses: b the session, o the database, V the
 	/// collection, m the columns asked for (null: all), L the settings.
 	/// </summary>
 	internal class ColumnQuery : ColumnQueryBase {
@@ -20,12 +20,10 @@ namespace App.Serialization {
 		internal static readonly FieldSpec S = FieldSpec.Create("cursor.id", "cursor.id");
 		internal static readonly FieldSpec F = FieldSpec.Create("cursor.nextBatch", "cursor.nextBatch");
 		protected internal readonly DataContext b;
-		protected internal readonly RequestRegistry c;
 		protected internal readonly string o;
 		protected internal readonly string V;
 		protected internal readonly SqlCollection<SqlColumn> m;
 		protected internal readonly ProviderSettings L;
-		private readonly byte[] buffer = new byte[4096];
 		private ListCursor cursor;
 
 		public ColumnQuery(DataContext context, string database, string collection) : this(context, database, collection, null) {
@@ -33,7 +31,6 @@ namespace App.Serialization {
 
 		public ColumnQuery(DataContext context, string database, string collection, SqlCollection<SqlColumn> columns) {
 			b = context;
-			c = context.GetRequestRegistry();
 			o = database;
 			V = collection;
 			m = columns;
@@ -80,11 +77,6 @@ namespace App.Serialization {
 			for (int i = 0; i < batch.GetChildCount(); i++) {
 				batch.GetChildAt(i).Name = null;
 			}
-		}
-
-		/// <summary>Reads the documents of the reply to request into reply.</summary>
-		protected internal void J(CommandRequest request, BsonWriter reply) {
-			ReplyReader.ReadDocuments(request, reply, buffer);
 		}
 	}
 }

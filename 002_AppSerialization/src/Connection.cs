@@ -97,10 +97,11 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// A failure of the socket transport under a node connection.
+	/// A failure of the socket transport under a node connection: a retryable error, tried again
+	/// after the caller's delay.
 	/// </summary>
-	internal class TransportException : Exception {
-		public TransportException(string message) : base(message) {
+	internal class TransportException : Lw {
+		public TransportException(string message) : base(message, 0) {
 		}
 	}
 }

@@ -25,6 +25,8 @@ namespace App.Serialization {
 		/// a result of rows), run time in ms, start time, success and error.
 		/// </summary>
 		internal readonly List<object[]> QueryStats = new List<object[]>();
+		// The connection's own _userconnection, when the string gives none.
+		private readonly string userConnection = Guid.NewGuid().ToString("N");
 
 		public ConnectionAdapter(string connectionString) {
 			foreach (string part in connectionString.Split(';')) {
@@ -42,7 +44,7 @@ namespace App.Serialization {
 			if (properties.TryGetValue(name, out value)) {
 				return value;
 			}
-			return CatalogueSlot(name, 3);
+			return DataConvert.EqualsIgnoreCase(name, "_userconnection") ? userConnection : CatalogueSlot(name, 3);
 		}
 
 		public bool GetBooleanProperty(string name, bool defaultValue) {

@@ -21,14 +21,17 @@ namespace App.Serialization {
 
 	/// <summary>
 	/// The wire session with the document server: a socket to the server, request ids, the request
-	/// registry, sending, reading each reply for its request, and logging through the connection's
-	/// logger.
+	/// registry, sending each request and reading its reply as one step, and logging through the
+	/// connection's logger.
 	/// </summary>
 	internal sealed class DataContext : IConnection, IMessageLog {
 		private readonly ProviderSettings options;
 		private readonly ILogger logger;
 		private readonly RequestRegistry registry = new RequestRegistry();
 		private int lastRequestId;
+		private string host;
+		private int port;
+		private bool lost;
 		private Connection connection;
 		private ConnectionPool pool;
 		private ConnectionFailover failover;
@@ -43,10 +46,6 @@ namespace App.Serialization {
 			return options;
 		}
 
-		public RequestRegistry GetRequestRegistry() {
-			return registry;
-		}
-
 		public int NextRequestId() {
 			return Interlocked.Increment(ref lastRequestId);
 		}
@@ -56,6 +55,8 @@ namespace App.Serialization {
 		/// the members are host:port followed by those of ReplicaSet.
 		/// </summary>
 		public void Open(string host, int port) {
+			this.host = host;
+			this.port = port;
 			connection = new Connection(host, port);
 			if (!DataConvert.IsNullOrEmpty(options.ReplicaSet)) {
 				pool = new ConnectionPool();
@@ -68,9 +69,11 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// Replaces the node connection lost by error with the next reachable member (a cluster
-		/// error when none is left); without ReplicaSet the error is raised.
+		/// error when none is left); without ReplicaSet the error is raised, and the next request
+		/// opens a new socket to the server.
 		/// </summary>
 		private void Failover(TransportException error) {
+			lost = failover == null;
 			if (failover == null || !failover.TryFailover(error)) {
 				throw error;
 			}
@@ -94,18 +97,25 @@ namespace App.Serialization {
 		}
 
 		/// <summary>
-		/// Sends a message built for requestId and reads its reply; a query-failure reply is raised
-		/// with the server's message. Gives the reply's first document (null when it has none). On
-		/// a transport failure the session fails over and the message is sent once more.
+		/// Sends a message built for requestId and reads its reply, one exchange at a time on the
+		/// session; a query-failure reply is raised with the server's message. Gives the reply's
+		/// first document (null when it has none). On a transport failure the session fails over
+		/// and the message is sent once more.
 		/// </summary>
 		public BsonElement Exchange(int requestId, byte[] message) {
-			try {
-				return ExchangeOnce(requestId, message);
-			}
-			catch (TransportException error) {
-				registry.Release(requestId);
-				Failover(error);
-				return ExchangeOnce(requestId, message);
+			lock (buffer) {
+				try {
+					if (lost) {
+						connection = new Connection(host, port);
+						lost = false;
+					}
+					return ExchangeOnce(requestId, message);
+				}
+				catch (TransportException error) {
+					registry.Release(requestId);
+					Failover(error);
+					return ExchangeOnce(requestId, message);
+				}
 			}
 		}
 
@@ -157,11 +167,6 @@ namespace App.Serialization {
 
 		public void LogResponse(int messageLength, int responseTo, int flags, int documentCount) {
 			LogMessage(string.Format("Reply to {1}: {0} bytes, flags {2}, {3} documents", messageLength, responseTo, flags, documentCount), 3);
-		}
-
-		/// <summary>Logs a cursor reply.</summary>
-		public void xc(int messageLength, int responseTo, long cursorId, int documentCount) {
-			LogMessage(string.Format("Reply to {1}: {0} bytes, cursor {2}, {3} documents", messageLength, responseTo, cursorId, documentCount), 3);
 		}
 
 		/// <summary>Logs a getMore request.</summary>

@@ -110,17 +110,14 @@ namespace App.Serialization
         internal sealed class EvalCursor : ColumnQueryBase
         {
             private readonly DataContext context;
-            private readonly RequestRegistry registry;
             private readonly IQueryBuilder queryBuilder;
             private readonly string databaseName;
             private ListCursor cursor;
             private WrappedList<BsonElement> rows;
-            private readonly byte[] rdBuffer = new byte[4096];
 
             public EvalCursor(DataContext context_, IQueryBuilder queryBuilder_, string databaseName_)
             {
                 context = context_;
-                registry = context_.GetRequestRegistry();
                 queryBuilder = queryBuilder_;
                 databaseName = databaseName_;
             }
@@ -133,24 +130,12 @@ namespace App.Serialization
                 }
 
                 int requestId = context.NextRequestId();
-                CommandRequest request = CommandRequest.Create(1, (IConnection)context);
-                registry.Register(requestId, request);
                 byte[] buffer = WireProtocol.Encode(requestId, databaseName, WireProtocol.OpQuery, queryBuilder.GetQuery(), queryBuilder.GetProjection(), 0, -1, false);
-                context.Send(buffer);
                 if (context.GetOptions().LogLevel >= 3)
                 {
                     context.LogRequest(requestId, databaseName, WireProtocol.OpQuery, false, 0, -1);
                 }
-                ResponseParser response = ResponseParser.Parse(request, requestId);
-                BsonWriter writer = new BsonWriter((ReadOptions)null);
-                ReplyReader.ReadDocuments(request, writer, rdBuffer);
-                if (response.HasQueryFailure())
-                {
-                    ReplyReader.ThrowServerError(writer);
-                }
-                registry.Release(response.GetHeader().GetResponseTo());
-
-                BsonElement document = writer.GetChildren().GetItemAt(0);
+                BsonElement document = context.Exchange(requestId, buffer);
                 BsonElement ok = ValueAssigner.FindNodeFor(document, FieldSpec.Create("ok", "ok"));
                 if (double.Parse(string.Concat(ok.Value)) == 0d)
                 {
@@ -171,10 +156,6 @@ namespace App.Serialization
                 }
                 rows = new WrappedList<BsonElement>();
                 rows.Add(retval);
-                if (context.GetOptions().LogLevel >= 3)
-                {
-                    context.LogResponse(response.GetHeader().GetMessageLength(), response.GetHeader().GetResponseTo(), response.GetFlags(), response.GetDocumentCount());
-                }
                 return rows;
             }
 
