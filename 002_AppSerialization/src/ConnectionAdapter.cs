@@ -25,7 +25,7 @@ namespace App.Serialization {
 		/// a result of rows), run time in ms, start time, success and error.
 		/// </summary>
 		internal readonly List<object[]> QueryStats = new List<object[]>();
-		// The connection's own _userconnection, when the string gives none.
+		/// <summary>The connection's own _userconnection, when the string gives none.</summary>
 		private readonly string userConnection = Guid.NewGuid().ToString("N");
 
 		public ConnectionAdapter(string connectionString) {
@@ -185,6 +185,7 @@ namespace App.Serialization {
 			}
 		}
 
+		/// <summary>Keeps the statistics of a statement run on the connection.</summary>
 		private void AddQueryStats(string text, int affected, Stopwatch watch, DateTime start, string error) {
 			lock (QueryStats) {
 				QueryStats.Add(new object[] { QueryStats.Count + 1, text, affected, watch.ElapsedMilliseconds, start.ToString("yyyy-MM-dd HH:mm:ss.fff"), error == null, error });
