@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using Dornetor;
 using Microsoft.Data.SqlClient;
 using Xunit;
@@ -24,6 +25,26 @@ namespace DataAccess.Tests
 			Assert.Equal("'2024-01-02T03:04:05.0000000+02:00'", SqlTools.StringifyValue(new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.FromHours(2))));
 			Assert.Equal("[1,[2,3]]", SqlTools.Stringify(new object[] { 1, new[] { 2, 3 } }));
 			Assert.Equal("-- ab", SqlTools.ToSafeComment("a\r\nb"));
+		}
+
+		[Fact]
+		public void WritesNumbersInvariantBitsAsDigitsAndNullsAsNull()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.Equal("1.5", SqlTools.StringifyValue(1.5));
+				Assert.Equal("1", SqlTools.StringifyValue(true));
+				Assert.Null(SqlTools.Stringify(null));
+				Assert.Equal("[1,]", SqlTools.Stringify(new object[] { 1, null }));
+				Assert.Equal("DECLARE @b AS Bit = 0;\r\nDECLARE @g AS UniqueIdentifier = '00000000-0000-0000-0000-000000000000';\r\nDECLARE @n AS NVarChar = NULL;\r\nDECLARE @f AS Float = 2.5;".Replace("\r\n", Environment.NewLine),
+					SqlTools.GenerateParametersDeclaration(new Dictionary<string, object> { { "@b", false }, { "@g", Guid.Empty }, { "@n", DBNull.Value }, { "@f", 2.5 } }));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

@@ -180,6 +180,9 @@ namespace DataAccess.Tests
 			Assert.Equal("echo:four", result);
 			Assert.Equal("127.0.0.1", info.Server);
 			Assert.NotEqual(1433, info.Port);
+
+			options.PrivateKey = server.Dir + "/phrase_key";
+			Assert.Equal("echo:five", SSHTunnelHelper.ExecuteActionViaSSHTunnel(load => SshServerFixture.Ask(load.Server, load.Port, "five"), info, options));
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -87,10 +88,15 @@ namespace Dornetor
 			{
 				return SqlTools.ToSafeString((string)value);
 			}
+			else if (value is bool)
+			{
+				// T-SQL has no boolean literal; a bit is written as 1 or 0.
+				return (bool)value ? "1" : "0";
+			}
 			else if (Versioned.IsNumeric(value))
 			{
-				// Numeric values are written unquoted, using the current culture's ToString.
-				return value.ToString();
+				// Numeric values are written unquoted, with the invariant culture's '.' decimal point.
+				return Convert.ToString(value, CultureInfo.InvariantCulture);
 			}
 			else if (Equals(type, typeof(DateTime)))
 			{
@@ -120,7 +126,7 @@ namespace Dornetor
 
 		public static string Stringify(object obj)
 		{
-			if (Information.IsDBNull(obj))
+			if (obj == null || Information.IsDBNull(obj))
 			{
 				return null;
 			}
@@ -249,7 +255,7 @@ namespace Dornetor
 				}
 
 				s.Append(" = ");
-				if (parameter.Value == null)
+				if (parameter.Value == null || parameter.Value is DBNull)
 					s.Append("NULL");
 
 				else if (parameter.Value is string | parameter.Value is DateTime | parameter.Value is DateTimeOffset)
@@ -259,7 +265,7 @@ namespace Dornetor
 					s.Append(SqlTools.ToSafeString(parameter.SqlValue.ToString()));
 				}
 				else
-					s.Append(parameter.Value.ToString());
+					s.Append(SqlTools.StringifyValue(parameter.Value));
 
 				s.Append(";");
 			}

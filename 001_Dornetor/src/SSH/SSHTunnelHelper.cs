@@ -165,7 +165,8 @@ namespace Dornetor.SSH
 				case Enums.SSHAuthenticationMethod.PrivateKey:
 					{
 						var memory = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(options.PrivateKey));
-						var privateKey = new Renci.SshNet.PrivateKeyFile(memory, string.IsNullOrEmpty(options.PrivateKeyPassPhrase) ? null : options.PrivateKeyPassPhrase);
+						string passPhrase = string.IsNullOrEmpty(options.PrivateKeyPassPhrase) ? null : options.PrivateKeyPassPhrase;
+						var privateKey = options.PrivateKeyIsFile ? new Renci.SshNet.PrivateKeyFile(options.PrivateKey, passPhrase) : new Renci.SshNet.PrivateKeyFile(memory, passPhrase);
 						connectionInfo = new Renci.SshNet.PrivateKeyConnectionInfo(options.SSHServerHost, options.SSHPort, options.User, privateKey);
 						break;
 					}
