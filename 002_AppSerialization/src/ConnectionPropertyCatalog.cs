@@ -405,7 +405,7 @@ namespace App.Serialization {
                 "",
                 "7",
                 "1",
-                "SSHServer=NotEmpty",
+                "",
                 "",
                 "",
                 "SSHServerFingerprint",

@@ -818,7 +818,7 @@ namespace App.Serialization
 			b[759] = "";
 			b[760] = "7";
 			b[761] = "1";
-			b[762] = "SSHServer=NotEmpty";
+			b[762] = "";
 			b[763] = "";
 			b[764] = "";
 			b[765] = "SSHServerFingerprint";

@@ -725,7 +725,7 @@ properties[653] = "true";
 properties[654] = "";
 properties[655] = "7";
 properties[656] = "1";
-properties[657] = "SSHServer=NotEmpty";
+properties[657] = "";
 properties[658] = "";
 properties[659] = "";
 properties[660] = "SSHServerFingerprint";

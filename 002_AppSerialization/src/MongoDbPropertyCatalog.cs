@@ -83,7 +83,7 @@ namespace App.Serialization
 							"SSHClientCertType", "SSH Client Cert Type", "string", "PUBLIC_KEY_FILE", "USER,MACHINE,PFXFILE,PFXBLOB,JKSFILE,JKSBLOB,PEMKEY_FILE,PEMKEY_BLOB,PUBLIC_KEY_FILE,PUBLIC_KEY_BLOB,SSHPUBLIC_KEY_BLOB,P7BFILE,P7BBLOB,SSHPUBLIC_KEY_FILE,PPKFILE,PPKBLOB,XMLFILE,XMLBLOB", @"The type of SSHClientCert certificate.", "false", "SSH", "true", "", "4", "5", "AuthScheme=SFTP", "", "",
 							"SSHPassword", "SSH Password", "string", "", "", @"The SSH password.", "false", "SSH", "true", "PASSWORD", "7", "1", "SSHServer=NotEmpty", "", "",
 							"SSHPort", "SSH Port", "string", "22", "", @"The SSH port.", "false", "SSH", "true", "", "7", "1", "SSHServer=NotEmpty", "", "",
-							"SSHServer", "SSH Server", "string", "", "", @"The SSH server.", "false", "SSH", "true", "", "7", "1", "SSHServer=NotEmpty", "", "",
+							"SSHServer", "SSH Server", "string", "", "", @"The SSH server.", "false", "SSH", "true", "", "7", "1", "", "", "",
 							"SSHServerFingerprint", "SSH Server Fingerprint", "string", "", "", @"The SSH server fingerprint.", "false", "SSH", "true", "", "7", "1", "SSHServer=NotEmpty", "", "",
 							"SSHUser", "SSH User", "string", "", "", @"The SSH user.", "false", "SSH", "true", "", "7", "1", "SSHServer=NotEmpty", "", "",
 							"SSLClientCert", "SSL Client Cert", "string", "", "", @"The TLS/SSL client certificate store for SSL Client Authentication (2-way SSL).", "false", "SSL", "true", "SENSITIVE", "1", "4", "", "", "MULTILINE",

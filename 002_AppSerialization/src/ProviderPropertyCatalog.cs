@@ -681,8 +681,7 @@ namespace App.Serialization
 			array2[609] = "";
 			array2[610] = "7";
 			array2[611] = "1";
-			// SSHServer's own condition refers to SSHServer itself.
-			array2[612] = "SSHServer=NotEmpty";
+			array2[612] = "";
 			array2[613] = "";
 			array2[614] = "";
 			array2[615] = "SSHServerFingerprint";
