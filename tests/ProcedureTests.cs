@@ -74,20 +74,24 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
-		public void CreateSchemaWritesAFileWithTheCollectionsColumns() {
+		public void CreateSchemaWritesAFileWithTheCollectionsColumnsAtAPathOrAPlainFileName() {
 			using (ServerFixture f = new ServerFixture()) {
 				ConnectionAdapter c = Open(f);
 				string file = Path.Combine(Path.GetTempPath(), "y1-schema-" + Guid.NewGuid().ToString("N") + ".rsd");
+				string plain = "y1-schema-" + Guid.NewGuid().ToString("N") + ".rsd";
 				try {
 					c.ExecuteQuery(Call("CALL CreateSchema('people', ?)"), Parameters(file));
+					c.ExecuteQuery(Call("CALL CreateSchema('people', ?)"), Parameters(plain));
 
 					string schema = File.ReadAllText(file);
 					Assert.Contains("<attr name=\"_id\"", schema);
 					Assert.Contains("<attr name=\"name\"", schema);
 					Assert.Contains("<attr name=\"age\"", schema);
 					Assert.Contains("<api:set attr=\"collection\" value=\"people\"/>", schema);
+					Assert.Equal(schema, File.ReadAllText(plain));
 				} finally {
 					File.Delete(file);
+					File.Delete(plain);
 				}
 			}
 		}

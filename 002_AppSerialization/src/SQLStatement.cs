@@ -306,7 +306,7 @@ namespace App.Serialization
 
             TextBuilder script = new TextBuilder();
             script.Append("<api:script xmlns:api=\"http://schema-ns.example/ns?v1\" xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" xmlns:other=\"http://schema-ns.example/ns?v1\">\n\n");
-            script.Append("  <api:info title=\"" + collectionName + "\" desc=\"" + Description + "\">\n");
+            script.Append("  <api:info title=\"" + DataConvert.EscapeXml(collectionName, false, true) + "\" desc=\"" + Description + "\">\n");
             script.Append("    <!-- You can modify the name, type, and column size here.  The name must match the values in the api:script block below -->\n");
             foreach (ColumnInfo column in columns)
             {
@@ -360,26 +360,26 @@ namespace App.Serialization
                 {
                     if (column.GetExtraInfo("other:bsonpath") != null)
                     {
-                        attr.Append(" other:bsonpath = \"$." + column.GetExtraInfo("other:bsonpath") + "\"");
+                        attr.Append(" other:bsonpath = \"$." + DataConvert.EscapeXml(column.GetExtraInfo("other:bsonpath"), false, true) + "\"");
                     }
                     else
                     {
-                        attr.Append(" other:bsonpath = \"$." + column.GetColumnName() + "\"");
+                        attr.Append(" other:bsonpath = \"$." + DataConvert.EscapeXml(column.GetColumnName(), false, true) + "\"");
                     }
                 }
                 attr.Append("/>\n");
                 script.Append(attr.ToString());
             }
             script.Append("  </api:info>\n\n");
-            script.Append("  <api:set attr=\"collection\" value=\"" + collectionName + "\"/>\n");
-            script.Append("  <api:set attr=\"schema\" value=\"" + schemaName + "\"/>\n");
+            script.Append("  <api:set attr=\"collection\" value=\"" + DataConvert.EscapeXml(collectionName, false, true) + "\"/>\n");
+            script.Append("  <api:set attr=\"schema\" value=\"" + DataConvert.EscapeXml(schemaName, false, true) + "\"/>\n");
             script.Append("</api:script>");
             try
             {
                 string separator = DataConvert.GetPathSeparator(fileName);
                 int index = fileName.LastIndexOf(separator);
-                string directory = TextHelper.Substring(fileName, 0, index);
-                string path = directory + separator + DataConvert.GetFileName(fileName);
+                string directory = TextHelper.Substring(fileName, 0, Math.Max(index, 0));
+                string path = index < 0 ? fileName : directory + separator + DataConvert.GetFileName(fileName);
                 if (!DataConvert.IsBlank(path))
                 {
                     DataConvert.WriteFile(script.ToString(), path);
@@ -388,6 +388,7 @@ namespace App.Serialization
             catch (Exception ex)
             {
                 this.Context.LogMessage(DataConvert.GetExceptionMessage(ex), 0);
+                throw;
             }
             IResultSet result = new EmptyResultSet();
             return result;
