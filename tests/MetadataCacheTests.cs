@@ -39,21 +39,24 @@ namespace DataAccess.Tests {
 				new ColumnInfo(1, "db", "main", "orders", "_id", 16, 24, 0, 0, false, false, false, false, true, true, false, "id", null, new Hashtable { { "Path", "_id" } }),
 				new ColumnInfo(2, "db", "main", "orders", "total", 8, 8, 15, 2, false, false, false, true, false, false, false, null, null, (Hashtable)null)
 			};
-			IndexInfo[] indexes = { new IndexInfo("db", "main", "orders", "orders_PRIMARYKEY", "_id", true, true, 3, "A", 1, (Hashtable)null) };
+			IndexInfo[] indexes = { new IndexInfo("db", "main", "orders", "orders_PRIMARYKEY", "_id", true, true, 3, "A", 1, new Hashtable { { "Clustered", "yes" } }) };
+			SchemaInfo[] schemas = { new SchemaInfo("db", "main", new Hashtable { { "Owner", "admin" } }) };
 			SpInfo[] procedures = { new SpInfo("db", "main", "GetDocument", "PROCEDURE", "reads one document", null) };
 			SpParameterInfo[] parameters = { new SpParameterInfo(1, "GetDocument.Id", "db", "main", "GetDocument", "Id", 1, 16, 255, 0, 0, false, true, "VARCHAR", "the id", null) };
 			Assert.Null(cache.GetTables("db", "main", null, new[] { "TABLE" }));
+			Assert.Null(cache.GetSchemas("db"));
+			cache.SaveSchemas("db", schemas);
 			cache.SaveTables("db", "main", null, new[] { "TABLE" }, tables);
 			cache.SaveColumns("db", "main", "orders", columns);
 			cache.SaveIndexes("db", "main", "orders", indexes);
 			cache.SaveProcedures("db", "main", null, procedures);
 			cache.SaveProcedureParameters("db", "main", "GetDocument", parameters);
+			AssertSameRows(new SchemaMapper(), schemas, cache.GetSchemas("db"));
 			AssertSameRows(new TableMapper(), tables, cache.GetTables("db", "main", null, new[] { "TABLE" }));
 			AssertSameRows(new ColumnMapper(), columns, cache.GetColumns("db", "main", "orders"));
 			AssertSameRows(new IndexMapper(), indexes, cache.GetIndexes("db", "main", "orders"));
 			AssertSameRows(new ProcedureMapper(), procedures, cache.GetProcedures("db", "main", null));
 			AssertSameRows(new ProcedureParameterMapper(), parameters, cache.GetProcedureParameters("db", "main", "GetDocument"));
-			Assert.Null(cache.GetSchemas("db"));
 			Assert.Null(cache.GetColumns("db", "main", "customers"));
 		}
 

@@ -189,9 +189,8 @@ namespace App.Serialization {
 		public override SchemaInfo FromResultSet(IResultSet resultSet) {
 			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
 			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			// The ExtraInfo column is written by ToRow but not read back, so a round trip through
-			// this mapper loses the schema's extra info.
-			SchemaInfo info = new SchemaInfo(catalogName, schemaName, (Hashtable) null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			SchemaInfo info = new SchemaInfo(catalogName, schemaName, (Hashtable) extraInfo);
 			return info;
 		}
     }
@@ -329,7 +328,7 @@ namespace App.Serialization {
 			string description = ReadStringOr(resultSet, DescriptionColumn.N, (string) null);
 			string reference = ReadStringOr(resultSet, ReferenceColumn.N, (string) null);
 			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
-			// Unlike the other mappers, the extra info comes back as a property bag and is passed
+			// As for schemas and indexes, the extra info comes back as a property bag and is passed
 			// on as a Hashtable.
 			ColumnInfo info = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, columnSize, precision, scale, isDbGenerated, isOwnedByDb, isHidden, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) extraInfo);
 			return info;
@@ -524,8 +523,8 @@ namespace App.Serialization {
 			int type = ReadInt(resultSet, TypeColumn.N, 16);
 			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.N, (string) null);
 			int ordinal = ReadInt(resultSet, OrdinalColumn.N, 0);
-			// The ExtraInfo column is not read back; the index always gets null extra info.
-			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, (Hashtable) null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, (Hashtable) extraInfo);
 			return info;
 		}
     }
