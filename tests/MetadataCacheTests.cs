@@ -61,6 +61,21 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void PersistentCacheAnswersOnlyTheTableTypesThatWereSaved() {
+			MetadataStorage cache = new MetadataStorage(CacheConnection(), new Source());
+			TableInfo orders = new TableInfo("db", "main", "orders", "TABLE", null, null, false, null);
+			TableInfo bigOrders = new TableInfo("db", "main", "bigOrders", "VIEW", null, null, false, null);
+			cache.SaveTables("db", "main", null, new[] { "TABLE" }, new[] { orders });
+			// Views, and so all types, were never saved.
+			Assert.Null(cache.GetTables("db", "main", null, new[] { "TABLE", "VIEW" }));
+			Assert.Null(cache.GetTables("db", "main", null, null));
+			// Saved for both types after that miss, the table is not stored twice.
+			cache.SaveTables("db", "main", null, new[] { "TABLE", "VIEW" }, new[] { orders, bigOrders });
+			AssertSameRows(new TableMapper(), new[] { bigOrders }, cache.GetTables("db", "main", null, new[] { "VIEW" }));
+			AssertSameRows(new TableMapper(), new[] { orders, bigOrders }, cache.GetTables("db", "main", null, new[] { "TABLE", "VIEW" }));
+		}
+
+		[Fact]
 		public void ConnectionWithCacheMetadataAsksTheServerOnce() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				fixture.Server.Insert("db", "orders", new BsonDocument("total", 5));

@@ -289,9 +289,9 @@ namespace App.Serialization
         }
 
         /// <summary>
-        /// The status check includes the requested table types, but the select below does not
-        /// filter by table type. When the types are cached, every cached table of the catalog and
-        /// schema is returned, narrowed only by the table name.
+        /// Returns null unless every requested table type, or all types, are cached for the catalog
+        /// and schema. The select then returns the cached tables of the requested types, narrowed
+        /// by the table name.
         /// </summary>
         public TableInfo[] GetTables(string catalog, string schema, string table, string[] tableTypes)
         {
@@ -307,7 +307,7 @@ namespace App.Serialization
                 SqlSelectStatement sqlSelectStatement = new SqlSelectStatement(null);
                 sqlSelectStatement.SetColumns(MetadataStorage.ToSelectColumns(tableMapper.GetColumns()));
                 // A null table name matches every cached table in the given catalog and schema.
-                sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
+                SqlConditionNode whereConditions = MetadataStorage.BuildAndCriteria(new string[]
                 {
                     TableMapper.CatalogNameColumn.a,
                     TableMapper.SchemaNameColumn.a,
@@ -319,12 +319,27 @@ namespace App.Serialization
                     schema,
                     table,
                     "Table"
-                }));
+                });
+                // Requested table types keep only the tables of those types; each type is bound as a
+                // parameter.
+                QueryParameterCollection queryParameterCollection = null;
+                if (tableTypes != null && tableTypes.Length > 0)
+                {
+                    queryParameterCollection = new QueryParameterCollection();
+                    WrappedList<SqlConditionNode> typeConditions = new WrappedList<SqlConditionNode>();
+                    for (int i = 0; i < tableTypes.Length; i++)
+                    {
+                        typeConditions.Add(new SqlCriteria(new SqlGeneralColumn(TableMapper.TypeColumn.a), ComparisonType.EQUAL, new SqlValueExpression("t" + i, null)));
+                        queryParameterCollection.Add(new QueryParameter("t" + i, tableTypes[i]));
+                    }
+                    whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, SqlUtilities.JoinConditions(typeConditions, SqlLogicalOperator.Or));
+                }
+                sqlSelectStatement.SetCriteria(whereConditions);
                 sqlSelectStatement.SetTable(new SqlTable(ObjectsTable));
                 IResultSet resultSet = null;
                 try
                 {
-                    resultSet = this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), null, 0);
+                    resultSet = this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), queryParameterCollection, 0);
                     result = this.ReadTables(resultSet, tableMapper);
                 }
                 finally
@@ -352,6 +367,13 @@ namespace App.Serialization
             {
                 this.CreateStatusTable();
             }
+            // A table of a type already cached for the catalog and schema was inserted by an earlier
+            // save, so it is not inserted again.
+            bool[] cachedTables = new bool[tables.Length];
+            for (int i = 0; i < tables.Length; i++)
+            {
+                cachedTables[i] = tables[i].GetTableType() != null && IsCached(catalog, schema, "Table", new string[] { tables[i].GetTableType() });
+            }
             try
             {
                 this.writeConnection.BeginTransaction();
@@ -376,7 +398,7 @@ namespace App.Serialization
                     sqlCollection = new SqlCollection<SqlColumn>();
                     sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
                     sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.SchemaColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, schema))));
-                    // The table type column is added only for a non-null type, which is the case
+                    // The table type column is added only for a non-null type, which is not the case
                     // for the placeholder from a null tableTypes array.
                     if (value != null)
                     {
@@ -405,10 +427,14 @@ namespace App.Serialization
                 sqlInsertStatement = new SqlInsertStatement(null);
                 sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.ObjectsTable));
                 sqlInsertStatement.SetColumns(sqlCollection);
-                // Every table is inserted regardless of type. The table argument is unused here,
-                // and the table name comes from each TableInfo through the mapper.
+                // Every table is inserted unless its type was cached before. The table argument is
+                // unused here, and the table name comes from each TableInfo through the mapper.
                 for (int i = 0; i < tables.Length; i++)
                 {
+                    if (cachedTables[i])
+                    {
+                        continue;
+                    }
                     TableInfo tableInfo = tables[i];
                     RowValues row = tableMapper.ToRow(tableInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
@@ -841,23 +867,38 @@ namespace App.Serialization
         }
 
         /// <summary>
-        /// Returns true only when the first matching status row holds "F". No row, or any error
-        /// while reading, yields false, so the caller treats the list as not cached.
+        /// Returns true only when status rows holding "F" cover the request. A list saved for all
+        /// table types has a status row without a type and covers any request; otherwise each
+        /// requested type needs a row of its own. No row, or any error while reading, yields false,
+        /// so the caller treats the list as not cached.
         /// </summary>
         private bool IsCached(string catalog, string schema, string elementType, string[] tableTypes)
         {
+            bool allTypes = tableTypes == null || tableTypes.Length == 0;
+            if (!allTypes && IsCached(catalog, schema, elementType, null))
+            {
+                return true;
+            }
             IResultSet resultSet = this.QueryStatus(catalog, schema, elementType, tableTypes);
             bool result;
             try
             {
-                // Only the first row is examined. With several table types, a match on any one of
-                // them is enough because of the OR condition built in QueryStatus.
-                bool flag = resultSet.Next();
-                if (flag)
+                WrappedList<string> cachedTypes = new WrappedList<string>();
+                while (resultSet.Next())
                 {
-                    result = DataConvert.EqualsIgnoreCase("F", (string)resultSet.GetValue(0));
-                    return result;
+                    string tableType = (string)resultSet.GetValue(1);
+                    bool flag = DataConvert.EqualsIgnoreCase("F", (string)resultSet.GetValue(0)) && (tableType == null) == allTypes;
+                    if (flag)
+                    {
+                        cachedTypes.Add(tableType);
+                    }
                 }
+                result = cachedTypes.GetItemCount() > 0;
+                for (int i = 0; !allTypes && i < tableTypes.Length; i++)
+                {
+                    result = result && DataConvert.tU(cachedTypes.ToTypedArray(typeof(string)), tableTypes[i]) > -1;
+                }
+                return result;
             }
             catch (System.Exception)
             {
@@ -878,9 +919,9 @@ namespace App.Serialization
         }
       
         /// <summary>
-        /// Selects the status column for the element type. A null catalog or schema adds no
-        /// condition for it. For tables, it adds an OR over the requested types, for example types
-        /// {"T1","T2"} give (catalog and schema and element type) AND (TableType = 'T1' OR
+        /// Selects the status and table type columns for the element type. A null catalog or schema
+        /// adds no condition for it. For tables, it adds an OR over the requested types, for example
+        /// types {"T1","T2"} give (catalog and schema and element type) AND (TableType = 'T1' OR
         /// TableType = 'T2').
         /// </summary>
         private IResultSet QueryStatus(string catalog, string schema, string elementType, string[] tableTypes)
@@ -888,6 +929,7 @@ namespace App.Serialization
             SqlSelectStatement sqlSelectStatement = new SqlSelectStatement(null);
             SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
             sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a));
+            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.TableTypeColumn.a));
             SqlConditionNode whereConditions = MetadataStorage.BuildAndCriteria(new string[]
             {
                 TableSummaryColumns.CatalogColumn.a,
