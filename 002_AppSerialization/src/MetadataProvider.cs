@@ -198,15 +198,11 @@ namespace App.Serialization {
     /// </summary>
     private static NameTableMap<string,MetadataSession> sessions=new NameTableMap<string,MetadataSession>();
     /// <summary>
-    /// Double-checked lookup: the first read skips the lock on a hit, and the check inside the lock
-    /// keeps two threads from creating separate sessions for the same key.
+    /// The lookup runs under the lock: the dictionary is not safe to read while another thread
+    /// adds to it, and the check keeps two threads from creating separate sessions for the same key.
     /// </summary>
     internal MetadataSession GetSession() {
       string key=GetCacheKey();
-      MetadataSession cmdProc0=sessions.Get(key);
-      if(cmdProc0!=null) {
-        return cmdProc0;
-      }
       lock(sessions) {
         if(sessions.ContainsKey(key)) {
           return sessions.Get(key);

@@ -172,23 +172,26 @@ namespace App.Serialization
         {
             MetadataTable table = null;
 
-            // Lookup is a linear scan by table name; the list is appended to without holding
-            // m_lock.
-            for (int i = 0; (i < m_metadataList.GetItemCount()); i++)
+            // Lookup is a linear scan by table name; the scan and the append hold m_lock, so two
+            // connections neither add the same table twice nor read the list while it grows.
+            lock (m_lock)
             {
-                MetadataTable current = m_metadataList.GetItemAt(i);
-                if (DataConvert.EqualsIgnoreCase(current.K, tableName))
+                for (int i = 0; (i < m_metadataList.GetItemCount()); i++)
                 {
-                    table = current;
-                    break;
+                    MetadataTable current = m_metadataList.GetItemAt(i);
+                    if (DataConvert.EqualsIgnoreCase(current.K, tableName))
+                    {
+                        table = current;
+                        break;
+                    }
                 }
-            }
-            if (table == null)
-            {
-                // The factory throws for unknown names, so an unknown table is never added to the
-                // list.
-                table = GetFactory().CreateTable(catalog, schema, tableName);
-                m_metadataList.Add(table);
+                if (table == null)
+                {
+                    // The factory throws for unknown names, so an unknown table is never added to the
+                    // list.
+                    table = GetFactory().CreateTable(catalog, schema, tableName);
+                    m_metadataList.Add(table);
+                }
             }
 
             return table;

@@ -22,8 +22,8 @@ namespace App.Serialization
         private bool? autoCommit;
 
         /// <summary>
-        /// Any exception while obtaining the connections or the logger is swallowed. The instance
-        /// can then be left with null fields, and later calls fail on those nulls rather than here.
+        /// Any exception while obtaining the connections or the logger is passed on to the caller,
+        /// so no instance is left with null fields.
         /// </summary>
         public MetadataStorage(ConnectionAdapter provider, IDataAccess dataAccess)
         {
@@ -39,7 +39,7 @@ namespace App.Serialization
             }
             catch (System.Exception)
             {
-                // ignored
+                throw;
             }
         }
 
