@@ -45,6 +45,20 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void AWrappedRefusedConnectionIsFailedOver() {
+			using (ServerFixture first = new ServerFixture())
+			using (ServerFixture second = new ServerFixture()) {
+				ConnectionPool pool = new ConnectionPool();
+				Connection current = new Connection("127.0.0.1", first.Server.Port);
+				pool.GetActive().Add(current);
+				ReplicaSetFailover failover = new ReplicaSetFailover(pool, current, "127.0.0.1:" + second.Server.Port);
+				Exception error = new Exception("Request failed", new TransportException("No connection could be made because the target machine actively refused it."));
+				Assert.True(failover.TryFailover(error));
+				Assert.Equal(second.Server.Port, Assert.Single(pool.GetActive()).GetPort());
+			}
+		}
+
+		[Fact]
 		public void SelectionRotatesOverTheActiveNodes() {
 			TcpListener node = StartNode();
 			try {

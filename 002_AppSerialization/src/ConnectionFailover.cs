@@ -62,14 +62,13 @@ namespace App.Serialization {
 
     private static bool IsConnectionFailure(Exception error) {
       bool result = false;
-      // Walks the whole inner-exception chain, but the message tested is always that of the
-      // outermost error.
+      // Walks the whole inner-exception chain, testing the message of each transport error in it.
       for(Exception ex = error; ex != null; ex = ex.InnerException) {
         if(ex is CategorizedException) {
           return true;
         }
         if(ex is TransportException) {
-          string text = error.Message.ToLower();
+          string text = ex.Message.ToLower();
           if(text.Contains("actively refused")) {
             return true;
           }
