@@ -1,4 +1,7 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using App.Serialization;
 using EvdeFen.Sql;
@@ -81,6 +84,22 @@ namespace DataAccess.Tests {
 				Assert.Single(providers[2].GetResults());
 				Assert.Equal(new[] { "0", "1" }, IteratorPageProvider.CollectConnectionKeys(connection));
 				Assert.Empty(IteratorPageProvider.CollectConnectionKeys(connection));
+			}
+		}
+
+		[Fact]
+		public void AFailedLoadGivesBackItsSlotAndSemaphoreCount() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				ConnectionAdapter connection = OpenOrders(fixture, "_userconnection=failed;MaxThreads=1");
+				Dictionary<string, object> options = (Dictionary<string, object>)typeof(ConnectionAdapter).GetField("options", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+				options[DbOptions.ParallelPageProviderQueueSize] = "many";
+				wK engine = new wK(connection);
+				Assert.Throws<FormatException>(() => new IteratorPageProvider(engine, KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null).Load());
+				Assert.Equal(new[] { "0" }, IteratorPageProvider.CollectConnectionKeys(connection));
+				options.Remove(DbOptions.ParallelPageProviderQueueSize);
+				IteratorPageProvider provider = new IteratorPageProvider(engine, KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null);
+				provider.Load();
+				Assert.Single(provider.GetResults());
 			}
 		}
 

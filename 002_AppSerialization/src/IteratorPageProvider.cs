@@ -25,37 +25,43 @@ namespace App.Serialization {
 		}
 		public override void Load() {
 			// Blocks for up to two minutes. Every successful Load must be followed by GetResults,
-			// or the semaphore count and the slot stay held.
+			// or the semaphore count and the slot stay held; a failed Load gives both back.
 			slot = AcquireIterator(session, queryId);
-			we definition = null;
-			PropertyBag loadOptions = null;
-			if (source is string) {
-				definition = provider.n((string)source);
-			}
-			if (definition != null || source is IMetadataLoader) {
-				loadOptions = options;
-				if (loadOptions == null) {
-					loadOptions = new PropertyBag();
+			try {
+				we definition = null;
+				PropertyBag loadOptions = null;
+				if (source is string) {
+					definition = provider.n((string)source);
 				}
-				// The slot number is passed on as the iterator key so that concurrent iterators on
-				// one connection stay apart.
-				loadOptions.w("iterator@key", string.Concat(slot));
-			}
-			if (source is IMetadataLoader) {
-				pager = provider.Q(request, (IMetadataLoader)source, loadOptions, handler);
-			}
-			else if (definition!= null) {
-				pager = provider.M(request, definition, loadOptions, handler);
-			}
-			if (pager!= null) {
-				// The queue size comes from the connection options and falls back to 5000 when
-				// unset.
-				pager.k(GetSession().xm(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
-				pager.S(1);
-				pager.A(-1);
-				if (handler is zq) {
-					pager.B((zq)(object)handler);
+				if (definition != null || source is IMetadataLoader) {
+					loadOptions = options;
+					if (loadOptions == null) {
+						loadOptions = new PropertyBag();
+					}
+					// The slot number is passed on as the iterator key so that concurrent iterators on
+					// one connection stay apart.
+					loadOptions.w("iterator@key", string.Concat(slot));
 				}
+				if (source is IMetadataLoader) {
+					pager = provider.Q(request, (IMetadataLoader)source, loadOptions, handler);
+				}
+				else if (definition!= null) {
+					pager = provider.M(request, definition, loadOptions, handler);
+				}
+				if (pager!= null) {
+					// The queue size comes from the connection options and falls back to 5000 when
+					// unset.
+					pager.k(GetSession().xm(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
+					pager.S(1);
+					pager.A(-1);
+					if (handler is zq) {
+						pager.B((zq)(object)handler);
+					}
+				}
+			}
+			catch(System.Exception) {
+				ReleaseIterator(session, queryId, slot);
+				throw;
 			}
 		}
 		public override WrappedList<MetadataRow> GetResults() {
