@@ -105,6 +105,17 @@ namespace DataAccess.Tests {
 		}
 
 		[Fact]
+		public void ThePageAfterAMissingPageKeepsItsRows() {
+			using (ServerFixture fixture = new ServerFixture()) {
+				fixture.Server.Insert("db", "items", new BsonDocument("_id", 1));
+				SqlSelectStatement select = SelectFrom("items", new SqlGeneralColumn("_id"));
+				ListProvider paged = new ListProvider(select, new DataException("Page", "gone", new RecordNotFoundException("no such page")), Page("_id", "1", "2"));
+				PagedCursor cursor = new PagedCursor(fixture.Open("Database=db"), new ListProvider(select), paged);
+				Assert.Equal(new[] { "1", "2" }, Values(cursor.FetchPage(), "_id"));
+			}
+		}
+
+		[Fact]
 		public void RowsKeyedByTheKeyColumnsAliasAreDeduplicatedWhenTheSourceResolvesAliases() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				fixture.Server.Insert("db", "items", new BsonDocument("_id", 1));

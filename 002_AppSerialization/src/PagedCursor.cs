@@ -77,10 +77,10 @@ namespace App.Serialization {
         if(!DataConvert.HasCause(error, typeof(RecordNotFoundException)) || this.connection.GetBooleanProperty("ThrowsKeyNotFound", false)) {
           throw;
         }
-        // Skips the failed page by recursing; with no more pages an empty page is returned and the
-        // error kept for GetLastError.
+        // Skips the failed page by recursing, whose page comes back already cleared of duplicates;
+        // with no more pages an empty page is returned and the error kept for GetLastError.
         if(this.HasMore()) {
-          rows = this.FetchPage();
+          return this.FetchPage();
         }
         else {
           rows = new WrappedList<MetadataRow>();
