@@ -46,10 +46,12 @@ namespace DataAccess.Tests
 		}
 
 		[Fact]
-		public void MissingIncludeFileIsSkippedAndTheRestIsRead()
+		public void MissingIncludeFileOrFolderIsSkippedAndTheRestIsRead()
 		{
-			List<string> events = ParseConfig("include nothere.conf\n[main]\na = 1\n", "");
-			Assert.Equal(new[] { "[main", "k:a", "v:1", "]" }, events);
+			foreach (string command in new[] { "include nothere.conf", "includedir nothere" }) {
+				List<string> events = ParseConfig(command + "\n[main]\na = 1\n", "");
+				Assert.Equal(new[] { "[main", "k:a", "v:1", "]" }, events);
+			}
 		}
 
 		private static WrappedList<BsonElement> Decode(byte[] bytes, int chunk)
@@ -153,6 +155,25 @@ namespace DataAccess.Tests
 			Assert.Equal(4, arr.TypeCode);
 			Assert.Equal(1, arr.FindChildByName("1").TypeCode);
 			Assert.Equal("2.5", arr.FindChildByName("1").Value);
+		}
+
+		[Fact]
+		public void ParsesShellJsonArraysWithQuotesRegexesAndNoSpuriousItems()
+		{
+			BsonElement root = BsonElement.Parse("{ a: ['x,y', \"b]c\", /r,e/, true , 'p(' ], e: [], t: [1, 2,], s: ':(', k: 1 }");
+
+			BsonElement a = root.FindChildByName("a");
+			Assert.Equal(5, a.GetChildCount());
+			Assert.Equal("x,y", a.FindChildByName("0").Value);
+			Assert.Equal("b]c", a.FindChildByName("1").Value);
+			Assert.Equal(11, a.FindChildByName("2").TypeCode);
+			Assert.Equal("r,e", a.FindChildByName("2").Value);
+			Assert.Equal(8, a.FindChildByName("3").TypeCode);
+			Assert.Equal("p(", a.FindChildByName("4").Value);
+			Assert.Equal(0, root.FindChildByName("e").GetChildCount());
+			Assert.Equal(2, root.FindChildByName("t").GetChildCount());
+			Assert.Equal(":(", root.FindChildByName("s").Value);
+			Assert.Equal("1", root.FindChildByName("k").Value);
 		}
 	}
 }

@@ -422,13 +422,13 @@ namespace App.Serialization
                                 else if ((int)this.quoteChar == (int)ch)
                                     this.quoteChar = char.MinValue;
                             }
-                            else if ((int)ch == 40)
+                            else if ((int)ch == 40 && !inQuote)
                             {
                                 ++this.parenDepth;
                             }
                             else
                             {
-                                if ((int)ch == 41)
+                                if ((int)ch == 41 && !inQuote)
                                     --this.parenDepth;
                             }
                             // A comma ends the member only outside parentheses and quotes. For
@@ -482,14 +482,30 @@ namespace App.Serialization
                 case 501:
                     if (MarkupParser.IsWhitespace(ch))
                         break;
+                    // A closing bracket where an item is expected ends the array, which covers
+                    // both [] and a trailing comma before the closer.
+                    if ((int)ch == 93)
+                    {
+                        this.state = 102;
+                        break;
+                    }
+                    if ((int)ch == 47)
+                        this.regexState = 1;
                     this.state = 502;
                     this.TakeBuffer();
                     goto case 502;
                 case 502:
+                    // A regex item is scanned as in an object value, so commas and brackets
+                    // inside it do not end the item.
+                    if (this.regexState != 0)
+                        goto case 402;
                     bool[] foundItem = new bool[1];
-                    // Array items use no quote tracking, so a brace or bracket anywhere in an item
-                    // starts a nested document.
-                    object obj1 = this.TryParseNested(ch, foundItem);
+                    // As in an object value, braces, brackets, commas and parentheses inside
+                    // quotes are kept as text.
+                    bool inQuotedItem = (int)this.quoteChar != 0;
+                    object obj1 = (object)null;
+                    if (!inQuotedItem)
+                        obj1 = this.TryParseNested(ch, foundItem);
                     if (foundItem[0])
                     {
                         this.pendingValue = obj1;
@@ -497,25 +513,32 @@ namespace App.Serialization
                     }
                     else
                     {
-                        if ((int)ch == 40)
+                        if (MarkupParser.IsQuote(ch))
+                        {
+                            if ((int)this.quoteChar == 0)
+                                this.quoteChar = ch;
+                            else if ((int)this.quoteChar == (int)ch)
+                                this.quoteChar = char.MinValue;
+                        }
+                        else if ((int)ch == 40 && !inQuotedItem)
                         {
                             ++this.parenDepth;
                         }
                         else
                         {
-                            if ((int)ch == 41)
+                            if ((int)ch == 41 && !inQuotedItem)
                                 --this.parenDepth;
                         }
-                        // 44 is ',' and 93 is ']'. Only at parenthesis depth 0 do they end the
-                        // current item.
-                        if ((int)ch == 44 && this.parenDepth == 0)
+                        // 44 is ',' and 93 is ']'. Only at parenthesis depth 0 and outside quotes
+                        // do they end the current item.
+                        if ((int)ch == 44 && this.parenDepth == 0 && !inQuotedItem)
                         {
                             this.state = 501;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
                             this.pendingValue = (object)null;
                             break;
                         }
-                        else if ((int)ch == 93 && this.parenDepth == 0)
+                        else if ((int)ch == 93 && this.parenDepth == 0 && !inQuotedItem)
                         {
                             this.state = 102;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
@@ -857,8 +880,9 @@ namespace App.Serialization
                     {
                         parts[0] = TextHelper.Substring(text, 0, open).Trim();
                         string str = TextHelper.Substring(text, open + 1, close).Trim();
-                        // An empty argument, as in Foo(), has no first character, so this indexing
-                        // throws.
+                        // An empty argument, as in Foo(), is a markup error.
+                        if (str.Length == 0)
+                            throw new JsonMarkupException("Invalid JSON markup. The function expects an argument.");
                         char first = str[0];
                         char last = str[str.Length - 1];
                         if ((int)first == (int)last && ((int)first == 39 || (int)last == 34))

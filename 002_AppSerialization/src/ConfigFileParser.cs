@@ -90,8 +90,8 @@ namespace App.Serialization
                 this.buffer.s(bytes, 0, read);
             }
 
-            // A value on the last line with no line end is still stored here; text left in any
-            // other state is dropped.
+            // A value or an include on the last line with no line end is still handled here;
+            // text left in any other state is dropped.
             if (this.text.Length() > 0)
             {
                 switch (state)
@@ -100,6 +100,12 @@ namespace App.Serialization
                         SetValue(text.ToString());
                         this.text.SetLength(0);
                         this.state = StateLine;
+                        break;
+                    case StateInclude:
+                        IncludeFile(text.ToString());
+                        break;
+                    case StateIncludeDir:
+                        IncludeDirectory(text.ToString());
                         break;
                 }
             }
