@@ -320,26 +320,22 @@ namespace App.Serialization
                     table,
                     "Table"
                 });
-                // Requested table types keep only the tables of those types; each type is bound as a
-                // parameter.
-                QueryParameterCollection queryParameterCollection = null;
+                // Requested table types keep only the tables of those types, as in QueryStatus.
                 if (tableTypes != null && tableTypes.Length > 0)
                 {
-                    queryParameterCollection = new QueryParameterCollection();
-                    WrappedList<SqlConditionNode> typeConditions = new WrappedList<SqlConditionNode>();
+                    string[] typeColumns = new string[tableTypes.Length];
                     for (int i = 0; i < tableTypes.Length; i++)
                     {
-                        typeConditions.Add(new SqlCriteria(new SqlGeneralColumn(TableMapper.TypeColumn.a), ComparisonType.EQUAL, new SqlValueExpression("t" + i, null)));
-                        queryParameterCollection.Add(new QueryParameter("t" + i, tableTypes[i]));
+                        typeColumns[i] = TableMapper.TypeColumn.a;
                     }
-                    whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, SqlUtilities.JoinConditions(typeConditions, SqlLogicalOperator.Or));
+                    whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, MetadataStorage.BuildCriteria(typeColumns, tableTypes, SqlLogicalOperator.Or));
                 }
                 sqlSelectStatement.SetCriteria(whereConditions);
                 sqlSelectStatement.SetTable(new SqlTable(ObjectsTable));
                 IResultSet resultSet = null;
                 try
                 {
-                    resultSet = this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), queryParameterCollection, 0);
+                    resultSet = this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), null, 0);
                     result = this.ReadTables(resultSet, tableMapper);
                 }
                 finally
