@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Data.SqlClient;
-using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
 namespace Dornetor
@@ -31,7 +29,7 @@ namespace Dornetor
 		{
 			// Escapes only the delimiter character itself, so with '"' and '"' the name a"b
 			// becomes "a""b".
-			return string.Format("{0}{1}{2}", delimiter, name.Replace(Conversions.ToString(delimiter), Conversions.ToString(escapeCharacter) + Conversions.ToString(delimiter)), delimiter);
+			return string.Format("{0}{1}{2}", delimiter, name.Replace(delimiter.ToString(), escapeCharacter.ToString() + delimiter.ToString()), delimiter);
 		}
 
 		public static string ToSafeIdentifier(string parentName, string elementName)
@@ -126,11 +124,11 @@ namespace Dornetor
 
 		public static string Stringify(object obj)
 		{
-			if (obj == null || Information.IsDBNull(obj))
+			if (obj == null || obj is DBNull)
 			{
 				return null;
 			}
-			else if (!(obj is string) & obj is IEnumerable)
+			else if (!(obj is string) && obj is IEnumerable)
 			{
 				var list = new List<object>();
 				foreach (object x in (IEnumerable)obj)
@@ -147,15 +145,15 @@ namespace Dornetor
 
 		public static object ToSafeJSValue(object obj)
 		{
-			if (Information.IsDBNull(obj))
+			if (obj is DBNull)
 			{
 				return null;
 			}
-			else if (!(obj is string) & obj is IEnumerable)
+			else if (!(obj is string) && obj is IEnumerable)
 			{
 				var list = new List<object>();
 				foreach (object x in (IEnumerable)obj)
-					list.Add(RuntimeHelpers.GetObjectValue(ToSafeJSValue(RuntimeHelpers.GetObjectValue(x))));
+					list.Add(ToSafeJSValue(x));
 				return list.ToArray();
 			}
 			else if (obj is DateTime)
@@ -229,7 +227,7 @@ namespace Dornetor
 
 		public static string GenerateParametersDeclaration(Dictionary<string, object> parameters)
 		{
-			return SqlTools.GenerateParametersDeclaration(parameters.Select((parameter) => new SqlParameter(parameter.Key, RuntimeHelpers.GetObjectValue(parameter.Value))).ToList());
+			return SqlTools.GenerateParametersDeclaration(parameters.Select((parameter) => new SqlParameter(parameter.Key, parameter.Value)).ToList());
 		}
 
 		public static string GenerateParametersDeclaration(IEnumerable<SqlParameter> sqlParameters)
@@ -258,7 +256,7 @@ namespace Dornetor
 				if (parameter.Value == null || parameter.Value is DBNull)
 					s.Append("NULL");
 
-				else if (parameter.Value is string | parameter.Value is DateTime | parameter.Value is DateTimeOffset)
+				else if (parameter.Value is string || parameter.Value is DateTime || parameter.Value is DateTimeOffset)
 				{
 					// SqlValue gives the provider's own text form for strings and dates, which is
 					// then quoted.
@@ -284,77 +282,76 @@ namespace Dornetor
 		/// </summary>
 		public static string GenerateCondition(string leftPart, string comparator, string[] rightPartParameters, bool stringSplit = false)
 		{
-			string obj = comparator;
-			if (Operators.CompareString(obj, "equals", false) == 0)
+			if (comparator == "equals")
 			{
 				return string.Format("{0} = {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "notequal", false) == 0)
+			else if (comparator == "notequal")
 			{
 				return string.Format("{0} <> {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "greaterthan", false) == 0)
+			else if (comparator == "greaterthan")
 			{
 				return string.Format("{0} > {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "greaterthanorequal", false) == 0)
+			else if (comparator == "greaterthanorequal")
 			{
 				return string.Format("{0} >= {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "lessthan", false) == 0)
+			else if (comparator == "lessthan")
 			{
 				return string.Format("{0} < {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "lessthanorequal", false) == 0)
+			else if (comparator == "lessthanorequal")
 			{
 				return string.Format("{0} <= {1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "isnull", false) == 0)
+			else if (comparator == "isnull")
 			{
 				return string.Format("{0} IS NULL", leftPart);
 			}
-			else if (Operators.CompareString(obj, "isnotnull", false) == 0)
+			else if (comparator == "isnotnull")
 			{
 				return string.Format("{0} IS NOT NULL", leftPart);
 			}
-			else if (Operators.CompareString(obj, "contains", false) == 0)
+			else if (comparator == "contains")
 			{
 				// The parameter is joined between wildcards in SQL, so it should be a parameter
 				// name or literal expression, not raw text.
 				return string.Format("{0} LIKE '%'+{1}+'%'", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "notcontain", false) == 0)
+			else if (comparator == "notcontain")
 			{
 				return string.Format("{0} NOT LIKE '%'+{1}+'%'", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "startswith", false) == 0)
+			else if (comparator == "startswith")
 			{
 				return string.Format("{0} LIKE {1}+'%'", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "notstartwith", false) == 0)
+			else if (comparator == "notstartwith")
 			{
 				return string.Format("{0} NOT LIKE {1}+'%'", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "endswith", false) == 0)
+			else if (comparator == "endswith")
 			{
 				return string.Format("{0} LIKE '%'+{1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "notendwith", false) == 0)
+			else if (comparator == "notendwith")
 			{
 				return string.Format("{0} NOT LIKE '%'+{1}", leftPart, rightPartParameters[0]);
 			}
-			else if (Operators.CompareString(obj, "between", false) == 0)
+			else if (comparator == "between")
 			{
 				return string.Format("{0} BETWEEN {1} AND {2}", leftPart, rightPartParameters[0], rightPartParameters[1]);
 			}
-			else if (Operators.CompareString(obj, "oneof", false) == 0)
+			else if (comparator == "oneof")
 			{
 				if (stringSplit)
 					return string.Format("{0} IN (SELECT value FROM STRING_SPLIT({1},','))", leftPart, rightPartParameters[0]);
 				// Duplicates are dropped before the IN list is built.
 				return string.Format("{0} IN ({1})", leftPart, string.Join(",", rightPartParameters.Distinct()));
 			}
-			else if (Operators.CompareString(obj, "notoneof", false) == 0)
+			else if (comparator == "notoneof")
 			{
 				if (stringSplit)
 					return string.Format("{0} NOT IN (SELECT value FROM STRING_SPLIT({1},','))", leftPart, rightPartParameters[0]);
