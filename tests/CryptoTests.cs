@@ -71,13 +71,13 @@ namespace DataAccess.Tests {
 			new Random(4).NextBytes(iv);
 			new Random(5).NextBytes(data);
 			uint[] subKeys = new uint[40], sBoxes = new uint[1024];
-			CipherPrimitives.C(key, subKeys, sBoxes);
+			CipherPrimitives.ExpandKey(key, subKeys, sBoxes);
 			// CBC chaining by hand with the forward primitive.
 			byte[] cipher = new byte[64], previous = (byte[])iv.Clone();
 			for (int at = 0; at < 64; at += 16) {
 				for (int i = 0; i < 16; i++)
 					previous[i] ^= data[at + i];
-				CipherPrimitives.k(previous, subKeys, sBoxes);
+				CipherPrimitives.EncryptBlock(previous, subKeys, sBoxes);
 				Buffer.BlockCopy(previous, 0, cipher, at, 16);
 			}
 			Assert.Equal(data, Run(new BlockModeTransform(key, iv, CipherMode.CBC, PaddingMode.None, 128), cipher));

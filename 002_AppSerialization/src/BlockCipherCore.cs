@@ -6,7 +6,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal static class BlockCipherCore {
 		/// <summary>Default block size in bytes.</summary>
-		internal const int u = 16;
+		internal const int DefaultBlockBytes = 16;
 
 		private static readonly byte[] sbox = new byte[256];
 		private static readonly byte[] inverseSbox = new byte[256];
@@ -44,7 +44,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Fills both schedules (Nb * (rounds + 1) words each) and returns the number of rounds.</summary>
-		internal static int y(byte[] key, int blockBytes, uint[] forward, uint[] inverse) {
+		internal static int ExpandKey(byte[] key, int blockBytes, uint[] forward, uint[] inverse) {
 			int nk = key.Length / 4, nb = blockBytes / 4;
 			int rounds = System.Math.Max(nk, nb) + 6;
 			int total = nb * (rounds + 1);
@@ -77,7 +77,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Encrypts one block in place.</summary>
-		internal static void H(byte[] block, uint[] schedule, int rounds, int blockBytes) {
+		internal static void EncryptBlock(byte[] block, uint[] schedule, int rounds, int blockBytes) {
 			int nb = blockBytes / 4;
 			AddRoundKey(block, schedule, 0, nb);
 			for (int round = 1; round <= rounds; round++) {
@@ -90,7 +90,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Decrypts one block in place with the inverse schedule.</summary>
-		internal static void U(byte[] block, uint[] schedule, int rounds, int blockBytes) {
+		internal static void DecryptBlock(byte[] block, uint[] schedule, int rounds, int blockBytes) {
 			int nb = blockBytes / 4;
 			AddRoundKey(block, schedule, rounds, nb);
 			for (int round = rounds - 1; round >= 0; round--) {

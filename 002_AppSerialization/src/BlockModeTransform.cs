@@ -11,25 +11,25 @@ namespace App.Serialization {
         /// </summary>
         internal BlockModeTransform(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding, int feedbackSize) : base(iv, 16, 16, mode, padding, feedbackSize)
         {
-            CipherPrimitives.C(key, subKeys, sBoxes);
+            CipherPrimitives.ExpandKey(key, subKeys, sBoxes);
 
-            V = true;
-            ckd = true;
+            canTransformMultipleBlocks = true;
+            canReuseTransform = true;
         }
 
         protected override void TransformBlocks()
         {
             // CFB and OFB feed the cipher output back into the stream, so they always run the
             // forward direction; only the block modes choose between the two primitives.
-            bool isBlockMode = ckj != CipherMode.CFB && !(ckj == CipherMode.OFB);
+            bool isBlockMode = chainingMode != CipherMode.CFB && !(chainingMode == CipherMode.OFB);
 
             if (!isBlockMode)
             {
-                CipherPrimitives.k(ckh, subKeys, sBoxes);
+                CipherPrimitives.EncryptBlock(block, subKeys, sBoxes);
             }
             else
             {
-                CipherPrimitives.S(ckh, subKeys, sBoxes);
+                CipherPrimitives.DecryptBlock(block, subKeys, sBoxes);
             }
         }
     }

@@ -7,7 +7,7 @@ namespace App.Serialization {
 			encrypting = true;
 		}
 
-		/// <summary>Encrypts <c>ckh</c> (one block) in place.</summary>
+		/// <summary>Encrypts <c>block</c> (one block) in place.</summary>
 		protected abstract void EncryptBlocks();
 
 		protected sealed override void TransformBlocks() {

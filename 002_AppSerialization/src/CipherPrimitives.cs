@@ -74,7 +74,7 @@ namespace App.Serialization {
 			return (j == 0 || j == 2 ? q1 : q0)[y];
 		}
 
-		private static uint H(uint x, uint[] l, int k) {
+		private static uint HFunction(uint x, uint[] l, int k) {
 			uint z = 0;
 			for (int j = 0; j < 4; j++)
 				z ^= MdsColumn(j, KeyedByte(j, (int)(x >> (8 * j) & 0xFF), l, k));
@@ -86,7 +86,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Key schedule: the 40 subkeys and the keyed S-boxes (word j * 256 + x for input byte x in position j).</summary>
-		internal static void C(byte[] key, uint[] subKeys, uint[] sBoxes) {
+		internal static void ExpandKey(byte[] key, uint[] subKeys, uint[] sBoxes) {
 			int k = key.Length <= 16 ? 2 : key.Length <= 24 ? 3 : 4;
 			byte[] m = new byte[8 * k];
 			System.Array.Copy(key, m, key.Length);
@@ -105,8 +105,8 @@ namespace App.Serialization {
 				s[k - 1 - i] = w;
 			}
 			for (int i = 0; i < 20; i++) {
-				uint a = H((uint)(2 * i) * 0x01010101u, even, k);
-				uint b = Rol(H((uint)(2 * i + 1) * 0x01010101u, odd, k), 8);
+				uint a = HFunction((uint)(2 * i) * 0x01010101u, even, k);
+				uint b = Rol(HFunction((uint)(2 * i + 1) * 0x01010101u, odd, k), 8);
 				subKeys[2 * i] = a + b;
 				subKeys[2 * i + 1] = Rol(a + 2 * b, 9);
 			}
@@ -115,17 +115,17 @@ namespace App.Serialization {
 					sBoxes[j * 256 + x] = MdsColumn(j, KeyedByte(j, x, s, k));
 		}
 
-		private static uint G(uint x, uint[] sBoxes) {
+		private static uint GFunction(uint x, uint[] sBoxes) {
 			return sBoxes[x & 0xFF] ^ sBoxes[256 + (x >> 8 & 0xFF)] ^ sBoxes[512 + (x >> 16 & 0xFF)] ^ sBoxes[768 + (x >> 24)];
 		}
 
 		/// <summary>Encrypts one 16-byte block in place.</summary>
-		internal static void k(byte[] block, uint[] subKeys, uint[] sBoxes) {
+		internal static void EncryptBlock(byte[] block, uint[] subKeys, uint[] sBoxes) {
 			uint[] x = new uint[4];
 			for (int i = 0; i < 4; i++)
 				x[i] = Get(block, 4 * i) ^ subKeys[i];
 			for (int r = 0; r < 16; r++) {
-				uint t0 = G(x[0], sBoxes), t1 = G(Rol(x[1], 8), sBoxes);
+				uint t0 = GFunction(x[0], sBoxes), t1 = GFunction(Rol(x[1], 8), sBoxes);
 				uint f0 = t0 + t1 + subKeys[2 * r + 8], f1 = t0 + 2 * t1 + subKeys[2 * r + 9];
 				uint r2 = Rol(x[2] ^ f0, 31), r3 = Rol(x[3], 1) ^ f1;
 				x[2] = x[0];
@@ -138,12 +138,12 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Decrypts one 16-byte block in place.</summary>
-		internal static void S(byte[] block, uint[] subKeys, uint[] sBoxes) {
+		internal static void DecryptBlock(byte[] block, uint[] subKeys, uint[] sBoxes) {
 			uint[] x = new uint[4];
 			for (int i = 0; i < 4; i++)
 				x[(i + 2) % 4] = Get(block, 4 * i) ^ subKeys[i + 4];
 			for (int r = 15; r >= 0; r--) {
-				uint t0 = G(x[2], sBoxes), t1 = G(Rol(x[3], 8), sBoxes);
+				uint t0 = GFunction(x[2], sBoxes), t1 = GFunction(Rol(x[3], 8), sBoxes);
 				uint f0 = t0 + t1 + subKeys[2 * r + 8], f1 = t0 + 2 * t1 + subKeys[2 * r + 9];
 				uint r2 = Rol(x[0], 1) ^ f0, r3 = Rol(x[1] ^ f1, 31);
 				x[0] = x[2];

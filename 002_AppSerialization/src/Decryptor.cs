@@ -5,7 +5,7 @@ namespace App.Serialization
 	internal sealed class Decryptor : SymmetricTransformBase
 	{
 		private uint[] roundKeys = new uint[120];
-		private int blockSize = BlockCipherCore.u;
+		private int blockSize = BlockCipherCore.DefaultBlockBytes;
 		private int rounds = 10;
 		/// <summary>Initializes a new instance of the Decryptor class.</summary>
 		/// <param name="key">Key used in decryption.</param>
@@ -19,22 +19,22 @@ namespace App.Serialization
 			blockSize = blockSizeValue;
 			// CFB and OFB only ever run the cipher forward, so decryption needs the forward
 			// schedule, not the inverse.
-			if(ckj == CipherMode.CFB || ckj == CipherMode.OFB)
-				rounds = BlockCipherCore.y(key, blockSizeValue, roundKeys, new uint[120]);
+			if(chainingMode == CipherMode.CFB || chainingMode == CipherMode.OFB)
+				rounds = BlockCipherCore.ExpandKey(key, blockSizeValue, roundKeys, new uint[120]);
 			else
-				rounds = BlockCipherCore.y(key, blockSizeValue, new uint[120], roundKeys);
-			this.V = true;
-			this.ckd = true;
+				rounds = BlockCipherCore.ExpandKey(key, blockSizeValue, new uint[120], roundKeys);
+			this.canTransformMultipleBlocks = true;
+			this.canReuseTransform = true;
 		}
 		/// <summary>Performs decryption</summary>
 		protected override void TransformBlocks()
 		{
 			// Must match the schedule chosen in the constructor: forward routine for CFB and OFB,
 			// inverse routine otherwise.
-			if(ckj == CipherMode.CFB || ckj == CipherMode.OFB)
-				BlockCipherCore.H(ckh, roundKeys, rounds, blockSize);
+			if(chainingMode == CipherMode.CFB || chainingMode == CipherMode.OFB)
+				BlockCipherCore.EncryptBlock(block, roundKeys, rounds, blockSize);
 			else
-				BlockCipherCore.U(ckh, roundKeys, rounds, blockSize);
+				BlockCipherCore.DecryptBlock(block, roundKeys, rounds, blockSize);
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace App.Serialization
 		/// core writes into.
 		/// </summary>
 		private uint[] roundKeys = new uint[120];
-		private int blockSize = BlockCipherCore.u;
+		private int blockSize = BlockCipherCore.DefaultBlockBytes;
 		private int rounds = 10;
 		/// <summary>Initializes a new instance of the Encryptor class.</summary>
 		/// <param name="key">Key used in encryption.</param>
@@ -24,15 +24,15 @@ namespace App.Serialization
 			blockSize = blockSizeValue;
 			// The core fills the forward schedule here and discards the inverse one, returning the
 			// round count used by every block call.
-			rounds = BlockCipherCore.y(key, blockSizeValue, roundKeys, new uint[120]);
-			this.V = true;
-			this.ckd = true;
+			rounds = BlockCipherCore.ExpandKey(key, blockSizeValue, roundKeys, new uint[120]);
+			this.canTransformMultipleBlocks = true;
+			this.canReuseTransform = true;
 		}
 		/// <summary>Performs encryption</summary>
 		protected override void EncryptBlocks()
 		{
 			// Every mode encrypts with the forward schedule and routine.
-			BlockCipherCore.H(ckh, roundKeys, rounds, blockSize);
+			BlockCipherCore.EncryptBlock(block, roundKeys, rounds, blockSize);
 		}
 	}
 }

@@ -4,17 +4,17 @@ using System.Security.Cryptography;
 namespace App.Serialization {
 	/// <summary>
 	/// Block-cipher transform: chains ECB, CBC, CFB (feedback size in bits) and OFB around the subclass's
-	/// per-block call on <c>ckh</c> and removes the padding. It decrypts; BlockTransformBase turns it to
+	/// per-block call on <c>block</c> and removes the padding. It decrypts; BlockTransformBase turns it to
 	/// encryption, which adds the padding.
 	/// </summary>
 	internal abstract class SymmetricTransformBase : ICryptoTransform {
 		/// <summary>Working block, transformed in place by TransformBlocks.</summary>
-		protected byte[] ckh;
-		protected CipherMode ckj;
+		protected byte[] block;
+		protected CipherMode chainingMode;
 		/// <summary>CanTransformMultipleBlocks.</summary>
-		protected bool V;
+		protected bool canTransformMultipleBlocks;
 		/// <summary>CanReuseTransform.</summary>
-		protected bool ckd;
+		protected bool canReuseTransform;
 		private protected bool encrypting;
 		private byte[] iv;
 		private byte[] register;
@@ -29,15 +29,15 @@ namespace App.Serialization {
 			unit = mode == CipherMode.CFB ? feedbackSize / 8 : unitBytes;
 			if (mode < CipherMode.CBC || mode > CipherMode.CFB || padding < PaddingMode.None || padding > PaddingMode.ISO10126 || unit < 1 || unit > blockBytes)
 				throw new CryptographicException("Unsupported cipher mode, padding or feedback size.");
-			ckj = mode;
+			chainingMode = mode;
 			this.padding = padding;
 			this.iv = iv;
-			ckh = new byte[blockBytes];
+			block = new byte[blockBytes];
 			register = new byte[blockBytes];
 			Reset();
 		}
 
-		/// <summary>Transforms <c>ckh</c> (one block) in place.</summary>
+		/// <summary>Transforms <c>block</c> (one block) in place.</summary>
 		protected abstract void TransformBlocks();
 
 		public int InputBlockSize {
@@ -47,10 +47,10 @@ namespace App.Serialization {
 			get { return unit; }
 		}
 		public bool CanTransformMultipleBlocks {
-			get { return V; }
+			get { return canTransformMultipleBlocks; }
 		}
 		public bool CanReuseTransform {
-			get { return ckd; }
+			get { return canReuseTransform; }
 		}
 
 		public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset) {
@@ -94,7 +94,7 @@ namespace App.Serialization {
 		}
 
 		public void Dispose() {
-			Array.Clear(ckh, 0, ckh.Length);
+			Array.Clear(block, 0, block.Length);
 			Array.Clear(register, 0, register.Length);
 		}
 
@@ -127,31 +127,31 @@ namespace App.Serialization {
 
 		/// <summary>Runs whole units through the mode; input and output may be the same bytes.</summary>
 		private void Run(byte[] input, int inOffset, int length, byte[] output, int outOffset) {
-			int n = ckh.Length;
+			int n = block.Length;
 			for (int at = 0; at < length; at += unit) {
 				int src = inOffset + at, dst = outOffset + at;
-				if (ckj == CipherMode.ECB || ckj == CipherMode.CBC) {
+				if (chainingMode == CipherMode.ECB || chainingMode == CipherMode.CBC) {
 					for (int i = 0; i < n; i++)
-						ckh[i] = (byte)(ckj == CipherMode.CBC && encrypting ? input[src + i] ^ register[i] : input[src + i]);
+						block[i] = (byte)(chainingMode == CipherMode.CBC && encrypting ? input[src + i] ^ register[i] : input[src + i]);
 					TransformBlocks();
 					for (int i = 0; i < n; i++) {
 						byte c = input[src + i];
-						output[dst + i] = ckj == CipherMode.CBC && !encrypting ? (byte)(ckh[i] ^ register[i]) : ckh[i];
-						if (ckj == CipherMode.CBC)
-							register[i] = encrypting ? ckh[i] : c;
+						output[dst + i] = chainingMode == CipherMode.CBC && !encrypting ? (byte)(block[i] ^ register[i]) : block[i];
+						if (chainingMode == CipherMode.CBC)
+							register[i] = encrypting ? block[i] : c;
 					}
 				} else {
 					// CFB and OFB: the cipher runs over the register and its output is XORed into the text.
-					Buffer.BlockCopy(register, 0, ckh, 0, n);
+					Buffer.BlockCopy(register, 0, block, 0, n);
 					TransformBlocks();
-					if (ckj == CipherMode.OFB)
-						Buffer.BlockCopy(ckh, 0, register, 0, n);
+					if (chainingMode == CipherMode.OFB)
+						Buffer.BlockCopy(block, 0, register, 0, n);
 					else
 						Buffer.BlockCopy(register, unit, register, 0, n - unit);
 					for (int i = 0; i < unit; i++) {
 						byte c = input[src + i];
-						output[dst + i] = (byte)(c ^ ckh[i]);
-						if (ckj == CipherMode.CFB)
+						output[dst + i] = (byte)(c ^ block[i]);
+						if (chainingMode == CipherMode.CFB)
 							register[n - unit + i] = encrypting ? output[dst + i] : c;
 					}
 				}
