@@ -11,12 +11,12 @@ using Xunit;
 namespace DataAccess.Tests {
 	public class PagingTests {
 		/// <summary>A request for the primary-key rows of db.orders.</summary>
-		private static PPa KeyRequest(ConnectionAdapter connection) {
+		private static LoadRequest KeyRequest(ConnectionAdapter connection) {
 			Hashtable inputs = new Hashtable();
 			inputs["connection"] = connection;
 			inputs["schemaName"] = "db";
 			inputs["tableName"] = "orders";
-			return new PPa(inputs);
+			return new LoadRequest(inputs);
 		}
 
 		private static ConnectionAdapter OpenOrders(ServerFixture fixture, string properties) {
@@ -28,7 +28,7 @@ namespace DataAccess.Tests {
 		public void EachProviderLoadsTheRowsOfItsSource() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				ConnectionAdapter connection = OpenOrders(fixture, "_userconnection=load");
-				wK engine = new wK(connection);
+				MetadataLoadEngine engine = new MetadataLoadEngine(connection);
 				PageProviderBase[] providers = {
 					new SinglePageProvider(engine, KeyRequest(connection), new PrimaryKeyMetadataLoader(), null),
 					new IteratorPageProvider(engine, KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null),
@@ -41,7 +41,7 @@ namespace DataAccess.Tests {
 					Assert.Equal("_id", row.GetString("ColumnName"));
 				}
 				// A sys_* table by name, in pull mode: the connection's properties with their values.
-				NamedPageProvider named = new NamedPageProvider(engine, new PPa(new Hashtable()), "sys_connection_props", null, null);
+				NamedPageProvider named = new NamedPageProvider(engine, new LoadRequest(new Hashtable()), "sys_connection_props", null, null);
 				named.Load();
 				Assert.Contains(named.GetResults(), row => row.GetString("Name") == "Database" && row.GetString("Value") == "db");
 			}
@@ -49,11 +49,11 @@ namespace DataAccess.Tests {
 
 		[Fact]
 		public void AnUnknownNameGivesAnEmptyList() {
-			wK engine = new wK(new ConnectionAdapter("Server=127.0.0.1;_userconnection=unknown"));
+			MetadataLoadEngine engine = new MetadataLoadEngine(new ConnectionAdapter("Server=127.0.0.1;_userconnection=unknown"));
 			PageProviderBase[] providers = {
-				new SinglePageProvider(engine, new PPa(new Hashtable()), "nope", null),
-				new NamedPageProvider(engine, new PPa(new Hashtable()), "nope", null, null),
-				new IteratorPageProvider(engine, new PPa(new Hashtable()), "nope", null, null, null),
+				new SinglePageProvider(engine, new LoadRequest(new Hashtable()), "nope", null),
+				new NamedPageProvider(engine, new LoadRequest(new Hashtable()), "nope", null, null),
+				new IteratorPageProvider(engine, new LoadRequest(new Hashtable()), "nope", null, null, null),
 			};
 			foreach (PageProviderBase provider in providers) {
 				provider.Load();
@@ -65,7 +65,7 @@ namespace DataAccess.Tests {
 		public void IteratorsBeyondMaxThreadsWaitAndClosedSlotsAreReportedAndReused() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				ConnectionAdapter connection = OpenOrders(fixture, "_userconnection=throttled;MaxThreads=2");
-				wK engine = new wK(connection);
+				MetadataLoadEngine engine = new MetadataLoadEngine(connection);
 				SQLQuery query = new SQLQuery(null, 0, "q1", null);
 				PropertyBag[] options = { new PropertyBag(), new PropertyBag(), new PropertyBag() };
 				IteratorPageProvider[] providers = new IteratorPageProvider[3];
@@ -93,7 +93,7 @@ namespace DataAccess.Tests {
 				ConnectionAdapter connection = OpenOrders(fixture, "_userconnection=failed;MaxThreads=1");
 				Dictionary<string, object> options = (Dictionary<string, object>)typeof(ConnectionAdapter).GetField("options", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
 				options[DbOptions.ParallelPageProviderQueueSize] = "many";
-				wK engine = new wK(connection);
+				MetadataLoadEngine engine = new MetadataLoadEngine(connection);
 				Assert.Throws<FormatException>(() => new IteratorPageProvider(engine, KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null).Load());
 				Assert.Equal(new[] { "0" }, IteratorPageProvider.CollectConnectionKeys(connection));
 				options.Remove(DbOptions.ParallelPageProviderQueueSize);
@@ -107,7 +107,7 @@ namespace DataAccess.Tests {
 		public void ResetConnectionStateForgetsTheConnectionsSlots() {
 			using (ServerFixture fixture = new ServerFixture()) {
 				ConnectionAdapter connection = OpenOrders(fixture, "_userconnection=reset");
-				IteratorPageProvider provider = new IteratorPageProvider(new wK(connection), KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null);
+				IteratorPageProvider provider = new IteratorPageProvider(new MetadataLoadEngine(connection), KeyRequest(connection), new PrimaryKeyMetadataLoader(), null, null, null);
 				provider.Load();
 				provider.GetResults();
 				IteratorPageProvider.ResetConnectionState(connection);
@@ -120,7 +120,7 @@ namespace DataAccess.Tests {
 			using (ServerFixture fixture = new ServerFixture()) {
 				ConnectionAdapter first = OpenOrders(fixture, "");
 				ConnectionAdapter second = fixture.Open("Database=db");
-				IteratorPageProvider provider = new IteratorPageProvider(new wK(first), KeyRequest(first), new PrimaryKeyMetadataLoader(), null, null, null);
+				IteratorPageProvider provider = new IteratorPageProvider(new MetadataLoadEngine(first), KeyRequest(first), new PrimaryKeyMetadataLoader(), null, null, null);
 				provider.Load();
 				Assert.Single(provider.GetResults());
 				Assert.Empty(IteratorPageProvider.CollectConnectionKeys(second));

@@ -24,12 +24,12 @@ namespace DataAccess.Tests {
 
 		private static InterceptedDataAccess Retrying(IDataAccess source) {
 			ConnectionAdapter connection = new ConnectionAdapter("Server=127.0.0.1;Database=db");
-			return new InterceptedDataAccess(source, new InterceptedDataAccess.RetryInvoker(new es(), connection, 10, 3));
+			return new InterceptedDataAccess(source, new InterceptedDataAccess.RetryInvoker(new RetryPolicy(), connection, 10, 3));
 		}
 
 		[Fact]
 		public void RetryableErrorIsTriedAgainAfterItsDelay() {
-			FailingOnce source = new FailingOnce(new Lw("busy", 200));
+			FailingOnce source = new FailingOnce(new RetryableException("busy", 200));
 			Stopwatch watch = Stopwatch.StartNew();
 			CatalogInfo[] catalogs = Retrying(source).GetCatalogs();
 			Assert.True(watch.ElapsedMilliseconds >= 200);

@@ -100,7 +100,7 @@ namespace App.Serialization {
 	/// A failure of the socket transport under a node connection: a retryable error, tried again
 	/// after the caller's delay.
 	/// </summary>
-	internal class TransportException : Lw {
+	internal class TransportException : RetryableException {
 		public TransportException(string message) : base(message, 0) {
 		}
 	}

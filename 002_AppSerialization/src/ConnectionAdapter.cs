@@ -154,7 +154,7 @@ namespace App.Serialization {
 			if (GetBooleanProperty("CacheMetadata", false)) {
 				access = new CachingDataAccess(this, access);
 			}
-			dataAccess = new InterceptedDataAccess(access, new InterceptedDataAccess.RetryInvoker(new es(), this, 1000, 3));
+			dataAccess = new InterceptedDataAccess(access, new InterceptedDataAccess.RetryInvoker(new RetryPolicy(), this, 1000, 3));
 			dataAccess.Connect();
 		}
 

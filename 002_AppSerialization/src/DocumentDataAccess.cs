@@ -72,13 +72,13 @@ namespace App.Serialization {
 			inputs["catalogName"] = catalog;
 			inputs["schemaName"] = schema;
 			inputs["tableName"] = table;
-			PPa request = new PPa(inputs);
-			cD rows = new cD();
-			request.P().wj(new PLt(rows));
+			LoadRequest request = new LoadRequest(inputs);
+			RowCollector rows = new RowCollector();
+			request.GetListeners().AddListener(new RowListener(rows));
 			new PrimaryKeyMetadataLoader().LoadPrimaryKeys(request);
-			IndexInfo[] indexes = new IndexInfo[rows.g().GetItemCount()];
+			IndexInfo[] indexes = new IndexInfo[rows.GetRows().GetItemCount()];
 			for (int i = 0; i < indexes.Length; i++) {
-				MetadataRow row = rows.g().GetItemAt(i);
+				MetadataRow row = rows.GetRows().GetItemAt(i);
 				indexes[i] = new IndexInfo(row.GetString("BaseCatalogName"), row.GetString("BaseSchemaName"), row.GetString("TableName"), row.GetString("IndexName"), row.GetString("ColumnName"),
 					DataConvert.ToBoolean(row.GetString("IsUnique"), false), DataConvert.ToBoolean(row.GetString("IsKey"), false), DataConvert.ToInt(row.GetString("IndexType"), 0), null, i + 1, null);
 			}

@@ -295,11 +295,11 @@ namespace App.Serialization {
 			return next;
 		}
 		/// <summary>
-		/// Repeats a delegate call after failures that carry an Lw somewhere in their
+		/// Repeats a delegate call after failures that carry a RetryableException somewhere in their
 		/// InnerException chain, up to maxRetries extra attempts.
 		/// </summary>
 		internal sealed class RetryInvoker {
-			private es retryPolicy;
+			private RetryPolicy retryPolicy;
 			private EvdeFen.Sql.IDataConnection connection;
 			private int retryDelay;
 			private int maxRetries;
@@ -307,7 +307,7 @@ namespace App.Serialization {
 			/// retryDelay is the wait in milliseconds before a retry when the error gives none;
 			/// maxRetries the number of retries after the first attempt.
 			/// </summary>
-			public RetryInvoker(es retryPolicy, EvdeFen.Sql.IDataConnection connection, int retryDelay, int maxRetries) {
+			public RetryInvoker(RetryPolicy retryPolicy, EvdeFen.Sql.IDataConnection connection, int retryDelay, int maxRetries) {
 				this.retryPolicy = retryPolicy;
 				this.connection = connection;
 				this.retryDelay = retryDelay;
@@ -316,7 +316,7 @@ namespace App.Serialization {
 			/// <summary>
 			/// Args must match the delegate's parameters in count and type; null is passed for
 			/// parameterless delegates. Failures come out wrapped in TargetInvocationException from
-			/// DynamicInvoke, which is why the Lw search walks inner exceptions; the error rethrown is
+			/// DynamicInvoke, which is why the RetryableException search walks inner exceptions; the error rethrown is
 			/// the unwrapped one.
 			/// </summary>
 			public object InvokeWithRetry(System.Delegate method, object[] args) {
@@ -324,7 +324,7 @@ namespace App.Serialization {
 				int attempt = 0;
 				int delay = retryDelay;
 				System.Exception failure = null;
-				Lw retryable = null;
+				RetryableException retryable = null;
 				while(true) {
 					try {
 						// Attempt counts from 1, so with maxRetries = 3 the call runs at most 4
@@ -335,10 +335,10 @@ namespace App.Serialization {
 						break;
 					}
 					catch(System.Exception ex) {
-						// Past the retry limit, or when the exception is not of the Lw kind, the
+						// Past the retry limit, or when the exception is not of the RetryableException kind, the
 						// error is handed to the policy and rethrown unchanged.
-						if (attempt > maxRetries || !DataConvert.HasCause(ex, typeof (Lw))) {
-							retryPolicy.l(ex);
+						if (attempt > maxRetries || !DataConvert.HasCause(ex, typeof (RetryableException))) {
+							retryPolicy.OnGiveUp(ex);
 							failure = ex;
 							break;
 						}
@@ -347,13 +347,13 @@ namespace App.Serialization {
 							// A positive delay from the retryable error replaces the current delay
 							// and stays in force for later attempts; zero or less keeps the
 							// previous one.
-							if (retryable.k() > 0) {
-								delay = retryable.k();
+							if (retryable.GetRetryDelay() > 0) {
+								delay = retryable.GetRetryDelay();
 							}
 						}
 						else {
-							retryPolicy.l(ex);
-							// No Lw was found in the chain here, so the loop ends with failure
+							retryPolicy.OnGiveUp(ex);
+							// No RetryableException was found in the chain here, so the loop ends with failure
 							// still null and the call returns the last result, null, instead of
 							// throwing.
 							break;
@@ -365,7 +365,7 @@ namespace App.Serialization {
 						System.Threading.Thread.Sleep(delay);
 						// The policy gets the last word after the sleep; a false answer stops the
 						// retries and rethrows the current error.
-						if (!retryPolicy.M(retryable)) {
+						if (!retryPolicy.ShouldRetry(retryable)) {
 							failure = ex;
 							break;
 						}
@@ -383,20 +383,20 @@ namespace App.Serialization {
 				return value;
 			}
 			/// <summary>
-			/// Returns the first Lw from the exception down through its inner exceptions, or null
+			/// Returns the first RetryableException from the exception down through its inner exceptions, or null
 			/// when there is none.
 			/// </summary>
-			private Lw FindRetryable(System.Exception error) {
+			private RetryableException FindRetryable(System.Exception error) {
 				System.Exception current = error;
-				Lw found = null;
+				RetryableException found = null;
 				while(current != null) {
-					if (current is Lw) {
-						found = (Lw)current;
+					if (current is RetryableException) {
+						found = (RetryableException)current;
 						break;
 					}
 					current = current.InnerException;
 				}
-				Lw retryable = found;
+				RetryableException retryable = found;
 				return retryable;
 			}
 		}

@@ -6,13 +6,13 @@ namespace App.Serialization {
 	/// Load takes a semaphore count and a numbered slot, and GetResults gives both back.
 	/// </summary>
 	internal sealed class IteratorPageProvider : PageProviderBase {
-		private zh handler;
-		private POF pager;
+		private ILoadHandler handler;
+		private RowPager pager;
 		private string queryId;
 		private int slot;
 		private static NameTableMap<string, IteratorSlotPool> slotPools = new NameTableMap<string, IteratorSlotPool>();
 		private static NameTableMap<string, System.Threading.Semaphore> semaphores = new NameTableMap<string, System.Threading.Semaphore>();
-		public IteratorPageProvider(wK provider, LoadContext request, object source, PropertyBag options, EvdeFen.Sql.SQLQuery query, zh handler) : base(provider, request, source, options) {
+		public IteratorPageProvider(MetadataLoadEngine provider, LoadContext request, object source, PropertyBag options, EvdeFen.Sql.SQLQuery query, ILoadHandler handler) : base(provider, request, source, options) {
 			this.handler = handler;
 			if (query!= null) {
 				queryId = query.GetQueryId();
@@ -28,10 +28,10 @@ namespace App.Serialization {
 			// or the semaphore count and the slot stay held; a failed Load gives both back.
 			slot = AcquireIterator(session, queryId);
 			try {
-				we definition = null;
+				LoadDefinition definition = null;
 				PropertyBag loadOptions = null;
 				if (source is string) {
-					definition = provider.n((string)source);
+					definition = provider.FindDefinition((string)source);
 				}
 				if (definition != null || source is IMetadataLoader) {
 					loadOptions = options;
@@ -43,19 +43,19 @@ namespace App.Serialization {
 					loadOptions.w("iterator@key", string.Concat(slot));
 				}
 				if (source is IMetadataLoader) {
-					pager = provider.Q(request, (IMetadataLoader)source, loadOptions, handler);
+					pager = provider.PullLoader(request, (IMetadataLoader)source, loadOptions, handler);
 				}
 				else if (definition!= null) {
-					pager = provider.M(request, definition, loadOptions, handler);
+					pager = provider.PullDefinition(request, definition, loadOptions, handler);
 				}
 				if (pager!= null) {
 					// The queue size comes from the connection options and falls back to 5000 when
 					// unset.
-					pager.k(GetSession().xm(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
-					pager.S(1);
-					pager.A(-1);
-					if (handler is zq) {
-						pager.B((zq)(object)handler);
+					pager.SetQueueSize(GetSession().xm(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
+					pager.SetFirstRow(1);
+					pager.SetMaxRows(-1);
+					if (handler is IPagerHandler) {
+						pager.SetHandler((IPagerHandler)(object)handler);
 					}
 				}
 			}
@@ -70,8 +70,8 @@ namespace App.Serialization {
 				if (pager == null) {
 					return rows;
 				}
-				while (!pager.B() && pager.X(-1)) {
-					rows.Add(pager.D());
+				while (!pager.IsDone() && pager.MoveNext(-1)) {
+					rows.Add(pager.GetCurrent());
 				}
 				return rows;
 			}

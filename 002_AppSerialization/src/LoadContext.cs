@@ -13,16 +13,16 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// The LoadContext of the engine: inputs from a table, rows published to the listeners of P().
+	/// The LoadContext of the engine: inputs from a table, rows published to the listeners of GetListeners().
 	/// </summary>
-	internal sealed class PPa : LoadContext {
+	internal sealed class LoadRequest : LoadContext {
 		private readonly Hashtable inputs;
-		private readonly PPaListeners listeners = new PPaListeners();
+		private readonly RowListenerList listeners = new RowListenerList();
 		private MetadataRow row;
-		public PPa(Hashtable inputs) {
+		public LoadRequest(Hashtable inputs) {
 			this.inputs = inputs;
 		}
-		public PPaListeners P() {
+		public RowListenerList GetListeners() {
 			return listeners;
 		}
 		public override object GetObject(string name) {
@@ -52,11 +52,11 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// The listeners of a PPa request; wj adds one.
+	/// The listeners of a LoadRequest; AddListener adds one.
 	/// </summary>
-	internal sealed class PPaListeners {
-		private readonly WrappedList<PLt> items = new WrappedList<PLt>();
-		public void wj(PLt listener) {
+	internal sealed class RowListenerList {
+		private readonly WrappedList<RowListener> items = new WrappedList<RowListener>();
+		public void AddListener(RowListener listener) {
 			items.Add(listener);
 		}
 		internal void Publish(MetadataRow row) {
@@ -67,15 +67,15 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Forwards each published row into a cD collector, or into the queue of a POF pager.
+	/// Forwards each published row into a RowCollector, or into the queue of a RowPager.
 	/// </summary>
-	internal sealed class PLt {
-		private readonly cD collector;
-		private readonly POF pager;
-		public PLt(cD collector) {
+	internal sealed class RowListener {
+		private readonly RowCollector collector;
+		private readonly RowPager pager;
+		public RowListener(RowCollector collector) {
 			this.collector = collector;
 		}
-		public PLt(POF pager) {
+		public RowListener(RowPager pager) {
 			this.pager = pager;
 		}
 		public void OnRow(MetadataRow row) {
@@ -88,14 +88,14 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Collects rows; g() returns them.
+	/// Collects rows; GetRows() returns them.
 	/// </summary>
-	internal sealed class cD {
+	internal sealed class RowCollector {
 		private readonly WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
 		public void Add(MetadataRow row) {
 			rows.Add(row);
 		}
-		public WrappedList<MetadataRow> g() {
+		public WrappedList<MetadataRow> GetRows() {
 			return rows;
 		}
 	}

@@ -35,7 +35,7 @@ namespace App.Serialization {
 		public bool U(MetadataRequest request, string catalog, string schema, string name) {
 			lock (this) {
 				Stamp stamp = stamps.Get(Key(request, catalog, schema, name));
-				return stamp != null && SystemClock.B().n() - stamp.loaded > tolerance;
+				return stamp != null && SystemClock.GetInstance().GetUtcTicks() - stamp.loaded > tolerance;
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace App.Serialization {
 
 		/// <summary>When a list was loaded (clock ticks) and what it covers.</summary>
 		private sealed class Stamp {
-			public readonly long loaded = SystemClock.B().n();
+			public readonly long loaded = SystemClock.GetInstance().GetUtcTicks();
 			public readonly RefreshMode mode;
 			public Stamp(RefreshMode mode) {
 				this.mode = mode;

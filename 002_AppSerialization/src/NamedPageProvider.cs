@@ -4,13 +4,13 @@ namespace App.Serialization {
 	/// cast in Load. No concurrency limit or slot applies.
 	/// </summary>
 	internal sealed class NamedPageProvider : PageProviderBase {
-		private zh handler;
-		private POF pager;
-		public NamedPageProvider(wK provider, LoadContext request, object source, PropertyBag options, zh handler) : base(provider, request, source, options) {
+		private ILoadHandler handler;
+		private RowPager pager;
+		public NamedPageProvider(MetadataLoadEngine provider, LoadContext request, object source, PropertyBag options, ILoadHandler handler) : base(provider, request, source, options) {
 			this.handler = handler;
 		}
 		public override void Load() {
-			we definition = provider.n((string)source);
+			LoadDefinition definition = provider.FindDefinition((string)source);
 			PropertyBag loadOptions;
 			if (definition!= null) {
 				loadOptions = options;
@@ -19,13 +19,13 @@ namespace App.Serialization {
 				}
 				// A name that does not resolve leaves pager null, and GetResults then returns an
 				// empty list.
-				pager = provider.M(request, definition, loadOptions, handler);
+				pager = provider.PullDefinition(request, definition, loadOptions, handler);
 			}
 			if (pager!= null) {
-				pager.S(1);
-				pager.A(-1);
-				if (handler is zq) {
-					pager.B((zq)(object)handler);
+				pager.SetFirstRow(1);
+				pager.SetMaxRows(-1);
+				if (handler is IPagerHandler) {
+					pager.SetHandler((IPagerHandler)(object)handler);
 				}
 			}
 		}
@@ -38,8 +38,8 @@ namespace App.Serialization {
 			else {
 				// Reads until the pager reports done or has no next row, draining every page into
 				// one list.
-				while (!pager.B() && pager.X(-1)) {
-					rows.Add(pager.D());
+				while (!pager.IsDone() && pager.MoveNext(-1)) {
+					rows.Add(pager.GetCurrent());
 				}
 				result = rows;
 			}

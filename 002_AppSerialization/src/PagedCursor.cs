@@ -158,39 +158,39 @@ namespace App.Serialization {
         // Stops at the first table whose key columns cannot all be matched in the select list.
         while(cursor.MoveNext() && resolved) {
           string key = (string)cursor.GetCurrent();
-          ColumnTable value = this.tableKeyColumns.Get(key);
+          ColumnTable columnTable = this.tableKeyColumns.Get(key);
           IndexedList<string> keyNames = new IndexedList<string>();
-          for(int i = 0; i < value.GetCount(); i++) {
-            if(value.IsKeyColumn(i)) {
+          for(int i = 0; i < columnTable.GetCount(); i++) {
+            if(columnTable.IsKeyColumn(i)) {
               if(this.keyColumns == null) {
                 this.keyColumns = new WrappedList<string>();
               }
-              keyNames.Add(value.GetColumnName(i));
+              keyNames.Add(columnTable.GetColumnName(i));
             }
           }
           for(int i = 0; i < keyNames.Size(); i++) {
-            bool flag = false;
-            string text = keyNames.GetAt(i);
+            bool matched = false;
+            string keyName = keyNames.GetAt(i);
             EvdeFen.Sql.SqlCollection<EvdeFen.Sql.SqlColumn> columns = statement.GetColumns();
             for(int j = 0; j < columns.Size(); j++) {
               EvdeFen.Sql.SqlColumn sqlColumn = columns.Get(j);
               // A wildcard may expose any key column, so it counts as a match but the search
               // continues for an explicit column.
               if(sqlColumn is EvdeFen.Sql.SqlWildcardColumn) {
-                flag = true;
+                matched = true;
               }
-              else if(sqlColumn is EvdeFen.Sql.SqlGeneralColumn && DataConvert.EqualsIgnoreCase(text, sqlColumn.GetColumnName())) {
+              else if(sqlColumn is EvdeFen.Sql.SqlGeneralColumn && DataConvert.EqualsIgnoreCase(keyName, sqlColumn.GetColumnName())) {
                 if(this.connection.HasOption(EvdeFen.Sql.DbOptions.SourceResolvesAliases) && sqlColumn.HasAlias()) {
                   // The alias replaces the name in keyNames, and that is what gets added to
                   // keyColumns.
                   keyNames.SetAt(sqlColumn.GetAlias(), i);
                 }
-                flag = true;
+                matched = true;
                 break;
               }
             }
             // One unmatched key column disables duplicate removal entirely by clearing keyColumns.
-            if(!flag) {
+            if(!matched) {
               this.keyColumns = null;
               resolved = false;
               break;
@@ -231,30 +231,30 @@ namespace App.Serialization {
     }
 
     private void CheckRow(WrappedList<MetadataRow> rows, int index, NameTableMap<string, string> seenKeys, WrappedList<MetadataRow> duplicates) {
-      MetadataRow obj = rows.GetItemAt(index);
+      MetadataRow row = rows.GetItemAt(index);
       // Schema rows carry no data keys and are never removed.
-      if(DataConvert.ToBoolean(obj.GetString("@isschema"), false)) {
+      if(DataConvert.ToBoolean(row.GetString("@isschema"), false)) {
         return;
       }
-      bool flag = false;
+      bool hasKey = false;
       KeyBuilder builder = new KeyBuilder();
       for(int j = 0; j < this.keyColumns.GetItemCount(); j++) {
-        string text = obj.GetString(this.keyColumns.GetItemAt(j));
-        if(!DataConvert.IsNullOrEmpty(text)) {
-          flag = true;
-          builder.Append(text);
+        string keyValue = row.GetString(this.keyColumns.GetItemAt(j));
+        if(!DataConvert.IsNullOrEmpty(keyValue)) {
+          hasKey = true;
+          builder.Append(keyValue);
         }
       }
       // Rows whose key columns are all empty are never treated as duplicates.
-      if(!flag) {
+      if(!hasKey) {
         return;
       }
-      string text2 = builder.Build();
-      if(this.previousKeys.ContainsKey(text2)) {
+      string rowKey = builder.Build();
+      if(this.previousKeys.ContainsKey(rowKey)) {
         // Removed once both passes are done, so no row is skipped by the index-based loops.
-        duplicates.Add(obj);
+        duplicates.Add(row);
       }
-      seenKeys.Put(text2, text2);
+      seenKeys.Put(rowKey, rowKey);
     }
   }
 }

@@ -3,25 +3,25 @@ namespace App.Serialization {
 	/// Loads every row in one pass into a collector registered on the request, rather than paging.
 	/// </summary>
 	internal sealed class SinglePageProvider : PageProviderBase {
-		private cD collector;
-		public SinglePageProvider(wK provider, LoadContext request, object source, PropertyBag options) : base(provider, request, source, options) {
+		private RowCollector collector;
+		public SinglePageProvider(MetadataLoadEngine provider, LoadContext request, object source, PropertyBag options) : base(provider, request, source, options) {
 		}
 		public override void Load() {
-			we definition = null;
+			LoadDefinition definition = null;
 			if (source is string) {
-				definition = provider.n((string)source);
+				definition = provider.FindDefinition((string)source);
 			}
 			// The collector is registered only when something will be loaded. Otherwise it stays
 			// null and GetResults yields an empty list.
 			if (definition != null || source is IMetadataLoader) {
-				this.collector = new cD();
-				((PPa)(object)request).P().wj(new PLt(this.collector));
+				this.collector = new RowCollector();
+				((LoadRequest)(object)request).GetListeners().AddListener(new RowListener(this.collector));
 			}
 			if (source is IMetadataLoader) {
-				provider.y(request, (IMetadataLoader)source, options);
+				provider.RunLoader(request, (IMetadataLoader)source, options);
 			}
 			else if (definition != null) {
-				provider.M(request, definition, options);
+				provider.RunDefinition(request, definition, options);
 			}
 		}
 		/// <summary>
@@ -30,7 +30,7 @@ namespace App.Serialization {
 		public override WrappedList<MetadataRow> GetResults() {
 			WrappedList<MetadataRow> rows = null;
 			if (this.collector != null) {
-				rows = this.collector.g();
+				rows = this.collector.GetRows();
 			}
 			WrappedList<MetadataRow> result;
 			if (rows == null) {

@@ -1,13 +1,13 @@
 namespace App.Serialization {
 	/// <summary>
-	/// The system's clock: B() gives the shared instance, n() the current UTC time in ticks.
+	/// The system's clock: GetInstance() gives the shared instance, GetUtcTicks() the current UTC time in ticks.
 	/// </summary>
 	internal sealed class SystemClock {
 		private static SystemClock instance = new SystemClock();
-		public static SystemClock B() {
+		public static SystemClock GetInstance() {
 			return instance;
 		}
-		public long n() {
+		public long GetUtcTicks() {
 			return System.DateTime.UtcNow.Ticks;
 		}
 	}

@@ -327,10 +327,10 @@ namespace App.Serialization
         {
             long epochTicks = 621355968000000000L;
             byte[] objectId = new byte[12];
-            SystemClock clock = SystemClock.B();
+            SystemClock clock = SystemClock.GetInstance();
             // The seconds since 1970 are masked to their low 32 bits, so only those bits of the
             // value are kept.
-            int timestamp = (int) (uint.MaxValue & (clock.n() - epochTicks) / TimeSpan.TicksPerSecond);
+            int timestamp = (int) (uint.MaxValue & (clock.GetUtcTicks() - epochTicks) / TimeSpan.TicksPerSecond);
             objectId[3] = (byte) (timestamp & (int) byte.MaxValue);
             objectId[2] = (byte) (timestamp >> 8 & (int) byte.MaxValue);
             objectId[1] = (byte) (timestamp >> 16 & (int) byte.MaxValue);
@@ -564,13 +564,13 @@ namespace App.Serialization
             object value = (object) null;
             if (node != null)
             {
-                // Nodes with type code 3 or 4 are converted through PMc with both options. Other
+                // Nodes with type code 3 or 4 are converted through BsonJsonRenderer with both options. Other
                 // nodes give their raw Value.
                 if (node.TypeCode == (Byte) 3 || node.TypeCode == (Byte) 4)
                 {
-                    value = (object) new PMc(firstOption, secondOption);
-                    ((PMc) value).jx(node);
-                    value = (object) ((PMc) value).qL();
+                    value = (object) new BsonJsonRenderer(firstOption, secondOption);
+                    ((BsonJsonRenderer) value).Write(node);
+                    value = (object) ((BsonJsonRenderer) value).GetJson();
                 }
                 else
                     value = node.Value;

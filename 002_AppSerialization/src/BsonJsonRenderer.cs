@@ -4,22 +4,22 @@ using System.Text;
 
 namespace App.Serialization {
 	/// <summary>
-	/// Renders a document (type 3) or array (type 4) element as JSON text: jx takes the element, qL
+	/// Renders a document (type 3) or array (type 4) element as JSON text: Write takes the element, GetJson
 	/// gives the text. Numbers and booleans are written bare, null (10) and undefined (6) as null,
 	/// every other value as a JSON string.
 	/// </summary>
-	internal sealed class PMc {
+	internal sealed class BsonJsonRenderer {
 		private readonly StringBuilder text = new StringBuilder();
 
-		public PMc(bool flattenObjects, bool flattenArrays) {
+		public BsonJsonRenderer(bool flattenObjects, bool flattenArrays) {
 		}
 
-		public void jx(BsonElement element) {
+		public void Write(BsonElement element) {
 			text.Length = 0;
 			Render(element);
 		}
 
-		public object qL() {
+		public object GetJson() {
 			return text.ToString();
 		}
 

@@ -6,27 +6,27 @@ using EvdeFen.Sql;
 namespace App.Serialization {
 	/// <summary>
 	/// The load engine: owns the session, resolves definitions by name and runs a definition or a
-	/// loader, pushing rows to the request's listeners or handing them out through a POF pager.
+	/// loader, pushing rows to the request's listeners or handing them out through a RowPager.
 	/// </summary>
-	internal sealed class wK {
+	internal sealed class MetadataLoadEngine {
 		private readonly ConnectionAdapter session;
-		public wK(ConnectionAdapter session) {
+		public MetadataLoadEngine(ConnectionAdapter session) {
 			this.session = session;
 		}
-		public ConnectionAdapter M() {
+		public ConnectionAdapter GetSession() {
 			return session;
 		}
 		/// <summary>
 		/// The definition of that name, or null when there is none: a metadata loader named by its
 		/// class name (PrimaryKeyMetadataLoader), else a sys_* table.
 		/// </summary>
-		public we n(string name) {
+		public LoadDefinition FindDefinition(string name) {
 			IMetadataLoader loader = new PrimaryKeyMetadataLoader();
 			if (DataConvert.EqualsIgnoreCase(loader.GetType().Name, name)) {
-				return new we(name, null, loader);
+				return new LoadDefinition(name, null, loader);
 			}
 			try {
-				return new we(name, new MetadataTableFactory().CreateTable(null, null, name), null);
+				return new LoadDefinition(name, new MetadataTableFactory().CreateTable(null, null, name), null);
 			}
 			catch (DataException) {
 				return null;
@@ -36,9 +36,9 @@ namespace App.Serialization {
 		/// Runs the definition and publishes its rows to the request's listeners: a loader fills the
 		/// request itself, a sys_* table gives the rows of SELECT * on it.
 		/// </summary>
-		public void M(LoadContext request, we definition, PropertyBag options) {
+		public void RunDefinition(LoadContext request, LoadDefinition definition, PropertyBag options) {
 			if (definition.Loader != null) {
-				y(request, definition.Loader, options);
+				RunLoader(request, definition.Loader, options);
 				return;
 			}
 			SqlSelectStatement select = new SqlSelectStatement(session.GetParserContext());
@@ -46,37 +46,37 @@ namespace App.Serialization {
 			select.GetColumns().Add(new SqlWildcardColumn());
 			WrappedList<MetadataRow> rows = definition.Table.xq(new MetadataQueryDataAccess(session), select, null);
 			for (int i = 0; i < rows.GetItemCount(); i++) {
-				((PPa)(object)request).P().Publish(rows.GetItemAt(i));
+				((LoadRequest)(object)request).GetListeners().Publish(rows.GetItemAt(i));
 			}
 		}
-		public void y(LoadContext request, IMetadataLoader loader, PropertyBag options) {
+		public void RunLoader(LoadContext request, IMetadataLoader loader, PropertyBag options) {
 			loader.LoadPrimaryKeys(request);
 		}
 		/// <summary>
 		/// Pull mode: the rows the push mode would publish are queued in the pager, by a producer
 		/// thread started on the first read.
 		/// </summary>
-		public POF M(LoadContext request, we definition, PropertyBag options, zh handler) {
-			return Pull(request, delegate { M(request, definition, options); });
+		public RowPager PullDefinition(LoadContext request, LoadDefinition definition, PropertyBag options, ILoadHandler handler) {
+			return Pull(request, delegate { RunDefinition(request, definition, options); });
 		}
-		public POF Q(LoadContext request, IMetadataLoader loader, PropertyBag options, zh handler) {
-			return Pull(request, delegate { y(request, loader, options); });
+		public RowPager PullLoader(LoadContext request, IMetadataLoader loader, PropertyBag options, ILoadHandler handler) {
+			return Pull(request, delegate { RunLoader(request, loader, options); });
 		}
-		private static POF Pull(LoadContext request, Action producer) {
-			POF pager = new POF(producer);
-			((PPa)(object)request).P().wj(new PLt(pager));
+		private static RowPager Pull(LoadContext request, Action producer) {
+			RowPager pager = new RowPager(producer);
+			((LoadRequest)(object)request).GetListeners().AddListener(new RowListener(pager));
 			return pager;
 		}
 	}
 
 	/// <summary>
-	/// A definition resolved by wK.n, passed back to wK to run: a loader or a sys_* table.
+	/// A definition resolved by MetadataLoadEngine.FindDefinition, passed back to MetadataLoadEngine to run: a loader or a sys_* table.
 	/// </summary>
-	internal sealed class we {
+	internal sealed class LoadDefinition {
 		internal readonly string Name;
 		internal readonly MetadataTable Table;
 		internal readonly IMetadataLoader Loader;
-		internal we(string name, MetadataTable table, IMetadataLoader loader) {
+		internal LoadDefinition(string name, MetadataTable table, IMetadataLoader loader) {
 			Name = name;
 			Table = table;
 			Loader = loader;
@@ -86,27 +86,27 @@ namespace App.Serialization {
 	/// <summary>
 	/// The handler given to a pull-mode load.
 	/// </summary>
-	internal interface zh {
+	internal interface ILoadHandler {
 	}
 
 	/// <summary>
-	/// A handler that a POF pager is handed through B(zq); nothing implements it.
+	/// A handler that a RowPager is handed through SetHandler; nothing implements it.
 	/// </summary>
-	internal interface zq {
+	internal interface IPagerHandler {
 	}
 
 	/// <summary>
 	/// A load task (PageProviderBase).
 	/// </summary>
-	internal interface Ku {
+	internal interface ILoadTask {
 	}
 
 	/// <summary>
 	/// The pull-mode pager: a bounded queue of rows filled by a producer thread, read with
-	/// X(timeout) and D(), done when B() is true. A failure of the producer is raised by X once the
+	/// MoveNext(timeout) and GetCurrent(), done when IsDone() is true. A failure of the producer is raised by MoveNext once the
 	/// rows queued before it are read.
 	/// </summary>
-	internal sealed class POF {
+	internal sealed class RowPager {
 		private readonly Queue<MetadataRow> queue = new Queue<MetadataRow>();
 		private readonly Action producer;
 		private Thread thread;
@@ -117,36 +117,36 @@ namespace App.Serialization {
 		private bool finished;
 		private Exception failure;
 		private MetadataRow current;
-		public POF(Action producer) {
+		public RowPager(Action producer) {
 			this.producer = producer;
 		}
 		/// <summary>
 		/// The most rows queued at once; the producer waits while the queue is full.
 		/// </summary>
-		public void k(int queueSize) {
+		public void SetQueueSize(int queueSize) {
 			capacity = queueSize;
 		}
 		/// <summary>
 		/// The number (from 1) of the first published row handed out.
 		/// </summary>
-		public void S(int value) {
+		public void SetFirstRow(int value) {
 			first = value;
 		}
 		/// <summary>
 		/// The most rows handed out; -1 for all.
 		/// </summary>
-		public void A(int value) {
+		public void SetMaxRows(int value) {
 			limit = value;
 		}
 		/// <summary>
-		/// The handler is not used: the rows are read through X and D.
+		/// The handler is not used: the rows are read through MoveNext and GetCurrent.
 		/// </summary>
-		public void B(zq handler) {
+		public void SetHandler(IPagerHandler handler) {
 		}
 		/// <summary>
 		/// True when the producer has finished and every queued row was read.
 		/// </summary>
-		public bool B() {
+		public bool IsDone() {
 			lock (queue) {
 				return finished && queue.Count == 0;
 			}
@@ -155,7 +155,7 @@ namespace App.Serialization {
 		/// Moves to the next row, waiting up to timeoutMillis (-1: without limit); false when there
 		/// is none.
 		/// </summary>
-		public bool X(int timeoutMillis) {
+		public bool MoveNext(int timeoutMillis) {
 			lock (queue) {
 				if (thread == null) {
 					thread = new Thread(Produce);
@@ -178,7 +178,7 @@ namespace App.Serialization {
 				return true;
 			}
 		}
-		public MetadataRow D() {
+		public MetadataRow GetCurrent() {
 			return current;
 		}
 		/// <summary>
