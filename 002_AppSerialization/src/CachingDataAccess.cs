@@ -284,10 +284,10 @@ namespace App.Serialization
             return m_key.GetGlobalLockObject();
         }
 
-        private static bool HasProperty(MetadataStorageBase cache, long component)
+        private static bool HasProperty(MetadataStorageBase cache, long capability)
         {
             // Any overlap of the capability mask with the requested bit counts as present.
-            if ((cache.GetCapabilities() & component) == 0)
+            if ((cache.GetCapabilities() & capability) == 0)
                 return false;
             else
                 return true;

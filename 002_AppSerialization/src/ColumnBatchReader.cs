@@ -24,35 +24,35 @@ namespace App.Serialization
         protected internal override WrappedList<BsonElement> ReadRows()
         {
             // Each request gets a fresh ID from b, and b.Exchange reads the reply to that ID.
-            Int32 requestID = b.NextRequestId();
+            Int32 requestID = context.NextRequestId();
 
             // build select statement
             SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
-            select.SetColumns(m);
-            select.SetTable(new SqlTable(V));
-            IQueryBuilder filter = new WireQueryBuilder(null, L);
+            select.SetColumns(columns);
+            select.SetTable(new SqlTable(collection));
+            IQueryBuilder filter = new WireQueryBuilder(null, settings);
             filter.Build(select);
 
             // create OP_QUERY
-            Byte[] query = WireProtocol.Encode(requestID, o, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, L.cib);
-            if (b.GetOptions().LogLevel >= 3)
+            Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.cib);
+            if (context.GetOptions().LogLevel >= 3)
             {
                 // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,
                 // and the rows are read the same way either way.
-                b.LogRequest(requestID, o, V, L.cib, 0, -1);
+                context.LogRequest(requestID, database, collection, settings.cib, 0, -1);
             }
             WrappedList<BsonElement> arrays = new WrappedList<BsonElement>();
-            BsonElement reply = b.Exchange(requestID, query);
+            BsonElement reply = context.Exchange(requestID, query);
             // The first reply keeps its rows under the ColumnQuery.g node, while the later replies
             // use ColumnQuery.F.
-            BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.g);
-            BsonElement cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.S);
+            BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.FirstBatch);
+            BsonElement cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.CursorId);
 
             // If a reply has no first-batch node, the result is an empty list and no follow-up
             // request is sent.
             if (null == firstBatchArray) { return arrays; }
 
-            ColumnQuery.J(firstBatchArray);
+            ColumnQuery.ClearItemNames(firstBatchArray);
             if (firstBatchArray.GetChildCount() > 0)
             {
                 arrays.AddRange(firstBatchArray.GetChildList());
@@ -66,24 +66,24 @@ namespace App.Serialization
             while (0 != cursorId)
             {
                 // receive next batch
-                requestID = b.NextRequestId();
+                requestID = context.NextRequestId();
 
                 // build OP_GETMORE
-                Byte[] getMore = WireProtocol.a(requestID, o, V, cursorId, L.cib, L.q);
-                if (b.GetOptions().LogLevel >= 3)
+                Byte[] getMore = WireProtocol.a(requestID, database, collection, cursorId, settings.cib, settings.q);
+                if (context.GetOptions().LogLevel >= 3)
                 {
-                    b.G(requestID, o, V, cursorId, 0);
+                    context.G(requestID, database, collection, cursorId, 0);
                 }
 
-                reply = b.Exchange(requestID, getMore);
-                BsonElement nextBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.F);
-                cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.S);
+                reply = context.Exchange(requestID, getMore);
+                BsonElement nextBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.NextBatch);
+                cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.CursorId);
 
                 // If a reply has no next-batch node, the loop stops even when the last cursor ID
                 // was not 0, and the rows gathered so far are returned.
                 if (null == nextBatchArray) { break; }
 
-                ColumnQuery.J(nextBatchArray);
+                ColumnQuery.ClearItemNames(nextBatchArray);
                 if (nextBatchArray.GetChildCount() > 0)
                 {
                     arrays.AddRange(nextBatchArray.GetChildList());

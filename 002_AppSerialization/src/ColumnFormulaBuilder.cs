@@ -43,9 +43,9 @@ namespace App.Serialization {
 		internal static ResultDataType CreateResultType(int dataType) {
 			ResultDataType result = new ResultDataType();
 			result.DataType = dataType;
-			result.ColumnSize = TypeSizeMapper.v(dataType);
-			result.Precision = TypeSizeMapper.S(dataType, result.ColumnSize);
-			result.Scale = TypeSizeMapper.X(dataType);
+			result.ColumnSize = TypeSizeMapper.GetDefaultSize(dataType);
+			result.Precision = TypeSizeMapper.GetDefaultPrecision(dataType, result.ColumnSize);
+			result.Scale = TypeSizeMapper.GetDefaultScale(dataType);
 			return result;
 		}
 	}

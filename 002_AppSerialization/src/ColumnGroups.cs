@@ -11,14 +11,14 @@ namespace App.Serialization {
 		/// <summary>
 		/// The group under a key, or the default when there is none.
 		/// </summary>
-		public V Lh(K key) {
+		public V Get(K key) {
 			V value;
 			return TryGetValue(key, out value) ? value : default(V);
 		}
 		/// <summary>
 		/// Adds a group.
 		/// </summary>
-		public void Yq(K key, V value) {
+		public void Put(K key, V value) {
 			Add(key, value);
 		}
 	}

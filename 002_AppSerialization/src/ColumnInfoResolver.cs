@@ -63,10 +63,10 @@ namespace App.Serialization
             // Constant columns carry no source table, so catalog, schema and table stay empty and
             // the type comes only from the evaluated value.
             EvdeFen.Sql.SqlValue value = expression.Evaluate();
-            int coltype = TypeSizeMapper.v(value.GetDataType());
-            int size = TypeSizeMapper.S(value.GetDataType(), coltype);
-            int scale = TypeSizeMapper.X(value.GetDataType());
-            EvdeFen.Sql.ColumnInfo info = new EvdeFen.Sql.ColumnInfo(-1, "", "", null, null, expression.GetColumnName(), expression.GetAlias(), value.GetDataType(), 0, coltype, size, scale, false, false, false, true, true, false, false, null, null, null);
+            int columnSize = TypeSizeMapper.GetDefaultSize(value.GetDataType());
+            int precision = TypeSizeMapper.GetDefaultPrecision(value.GetDataType(), columnSize);
+            int scale = TypeSizeMapper.GetDefaultScale(value.GetDataType());
+            EvdeFen.Sql.ColumnInfo info = new EvdeFen.Sql.ColumnInfo(-1, "", "", null, null, expression.GetColumnName(), expression.GetAlias(), value.GetDataType(), 0, columnSize, precision, scale, false, false, false, true, true, false, false, null, null, null);
             return info;
         }
 
@@ -110,9 +110,9 @@ namespace App.Serialization
             {
                 ColumnTable tableMetadata = m_processedTables.Get(tableKey);
                 string colName = expression.GetColumnName();
-                if (tableMetadata != null && tableMetadata.k(colName))
+                if (tableMetadata != null && tableMetadata.HasColumn(colName))
                 {
-                    EvdeFen.Sql.ColumnInfo colInfo = tableMetadata.H(colName);
+                    EvdeFen.Sql.ColumnInfo colInfo = tableMetadata.FindColumn(colName);
                     // For joins a new ColumnInfo is built instead of sharing the cached one, so
                     // the cached entry is not returned directly as the join result column.
                     if (m_query != null && m_query.IsJoinQuery())
@@ -170,13 +170,13 @@ namespace App.Serialization
                 // An alias is looked up as an alias only, never as a column name, so an aliased
                 // column whose alias is not registered is not found.
                 if (column.HasAlias())
-                    position = collection.O(null, column.GetAlias());
+                    position = collection.IndexOf(null, column.GetAlias());
                 else
-                    position = collection.O(column.GetColumnName(), null);
+                    position = collection.IndexOf(column.GetColumnName(), null);
 
                 // A negative position means not found and yields null.
                 if (position > -1)
-                    return collection.M(position);
+                    return collection.GetColumn(position);
             }
 		
 			return null;

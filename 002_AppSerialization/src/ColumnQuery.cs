@@ -16,25 +16,25 @@ namespace App.Serialization {
 	/// collection, m the columns asked for (null: all), L the settings.
 	/// </summary>
 	internal class ColumnQuery : ColumnQueryBase {
-		internal static readonly FieldSpec g = FieldSpec.Create("cursor.firstBatch", "cursor.firstBatch");
-		internal static readonly FieldSpec S = FieldSpec.Create("cursor.id", "cursor.id");
-		internal static readonly FieldSpec F = FieldSpec.Create("cursor.nextBatch", "cursor.nextBatch");
-		protected internal readonly DataContext b;
-		protected internal readonly string o;
-		protected internal readonly string V;
-		protected internal readonly SqlCollection<SqlColumn> m;
-		protected internal readonly ProviderSettings L;
+		internal static readonly FieldSpec FirstBatch = FieldSpec.Create("cursor.firstBatch", "cursor.firstBatch");
+		internal static readonly FieldSpec CursorId = FieldSpec.Create("cursor.id", "cursor.id");
+		internal static readonly FieldSpec NextBatch = FieldSpec.Create("cursor.nextBatch", "cursor.nextBatch");
+		protected internal readonly DataContext context;
+		protected internal readonly string database;
+		protected internal readonly string collection;
+		protected internal readonly SqlCollection<SqlColumn> columns;
+		protected internal readonly ProviderSettings settings;
 		private ListCursor cursor;
 
 		public ColumnQuery(DataContext context, string database, string collection) : this(context, database, collection, null) {
 		}
 
 		public ColumnQuery(DataContext context, string database, string collection, SqlCollection<SqlColumn> columns) {
-			b = context;
-			o = database;
-			V = collection;
-			m = columns;
-			L = context.GetOptions();
+			this.context = context;
+			this.database = database;
+			this.collection = collection;
+			this.columns = columns;
+			settings = context.GetOptions();
 		}
 
 		/// <summary>
@@ -43,19 +43,19 @@ namespace App.Serialization {
 		/// </summary>
 		protected internal virtual WrappedList<BsonElement> ReadRows() {
 			SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
-			select.SetColumns(m);
-			select.SetTable(new SqlTable(V));
-			IQueryBuilder filter = new WireQueryBuilder(null, L);
+			select.SetColumns(columns);
+			select.SetTable(new SqlTable(collection));
+			IQueryBuilder filter = new WireQueryBuilder(null, settings);
 			filter.Build(select);
 			BsonElement command = filter.GetQuery();
-			if (L.y > 0) {
-				command.AddChild(WireProtocol.Element("limit", 16, L.y));
+			if (settings.y > 0) {
+				command.AddChild(WireProtocol.Element("limit", 16, settings.y));
 			}
 			command.AddChild(WireProtocol.Element("singleBatch", 8, true));
-			BsonElement batch = ValueAssigner.FindNodeFor(b.RunCommand(o, command), g);
+			BsonElement batch = ValueAssigner.FindNodeFor(context.RunCommand(database, command), FirstBatch);
 			WrappedList<BsonElement> rows = new WrappedList<BsonElement>();
 			if (batch != null && batch.GetChildCount() > 0) {
-				J(batch);
+				ClearItemNames(batch);
 				rows.AddRange(batch.GetChildList());
 			}
 			return rows;
@@ -73,7 +73,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Prepares the documents of a batch array to be read as rows.</summary>
-		internal static void J(BsonElement batch) {
+		internal static void ClearItemNames(BsonElement batch) {
 			for (int i = 0; i < batch.GetChildCount(); i++) {
 				batch.GetChildAt(i).Name = null;
 			}

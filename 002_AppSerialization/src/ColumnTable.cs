@@ -23,13 +23,13 @@ namespace App.Serialization {
 		/// <summary>
 		/// All columns as an array.
 		/// </summary>
-		public ColumnInfo[] J() {
+		public ColumnInfo[] GetColumns() {
 			return columns.ToArray();
 		}
 		/// <summary>
 		/// The column at a position.
 		/// </summary>
-		public ColumnInfo M(int index) {
+		public ColumnInfo GetColumn(int index) {
 			return columns[index];
 		}
 		public string GetColumnName(int index) {
@@ -42,7 +42,7 @@ namespace App.Serialization {
 		/// The position of the column with this name, or with this query name (alias) when name is
 		/// null; -1 if there is none.
 		/// </summary>
-		public int O(string name, string alias) {
+		public int IndexOf(string name, string alias) {
 			for (int i = 0; i < columns.Count; i++) {
 				string value = name != null ? columns[i].GetColumnName() : columns[i].GetQueryName();
 				if (string.Equals(value, name != null ? name : alias, StringComparison.OrdinalIgnoreCase)) {
@@ -54,15 +54,15 @@ namespace App.Serialization {
 		/// <summary>
 		/// The column with this name, or null.
 		/// </summary>
-		public ColumnInfo H(string name) {
-			int index = O(name, null);
+		public ColumnInfo FindColumn(string name) {
+			int index = IndexOf(name, null);
 			return index < 0 ? null : columns[index];
 		}
 		/// <summary>
 		/// Whether a column has this name.
 		/// </summary>
-		public bool k(string name) {
-			return O(name, null) > -1;
+		public bool HasColumn(string name) {
+			return IndexOf(name, null) > -1;
 		}
 	}
 }

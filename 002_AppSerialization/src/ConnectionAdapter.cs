@@ -243,10 +243,10 @@ namespace App.Serialization {
 			request.Limit = -1;
 			FieldSpec[] statusFields = FieldSpec.CreateMany("ok, code, errmsg, cursor.id", "ok, code, errmsg, cursor.id");
 			FieldSpec[] fields = FieldSpec.CreateMany(",,,,name,type", ",,,,name,type");
-			IResponseReader reader = new ResponseReader(session, request, new DocumentQuery(settings, ColumnQuery.g, fields, statusFields), new DocumentQuery(settings, ColumnQuery.F, fields, statusFields), statusFields.Length - 1);
+			IResponseReader reader = new ResponseReader(session, request, new DocumentQuery(settings, ColumnQuery.FirstBatch, fields, statusFields), new DocumentQuery(settings, ColumnQuery.NextBatch, fields, statusFields), statusFields.Length - 1);
 			List<TableInfo> tables = new List<TableInfo>();
 			while (reader.Wz()) {
-				if (!DataTypeMapper.v(reader, 0)) {
+				if (!DataTypeMapper.IsOk(reader, 0)) {
 					throw new DataException("Command", string.Concat(reader.qm(2)));
 				}
 				string name = (string)reader.qm(4);

@@ -11,7 +11,7 @@ namespace App.Serialization {
 		public CursorMetadataProvider(IDataConnection connection, DataContext context, string catalog) : base(context, catalog) {
 		}
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
-			return new MetadataProvider2(s, D).GetColumns(database, collection);
+			return new MetadataProvider2(context, catalogName).GetColumns(database, collection);
 		}
 		protected internal override ColumnInfo[] GetColumnsForStatement(string database, object statement) {
 			return StatementColumns(this, database, (SqlStatement)statement);
@@ -31,12 +31,12 @@ namespace App.Serialization {
 				SqlColumn column = statement.GetColumns().Get(i);
 				if (column is SqlWildcardColumn) {
 					for (int j = 0; j < sampled.GetCount(); j++) {
-						infos.Add(sampled.M(j));
+						infos.Add(sampled.GetColumn(j));
 						columns.Add(new SqlGeneralColumn(sampled.GetColumnName(j)));
 					}
 					continue;
 				}
-				ColumnInfo info = sampled.H(column.GetColumnName());
+				ColumnInfo info = sampled.FindColumn(column.GetColumnName());
 				string name = column.HasAlias() ? column.GetAlias() : column.GetColumnName();
 				infos.Add(info != null ? QueryHelpers.CreateMetaInfo(infos.Count, info, name) : new ColumnInfo(name, DataTypeEnum.String, 2000));
 				columns.Add(column);
@@ -54,7 +54,7 @@ namespace App.Serialization {
 		public SimpleCursorMetadataProvider(IDataConnection connection, DataContext context, string catalog) : base(context, catalog) {
 		}
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
-			return new DefaultMetadataProvider(s, D).GetColumns(database, collection);
+			return new DefaultMetadataProvider(context, catalogName).GetColumns(database, collection);
 		}
 		protected internal override ColumnInfo[] GetColumnsForStatement(string database, object statement) {
 			return CursorMetadataProvider.StatementColumns(this, database, (SqlStatement)statement);

@@ -24,7 +24,7 @@ namespace App.Serialization {
 				closed = true;
 				return false;
 			}
-			if (!DataTypeMapper.v(reader, 0)) {
+			if (!DataTypeMapper.IsOk(reader, 0)) {
 				closed = true;
 				throw new DataException("Cursor", string.Concat(reader.qm(2)));
 			}

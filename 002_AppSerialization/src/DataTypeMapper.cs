@@ -7,25 +7,25 @@ using EvdeFen.Sql;
 namespace App.Serialization {
 	/// <summary>
 	/// Base of the document-database metadata providers: views of a database and columns of a
-	/// collection, read through the session s with its settings o; chb is the column query that
+	/// collection, read through the session s with its settings o; columnQuery is the column query that
 	/// SetSource gave (null: each provider picks its own).
 	/// </summary>
 	internal abstract class DataTypeMapper {
 		/// <summary>The extra info of the views GetViews lists.</summary>
-		internal static IList<string> N = new List<string>(new string[] { "____INTERNAL_TYPE", "____SOURCE_VIEW" });
-		protected internal DataContext s;
-		protected internal string D;
-		protected internal ProviderSettings o;
-		protected internal ColumnQueryBase chb;
+		internal static IList<string> ViewExtraInfo = new List<string>(new string[] { "____INTERNAL_TYPE", "____SOURCE_VIEW" });
+		protected internal DataContext context;
+		protected internal string catalogName;
+		protected internal ProviderSettings options;
+		protected internal ColumnQueryBase columnQuery;
 
 		protected DataTypeMapper(DataContext context, string dbAlias) {
-			s = context;
-			D = dbAlias;
-			o = context.GetOptions();
+			this.context = context;
+			catalogName = dbAlias;
+			options = context.GetOptions();
 		}
 
 		public void SetSource(ColumnQueryBase source) {
-			chb = source;
+			columnQuery = source;
 		}
 
 		/// <summary>A provider that lists no views gives none.</summary>
@@ -38,13 +38,13 @@ namespace App.Serialization {
 		protected internal abstract ColumnInfo[] GetColumnsForStatement(string database, object statement);
 
 		/// <summary>True when the reader's current row has a non-zero "ok" value at okIndex.</summary>
-		internal static bool v(IResponseReader reader, int okIndex) {
+		internal static bool IsOk(IResponseReader reader, int okIndex) {
 			object ok = reader.qm(okIndex);
 			return ok != null && Convert.ToDouble(ok, CultureInfo.InvariantCulture) != 0d;
 		}
 
 		/// <summary>The BSON type code of a type name (case ignored); an unknown name counts as a string (2).</summary>
-		internal static int J(string typeName) {
+		internal static int ToBsonType(string typeName) {
 			switch (typeName == null ? "" : typeName.ToLowerInvariant()) {
 				case "double": return 1;
 				case "object": case "document": return 3;
@@ -79,7 +79,7 @@ namespace App.Serialization {
 		/// any type, and differing types make it a string. _id is the key.
 		/// </summary>
 		protected internal override ColumnInfo[] GetColumns(string database, string collection) {
-			ColumnQueryBase rows = chb != null ? chb : new ColumnQuery(s, database, collection);
+			ColumnQueryBase rows = columnQuery != null ? columnQuery : new ColumnQuery(context, database, collection);
 			List<string> names = new List<string>();
 			Dictionary<string, int> types = new Dictionary<string, int>();
 			while (rows.MoveNext()) {
@@ -91,7 +91,7 @@ namespace App.Serialization {
 			ColumnInfo[] columns = new ColumnInfo[names.Count];
 			for (int i = 0; i < columns.Length; i++) {
 				bool key = names[i] == "_id";
-				columns[i] = new ColumnInfo(i, D, database, collection, names[i], ToDataType(types[names[i]]), 0, 0, 0, false, false, false, !key, false, key, false, null, null, (Hashtable)null);
+				columns[i] = new ColumnInfo(i, catalogName, database, collection, names[i], ToDataType(types[names[i]]), 0, 0, 0, false, false, false, !key, false, key, false, null, null, (Hashtable)null);
 				columns[i].dataTypeName = TypeName(types[names[i]]);
 			}
 			return columns;
@@ -102,8 +102,8 @@ namespace App.Serialization {
 		}
 
 		private void AddColumn(BsonElement value, string name, List<string> names, Dictionary<string, int> types) {
-			string separator = o.ColumnDelimiters[0].ToString();
-			if (value.TypeCode == 3 && o.FlattenObjects && value.GetChildCount() > 0) {
+			string separator = options.ColumnDelimiters[0].ToString();
+			if (value.TypeCode == 3 && options.FlattenObjects && value.GetChildCount() > 0) {
 				for (int i = 0; i < value.GetChildCount(); i++) {
 					AddColumn(value.GetChildAt(i), name + separator + value.GetChildAt(i).Name, names, types);
 				}
@@ -119,7 +119,7 @@ namespace App.Serialization {
 				types[name] = 2;
 			}
 			if (value.TypeCode == 4) {
-				for (int i = 0; i < Math.Min(o.FlattenArrayCount, value.GetChildCount()); i++) {
+				for (int i = 0; i < Math.Min(options.FlattenArrayCount, value.GetChildCount()); i++) {
 					AddColumn(value.GetChildAt(i), name + separator + i.ToString(CultureInfo.InvariantCulture), names, types);
 				}
 			}

@@ -6,17 +6,17 @@ namespace App.Serialization {
 	/// size (e).
 	/// </summary>
 	internal class FieldDescriptor {
-		public readonly string a;
-		public readonly int N;
-		public readonly int h;
-		public readonly int e;
+		public readonly string Name;
+		public readonly int Ordinal;
+		public readonly int DataType;
+		public readonly int Size;
 		public FieldDescriptor(string name, int ordinal) : this(name, ordinal, 16, 255) {
 		}
 		public FieldDescriptor(string name, int ordinal, int dataType, int size) {
-			a = name;
-			N = ordinal;
-			h = dataType;
-			e = size;
+			Name = name;
+			Ordinal = ordinal;
+			DataType = dataType;
+			Size = size;
 		}
 	}
 }

@@ -7,17 +7,17 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class FieldSpec {
 		/// <summary>The name of this node (null at the root).</summary>
-		internal string q;
+		internal string Name;
 		/// <summary>The children, or null for a leaf.</summary>
-		internal WrappedList<FieldSpec> civ;
+		internal WrappedList<FieldSpec> Children;
 		/// <summary>True for a leaf.</summary>
-		internal bool N;
+		internal bool IsLeaf;
 		/// <summary>The index of the value the spec fills in a row.</summary>
 		public int Index;
 
 		private FieldSpec(string name) {
-			q = name;
-			N = true;
+			Name = name;
+			IsLeaf = true;
 		}
 
 		/// <summary>One path, its parts separated by '.'.</summary>
@@ -55,15 +55,15 @@ namespace App.Serialization {
 		/// <summary>The names along the first path, joined by separator ("a.b.c" gives "a_b_c" for "_").</summary>
 		public static string GetFlatName(FieldSpec spec, string separator) {
 			string name = null;
-			for (FieldSpec node = spec; node.civ != null; ) {
-				node = node.civ.GetItemAt(0);
-				name = name == null ? node.q : name + separator + node.q;
+			for (FieldSpec node = spec; node.Children != null; ) {
+				node = node.Children.GetItemAt(0);
+				name = name == null ? node.Name : name + separator + node.Name;
 			}
 			return name;
 		}
 
 		/// <summary>True when the name is an array position (digits only).</summary>
-		public static bool k(string name) {
+		public static bool IsArrayIndex(string name) {
 			if (string.IsNullOrEmpty(name)) {
 				return false;
 			}
@@ -76,17 +76,17 @@ namespace App.Serialization {
 		}
 
 		private FieldSpec GetOrAddChild(string name) {
-			if (civ == null) {
-				civ = new WrappedList<FieldSpec>();
-				N = false;
+			if (Children == null) {
+				Children = new WrappedList<FieldSpec>();
+				IsLeaf = false;
 			}
-			for (int i = 0; i < civ.GetItemCount(); i++) {
-				if (string.Equals(civ.GetItemAt(i).q, name)) {
-					return civ.GetItemAt(i);
+			for (int i = 0; i < Children.GetItemCount(); i++) {
+				if (string.Equals(Children.GetItemAt(i).Name, name)) {
+					return Children.GetItemAt(i);
 				}
 			}
 			FieldSpec child = new FieldSpec(name);
-			civ.Add(child);
+			Children.Add(child);
 			return child;
 		}
 	}

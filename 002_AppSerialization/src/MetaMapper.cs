@@ -154,8 +154,8 @@ namespace App.Serialization {
 		public override CatalogInfo FromResultSet(IResultSet resultSet) {
 			// A null catalog name is passed to the constructor as null; it is not replaced with an
 			// empty string.
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			CatalogInfo info = new CatalogInfo(catalogName, extraInfo);
 			return info;
 		}
@@ -187,9 +187,9 @@ namespace App.Serialization {
 			return row;
 		}
 		public override SchemaInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			SchemaInfo info = new SchemaInfo(catalogName, schemaName, (Hashtable) extraInfo);
 			return info;
 		}
@@ -231,15 +231,15 @@ namespace App.Serialization {
 			return row;
 		}
 		public override TableInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			string tableName = ReadStringOr(resultSet, NameColumn.N, (string) null);
-			string tableType = ReadStringOr(resultSet, TypeColumn.N, (string) null);
-			string properties = ReadStringOr(resultSet, PropertiesColumn.N, (string) null);
-			string remark = ReadStringOr(resultSet, RemarkColumn.N, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			string tableName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
+			string tableType = ReadStringOr(resultSet, TypeColumn.Ordinal, (string) null);
+			string properties = ReadStringOr(resultSet, PropertiesColumn.Ordinal, (string) null);
+			string remark = ReadStringOr(resultSet, RemarkColumn.Ordinal, (string) null);
 			// A missing IsHidden value reads as false.
-			bool isHidden = ReadBool(resultSet, IsHiddenColumn.N, false);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			bool isHidden = ReadBool(resultSet, IsHiddenColumn.Ordinal, false);
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			TableInfo info = new TableInfo(catalogName, schemaName, tableName, tableType, properties, remark, isHidden, extraInfo);
 			return info;
 		}
@@ -306,28 +306,28 @@ namespace App.Serialization {
 			return row;
 		}
 		public override ColumnInfo FromResultSet(IResultSet resultSet) {
-			int ordinal = ReadInt(resultSet, OrdinalColumn.N, 0);
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			string tableName = ReadStringOr(resultSet, TableNameColumn.N, (string) null);
-			string columnName = ReadStringOr(resultSet, NameColumn.N, (string) null);
+			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, (string) null);
+			string columnName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
 			// Missing values fall back to fixed defaults: data type 16, size 255, precision 255,
 			// scale 0 and nullable true. A row with only a name set therefore reads back as a
 			// nullable column of size 255.
-			int dataType = ReadInt(resultSet, DataTypeColumn.N, 16);
-			int columnSize = ReadInt(resultSet, ColumnSizeColumn.N, 255);
-			int precision = ReadInt(resultSet, PrecisionColumn.N, 255);
-			int scale = ReadInt(resultSet, ScaleColumn.N, 0);
-			bool isDbGenerated = ReadBool(resultSet, IsDbGeneratedColumn.N, false);
-			bool isOwnedByDb = ReadBool(resultSet, IsOwnedByDbColumn.N, false);
-			bool isHidden = ReadBool(resultSet, IsHiddenColumn.N, false);
-			bool isNullable = ReadBool(resultSet, IsNullableColumn.N, true);
-			bool isReadonly = ReadBool(resultSet, IsReadonlyColumn.N, false);
-			bool isKey = ReadBool(resultSet, IsKeyColumn.N, false);
-			bool isAutoIncrement = ReadBool(resultSet, IsAutoIncrementColumn.N, false);
-			string description = ReadStringOr(resultSet, DescriptionColumn.N, (string) null);
-			string reference = ReadStringOr(resultSet, ReferenceColumn.N, (string) null);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, 16);
+			int columnSize = ReadInt(resultSet, ColumnSizeColumn.Ordinal, 255);
+			int precision = ReadInt(resultSet, PrecisionColumn.Ordinal, 255);
+			int scale = ReadInt(resultSet, ScaleColumn.Ordinal, 0);
+			bool isDbGenerated = ReadBool(resultSet, IsDbGeneratedColumn.Ordinal, false);
+			bool isOwnedByDb = ReadBool(resultSet, IsOwnedByDbColumn.Ordinal, false);
+			bool isHidden = ReadBool(resultSet, IsHiddenColumn.Ordinal, false);
+			bool isNullable = ReadBool(resultSet, IsNullableColumn.Ordinal, true);
+			bool isReadonly = ReadBool(resultSet, IsReadonlyColumn.Ordinal, false);
+			bool isKey = ReadBool(resultSet, IsKeyColumn.Ordinal, false);
+			bool isAutoIncrement = ReadBool(resultSet, IsAutoIncrementColumn.Ordinal, false);
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
+			string reference = ReadStringOr(resultSet, ReferenceColumn.Ordinal, (string) null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			// As for schemas and indexes, the extra info comes back as a property bag and is passed
 			// on as a Hashtable.
 			ColumnInfo info = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, columnSize, precision, scale, isDbGenerated, isOwnedByDb, isHidden, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) extraInfo);
@@ -367,12 +367,12 @@ namespace App.Serialization {
 			return row;
 		}
 		public override SpInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			string procedureName = ReadStringOr(resultSet, NameColumn.N, (string) null);
-			string procedureType = ReadStringOr(resultSet, TypeColumn.N, (string) null);
-			string description = ReadStringOr(resultSet, DescriptionColumn.N, (string) null);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			string procedureName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
+			string procedureType = ReadStringOr(resultSet, TypeColumn.Ordinal, (string) null);
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			// The list of extra info is passed as an IList<string>; a null snippet gives a null
 			// list.
 			SpInfo info = new SpInfo(catalogName, schemaName, procedureName, procedureType, description, (IList<string>) extraInfo);
@@ -429,25 +429,25 @@ namespace App.Serialization {
 			return row;
 		}
 		public override SpParameterInfo FromResultSet(IResultSet resultSet) {
-			int ordinal = ReadInt(resultSet, OrdinalColumn.N, 0);
-			string id = ReadStringOr(resultSet, IdColumn.N, (string) null);
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			string procedureName = ReadStringOr(resultSet, ProcedureNameColumn.N, (string) null);
-			string parameterName = ReadStringOr(resultSet, ParameterNameColumn.N, (string) null);
+			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
+			string id = ReadStringOr(resultSet, IdColumn.Ordinal, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			string procedureName = ReadStringOr(resultSet, ProcedureNameColumn.Ordinal, (string) null);
+			string parameterName = ReadStringOr(resultSet, ParameterNameColumn.Ordinal, (string) null);
 			// A missing parameter type reads as 0.
-			int paramType = ReadInt(resultSet, ParamTypeColumn.N, 0);
-			int dataType = ReadInt(resultSet, DataTypeColumn.N, 16);
-			int columnSize = ReadInt(resultSet, ColumnSizeColumn.N, 255);
-			int precision = ReadInt(resultSet, PrecisionColumn.N, 255);
-			int scale = ReadInt(resultSet, ScaleColumn.N, 0);
+			int paramType = ReadInt(resultSet, ParamTypeColumn.Ordinal, 0);
+			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, 16);
+			int columnSize = ReadInt(resultSet, ColumnSizeColumn.Ordinal, 255);
+			int precision = ReadInt(resultSet, PrecisionColumn.Ordinal, 255);
+			int scale = ReadInt(resultSet, ScaleColumn.Ordinal, 0);
 			// As for table columns, a missing IsNullable value reads as true and a missing
 			// IsRequired value reads as false.
-			bool isNullable = ReadBool(resultSet, IsNullableColumn.N, true);
-			bool isRequired = ReadBool(resultSet, IsRequiredColumn.N, false);
-			string dataTypeName = ReadStringOr(resultSet, DataTypeNameColumn.N, (string) null);
-			string description = ReadStringOr(resultSet, DescriptionColumn.N, (string) null);
-			string extraInfoXml = ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null);
+			bool isNullable = ReadBool(resultSet, IsNullableColumn.Ordinal, true);
+			bool isRequired = ReadBool(resultSet, IsRequiredColumn.Ordinal, false);
+			string dataTypeName = ReadStringOr(resultSet, DataTypeNameColumn.Ordinal, (string) null);
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
+			string extraInfoXml = ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null);
 			WrappedList<string> extraInfo = BuildExtraInfoList(extraInfoXml);
 			SpParameterInfo info = new SpParameterInfo(ordinal, id, catalogName, schemaName, procedureName, parameterName, paramType, dataType, columnSize, precision, scale, isNullable, isRequired, dataTypeName, description, extraInfo);
 			return info;
@@ -511,19 +511,19 @@ namespace App.Serialization {
 			return row;
 		}
 		public override IndexInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.N, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.N, (string) null);
-			string tableName = ReadStringOr(resultSet, TableNameColumn.N, (string) null);
-			string indexName = ReadStringOr(resultSet, NameColumn.N, (string) null);
-			string columnName = ReadStringOr(resultSet, ColumnNameColumn.N, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
+			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, (string) null);
+			string indexName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
+			string columnName = ReadStringOr(resultSet, ColumnNameColumn.Ordinal, (string) null);
 			// A missing IsUnique value reads as true, so an index row without that value is taken
 			// as unique.
-			bool isUnique = ReadBool(resultSet, IsUniqueColumn.N, true);
-			bool isPrimary = ReadBool(resultSet, IsPrimaryColumn.N, false);
-			int type = ReadInt(resultSet, TypeColumn.N, 16);
-			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.N, (string) null);
-			int ordinal = ReadInt(resultSet, OrdinalColumn.N, 0);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.N, (string) null));
+			bool isUnique = ReadBool(resultSet, IsUniqueColumn.Ordinal, true);
+			bool isPrimary = ReadBool(resultSet, IsPrimaryColumn.Ordinal, false);
+			int type = ReadInt(resultSet, TypeColumn.Ordinal, 16);
+			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.Ordinal, (string) null);
+			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
 			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, (Hashtable) extraInfo);
 			return info;
 		}
@@ -636,16 +636,16 @@ namespace App.Serialization {
 		protected internal static object SyncRoot = new object();
 		protected internal override void Prepare() {
 			base.Prepare();
-			IN(parser);
-			Table = i();
+			SetParsedStatement(parser);
+			Table = GetTable();
 			// The map is built from the table name alone, with an empty catalog and schema and no
 			// joins.
-			this.q = CreateJoinMap("", "", Table.GetName(), (WrappedList<SqlJoin>) null);
+			this.tableColumns = CreateJoinMap("", "", Table.GetName(), (WrappedList<SqlJoin>) null);
 			// The rewrite is skipped when the table name fails this check or when the statement
 			// has no select; in both cases the statement is left as parsed.
 			bool skipRewrite = DataConvert.IsNullOrEmpty(Table.GetName()) || parser.GetSelect() == null;
 			if (!skipRewrite) {
-				X(QueryRewriter.M(parser, (StatementBase) this));
+				ReplaceParsedStatement(QueryRewriter.Rewrite(parser, (StatementBase) this));
 			}
 		}
 		protected internal override IResultSet ExecuteStatement() {
@@ -656,23 +656,23 @@ namespace App.Serialization {
 			ColumnTable resultColumns = new ColumnTable();
 			// Each dual column is copied into a new column entry, with its table name given twice
 			// and its column name given twice.
-			foreach (ColumnInfo column in dualColumns.J()) {
+			foreach (ColumnInfo column in dualColumns.GetColumns()) {
 				resultColumns.Add((ColumnInfo)EvdeFen.Sql.MetaInfo.CreateFrom(column.GetOrdinal(), column.GetTableName(), column.GetTableName(), column.GetColumnName(), column.GetColumnName(), column));
 			}
 			// The dummy table always has exactly one row, and its single value is null. An
 			// expression such as 1+1 then yields one result row.
 			RowValues row = new RowValues();
 			row.Add((object) null);
-			IResultSet rows = new SelectBuilder(connection, null).E(resultColumns.J(), row).y();
+			IResultSet rows = new SelectBuilder(connection, null).AddRow(resultColumns.GetColumns(), row).GetResult();
 			SourceOptions options = new SourceOptions(connection, null, null, new ColumnInfo[0]);
 			// Functions are set not to be resolved by the source, so the executor works out any
 			// function in the select itself over the one-row table.
 			options.k(DbOptions.SourceResolvesFunctions, "Disable");
 			QueryExecutor executor = new QueryExecutor(connection, query, rows, parameters);
-			executor.C(new MetadataWrapper(rows.GetMetadata()));
-			executor.A(options);
-			executor.y(false);
-			executor.f();
+			executor.SetSourceMetadata(new MetadataWrapper(rows.GetMetadata()));
+			executor.SetOptions(options);
+			executor.SetSchemaOnly(false);
+			executor.Execute();
 			// The executor is itself returned as the result set, so it has to be fully set up
 			// above before it is handed back.
 			IResultSet result = (IResultSet)((object)executor);
@@ -699,7 +699,7 @@ namespace App.Serialization {
 					// Only the first caller fills the shared list, so the catalog, schema and
 					// table names passed on that first call are the ones every later caller sees,
 					// even when it passes different names.
-					DualColumns.Add(ColumnInfoFactory.A(catalogName, schemaName, tableName, "DUMMY", "255", ordinal++, "string", false, true, (string) null, "", "", "", false, (string) null, false));
+					DualColumns.Add(ColumnInfoFactory.CreateColumn(catalogName, schemaName, tableName, "DUMMY", "255", ordinal++, "string", false, true, (string) null, "", "", "", false, (string) null, false));
 				}
 			}
 			// Each call returns a new ColumnTable over a copy of the shared list as an array, so

@@ -44,7 +44,7 @@ namespace App.Serialization {
 			SqlSelectStatement select = new SqlSelectStatement(session.GetParserContext());
 			select.SetTable(new SqlTable(definition.Name));
 			select.GetColumns().Add(new SqlWildcardColumn());
-			WrappedList<MetadataRow> rows = definition.Table.xq(new MetadataQueryDataAccess(session), select, null);
+			WrappedList<MetadataRow> rows = definition.Table.GetRows(new MetadataQueryDataAccess(session), select, null);
 			for (int i = 0; i < rows.GetItemCount(); i++) {
 				((LoadRequest)(object)request).GetListeners().Publish(rows.GetItemAt(i));
 			}

@@ -18,8 +18,8 @@ namespace App.Serialization {
     public long GetCapabilities() {
       // The stamp is the constant mask of all cache flags; it does not change with the cache
       // contents.
-      long val=CacheOptions.AllFlagsMask;
-      return val;
+      long mask=CacheOptions.AllFlagsMask;
+      return mask;
     }
     /// <summary>
     /// The columns of a table, as a ColumnTable.
@@ -28,101 +28,101 @@ namespace App.Serialization {
       return new ColumnTable(((ConnectionAdapter)connection).GetTableColumns(catalogName,schemaName,tableName,new LoadOptions()));
     }
     public void Invalidate(MetadataRequest cacheKey,string catalogName,string schemaName,string tableName) {
-      MetadataSession cmdProc=GetSession();
+      MetadataSession session=GetSession();
       if (cacheKey==MetadataRequest.Catalogs) {
-        cmdProc.A(MetadataRequest.Catalogs,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Catalogs,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Schemas) {
-        cmdProc.A(MetadataRequest.Schemas,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Schemas,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Tables) {
-        cmdProc.A(MetadataRequest.Tables,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Tables,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Views) {
-        cmdProc.A(MetadataRequest.Views,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Views,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Procedures) {
-        cmdProc.A(MetadataRequest.Procedures,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Procedures,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Columns) {
-        cmdProc.A(MetadataRequest.Columns,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Columns,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.Indexes) {
-        cmdProc.A(MetadataRequest.Indexes,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.Indexes,catalogName,schemaName,tableName);
       } else if (cacheKey==MetadataRequest.SPParameters) {
-        cmdProc.A(MetadataRequest.SPParameters,catalogName,schemaName,tableName);
+        session.Invalidate(MetadataRequest.SPParameters,catalogName,schemaName,tableName);
       }
     }
     public CatalogInfo[] GetCatalogs() {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Catalogs");
-      CatalogInfo[] cis=cmdProc.f();
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Catalogs,null,null,null)) throw new MetadataCacheException("Expired","Catalogs");
+      CatalogInfo[] cis=session.GetCatalogs();
       return cis;
     }
     public void SaveCatalogs(CatalogInfo[] cis) {
-      MetadataSession cmdProc=GetSession();
-      cmdProc.M(cis);
-      cmdProc.d(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
+      MetadataSession session=GetSession();
+      session.SaveCatalogs(cis);
+      session.MarkCovered(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
     }
     public SchemaInfo[] GetSchemas(string catalogName) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Schemas,catalogName,null,null)) throw new MetadataCacheException("Expired","Schemas");
-      SchemaInfo[] sis=cmdProc.C(catalogName);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Schemas,catalogName,null,null)) throw new MetadataCacheException("Expired","Schemas");
+      SchemaInfo[] sis=session.GetSchemas(catalogName);
       return sis;
     }
     public void SaveSchemas(string catalogName,SchemaInfo[] sis) {
-      MetadataSession cmdProc=GetSession();
+      MetadataSession session=GetSession();
       // An empty result adds nothing to the catalog cache but still records that the schema lookup
       // for this catalog was done.
       if(sis.Length>0) {
-        bool sCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
-        cmdProc.C(catalogName,sis);
+        bool multipleCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
+        session.SaveSchemas(catalogName,sis);
         // When no catalog is given, or the connection does not support multiple catalogs, the
         // schema list covers everything, so the catalog entry is marked complete; otherwise only
         // this catalog is marked.
-        cmdProc.d(MetadataRequest.Catalogs,null,null,null,catalogName==null||!sCatalogs ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+        session.MarkCovered(MetadataRequest.Catalogs,null,null,null,catalogName==null||!multipleCatalogs ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
       }
-      cmdProc.d(MetadataRequest.Schemas,catalogName,null,null,RefreshMode.IncludesEverything);
+      session.MarkCovered(MetadataRequest.Schemas,catalogName,null,null,RefreshMode.IncludesEverything);
     }
     public TableInfo[] GetTables(string catalogName,string schemaName,string tableNamePattern,string[] types) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Tables,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Tables");
-      TableInfo[] tis=cmdProc.v(catalogName,schemaName,tableNamePattern,types);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Tables,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Tables");
+      TableInfo[] tis=session.GetTables(catalogName,schemaName,tableNamePattern,types);
       return tis;
     }
     public void SaveTables(string catalogName,string schemaName,string tableNamePattern,string[] types,TableInfo[] tis) {
-      MetadataSession cmdProc=GetSession();
+      MetadataSession session=GetSession();
       if(tis.Length>0) {
-        cmdProc.k(catalogName,schemaName,tableNamePattern,tis);
+        session.SaveTables(catalogName,schemaName,tableNamePattern,tis);
         // If full metadata is queried for "Tables", the table list is taken to reveal every
         // catalog and schema, so both are marked fully loaded.
         if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Tables")>-1) {
-          cmdProc.d(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
-          cmdProc.d(MetadataRequest.Schemas,null,null,null,RefreshMode.IncludesEverything);
+          session.MarkCovered(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
+          session.MarkCovered(MetadataRequest.Schemas,null,null,null,RefreshMode.IncludesEverything);
         } else {
-          bool sCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
-          bool sSchemas=connection.xT(DbOptions.SupportsMultipleSchemas,false);
-          cmdProc.d(MetadataRequest.Catalogs,null,null,null,sCatalogs ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
-          cmdProc.d(MetadataRequest.Schemas,catalogName,null,null,sSchemas ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
+          bool multipleCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
+          bool multipleSchemas=connection.xT(DbOptions.SupportsMultipleSchemas,false);
+          session.MarkCovered(MetadataRequest.Catalogs,null,null,null,multipleCatalogs ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
+          session.MarkCovered(MetadataRequest.Schemas,catalogName,null,null,multipleSchemas ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
         }
       }
       // A null name pattern means all tables were requested, so the entry covers everything; a
       // pattern covers only part of it.
-      cmdProc.d(MetadataRequest.Tables,catalogName,schemaName,types,tableNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+      session.MarkCovered(MetadataRequest.Tables,catalogName,schemaName,types,tableNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
     }
     public SpInfo[] GetProcedures(string catalogName,string schemaName,string procNamePattern) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Procedures,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Procedures");
-      SpInfo[] spis=cmdProc.D(catalogName,schemaName,procNamePattern);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Procedures,catalogName,schemaName,null)) throw new MetadataCacheException("Expired","Procedures");
+      SpInfo[] spis=session.GetProcedures(catalogName,schemaName,procNamePattern);
       return spis;
     }
     public void SaveProcedures(string catalogName,string schemaName,string procNamePattern,SpInfo[] spis) {
-      MetadataSession cmdProc=GetSession();
-      cmdProc.J(catalogName,schemaName,procNamePattern,spis);
-      cmdProc.d(MetadataRequest.Procedures,catalogName,schemaName,null,procNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
+      MetadataSession session=GetSession();
+      session.SaveProcedures(catalogName,schemaName,procNamePattern,spis);
+      session.MarkCovered(MetadataRequest.Procedures,catalogName,schemaName,null,procNamePattern==null ? RefreshMode.IncludesEverything : RefreshMode.IncludesCatalog);
     }
     public ColumnInfo[] GetColumns(string catalogName,string schemaName,string tableName) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Columns,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Columns");
-      ColumnInfo[] cis=cmdProc.M(catalogName,schemaName,tableName);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Columns,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Columns");
+      ColumnInfo[] cis=session.GetColumns(catalogName,schemaName,tableName);
       return cis;
     }
     public void SaveColumns(string catalogName,string schemaName,string tableName,ColumnInfo[] cis) {
-      MetadataSession cmdProc=GetSession();
+      MetadataSession session=GetSession();
       bool groupByTable;
       // With full column metadata, or when extra columns may be listed, the result may hold
       // columns of several tables, so it is split per table before caching.
@@ -132,30 +132,30 @@ namespace App.Serialization {
         groupByTable=connection.xT(DbOptions.AllowListExtraColumns,false);
       }
       if(groupByTable) {
-        GetMatchingColumns(cis,cmdProc,catalogName,schemaName,tableName);
+        GetMatchingColumns(cis,session,catalogName,schemaName,tableName);
       } else {
-        cmdProc.y(catalogName,schemaName,tableName,cis);
+        session.SaveColumns(catalogName,schemaName,tableName,cis);
       }
     }
     public SpParameterInfo[] GetProcedureParameters(string catalogName,string schemaName,string procName) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.SPParameters,catalogName,schemaName,procName)) throw new MetadataCacheException("Expired","Procedures");
-      SpParameterInfo[] spis=cmdProc.P(catalogName,schemaName,procName);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.SPParameters,catalogName,schemaName,procName)) throw new MetadataCacheException("Expired","Procedures");
+      SpParameterInfo[] spis=session.GetProcedureParameters(catalogName,schemaName,procName);
       return spis;
     }
     public void SaveProcedureParameters(string catalogName,string schemaName,string procName,SpParameterInfo[] spis) {
-      MetadataSession cmdProc=GetSession();
-      cmdProc.w(catalogName,schemaName,procName,spis);
+      MetadataSession session=GetSession();
+      session.SaveProcedureParameters(catalogName,schemaName,procName,spis);
     }
     public IndexInfo[] GetIndexes(string catalogName,string schemaName,string tableName) {
-      MetadataSession cmdProc=GetSession();
-      if(cmdProc.U(MetadataRequest.Indexes,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Indexes");
-      IndexInfo[] iis=cmdProc.l(catalogName,schemaName,tableName);
+      MetadataSession session=GetSession();
+      if(session.IsExpired(MetadataRequest.Indexes,catalogName,schemaName,tableName)) throw new MetadataCacheException("Expired","Indexes");
+      IndexInfo[] iis=session.GetIndexes(catalogName,schemaName,tableName);
       return iis;
     }
     public void SaveIndexes(string catalogName,string schemaName,string tableName,IndexInfo[] iis) {
-      MetadataSession cmdProc=GetSession();
-      cmdProc.Q(catalogName,schemaName,tableName,iis);
+      MetadataSession session=GetSession();
+      session.SaveIndexes(catalogName,schemaName,tableName,iis);
     }
     protected internal string cachedKey;
     /// <summary>
@@ -176,14 +176,14 @@ namespace App.Serialization {
     /// </summary>
     private string BuildCacheKey() {
       string key=connection.Gm();
-      bool sto=DataConvert.EqualsIgnoreCase("OFF",connection.GetConnectionProperty("initiateoauth"));
+      bool oauthOff=DataConvert.EqualsIgnoreCase("OFF",connection.GetConnectionProperty("initiateoauth"));
       using(ItemEnumerator<string> propNames=connection.ListConnectionPropertyNames().CreateEnumerator())
       {
         while(propNames.MoveNext()) {
           string propName=propNames.Current;
           if(propName.StartsWith("_persist_")) continue;
-          bool sKey=connection.Cs(propName);
-          if(connection.Cd(propName)&&!(sto&&sKey)) continue;
+          bool isOAuthProperty=connection.Cs(propName);
+          if(connection.Cd(propName)&&!(oauthOff&&isOAuthProperty)) continue;
           object propValue=connection.n(propName);
           if(propValue is string) continue;
           key=key+";"+propName+"="+propValue.GetHashCode();
@@ -207,9 +207,9 @@ namespace App.Serialization {
         if(sessions.ContainsKey(key)) {
           return sessions.Get(key);
         }
-        MetadataSession cmdProc1=new MetadataSession(connection,sessionFlags);
-        sessions.Put(key,cmdProc1);
-        return cmdProc1;
+        MetadataSession session=new MetadataSession(connection,sessionFlags);
+        sessions.Put(key,session);
+        return session;
       }
     }
     protected internal ConnectionAdapter connection;
@@ -218,16 +218,16 @@ namespace App.Serialization {
     /// Caches every table group found in cis, and returns only the columns whose catalog, schema
     /// and table equal the requested ones; a null or empty filter matches any value.
     /// </summary>
-    private ColumnInfo[] GetMatchingColumns(ColumnInfo[] cis,MetadataSession cmdProc,string catalogName,string schemaName,string tableName) {
+    private ColumnInfo[] GetMatchingColumns(ColumnInfo[] cis,MetadataSession session,string catalogName,string schemaName,string tableName) {
       WrappedList<ColumnInfo> matches=new WrappedList<ColumnInfo>();
-      ColumnGroups<string,WrappedList<ColumnInfo>> dic=GroupColumnsByTable(cis);
-      foreach(string key in dic.Keys) {
-        WrappedList<ColumnInfo> dslist=dic.Lh(key);
-        if(cmdProc!=null) {
-          cmdProc.y(dslist.GetItemAt(0).GetCatalogName(),dslist.GetItemAt(0).GetSchemaName(),dslist.GetItemAt(0).GetTableName(),dslist.ToTypedArray(typeof(ColumnInfo)));
+      ColumnGroups<string,WrappedList<ColumnInfo>> groups=GroupColumnsByTable(cis);
+      foreach(string key in groups.Keys) {
+        WrappedList<ColumnInfo> tableColumns=groups.Get(key);
+        if(session!=null) {
+          session.SaveColumns(tableColumns.GetItemAt(0).GetCatalogName(),tableColumns.GetItemAt(0).GetSchemaName(),tableColumns.GetItemAt(0).GetTableName(),tableColumns.ToTypedArray(typeof(ColumnInfo)));
         }
-        bool match=(DataConvert.IsNullOrEmpty(catalogName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetCatalogName(),catalogName))&&(DataConvert.IsNullOrEmpty(schemaName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetSchemaName(),schemaName))&&(DataConvert.IsNullOrEmpty(tableName)||DataConvert.EqualsIgnoreCase(dslist.GetItemAt(0).GetTableName(),tableName));
-        if(match) matches.AddRange(dslist);
+        bool match=(DataConvert.IsNullOrEmpty(catalogName)||DataConvert.EqualsIgnoreCase(tableColumns.GetItemAt(0).GetCatalogName(),catalogName))&&(DataConvert.IsNullOrEmpty(schemaName)||DataConvert.EqualsIgnoreCase(tableColumns.GetItemAt(0).GetSchemaName(),schemaName))&&(DataConvert.IsNullOrEmpty(tableName)||DataConvert.EqualsIgnoreCase(tableColumns.GetItemAt(0).GetTableName(),tableName));
+        if(match) matches.AddRange(tableColumns);
       }
       return matches.ToTypedArray(typeof(ColumnInfo));
     }
@@ -238,22 +238,22 @@ namespace App.Serialization {
     /// a change from the previous column.
     /// </summary>
     private ColumnGroups<string,WrappedList<ColumnInfo>> GroupColumnsByTable(ColumnInfo[] cis) {
-      ColumnGroups<string,WrappedList<ColumnInfo>> tc=new ColumnGroups<string,WrappedList<ColumnInfo>>(StringComparer.CurrentCultureIgnoreCase);
+      ColumnGroups<string,WrappedList<ColumnInfo>> groups=new ColumnGroups<string,WrappedList<ColumnInfo>>(StringComparer.CurrentCultureIgnoreCase);
       foreach(ColumnInfo ci in cis) {
         if(this.currentTableKey==null) {
-          this.currentTableKey=MetadataSession.H(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
+          this.currentTableKey=MetadataSession.GetTableKey(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
         } else if(IsDifferentTable(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName())) {
-          this.currentTableKey=MetadataSession.H(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
+          this.currentTableKey=MetadataSession.GetTableKey(ci.GetCatalogName(),ci.GetSchemaName(),ci.GetTableName());
         }
-        if(tc.ContainsKey(this.currentTableKey)) {
-          tc.Lh(this.currentTableKey).Add(ci);
+        if(groups.ContainsKey(this.currentTableKey)) {
+          groups.Get(this.currentTableKey).Add(ci);
         } else {
           WrappedList<ColumnInfo> list=new WrappedList<ColumnInfo>();
           list.Add(ci);
-          tc.Yq(this.currentTableKey,list);
+          groups.Put(this.currentTableKey,list);
         }
       }
-      return tc;
+      return groups;
     }
 
     private string currentTableKey;

@@ -22,7 +22,7 @@ namespace App.Serialization
         {
             // This inner provider does the column work; this class only picks which query it
             // should use.
-            metadata = new DefaultMetadataProvider(s, D);
+            metadata = new DefaultMetadataProvider(context, catalogName);
         }
 
         // ======================================================================
@@ -33,14 +33,14 @@ namespace App.Serialization
         {
             // Servers older than 3.4, judging by the F and K version parts, return an empty list
             // without sending any request.
-            if (o.B.F < 3 || (3 == o.B.F && o.B.K < 4))
+            if (options.B.F < 3 || (3 == options.B.F && options.B.K < 4))
             {
                 return new TableInfo[0];
             }
             else
             {
-                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, o.cib);
-                request.Query = WireProtocol.i(o.B.F);
+                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, options.cib);
+                request.Query = WireProtocol.i(options.B.F);
                 request.Limit = -1;
 
                 // List of Views
@@ -55,18 +55,18 @@ namespace App.Serialization
                 // The four empty entries shift name and type to indexes 4 and 5, just after the
                 // four status fields.
                 FieldSpec[] viewFields = FieldSpec.CreateMany(",,,,name,type", ",,,,name,type");
-                IDocumentQuery firstQuery = new DocumentQuery(o, firstBatch, viewFields, statusFields);
-                IDocumentQuery nextQuery = new DocumentQuery(o, nextBatch, viewFields, statusFields);
+                IDocumentQuery firstQuery = new DocumentQuery(options, firstBatch, viewFields, statusFields);
+                IDocumentQuery nextQuery = new DocumentQuery(options, nextBatch, viewFields, statusFields);
                 // statusFields.Length - 1 is 3, the index of cursor.id, which the reader uses to
                 // fetch the following batches.
-                IResponseReader reader = new ResponseReader(s, request, firstQuery, nextQuery, (statusFields.Length - 1));
+                IResponseReader reader = new ResponseReader(context, request, firstQuery, nextQuery, (statusFields.Length - 1));
                 while (reader.Wz())
                 {
                     // A row whose ok flag fails is passed to s.LogMessage with its code and message, and
                     // reading goes on instead of throwing.
-                    if (!DataTypeMapper.v(reader, 0))
+                    if (!DataTypeMapper.IsOk(reader, 0))
                     {
-                        s.LogMessage(MessageFormatter.Format("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
+                        context.LogMessage(MessageFormatter.Format("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
                     }
                     else
                     {
@@ -84,7 +84,7 @@ namespace App.Serialization
                 for (Int32 i = 0; i < tables.Length; i++)
                 {
                     String tableName = views.GetItemAt(i);
-                    TableInfo table = new TableInfo(D, catalog, tableName, "VIEW", null, null, false, DataTypeMapper.N);
+                    TableInfo table = new TableInfo(catalogName, catalog, tableName, "VIEW", null, null, false, DataTypeMapper.ViewExtraInfo);
                     tables[i] = table;
                 }
                 
@@ -96,22 +96,22 @@ namespace App.Serialization
         protected internal override ColumnInfo[] GetColumns(String cataNM, String tableName)
         {
             ColumnQueryBase mapping;
-            // A preset column query in chb takes priority over the choice based on o.y.
-            if (null != chb)
+            // A preset column query in columnQuery takes priority over the choice based on o.y.
+            if (null != columnQuery)
             {
-                mapping = chb;
+                mapping = columnQuery;
             }
             else
             {
                 // When o.y is -1 the rows are read with the cursor-based reader, and any other
                 // value uses the plain ColumnQuery.
-                if (-1 == o.y)
+                if (-1 == options.y)
                 {
-                    mapping = new ColumnBatchReader(s, cataNM, tableName) ;
+                    mapping = new ColumnBatchReader(context, cataNM, tableName) ;
                 }
                 else
                 {
-                    mapping = new ColumnQuery(s, cataNM, tableName);
+                    mapping = new ColumnQuery(context, cataNM, tableName);
                 }
             }
             // The query must be handed to the inner provider before GetColumns is called, since
@@ -126,19 +126,19 @@ namespace App.Serialization
         {
             SqlStatement sql = (SqlStatement)statement;
             ColumnQueryBase mapping;
-            if (null != chb)
+            if (null != columnQuery)
             {
-                mapping = chb;
+                mapping = columnQuery;
             }
             else
             {
-                if (-1 == o.y)
+                if (-1 == options.y)
                 {
-                    mapping = new ColumnBatchReader(s, catalog, sql.GetTableName(), sql.GetColumns());
+                    mapping = new ColumnBatchReader(context, catalog, sql.GetTableName(), sql.GetColumns());
                 }
                 else
                 {
-                    mapping = new ColumnQuery(s, catalog, sql.GetTableName(), sql.GetColumns());
+                    mapping = new ColumnQuery(context, catalog, sql.GetTableName(), sql.GetColumns());
                 }
             }
             metadata.SetSource(mapping);

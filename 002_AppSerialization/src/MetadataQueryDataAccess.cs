@@ -58,35 +58,35 @@ namespace App.Serialization
 		/// <param name="tableName">The table name. The table name is case sensitive.</param>
 		public override ColumnInfo[] GetColumns(string catalogName, string schemaName, string tableName)
 		{		
-			MetadataTable m = GetMetadataTable(catalogName, schemaName, tableName);
+			MetadataTable metadataTable = GetMetadataTable(catalogName, schemaName, tableName);
 			// Columns come from the shared static metadata table, so all connections see the same
 			// table object.
-			ColumnInfo[] columns = m.J();
+			ColumnInfo[] columns = metadataTable.GetColumns();
 			return columns;
 		}		
 
         public override IResultSet ExecuteQuery(IDataStatement statement, QueryParameterCollection parms, int count)
 		{			
 			SQLQuery query = statement.GetQuery();
-			SqlParser statements = query.GetQuery();
-			if (statements.GetSelect() == null)
+			SqlParser parser = query.GetQuery();
+			if (parser.GetSelect() == null)
 				throw ErrorFactory.g(400, MessageFormatter.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
-			SqlQueryStatement qs = statements.GetSelect();
+			SqlQueryStatement select = parser.GetSelect();
 
 			//When dealing with select using metadata translation, we may need to evaluate functions. This builds the collection of ColumnInfo metadata 
 			//from select column expressions so the FormulaEvaluationContext can evaluate them
-			SqlTable table = qs.GetTable();
+			SqlTable table = select.GetTable();
 			NameTableMap<string, ColumnTable> metadataCollection = new NameTableMap<string, ColumnTable>();
 			// Column metadata is gathered only when the query names a table, so functions over its
 			// columns can be typed.
 			if (table != null && !DataConvert.IsNullOrEmpty(table.GetName()))
 			{
 				ColumnInfo[] colInfo = GetColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
-				if (!DataConvert.IsNullOrEmpty(qs.GetTableName()))
+				if (!DataConvert.IsNullOrEmpty(select.GetTableName()))
 				{
 					// Keyed by the lower-cased table name so the resolver's lower-cased lookups
 					// match.
-					metadataCollection.Put(qs.GetTableName().ToLower(), new ColumnTable(colInfo));			
+					metadataCollection.Put(select.GetTableName().ToLower(), new ColumnTable(colInfo));			
 				}
 			}
 
@@ -94,20 +94,20 @@ namespace App.Serialization
 			{
 				// When the count check passes an empty row list is returned with metadata only,
 				// without reading the table.
-				MetadataResultSet results = new MetadataResultSet(m_connection, qs, new WrappedList<MetadataRow>());
-                results.bx(metadataCollection);
+				MetadataResultSet results = new MetadataResultSet(m_connection, select, new WrappedList<MetadataRow>());
+                results.SetTables(metadataCollection);
 				return results;
 			}
 			else
 			{
 				// This branch dereferences table, so a query with no table throws
 				// NullReferenceException here.
-				MetadataTable table_ = GetMetadataTable(table.GetCatalog(), table.GetSchema(), table.GetName());
+				MetadataTable metadataTable = GetMetadataTable(table.GetCatalog(), table.GetSchema(), table.GetName());
 				
-				WrappedList<MetadataRow> results_ = table_.xq(this, qs, parms);
+				WrappedList<MetadataRow> rows = metadataTable.GetRows(this, select, parms);
 				
-				MetadataResultSet results = new MetadataResultSet(m_connection, qs, results_, parms);
-                results.bx(metadataCollection);
+				MetadataResultSet results = new MetadataResultSet(m_connection, select, rows, parms);
+                results.SetTables(metadataCollection);
 
 				return results;
 			}
@@ -179,7 +179,7 @@ namespace App.Serialization
                 for (int i = 0; (i < m_metadataList.GetItemCount()); i++)
                 {
                     MetadataTable current = m_metadataList.GetItemAt(i);
-                    if (DataConvert.EqualsIgnoreCase(current.K, tableName))
+                    if (DataConvert.EqualsIgnoreCase(current.Name, tableName))
                     {
                         table = current;
                         break;

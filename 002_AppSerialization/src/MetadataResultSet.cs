@@ -5,7 +5,7 @@ using EvdeFen.Sql;
 namespace App.Serialization {
 	/// <summary>
 	/// The result of a select on a sys_* table: the rows of the table, filtered and projected by
-	/// the select; its columns are typed through the per-table column map set by bx.
+	/// the select; its columns are typed through the per-table column map set by SetTables.
 	/// </summary>
 	internal sealed class MetadataResultSet : IResultSet {
 		private readonly ConnectionAdapter connection;
@@ -25,7 +25,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Sets the column metadata of the tables the select reads, keyed by lower-cased name.
 		/// </summary>
-		public void bx(NameTableMap<string, ColumnTable> tables) {
+		public void SetTables(NameTableMap<string, ColumnTable> tables) {
 			this.tables = tables;
 		}
 
@@ -36,13 +36,13 @@ namespace App.Serialization {
 		/// </summary>
 		private QueryExecutor Executor() {
 			if (executor == null) {
-				ColumnInfo[] columns = tables.Get(query.GetTableName().ToLower()).J();
+				ColumnInfo[] columns = tables.Get(query.GetTableName().ToLower()).GetColumns();
 				SqlQueryStatement select = (SqlQueryStatement)query.Clone();
 				select.SetColumns(QueryRewriter.ExpandWildcard(select.GetColumns(), columns));
 				IResultSet source = new TypedRows(columns, rows);
 				executor = new QueryExecutor(connection, select, source, parameters);
-				executor.C(new MetadataWrapper(columns));
-				executor.f();
+				executor.SetSourceMetadata(new MetadataWrapper(columns));
+				executor.Execute();
 			}
 			return executor;
 		}

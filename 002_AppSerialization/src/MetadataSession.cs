@@ -19,12 +19,12 @@ namespace App.Serialization {
 		}
 
 		/// <summary>The key of a table: the upper-cased catalog, schema and table, separated by '\0'.</summary>
-		public static string H(string catalog, string schema, string table) {
+		public static string GetTableKey(string catalog, string schema, string table) {
 			return (catalog + "\0" + schema + "\0" + table).ToUpper();
 		}
 
 		/// <summary>Drops an entry: its list and what it covered.</summary>
-		public void A(MetadataRequest request, string catalog, string schema, string name) {
+		public void Invalidate(MetadataRequest request, string catalog, string schema, string name) {
 			lock (this) {
 				lists.Remove(Key(request, catalog, schema, name));
 				stamps.Remove(Key(request, catalog, schema, name));
@@ -32,7 +32,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>True when the entry was loaded longer ago than the CacheTolerance seconds.</summary>
-		public bool U(MetadataRequest request, string catalog, string schema, string name) {
+		public bool IsExpired(MetadataRequest request, string catalog, string schema, string name) {
 			lock (this) {
 				Stamp stamp = stamps.Get(Key(request, catalog, schema, name));
 				return stamp != null && SystemClock.GetInstance().GetUtcTicks() - stamp.loaded > tolerance;
@@ -43,7 +43,7 @@ namespace App.Serialization {
 		/// Marks what a stored list covers, now. A list that covered everything keeps covering
 		/// everything.
 		/// </summary>
-		public void d(MetadataRequest request, string catalog, string schema, string[] tableTypes, RefreshMode mode) {
+		public void MarkCovered(MetadataRequest request, string catalog, string schema, string[] tableTypes, RefreshMode mode) {
 			lock (this) {
 				string key = Key(request, catalog, schema, null);
 				Stamp old = stamps.Get(key);
@@ -51,19 +51,19 @@ namespace App.Serialization {
 			}
 		}
 
-		public CatalogInfo[] f() {
+		public CatalogInfo[] GetCatalogs() {
 			return (CatalogInfo[])Covered(MetadataRequest.Catalogs, null, null, null, typeof(CatalogInfo));
 		}
 
-		public void M(CatalogInfo[] catalogs) {
+		public void SaveCatalogs(CatalogInfo[] catalogs) {
 			Store(MetadataRequest.Catalogs, null, null, null, catalogs, false);
 		}
 
-		public SchemaInfo[] C(string catalog) {
+		public SchemaInfo[] GetSchemas(string catalog) {
 			return (SchemaInfo[])Covered(MetadataRequest.Schemas, catalog, null, null, typeof(SchemaInfo));
 		}
 
-		public void C(string catalog, SchemaInfo[] schemas) {
+		public void SaveSchemas(string catalog, SchemaInfo[] schemas) {
 			Store(MetadataRequest.Schemas, catalog, null, null, schemas, false);
 		}
 
@@ -71,43 +71,43 @@ namespace App.Serialization {
 		/// The cached tables whose name matches the pattern (% and _ wildcards, case ignored) and
 		/// whose type is one of the types (any for none).
 		/// </summary>
-		public TableInfo[] v(string catalog, string schema, string tablePattern, string[] types) {
+		public TableInfo[] GetTables(string catalog, string schema, string tablePattern, string[] types) {
 			return (TableInfo[])Covered(MetadataRequest.Tables, catalog, schema, tablePattern, typeof(TableInfo), types);
 		}
 
-		public void k(string catalog, string schema, string pattern, TableInfo[] tables) {
+		public void SaveTables(string catalog, string schema, string pattern, TableInfo[] tables) {
 			Store(MetadataRequest.Tables, catalog, schema, null, tables, false, pattern != null);
 		}
 
-		public SpInfo[] D(string catalog, string schema, string procedurePattern) {
+		public SpInfo[] GetProcedures(string catalog, string schema, string procedurePattern) {
 			return (SpInfo[])Covered(MetadataRequest.Procedures, catalog, schema, procedurePattern, typeof(SpInfo));
 		}
 
-		public void J(string catalog, string schema, string pattern, SpInfo[] procedures) {
+		public void SaveProcedures(string catalog, string schema, string pattern, SpInfo[] procedures) {
 			Store(MetadataRequest.Procedures, catalog, schema, null, procedures, false, pattern != null);
 		}
 
-		public ColumnInfo[] M(string catalog, string schema, string table) {
+		public ColumnInfo[] GetColumns(string catalog, string schema, string table) {
 			return (ColumnInfo[])Get(MetadataRequest.Columns, catalog, schema, table);
 		}
 
-		public void y(string catalog, string schema, string table, ColumnInfo[] columns) {
+		public void SaveColumns(string catalog, string schema, string table, ColumnInfo[] columns) {
 			Store(MetadataRequest.Columns, catalog, schema, table, columns, true);
 		}
 
-		public SpParameterInfo[] P(string catalog, string schema, string procedure) {
+		public SpParameterInfo[] GetProcedureParameters(string catalog, string schema, string procedure) {
 			return (SpParameterInfo[])Get(MetadataRequest.SPParameters, catalog, schema, procedure);
 		}
 
-		public void w(string catalog, string schema, string procedure, SpParameterInfo[] parameters) {
+		public void SaveProcedureParameters(string catalog, string schema, string procedure, SpParameterInfo[] parameters) {
 			Store(MetadataRequest.SPParameters, catalog, schema, procedure, parameters, true);
 		}
 
-		public IndexInfo[] l(string catalog, string schema, string table) {
+		public IndexInfo[] GetIndexes(string catalog, string schema, string table) {
 			return (IndexInfo[])Get(MetadataRequest.Indexes, catalog, schema, table);
 		}
 
-		public void Q(string catalog, string schema, string table, IndexInfo[] indexes) {
+		public void SaveIndexes(string catalog, string schema, string table, IndexInfo[] indexes) {
 			Store(MetadataRequest.Indexes, catalog, schema, table, indexes, true);
 		}
 
@@ -125,7 +125,7 @@ namespace App.Serialization {
 		}
 
 		private static string Key(MetadataRequest request, string catalog, string schema, string name) {
-			return request + "\0" + H(catalog, schema, name);
+			return request + "\0" + GetTableKey(catalog, schema, name);
 		}
 
 		/// <summary>
@@ -145,9 +145,9 @@ namespace App.Serialization {
 						}
 					}
 					merged.AddRange((object[])items);
-					Array all = Array.CreateInstance(items.GetType().GetElementType(), merged.Count);
-					merged.CopyTo((object[])all, 0);
-					items = all;
+					Array mergedArray = Array.CreateInstance(items.GetType().GetElementType(), merged.Count);
+					merged.CopyTo((object[])mergedArray, 0);
+					items = mergedArray;
 				}
 				lists.Put(key, items);
 				if (stamp) {

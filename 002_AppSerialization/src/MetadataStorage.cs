@@ -67,7 +67,7 @@ namespace App.Serialization
                 // rows in the shared objects table.
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    CatalogMapper.ElementTypeColumn.a
+                    CatalogMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     "Catalog"
@@ -109,28 +109,28 @@ namespace App.Serialization
             }
             CatalogMapper catalogMapper = new CatalogMapper();
             SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
-            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Catalog"))));
+            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Catalog"))));
             // "F" is the status value that IsCached treats as cached. Every Save method writes the
             // status row together with the data rows, so a rollback undoes both.
-            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
+            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
             SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
             sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
             sqlInsertStatement.SetColumns(sqlCollection);
-            FieldDescriptor[] array = catalogMapper.GetColumns();
+            FieldDescriptor[] descriptors = catalogMapper.GetColumns();
             sqlCollection = new SqlCollection<SqlColumn>();
             QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < descriptors.Length; i++)
             {
                 // Parameters are bound by position: parameter i receives value i of the mapper's
                 // row. The row layout must therefore follow the same order as GetColumns. For
                 // example, with three mapper columns the insert uses p0, p1 and p2, filled from
                 // row.t(0), row.t(1) and row.t(2).
-                sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                 queryParameterCollection.Add(new QueryParameter("p" + i, null));
             }
-            SqlInsertStatement sqlInsertStatement2 = new SqlInsertStatement(null);
-            sqlInsertStatement2.SetTable(new SqlTable(MetadataStorage.ObjectsTable));
-            sqlInsertStatement2.SetColumns(sqlCollection);
+            SqlInsertStatement objectsInsertStatement = new SqlInsertStatement(null);
+            objectsInsertStatement.SetTable(new SqlTable(MetadataStorage.ObjectsTable));
+            objectsInsertStatement.SetColumns(sqlCollection);
             try
             {
                 // Only this Save method connects the write connection before starting the
@@ -156,7 +156,7 @@ namespace App.Serialization
                     {
                         queryParameterCollection.Get(k).SetValue(row.t(k));
                     }
-                    this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement2), 1)), queryParameterCollection, 0);
+                    this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(objectsInsertStatement), 1)), queryParameterCollection, 0);
                 }
                 this.writeConnection.CommitTransaction();
             }
@@ -202,8 +202,8 @@ namespace App.Serialization
                 // type constrain the query.
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    SchemaMapper.CatalogNameColumn.a,
-                    SchemaMapper.ElementTypeColumn.a
+                    SchemaMapper.CatalogNameColumn.Name,
+                    SchemaMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -244,9 +244,9 @@ namespace App.Serialization
                 this.writeConnection.BeginTransaction();
                 SchemaMapper schemaMapper = new SchemaMapper();
                 SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Schema"))));
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Schema"))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
                 SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
                 sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
                 sqlInsertStatement.SetColumns(sqlCollection);
@@ -256,12 +256,12 @@ namespace App.Serialization
                 {
                     this.CreateObjectsTable();
                 }
-                FieldDescriptor[] array = schemaMapper.GetColumns();
+                FieldDescriptor[] descriptors = schemaMapper.GetColumns();
                 sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 sqlInsertStatement = new SqlInsertStatement(null);
@@ -309,10 +309,10 @@ namespace App.Serialization
                 // A null table name matches every cached table in the given catalog and schema.
                 SqlConditionNode whereConditions = MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    TableMapper.CatalogNameColumn.a,
-                    TableMapper.SchemaNameColumn.a,
-                    TableMapper.NameColumn.a,
-                    TableMapper.ElementTypeColumn.a
+                    TableMapper.CatalogNameColumn.Name,
+                    TableMapper.SchemaNameColumn.Name,
+                    TableMapper.NameColumn.Name,
+                    TableMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -326,7 +326,7 @@ namespace App.Serialization
                     string[] typeColumns = new string[tableTypes.Length];
                     for (int i = 0; i < tableTypes.Length; i++)
                     {
-                        typeColumns[i] = TableMapper.TypeColumn.a;
+                        typeColumns[i] = TableMapper.TypeColumn.Name;
                     }
                     whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, MetadataStorage.BuildCriteria(typeColumns, tableTypes, SqlLogicalOperator.Or));
                 }
@@ -376,32 +376,32 @@ namespace App.Serialization
                 TableMapper tableMapper = new TableMapper();
                 SqlCollection<SqlColumn> sqlCollection = null;
                 SqlInsertStatement sqlInsertStatement = null;
-                string[] array = null;
+                string[] typeEntries = null;
                 if (tableTypes != null)
                 {
-                    array = tableTypes;
+                    typeEntries = tableTypes;
                 }
                 else
                 {
                     // new string[1] holds one null element. The loop below therefore runs once and
                     // omits the table type column for it.
-                    array = new string[1];
+                    typeEntries = new string[1];
                 }
-                string[] array2 = array;
-                for (int k = 0; k < array2.Length; k++)
+                string[] statusTypes = typeEntries;
+                for (int k = 0; k < statusTypes.Length; k++)
                 {
-                    string value = array2[k];
+                    string value = statusTypes[k];
                     sqlCollection = new SqlCollection<SqlColumn>();
-                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
-                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.SchemaColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, schema))));
+                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
+                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.SchemaColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, schema))));
                     // The table type column is added only for a non-null type, which is not the case
                     // for the placeholder from a null tableTypes array.
                     if (value != null)
                     {
-                        sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.TableTypeColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, value))));
+                        sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.TableTypeColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, value))));
                     }
-                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Table"))));
-                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
+                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Table"))));
+                    sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
                     sqlInsertStatement = new SqlInsertStatement(null);
                     sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
                     sqlInsertStatement.SetColumns(sqlCollection);
@@ -412,12 +412,12 @@ namespace App.Serialization
                 {
                     this.CreateObjectsTable();
                 }
-                FieldDescriptor[] array3 = tableMapper.GetColumns();
+                FieldDescriptor[] descriptors = tableMapper.GetColumns();
                 sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array3.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array3[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 sqlInsertStatement = new SqlInsertStatement(null);
@@ -467,10 +467,10 @@ namespace App.Serialization
                 sqlSelectStatement.SetColumns(MetadataStorage.ToSelectColumns(procedureMapper.GetColumns()));
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    ProcedureMapper.CatalogNameColumn.a,
-                    ProcedureMapper.SchemaNameColumn.a,
-                    ProcedureMapper.NameColumn.a,
-                    ProcedureMapper.ElementTypeColumn.a
+                    ProcedureMapper.CatalogNameColumn.Name,
+                    ProcedureMapper.SchemaNameColumn.Name,
+                    ProcedureMapper.NameColumn.Name,
+                    ProcedureMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -513,10 +513,10 @@ namespace App.Serialization
                 this.writeConnection.BeginTransaction();
                 ProcedureMapper procedureMapper = new ProcedureMapper();
                 SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.SchemaColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, schema))));
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Procedure"))));
-                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.CatalogColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, catalog))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.SchemaColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, schema))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.ElementTypeColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "Procedure"))));
+                sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.Name, new SqlValueExpression(new SqlValue(SqlValueType.STRING, "F"))));
                 SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
                 sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
                 sqlInsertStatement.SetColumns(sqlCollection);
@@ -526,12 +526,12 @@ namespace App.Serialization
                 {
                     this.CreateObjectsTable();
                 }
-                FieldDescriptor[] array = procedureMapper.GetColumns();
+                FieldDescriptor[] descriptors = procedureMapper.GetColumns();
                 sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 sqlInsertStatement = new SqlInsertStatement(null);
@@ -578,10 +578,10 @@ namespace App.Serialization
                 // out.
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    ColumnMapper.CatalogNameColumn.a,
-                    ColumnMapper.SchemaNameColumn.a,
-                    ColumnMapper.TableNameColumn.a,
-                    ColumnMapper.ElementTypeColumn.a
+                    ColumnMapper.CatalogNameColumn.Name,
+                    ColumnMapper.SchemaNameColumn.Name,
+                    ColumnMapper.TableNameColumn.Name,
+                    ColumnMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -623,12 +623,12 @@ namespace App.Serialization
             {
                 this.writeConnection.BeginTransaction();
                 ColumnMapper columnMapper = new ColumnMapper();
-                FieldDescriptor[] array = columnMapper.GetColumns();
+                FieldDescriptor[] descriptors = columnMapper.GetColumns();
                 SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
@@ -672,9 +672,9 @@ namespace App.Serialization
                 sqlSelectStatement.SetColumns(MetadataStorage.ToSelectColumns(parameterMapper.GetColumns()));
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    ProcedureParameterMapper.CatalogNameColumn.a,
-                    ProcedureParameterMapper.SchemaNameColumn.a,
-                    ProcedureParameterMapper.ProcedureNameColumn.a
+                    ProcedureParameterMapper.CatalogNameColumn.Name,
+                    ProcedureParameterMapper.SchemaNameColumn.Name,
+                    ProcedureParameterMapper.ProcedureNameColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -715,12 +715,12 @@ namespace App.Serialization
             {
                 this.writeConnection.BeginTransaction();
                 ProcedureParameterMapper parameterMapper = new ProcedureParameterMapper();
-                FieldDescriptor[] array = parameterMapper.GetColumns();
+                FieldDescriptor[] descriptors = parameterMapper.GetColumns();
                 SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
@@ -764,10 +764,10 @@ namespace App.Serialization
                 sqlSelectStatement.SetColumns(MetadataStorage.ToSelectColumns(indexMapper.GetColumns()));
                 sqlSelectStatement.SetCriteria(MetadataStorage.BuildAndCriteria(new string[]
                 {
-                    IndexMapper.CatalogNameColumn.a,
-                    IndexMapper.SchemaNameColumn.a,
-                    IndexMapper.TableNameColumn.a,
-                    IndexMapper.ElementTypeColumn.a
+                    IndexMapper.CatalogNameColumn.Name,
+                    IndexMapper.SchemaNameColumn.Name,
+                    IndexMapper.TableNameColumn.Name,
+                    IndexMapper.ElementTypeColumn.Name
                 }, new string[]
                 {
                     catalog,
@@ -809,12 +809,12 @@ namespace App.Serialization
             {
                 this.writeConnection.BeginTransaction();
                 IndexMapper indexMapper = new IndexMapper();
-                FieldDescriptor[] array = indexMapper.GetColumns();
+                FieldDescriptor[] descriptors = indexMapper.GetColumns();
                 SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
                 QueryParameterCollection queryParameterCollection = new QueryParameterCollection();
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    sqlCollection.Add(new SqlGeneralColumn(array[i].a, new SqlValueExpression("p" + i, null)));
+                    sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                     queryParameterCollection.Add(new QueryParameter("p" + i, null));
                 }
                 SqlInsertStatement sqlInsertStatement = new SqlInsertStatement(null);
@@ -924,13 +924,13 @@ namespace App.Serialization
         {
             SqlSelectStatement sqlSelectStatement = new SqlSelectStatement(null);
             SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
-            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.a));
-            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.TableTypeColumn.a));
+            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.StatusColumn.Name));
+            sqlCollection.Add(new SqlGeneralColumn(TableSummaryColumns.TableTypeColumn.Name));
             SqlConditionNode whereConditions = MetadataStorage.BuildAndCriteria(new string[]
             {
-                TableSummaryColumns.CatalogColumn.a,
-                TableSummaryColumns.SchemaColumn.a,
-                TableSummaryColumns.ElementTypeColumn.a
+                TableSummaryColumns.CatalogColumn.Name,
+                TableSummaryColumns.SchemaColumn.Name,
+                TableSummaryColumns.ElementTypeColumn.Name
             }, new string[]
             {
                 catalog,
@@ -944,18 +944,18 @@ namespace App.Serialization
                 if (flag)
                 {
                     WrappedList<string> tableTypeColumns = new WrappedList<string>();
-                    int num = tableTypes.Length;
-                    for (int i = 0; i < num; i++)
+                    int typeCount = tableTypes.Length;
+                    for (int i = 0; i < typeCount; i++)
                     {
                         // The literal "TableType" is used here instead of
                         // TableSummaryColumns.TableTypeColumn, which SaveTables writes to. The two
                         // names must refer to the same column, or the filter will not match.
                         tableTypeColumns.Add("TableType");
                     }
-                    SqlConditionNode sqlConditionNode = MetadataStorage.BuildCriteria(tableTypeColumns.ToTypedArray(typeof(string)), tableTypes, SqlLogicalOperator.Or);
+                    SqlConditionNode typeCondition = MetadataStorage.BuildCriteria(tableTypeColumns.ToTypedArray(typeof(string)), tableTypes, SqlLogicalOperator.Or);
                     // When every other value is null, whereConditions still contains the element
                     // type, so the left side of this AND is never empty.
-                    whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, sqlConditionNode);
+                    whereConditions = new SqlCondition(whereConditions, SqlLogicalOperator.And, typeCondition);
                 }
             }
             sqlSelectStatement.SetColumns(sqlCollection);
@@ -1192,10 +1192,10 @@ namespace App.Serialization
             {
                 FieldDescriptor column = columns[i];
                 SqlColumnDefinition sqlColumnDefinition = new SqlColumnDefinition();
-                sqlColumnDefinition.ColumnName = column.a;
-                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.h);
+                sqlColumnDefinition.ColumnName = column.Name;
+                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.DataType);
                 // The size is passed as text. For example, a descriptor size of 128 becomes "128".
-                sqlColumnDefinition.ColumnSize = "" + column.e;
+                sqlColumnDefinition.ColumnSize = "" + column.Size;
                 sqlCollection.Add(sqlColumnDefinition);
             }
             sqlCreateTableStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
@@ -1253,9 +1253,9 @@ namespace App.Serialization
             {
                 FieldDescriptor column = columns[i];
                 SqlColumnDefinition sqlColumnDefinition = new SqlColumnDefinition();
-                sqlColumnDefinition.ColumnName = column.a;
-                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.h);
-                sqlColumnDefinition.ColumnSize = "" + column.e;
+                sqlColumnDefinition.ColumnName = column.Name;
+                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.DataType);
+                sqlColumnDefinition.ColumnSize = "" + column.Size;
                 sqlCollection.Add(sqlColumnDefinition);
             }
             sqlCreateTableStatement.SetTable(new SqlTable(ObjectsTable));
@@ -1306,14 +1306,14 @@ namespace App.Serialization
         {
             SqlCreateTableStatement sqlCreateTableStatement = new SqlCreateTableStatement(null);
             SqlCollection<SqlColumnDefinition> sqlCollection = new SqlCollection<SqlColumnDefinition>();
-            FieldDescriptor[] array = ColumnDetailColumns.Columns;
-            for (int i = 0; i < array.Length; i++)
+            FieldDescriptor[] columns = ColumnDetailColumns.Columns;
+            for (int i = 0; i < columns.Length; i++)
             {
-                FieldDescriptor column = array[i];
+                FieldDescriptor column = columns[i];
                 SqlColumnDefinition sqlColumnDefinition = new SqlColumnDefinition();
-                sqlColumnDefinition.ColumnName = column.a;
-                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.h);
-                sqlColumnDefinition.ColumnSize = "" + column.e;
+                sqlColumnDefinition.ColumnName = column.Name;
+                sqlColumnDefinition.DataType = SqlUtilities.GetSqlType(column.DataType);
+                sqlColumnDefinition.ColumnSize = "" + column.Size;
                 sqlCollection.Add(sqlColumnDefinition);
             }
             sqlCreateTableStatement.SetTable(new SqlTable(MetadataStorage.ColumnsTable));
@@ -1362,11 +1362,11 @@ namespace App.Serialization
             }
             else
             {
-                FieldDescriptor[] array = columns;
-                for (int i = 0; i < array.Length; i++)
+                FieldDescriptor[] descriptors = columns;
+                for (int i = 0; i < descriptors.Length; i++)
                 {
-                    FieldDescriptor column = array[i];
-                    sqlCollection.Add(new SqlGeneralColumn(column.a));
+                    FieldDescriptor column = descriptors[i];
+                    sqlCollection.Add(new SqlGeneralColumn(column.Name));
                 }
                 result = sqlCollection;
             }
@@ -1397,12 +1397,12 @@ namespace App.Serialization
                 WrappedList<SqlConditionNode> conditions = new WrappedList<SqlConditionNode>();
                 for (int i = 0; i < values.Length; i++)
                 {
-                    string text = values[i];
-                    string text2 = columns[i];
-                    flag = (text != null);
+                    string value = values[i];
+                    string column = columns[i];
+                    flag = (value != null);
                     if (flag)
                     {               
-                        conditions.Add(new SqlCriteria(new SqlGeneralColumn(text2), ComparisonType.EQUAL, new SqlValueExpression(SqlValueType.STRING, text)));
+                        conditions.Add(new SqlCriteria(new SqlGeneralColumn(column), ComparisonType.EQUAL, new SqlValueExpression(SqlValueType.STRING, value)));
                     }
                 }
                 result = SqlUtilities.JoinConditions(conditions, op);

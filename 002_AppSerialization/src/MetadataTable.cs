@@ -6,41 +6,41 @@ using EvdeFen.Sql;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A virtual sys_* metadata table: its name (K), its columns (J) and its rows (xq), which it
+	/// A virtual sys_* metadata table: its name (K), its columns (J) and its rows (GetRows), which it
 	/// reads from the connection's metadata through the data access that queries it. Column types
 	/// are type codes (16 string, 11 int, 3 bool); sizes come from TypeSizeMapper.
 	/// </summary>
 	internal abstract class MetadataTable {
-		protected const int S = DataTypeEnum.String;
-		protected const int I = DataTypeEnum.Integer;
-		protected const int B = (int)System.Data.DbType.Boolean;
+		protected const int StringType = DataTypeEnum.String;
+		protected const int IntType = DataTypeEnum.Integer;
+		protected const int BoolType = (int)System.Data.DbType.Boolean;
 
 		/// <summary>
 		/// The table's name.
 		/// </summary>
-		public readonly string K;
+		public readonly string Name;
 		private readonly ColumnInfo[] columns;
 
 		protected MetadataTable(string name, string[] columnNames, int[] dataTypes) {
-			K = name;
+			Name = name;
 			columns = new ColumnInfo[columnNames.Length];
 			for (int i = 0; i < columnNames.Length; i++) {
-				int size = TypeSizeMapper.v(dataTypes[i]);
-				columns[i] = new ColumnInfo(i, "", "", name, columnNames[i], dataTypes[i], 0, size, TypeSizeMapper.S(dataTypes[i], size), TypeSizeMapper.X(dataTypes[i]), false, false, false, true, true, false, false, null, null, (IList<string>)null);
+				int size = TypeSizeMapper.GetDefaultSize(dataTypes[i]);
+				columns[i] = new ColumnInfo(i, "", "", name, columnNames[i], dataTypes[i], 0, size, TypeSizeMapper.GetDefaultPrecision(dataTypes[i], size), TypeSizeMapper.GetDefaultScale(dataTypes[i]), false, false, false, true, true, false, false, null, null, (IList<string>)null);
 			}
 		}
 
 		/// <summary>
 		/// The table's columns.
 		/// </summary>
-		public ColumnInfo[] J() {
+		public ColumnInfo[] GetColumns() {
 			return columns;
 		}
 
 		/// <summary>
 		/// The table's rows for a select on it.
 		/// </summary>
-		public virtual WrappedList<MetadataRow> xq(MetadataQueryDataAccess access, SqlQueryStatement query, QueryParameterCollection parameters) {
+		public virtual WrappedList<MetadataRow> GetRows(MetadataQueryDataAccess access, SqlQueryStatement query, QueryParameterCollection parameters) {
 			WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
 			Fill((ConnectionAdapter)access.GetConnection(), rows);
 			return rows;
@@ -81,7 +81,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class CatalogsTable : MetadataTable {
 		public CatalogsTable()
-			: base("sys_catalogs", new string[] { "CatalogName" }, new int[] { S }) {
+			: base("sys_catalogs", new string[] { "CatalogName" }, new int[] { StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -94,7 +94,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class SchemasTable : MetadataTable {
 		public SchemasTable()
-			: base("sys_schemas", new string[] { "CatalogName", "SchemaName" }, new int[] { S, S }) {
+			: base("sys_schemas", new string[] { "CatalogName", "SchemaName" }, new int[] { StringType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -109,7 +109,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class TablesTable : MetadataTable {
 		public TablesTable()
-			: base("sys_tables", new string[] { "CatalogName", "SchemaName", "TableName", "TableType", "Description", "IsHidden" }, new int[] { S, S, S, S, S, B }) {
+			: base("sys_tables", new string[] { "CatalogName", "SchemaName", "TableName", "TableType", "Description", "IsHidden" }, new int[] { StringType, StringType, StringType, StringType, StringType, BoolType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -124,7 +124,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class ProceduresTable : MetadataTable {
 		public ProceduresTable()
-			: base("sys_procedures", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ProcedureType", "Description" }, new int[] { S, S, S, S, S }) {
+			: base("sys_procedures", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ProcedureType", "Description" }, new int[] { StringType, StringType, StringType, StringType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -139,13 +139,13 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class ColumnsTable : MetadataTable {
 		public ColumnsTable()
-			: base("sys_tablecolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsReadonly", "IsKey", "IsAutoIncrement", "Ordinal", "Description" }, new int[] { S, S, S, S, I, S, I, I, I, B, B, B, B, I, S }) {
+			: base("sys_tablecolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsReadonly", "IsKey", "IsAutoIncrement", "Ordinal", "Description" }, new int[] { StringType, StringType, StringType, StringType, IntType, StringType, IntType, IntType, IntType, BoolType, BoolType, BoolType, BoolType, IntType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
 			foreach (TableInfo table in Tables(connection)) {
-				foreach (ColumnInfo c in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
-					Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), c.GetColumnName(), c.GetDataType(), c.GetDataTypeName(), c.GetColumnSize(), c.GetPrecision(), c.GetScale(), c.GetIsNullable(), c.GetIsReadonly(), c.GetIsKey(), c.GetIsAutoIncrement(), c.GetOrdinal(), c.GetDescription());
+				foreach (ColumnInfo column in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
+					Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), column.GetColumnName(), column.GetDataType(), column.GetDataTypeName(), column.GetColumnSize(), column.GetPrecision(), column.GetScale(), column.GetIsNullable(), column.GetIsReadonly(), column.GetIsKey(), column.GetIsAutoIncrement(), column.GetOrdinal(), column.GetDescription());
 				}
 			}
 		}
@@ -156,15 +156,15 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class KeyColumnsTable : MetadataTable {
 		public KeyColumnsTable()
-			: base("sys_keycolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "IsKey", "KeyName", "KeySeq" }, new int[] { S, S, S, S, B, S, I }) {
+			: base("sys_keycolumns", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "IsKey", "KeyName", "KeySeq" }, new int[] { StringType, StringType, StringType, StringType, BoolType, StringType, IntType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
 			foreach (TableInfo table in Tables(connection)) {
 				int seq = 0;
-				foreach (ColumnInfo c in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
-					if (c.GetIsKey()) {
-						Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), c.GetColumnName(), true, null, ++seq);
+				foreach (ColumnInfo column in connection.GetDataAccess().GetColumns(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName())) {
+					if (column.GetIsKey()) {
+						Add(rows, table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), column.GetColumnName(), true, null, ++seq);
 					}
 				}
 			}
@@ -176,7 +176,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class ForeignKeysTable : MetadataTable {
 		public ForeignKeysTable()
-			: base("sys_foreignkeys", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "ForeignKeyName", "ReferencedCatalogName", "ReferencedSchemaName", "ReferencedTableName", "ReferencedColumnName", "ForeignKeyType" }, new int[] { S, S, S, S, S, S, S, S, S, I }) {
+			: base("sys_foreignkeys", new string[] { "CatalogName", "SchemaName", "TableName", "ColumnName", "ForeignKeyName", "ReferencedCatalogName", "ReferencedSchemaName", "ReferencedTableName", "ReferencedColumnName", "ForeignKeyType" }, new int[] { StringType, StringType, StringType, StringType, StringType, StringType, StringType, StringType, StringType, IntType }) {
 		}
 	}
 
@@ -185,13 +185,13 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class ProcedureParametersTable : MetadataTable {
 		public ProcedureParametersTable()
-			: base("sys_procedureparameters", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ParameterName", "ParamType", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsRequired", "Ordinal", "Description" }, new int[] { S, S, S, S, I, I, S, I, I, I, B, B, I, S }) {
+			: base("sys_procedureparameters", new string[] { "CatalogName", "SchemaName", "ProcedureName", "ParameterName", "ParamType", "DataType", "DataTypeName", "ColumnSize", "Precision", "Scale", "IsNullable", "IsRequired", "Ordinal", "Description" }, new int[] { StringType, StringType, StringType, StringType, IntType, IntType, StringType, IntType, IntType, IntType, BoolType, BoolType, IntType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
 			foreach (SpInfo procedure in connection.GetDataAccess().GetProcedures(connection.GetCatalogName(), null, null)) {
-				foreach (SpParameterInfo p in connection.GetDataAccess().GetProcedureParameters(procedure.GetCatalogName(), procedure.GetSchemaName(), procedure.GetProcedureName())) {
-					Add(rows, p.GetCatalogName(), p.GetSchemaName(), p.GetProcedureName(), p.GetParameterName(), p.GetParamType(), p.GetDataType(), p.GetDataTypeName(), p.GetColumnSize(), p.GetPrecision(), p.GetScale(), p.GetIsNullable(), p.GetIsRequired(), p.GetOrdinal(), p.GetDescription());
+				foreach (SpParameterInfo parameter in connection.GetDataAccess().GetProcedureParameters(procedure.GetCatalogName(), procedure.GetSchemaName(), procedure.GetProcedureName())) {
+					Add(rows, parameter.GetCatalogName(), parameter.GetSchemaName(), parameter.GetProcedureName(), parameter.GetParameterName(), parameter.GetParamType(), parameter.GetDataType(), parameter.GetDataTypeName(), parameter.GetColumnSize(), parameter.GetPrecision(), parameter.GetScale(), parameter.GetIsNullable(), parameter.GetIsRequired(), parameter.GetOrdinal(), parameter.GetDescription());
 				}
 			}
 		}
@@ -202,7 +202,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class IndexesTable : MetadataTable {
 		public IndexesTable()
-			: base("sys_indexes", new string[] { "CatalogName", "SchemaName", "TableName", "IndexName", "ColumnName", "IsUnique", "IsPrimary", "Type", "SortOrder", "Ordinal" }, new int[] { S, S, S, S, S, B, B, I, S, I }) {
+			: base("sys_indexes", new string[] { "CatalogName", "SchemaName", "TableName", "IndexName", "ColumnName", "IsUnique", "IsPrimary", "Type", "SortOrder", "Ordinal" }, new int[] { StringType, StringType, StringType, StringType, StringType, BoolType, BoolType, IntType, StringType, IntType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -219,16 +219,16 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class ConnectionPropertiesTable : MetadataTable {
 		public ConnectionPropertiesTable()
-			: base("sys_connection_props", new string[] { "Name", "DisplayName", "Type", "Default", "Values", "Value", "Description", "Required", "Category", "IsSessionProperty", "Sensitivity", "PropertyOrdinal", "CategoryOrdinal", "Condition", "Editor" }, new int[] { S, S, S, S, S, S, S, B, S, B, S, I, I, S, S }) {
+			: base("sys_connection_props", new string[] { "Name", "DisplayName", "Type", "Default", "Values", "Value", "Description", "Required", "Category", "IsSessionProperty", "Sensitivity", "PropertyOrdinal", "CategoryOrdinal", "Condition", "Editor" }, new int[] { StringType, StringType, StringType, StringType, StringType, StringType, StringType, BoolType, StringType, BoolType, StringType, IntType, IntType, StringType, StringType }) {
 		}
 
 		/// <summary>
 		/// One row per setting of the catalogue (15 slots each), with the connection's value of it.
 		/// </summary>
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
-			string[] e = new ConnectionPropertyCatalog().GetConnectionProperties();
-			for (int i = 0; i < e.Length; i += 15) {
-				Add(rows, e[i], e[i + 1], e[i + 2], e[i + 3], e[i + 4], connection.GetConnectionProperty(e[i]), e[i + 5], e[i + 6], e[i + 7], e[i + 8], e[i + 9], e[i + 10], e[i + 11], e[i + 12], e[i + 14]);
+			string[] properties = new ConnectionPropertyCatalog().GetConnectionProperties();
+			for (int i = 0; i < properties.Length; i += 15) {
+				Add(rows, properties[i], properties[i + 1], properties[i + 2], properties[i + 3], properties[i + 4], connection.GetConnectionProperty(properties[i]), properties[i + 5], properties[i + 6], properties[i + 7], properties[i + 8], properties[i + 9], properties[i + 10], properties[i + 11], properties[i + 12], properties[i + 14]);
 			}
 		}
 	}
@@ -238,7 +238,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class TableTypesTable : MetadataTable {
 		public TableTypesTable()
-			: base("sys_tableTypes", new string[] { "TableType" }, new int[] { S }) {
+			: base("sys_tableTypes", new string[] { "TableType" }, new int[] { StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -252,7 +252,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class SqlInfoTable : MetadataTable {
 		public SqlInfoTable()
-			: base("sys_sqlinfo", new string[] { "Name", "Value" }, new int[] { S, S }) {
+			: base("sys_sqlinfo", new string[] { "Name", "Value" }, new int[] { StringType, StringType }) {
 		}
 	}
 
@@ -261,7 +261,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class QueryStatsTable : MetadataTable {
 		public QueryStatsTable()
-			: base("sys_querystats", new string[] { "QueryId", "Query", "RowsAffected", "Runtime", "ExecutionTime", "Success", "Error" }, new int[] { S, S, I, I, S, B, S }) {
+			: base("sys_querystats", new string[] { "QueryId", "Query", "RowsAffected", "Runtime", "ExecutionTime", "Success", "Error" }, new int[] { StringType, StringType, IntType, IntType, StringType, BoolType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -278,7 +278,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class SyncStatusTable : MetadataTable {
 		public SyncStatusTable()
-			: base("sys_syncstatus", new string[] { "CatalogName", "SchemaName", "TableName", "Status", "LastSyncTime", "RowsSynced", "Error" }, new int[] { S, S, S, S, S, I, S }) {
+			: base("sys_syncstatus", new string[] { "CatalogName", "SchemaName", "TableName", "Status", "LastSyncTime", "RowsSynced", "Error" }, new int[] { StringType, StringType, StringType, StringType, StringType, IntType, StringType }) {
 		}
 	}
 
@@ -287,7 +287,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class IdentityTable : MetadataTable {
 		public IdentityTable()
-			: base("sys_identity", new string[] { "Id", "Batch", "Operation", "Message" }, new int[] { S, S, S, S }) {
+			: base("sys_identity", new string[] { "Id", "Batch", "Operation", "Message" }, new int[] { StringType, StringType, StringType, StringType }) {
 		}
 
 		protected override void Fill(ConnectionAdapter connection, WrappedList<MetadataRow> rows) {
@@ -302,7 +302,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class OptionsTable : MetadataTable {
 		public OptionsTable()
-			: base("sys_options", new string[] { "Name", "Value", "Description" }, new int[] { S, S, S }) {
+			: base("sys_options", new string[] { "Name", "Value", "Description" }, new int[] { StringType, StringType, StringType }) {
 		}
 
 		/// <summary>
@@ -320,7 +320,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal sealed class InformationTable : MetadataTable {
 		public InformationTable()
-			: base("sys_information", new string[] { "Product", "Version", "Datasource", "NodeId", "Location", "Environment" }, new int[] { S, S, S, S, S, S }) {
+			: base("sys_information", new string[] { "Product", "Version", "Datasource", "NodeId", "Location", "Environment" }, new int[] { StringType, StringType, StringType, StringType, StringType, StringType }) {
 		}
 
 		/// <summary>

@@ -33,21 +33,21 @@ namespace App.Serialization {
 		/// <summary>
 		/// Sets the source's column metadata.
 		/// </summary>
-		public void C(MetadataWrapper metadata) {
+		public void SetSourceMetadata(MetadataWrapper metadata) {
 			sourceMetadata = metadata;
 		}
 
 		/// <summary>
 		/// Sets the evaluation options.
 		/// </summary>
-		public void A(SourceOptions options) {
+		public void SetOptions(SourceOptions options) {
 			this.options = options;
 		}
 
 		/// <summary>
 		/// Sets schema-only: f() then works out the result columns and reads no rows.
 		/// </summary>
-		public void y(bool value) {
+		public void SetSchemaOnly(bool value) {
 			schemaOnly = value;
 		}
 
@@ -58,7 +58,7 @@ namespace App.Serialization {
 		/// parameters bound to the statement's parameters. An aggregate select list gives one row
 		/// over the matching rows.
 		/// </summary>
-		public void f() {
+		public void Execute() {
 			ColumnTable sourceColumns = new ColumnTable(sourceMetadata.GetColumns());
 			NameTableMap<string, ColumnTable> tables = new NameTableMap<string, ColumnTable>();
 			tables.Put(query.GetTable().GetValidName().ToLower(), sourceColumns);
@@ -166,7 +166,7 @@ namespace App.Serialization {
 			}
 			else if (expression is SqlGeneralColumn) {
 				SqlColumn column = (SqlColumn)expression;
-				int index = sourceColumns.O(column.GetColumnName(), null);
+				int index = sourceColumns.IndexOf(column.GetColumnName(), null);
 				if (index < 0) {
 					throw MessageFormatter.CreateException("", "The column [{0}] does not exist.", new object[] { column.GetColumnName() });
 				}
@@ -189,26 +189,26 @@ namespace App.Serialization {
 			SqlCriteria criteria = (SqlCriteria)node;
 			Bind(criteria.GetLeft(), sourceColumns);
 			Bind(criteria.GetRight(), sourceColumns);
-			SqlValue l = criteria.GetLeft().Evaluate();
-			if (criteria.GetOperator() == ComparisonType.IS_NULL || l.GetValueType() == SqlValueType.NULL) {
-				return criteria.GetOperator() == ComparisonType.IS_NULL && l.GetValueType() == SqlValueType.NULL;
+			SqlValue leftValue = criteria.GetLeft().Evaluate();
+			if (criteria.GetOperator() == ComparisonType.IS_NULL || leftValue.GetValueType() == SqlValueType.NULL) {
+				return criteria.GetOperator() == ComparisonType.IS_NULL && leftValue.GetValueType() == SqlValueType.NULL;
 			}
 			if (criteria.GetOperator() == ComparisonType.IN) {
 				foreach (SqlExpression item in ((SqlListExpression)criteria.GetRight()).GetItems()) {
-					if (item.Evaluate().GetValueType() != SqlValueType.NULL && Compare(l, item.Evaluate()) == 0) {
+					if (item.Evaluate().GetValueType() != SqlValueType.NULL && Compare(leftValue, item.Evaluate()) == 0) {
 						return true;
 					}
 				}
 				return false;
 			}
-			SqlValue r = criteria.GetRight().Evaluate();
-			if (r.GetValueType() == SqlValueType.NULL) {
+			SqlValue rightValue = criteria.GetRight().Evaluate();
+			if (rightValue.GetValueType() == SqlValueType.NULL) {
 				return false;
 			}
 			if (criteria.GetOperator() == ComparisonType.LIKE) {
-				return DataConvert.Like(l.GetValueAsString(""), r.GetValueAsString(""));
+				return DataConvert.Like(leftValue.GetValueAsString(""), rightValue.GetValueAsString(""));
 			}
-			int order = Compare(l, r);
+			int order = Compare(leftValue, rightValue);
 			switch (criteria.GetOperator()) {
 				case ComparisonType.EQUAL: return order == 0;
 				case ComparisonType.NOT_EQUAL: return order != 0;
@@ -222,11 +222,11 @@ namespace App.Serialization {
 		/// <summary>
 		/// The order of two values: as numbers when both are numbers, otherwise as text ignoring case.
 		/// </summary>
-		private static int Compare(SqlValue l, SqlValue r) {
-			if (l.GetValueType() == SqlValueType.NUMBER && r.GetValueType() == SqlValueType.NUMBER) {
-				return Convert.ToDecimal(l.GetNumber(), CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(r.GetNumber(), CultureInfo.InvariantCulture));
+		private static int Compare(SqlValue left, SqlValue right) {
+			if (left.GetValueType() == SqlValueType.NUMBER && right.GetValueType() == SqlValueType.NUMBER) {
+				return Convert.ToDecimal(left.GetNumber(), CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(right.GetNumber(), CultureInfo.InvariantCulture));
 			}
-			return string.Compare(l.GetValueAsString(""), r.GetValueAsString(""), StringComparison.OrdinalIgnoreCase);
+			return string.Compare(left.GetValueAsString(""), right.GetValueAsString(""), StringComparison.OrdinalIgnoreCase);
 		}
 
 		public bool Next() {

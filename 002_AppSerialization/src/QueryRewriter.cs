@@ -11,14 +11,14 @@ namespace App.Serialization {
 		/// A copy of the parsed statement (running it leaves the caller's statement as it is) in which
 		/// a '*' column stands for the columns the statement's table map holds for its main table.
 		/// </summary>
-		public static SqlParser M(SqlParser parser, StatementBase statement) {
+		public static SqlParser Rewrite(SqlParser parser, StatementBase statement) {
 			SqlParser copy = (SqlParser)parser.Clone();
 			SqlQueryStatement select = copy.GetSelect();
-			ColumnTable tableColumns = statement.q.Get(select.GetTable().GetValidName().ToLower());
+			ColumnTable tableColumns = statement.tableColumns.Get(select.GetTable().GetValidName().ToLower());
 			if (tableColumns == null) {
 				return copy;
 			}
-			select.SetColumns(ExpandWildcard(select.GetColumns(), tableColumns.J()));
+			select.SetColumns(ExpandWildcard(select.GetColumns(), tableColumns.GetColumns()));
 			return copy;
 		}
 

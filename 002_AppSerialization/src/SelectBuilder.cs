@@ -21,23 +21,23 @@ namespace App.Serialization {
 		/// <summary>
 		/// Adds a row of values, by position, under these columns.
 		/// </summary>
-		public SelectBuilder E(ColumnInfo[] columns, RowValues row) {
+		public SelectBuilder AddRow(ColumnInfo[] columns, RowValues row) {
 			if (result == null) {
 				result = new ResultTable(columns);
 			}
-			MetadataRow values = RowFactory.Create();
+			MetadataRow resultRow = RowFactory.Create();
 			for (int i = 0; i < columns.Length; i++) {
 				object value = row.GetItemAt(i);
-				values.SetString(DataConvert.EscapeIdentifier(columns[i].GetColumnName()), value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
+				resultRow.SetString(DataConvert.EscapeIdentifier(columns[i].GetColumnName()), value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
 			}
-			result.Rows.Add(values);
+			result.Rows.Add(resultRow);
 			return this;
 		}
 
 		/// <summary>
 		/// The result of the rows added.
 		/// </summary>
-		public IResultSet y() {
+		public IResultSet GetResult() {
 			return new TableResultSet(result);
 		}
 
@@ -45,13 +45,13 @@ namespace App.Serialization {
 		/// A result with these columns and these rows (none when rows is null).
 		/// </summary>
 		public IResultSet Build(ColumnTable columns, WrappedList<RowValues> rows, SqlTable table) {
-			result = new ResultTable(columns.J());
+			result = new ResultTable(columns.GetColumns());
 			if (rows != null) {
 				foreach (RowValues row in rows) {
-					E(result.Columns, row);
+					AddRow(result.Columns, row);
 				}
 			}
-			return y();
+			return GetResult();
 		}
 	}
 }

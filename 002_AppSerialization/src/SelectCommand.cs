@@ -96,14 +96,14 @@ namespace App.Serialization {
 					} else {
 						project.AddChild(WireProtocol.Element(name, 16, 1));
 					}
-					ColumnInfo source = argument == null ? null : sampled.H(argument.GetColumnName());
+					ColumnInfo source = argument == null ? null : sampled.FindColumn(argument.GetColumnName());
 					int type = fn.StartsWith("COUNT") ? DataTypeEnum.Integer : fn == "AVG" ? 8 : function.GetResultType(source != null ? source.GetDataType() : DataTypeEnum.String);
 					infos[i] = new ColumnInfo(title, type, 0);
 					none[i] = fn.StartsWith("COUNT") ? (object)0 : null;
 				} else {
 					key.AddChild(WireProtocol.Element(name, 2, "$" + builder.Path(column)));
 					project.AddChild(WireProtocol.Element(name, 2, "$_id." + name));
-					ColumnInfo source = sampled.H(column.GetColumnName());
+					ColumnInfo source = sampled.FindColumn(column.GetColumnName());
 					infos[i] = new ColumnInfo(title, source != null ? source.GetDataType() : DataTypeEnum.String, 0);
 				}
 				outputs.Add(new SqlGeneralColumn(name));
@@ -242,15 +242,15 @@ namespace App.Serialization {
 		/// </summary>
 		internal static FieldSpec Field(SqlColumn column, ProviderSettings options) {
 			return column is SqlFormulaColumn
-				? FieldSpec.Parse("$ROOT", "$ROOT", ",", '.').civ.GetItemAt(0)
+				? FieldSpec.Parse("$ROOT", "$ROOT", ",", '.').Children.GetItemAt(0)
 				: FieldSpec.Parse(column.GetColumnName(), column.GetAlias(), ",", options.ColumnDelimiters[0]);
 		}
 
 		/// <summary>The rows of the command's request: its first batch, then getMore until the cursor id is 0.</summary>
 		internal static IResultSet Open(IDataCommand command, ColumnInfo[] infos, FieldSpec[] fields) {
 			FieldSpec[] statusFields = FieldSpec.CreateMany(StatusFields, StatusFields);
-			IDocumentQuery firstQuery = new DocumentQuery(command.Options, ColumnQuery.g, fields, statusFields);
-			IDocumentQuery nextQuery = new DocumentQuery(command.Options, ColumnQuery.F, fields, statusFields);
+			IDocumentQuery firstQuery = new DocumentQuery(command.Options, ColumnQuery.FirstBatch, fields, statusFields);
+			IDocumentQuery nextQuery = new DocumentQuery(command.Options, ColumnQuery.NextBatch, fields, statusFields);
 			return new CursorResultSet(infos, new ResponseReader(command.Context, command.Request, firstQuery, nextQuery, statusFields.Length - 1), statusFields.Length, command.Parameters, command.Options);
 		}
 

@@ -21,7 +21,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// The column metadata of the tables the statement reads, keyed by lower-cased table name.
 		/// </summary>
-		protected internal NameTableMap<string, ColumnTable> q;
+		protected internal NameTableMap<string, ColumnTable> tableColumns;
 
 		protected StatementBase() {
 		}
@@ -59,7 +59,7 @@ namespace App.Serialization {
 			this.connection = connection;
 			this.parameters = parameters;
 			this.behavior = behavior;
-			IN(statement);
+			SetParsedStatement(statement);
 			Prepare();
 			return PassThroughResult(ExecuteStatement());
 		}
@@ -68,7 +68,7 @@ namespace App.Serialization {
 		/// Takes the parsed statement and resolves its main table (the table of its select; none
 		/// for a statement without a select).
 		/// </summary>
-		protected internal void IN(SqlParser statement) {
+		protected internal void SetParsedStatement(SqlParser statement) {
 			parser = statement;
 			SqlQueryStatement select = statement.GetSelect();
 			table = select == null ? null : select.GetTable();
@@ -77,14 +77,14 @@ namespace App.Serialization {
 		/// <summary>
 		/// The main table of the statement.
 		/// </summary>
-		protected internal SqlTable i() {
+		protected internal SqlTable GetTable() {
 			return table;
 		}
 
 		/// <summary>
 		/// Replaces the parsed statement (e.g. by its rewritten form).
 		/// </summary>
-		protected internal void X(SqlParser statement) {
+		protected internal void ReplaceParsedStatement(SqlParser statement) {
 			parser = statement;
 		}
 	}

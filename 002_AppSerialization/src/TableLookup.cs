@@ -94,9 +94,9 @@ namespace App.Serialization {
 		public TableLookupMetadataProvider(DataContext context, string catalog) : base(context, catalog) {
 		}
 		protected internal override ColumnInfo[] GetColumns(string catalog, string tableName) {
-			TableLookup lookup = TableLookup.Resolve(s, catalog, tableName);
+			TableLookup lookup = TableLookup.Resolve(context, catalog, tableName);
 			WrappedList<BsonElement> items = new WrappedList<BsonElement>();
-			ColumnQuery rows = new ColumnQuery(s, catalog, lookup.Collection);
+			ColumnQuery rows = new ColumnQuery(context, catalog, lookup.Collection);
 			while (rows.MoveNext()) {
 				BsonElement array = ValueAssigner.FindNodeFor(rows.GetCurrent(), FieldSpec.Create(lookup.Path, lookup.Path));
 				for (int i = 0; array != null && i < array.GetChildCount(); i++) {
@@ -111,7 +111,7 @@ namespace App.Serialization {
 					items.Add(item);
 				}
 			}
-			DataTypeMapper mapper = new DefaultMetadataProvider(s, D);
+			DataTypeMapper mapper = new DefaultMetadataProvider(context, catalogName);
 			mapper.SetSource(new ItemRows(items));
 			return mapper.GetColumns(catalog, tableName);
 		}

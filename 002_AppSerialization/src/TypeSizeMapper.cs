@@ -11,7 +11,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// The default column size of a type: the characters its longest value takes.
 		/// </summary>
-		public static int v(int dataType) {
+		public static int GetDefaultSize(int dataType) {
 			switch ((DbType)dataType) {
 				case DbType.Boolean: return 1;
 				case DbType.Byte: return 3;
@@ -40,7 +40,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// The precision of a type: its digits for a number, otherwise the column size given.
 		/// </summary>
-		public static int S(int dataType, int size) {
+		public static int GetDefaultPrecision(int dataType, int size) {
 			switch ((DbType)dataType) {
 				case DbType.Boolean: return 1;
 				case DbType.Byte:
@@ -64,7 +64,7 @@ namespace App.Serialization {
 		/// The scale of a type: digits after the point for a decimal number, fractional-second
 		/// digits for a time stamp, otherwise 0.
 		/// </summary>
-		public static int X(int dataType) {
+		public static int GetDefaultScale(int dataType) {
 			switch ((DbType)dataType) {
 				case DbType.Currency: return 4;
 				case DbType.Decimal:

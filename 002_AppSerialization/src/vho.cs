@@ -458,11 +458,11 @@ namespace App.Serialization
         /// </summary>
         private static bool ContainsMarker(FieldSpec descr)
         {
-            if (FieldSpec.k(descr.q))
+            if (FieldSpec.IsArrayIndex(descr.Name))
                 return true;
-            if (descr.civ != null)
+            if (descr.Children != null)
             {
-                using (ItemEnumerator<FieldSpec> enumerator = descr.civ.CreateEnumerator())
+                using (ItemEnumerator<FieldSpec> enumerator = descr.Children.CreateEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -587,15 +587,15 @@ namespace App.Serialization
         {
             if (null == pen)
                 return (BsonElement) null;
-            if (null == spec.civ)
+            if (null == spec.Children)
             {
-                if (spec.q.Equals(pen.Name))
+                if (spec.Name.Equals(pen.Name))
                     return pen;
-                return spec.q.Equals("$ROOT") ? pen : (BsonElement) null;
+                return spec.Name.Equals("$ROOT") ? pen : (BsonElement) null;
             }
 
-            FieldSpec descr = spec.civ.GetItemAt(0);
-            return ValueAssigner.FindNodeFor(pen.FindChildByName(descr.q), descr);
+            FieldSpec descr = spec.Children.GetItemAt(0);
+            return ValueAssigner.FindNodeFor(pen.FindChildByName(descr.Name), descr);
         }
     }
     internal sealed class NodeTreeHelper
@@ -606,26 +606,26 @@ namespace App.Serialization
         /// </summary>
         public static void FillPenTree(FieldSpec desc, BsonElement pen, int typeCode, object value)
         {
-            if (desc.q != null)
-                pen.Name = desc.q;
-            if (desc.N)
+            if (desc.Name != null)
+                pen.Name = desc.Name;
+            if (desc.IsLeaf)
             {
                 pen.Value = value;
                 pen.TypeCode = (Byte) typeCode;
             }
             else
             {
-                // civ is assumed to be non-null for non-leaf specs.
-                for (int index = 0; index < desc.civ.GetItemCount(); ++index)
+                // Children is assumed to be non-null for non-leaf specs.
+                for (int index = 0; index < desc.Children.GetItemCount(); ++index)
                 {
-                    FieldSpec descr = desc.civ.GetItemAt(index);
-                    BsonElement pen1 = pen.FindChildByName(descr.q);
+                    FieldSpec descr = desc.Children.GetItemAt(index);
+                    BsonElement pen1 = pen.FindChildByName(descr.Name);
                     if (pen1 == null)
                     {
                         pen1 = new BsonElement();
-                        pen1.Name = descr.q;
-                        if (descr.civ != null && descr.civ.GetItemCount() > 0)
-                            pen1.TypeCode = !FieldSpec.k(descr.civ.GetItemAt(0).q) ? (byte) 3 : (byte) 4;
+                        pen1.Name = descr.Name;
+                        if (descr.Children != null && descr.Children.GetItemCount() > 0)
+                            pen1.TypeCode = !FieldSpec.IsArrayIndex(descr.Children.GetItemAt(0).Name) ? (byte) 3 : (byte) 4;
                         pen.AddChild(pen1);
                     }
 
@@ -697,18 +697,18 @@ namespace App.Serialization
             // The data-map table is used only when the column has a table and the data map is
             // non-empty.
             if (left.GetTable() == null || this.dataMapHelper.GetCount() == 0)
-                column = this.helper.H(sqlCriteria.GetResolvedLeftName());
+                column = this.helper.FindColumn(sqlCriteria.GetResolvedLeftName());
             else
-                column = this.dataMapHelper.H(sqlCriteria.GetResolvedLeftName());
+                column = this.dataMapHelper.FindColumn(sqlCriteria.GetResolvedLeftName());
             // A column the table's metadata lacks (a child table's column) has no type to check.
             if (column == null)
                 return;
             int typeFromName;
             // The data-source type name takes priority over the declared type name.
             if (column.GetExtraInfo("other:datasourcedatatype") != null)
-                typeFromName = DataTypeMapper.J(column.GetExtraInfo("other:datasourcedatatype"));
+                typeFromName = DataTypeMapper.ToBsonType(column.GetExtraInfo("other:datasourcedatatype"));
             else
-                typeFromName = DataTypeMapper.J(column.GetDataTypeName());
+                typeFromName = DataTypeMapper.ToBsonType(column.GetDataTypeName());
             // LIKE is allowed only for type 2.
             if (sqlCriteria.GetOperator() == ComparisonType.LIKE && typeFromName != 2)
                 throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
@@ -829,7 +829,7 @@ namespace App.Serialization
             ColumnInfo columnInfo = (ColumnInfo) null;
             try
             {
-                columnInfo = MetadataProvider.GetColumnTable(this.connection, (string) null, this.behaviours, this.dataSetName).H(column.GetColumnName());
+                columnInfo = MetadataProvider.GetColumnTable(this.connection, (string) null, this.behaviours, this.dataSetName).FindColumn(column.GetColumnName());
             }
             catch (Exception)
             {
