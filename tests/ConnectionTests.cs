@@ -12,8 +12,8 @@ namespace DataAccess.Tests {
 		public void CatalogueGivesThePropertiesTheStringLacks() {
 			ConnectionAdapter connection = new ConnectionAdapter("Server=127.0.0.1;Database=db;RowScanDepth=5");
 			Assert.Equal("27017", connection.GetConnectionProperty("Port"));
-			Assert.Equal(5, connection.n("RowScanDepth"));
-			Assert.Equal(true, connection.n("FlattenObjects"));
+			Assert.Equal(5, connection.GetTypedProperty("RowScanDepth"));
+			Assert.Equal(true, connection.GetTypedProperty("FlattenObjects"));
 			Assert.Null(connection.GetConnectionProperty("CreateTableOnInsert"));
 			using (ServerFixture fixture = new ServerFixture()) {
 				ProviderSettings settings = fixture.Open("Database=db").GetContext().GetOptions();

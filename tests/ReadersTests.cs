@@ -13,10 +13,10 @@ namespace DataAccess.Tests
 		private sealed class RecordingSink : IConfigSink
 		{
 			public List<string> Events = new List<string>();
-			public void jK(string sectionName) { Events.Add("[" + sectionName); }
-			public void qr() { Events.Add("]"); }
-			public void jV(string key) { Events.Add("k:" + key); }
-			public void jp(string value) { Events.Add("v:" + value); }
+			public void BeginSection(string sectionName) { Events.Add("[" + sectionName); }
+			public void EndSection() { Events.Add("]"); }
+			public void SetKey(string key) { Events.Add("k:" + key); }
+			public void SetValue(string value) { Events.Add("v:" + value); }
 		}
 
 		private static List<string> ParseConfig(string main, string part)

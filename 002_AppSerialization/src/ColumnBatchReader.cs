@@ -34,12 +34,12 @@ namespace App.Serialization
             filter.Build(select);
 
             // create OP_QUERY
-            Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.cib);
+            Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.SlaveOk);
             if (context.GetOptions().LogLevel >= 3)
             {
                 // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,
                 // and the rows are read the same way either way.
-                context.LogRequest(requestID, database, collection, settings.cib, 0, -1);
+                context.LogRequest(requestID, database, collection, settings.SlaveOk, 0, -1);
             }
             WrappedList<BsonElement> arrays = new WrappedList<BsonElement>();
             BsonElement reply = context.Exchange(requestID, query);
@@ -60,7 +60,7 @@ namespace App.Serialization
 
             // cursor.id: cursorInfo is dereferenced here and below without a null check, so a reply
             // that has a batch node must also carry the node at ColumnQuery.S.
-            Int64 cursorId = DataConvert.tj(String.Concat(cursorInfo.Value), 0L);
+            Int64 cursorId = DataConvert.ToLong(String.Concat(cursorInfo.Value), 0L);
             // A cursor ID of 0 means the server has no more rows; every other value is sent back
             // in the next getMore request.
             while (0 != cursorId)
@@ -69,10 +69,10 @@ namespace App.Serialization
                 requestID = context.NextRequestId();
 
                 // build OP_GETMORE
-                Byte[] getMore = WireProtocol.a(requestID, database, collection, cursorId, settings.cib, settings.q);
+                Byte[] getMore = WireProtocol.EncodeGetMore(requestID, database, collection, cursorId, settings.SlaveOk, settings.GetMoreBatchSize);
                 if (context.GetOptions().LogLevel >= 3)
                 {
-                    context.G(requestID, database, collection, cursorId, 0);
+                    context.LogGetMore(requestID, database, collection, cursorId, 0);
                 }
 
                 reply = context.Exchange(requestID, getMore);
@@ -91,7 +91,7 @@ namespace App.Serialization
 
                 // The cursor ID is re-read from every reply, because the server's ID for the next
                 // request may differ from the one just sent.
-                cursorId = DataConvert.tj(String.Concat(cursorInfo.Value), 0L);
+                cursorId = DataConvert.ToLong(String.Concat(cursorInfo.Value), 0L);
             }
 
             return arrays;

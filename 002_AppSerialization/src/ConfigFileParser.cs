@@ -42,9 +42,9 @@ namespace App.Serialization
         private WrappedList<String> includeDirs;
 
 
-        public ConfigFileParser(IConfigSink cumulate)
+        public ConfigFileParser(IConfigSink configSink)
         {
-            sink = (IConfigSink)cumulate;
+            sink = (IConfigSink)configSink;
             this.buffer = new ParseBuffer(1024, this);
             this.state = StateStart;  // Initial state.
             this.sectionCount = NoSection;
@@ -63,17 +63,17 @@ namespace App.Serialization
         public void ParseFile(String path)
         {
             // A missing or unreadable file makes Fail throw before any parsing starts.
-            if (!new FileLocator(path).H() || !new FileLocator(path).AA())
+            if (!new FileLocator(path).Exists() || !new FileLocator(path).CanRead())
             {
                 Fail("Unable to open the file '" + path + "'");
             }
-            FileLocator parser = new FileLocator(path).Q();
-            String f = parser.A();	// Directory of the file.
-            if (null != f && f.Length > 0)
+            FileLocator absoluteFile = new FileLocator(path).GetAbsoluteFile();
+            String directory = absoluteFile.GetParent();	// Directory of the file.
+            if (null != directory && directory.Length > 0)
             {
                 // The folder of the file is added to the include folders, so an include with a
                 // bare filename looks next to the file first.
-                AddIncludeDir(f);
+                AddIncludeDir(directory);
             }
             ParseSource(path);
         }
@@ -83,11 +83,11 @@ namespace App.Serialization
         {
             Byte[] bytes = new Byte[1024];
             for (Int32 read = -1;
-                 ((read = r.cY(bytes)) > -1); )
+                 ((read = r.Read(bytes)) > -1); )
             {
-                // Characters reach ProcessChar only through the buffer; r.cY returning -1 means
+                // Characters reach ProcessChar only through the buffer; r.Read returning -1 means
                 // end of stream.
-                this.buffer.s(bytes, 0, read);
+                this.buffer.Decode(bytes, 0, read);
             }
 
             // A value or an include on the last line with no line end is still handled here;
@@ -126,7 +126,7 @@ namespace App.Serialization
             }
             finally
             {
-                r.cY();
+                r.Close();
             }
         }
 
@@ -395,36 +395,36 @@ namespace App.Serialization
         {
             if (null != sink)
             {
-                sink.jK(n);
+                sink.BeginSection(n);
             }
         }
         private void EndSection()
         {
             if (null != sink)
             {
-                sink.qr();
+                sink.EndSection();
             }
         }
         private void SetKey(String n)
         {
             if (null != sink)
             {
-                sink.jV(n);
+                sink.SetKey(n);
             }
         }
         private void SetValue(String n)
         {
             if (null != sink)
             {
-                sink.jp(n);
+                sink.SetValue(n);
             }
         }
 
-        private void IncludeFile(String inclFile)
+        private void IncludeFile(String path)
         {
-            FileLocator inclFilter = new FileLocator(inclFile);
-            String fileName = inclFilter.O();
-            String parentDir = inclFilter.A();
+            FileLocator file = new FileLocator(path);
+            String fileName = file.GetName();
+            String parentDir = file.GetParent();
             // Only a path with no folder part is looked up in the include folders; the first
             // folder that holds the file is used.
             if (DataConvert.IsNullOrEmpty(parentDir))
@@ -433,21 +433,21 @@ namespace App.Serialization
                 {
                     for (Int32 i = 0; i < includeDirs.GetItemCount(); i++)
                     {
-                        FileLocator dir = new FileLocator(DataConvert.D(includeDirs.GetItemAt(i), fileName));
-                        if (dir.H())
+                        FileLocator candidate = new FileLocator(DataConvert.CombinePath(includeDirs.GetItemAt(i), fileName));
+                        if (candidate.Exists())
                         {
-                            inclFilter = dir;
+                            file = candidate;
                             break;
                         }
                     }
                 }
             }
             // An included file that cannot be found is skipped without an error.
-            if (inclFilter.H())
+            if (file.Exists())
             {
                 try
                 {
-                    CreateChild().ParseSource(inclFilter.g());
+                    CreateChild().ParseSource(file.GetPath());
                 }
                 finally
                 {
@@ -459,18 +459,18 @@ namespace App.Serialization
         }
         private void IncludeDirectory(String folder)
         {
-            FileLocator dirs = new FileLocator(folder);
-            String[] allFors;
-            // Each entry in the folder is included in the order dirs.AF() returns them, and a
+            FileLocator directory = new FileLocator(folder);
+            String[] files;
+            // Each entry in the folder is included in the order dirs.ListFiles() returns them, and a
             // missing folder is skipped.
-            if (dirs.H() && dirs.Am())
+            if (directory.Exists() && directory.IsDirectory())
             {
-                allFors = dirs.AF();
-                if (null != allFors)
+                files = directory.ListFiles();
+                if (null != files)
                 {
-                    for (Int32 i = 0; i < allFors.Length; i++)
+                    for (Int32 i = 0; i < files.Length; i++)
                     {
-                        IncludeFile(allFors[i]);
+                        IncludeFile(files[i]);
                     }
                 }
             }
@@ -487,24 +487,24 @@ namespace App.Serialization
             return child;
         }
 
-        private static void Fail(String exce)
+        private static void Fail(String message)
         {
-            throw new System.Exception(exce);
+            throw new System.Exception(message);
         }
 
-        private static Boolean IsBlank(Char wd)
+        private static Boolean IsBlank(Char ch)
         {
-            return (ConfigFileParser.IsSpace(wd) || ConfigFileParser.IsLineEnd(wd));
+            return (ConfigFileParser.IsSpace(ch) || ConfigFileParser.IsLineEnd(ch));
         }
 
-        private static Boolean IsSpace(Char Lo)
+        private static Boolean IsSpace(Char ch)
         {
-            return ' ' == Lo || '\t' == Lo;
+            return ' ' == ch || '\t' == ch;
         }
 
-        private static Boolean IsLineEnd(Char Lo)
+        private static Boolean IsLineEnd(Char ch)
         {
-            return '\r' == Lo || '\n' == Lo;
+            return '\r' == ch || '\n' == ch;
         }
 
     }//end-of-<ConfigFileParser>

@@ -13,14 +13,14 @@ namespace App.Serialization {
 
 		/// <summary>
 		/// The base of the metadata cache key of the connection: the properties of its connection
-		/// string in name order, those left out of the key (Cd) excepted.
+		/// string in name order, those left out of the key (IsSensitiveProperty) excepted.
 		/// </summary>
-		public string Gm() {
+		public string GetCacheKeyBase() {
 			List<string> names = new List<string>(properties.Keys);
 			names.Sort(StringComparer.OrdinalIgnoreCase);
 			StringBuilder key = new StringBuilder();
 			foreach (string name in names) {
-				if (!Cd(name)) {
+				if (!IsSensitiveProperty(name)) {
 					key.Append(name).Append('=').Append(properties[name]).Append(';');
 				}
 			}
@@ -28,12 +28,12 @@ namespace App.Serialization {
 		}
 
 		/// <summary>True for a property of the OAuth sign-in (its catalogue category is OAuth).</summary>
-		public bool Cs(string name) {
+		public bool IsOAuthProperty(string name) {
 			return DataConvert.EqualsIgnoreCase("OAuth", CatalogueSlot(name, 7));
 		}
 
 		/// <summary>True for a property left out of the cache key: a password or a sensitive value.</summary>
-		public bool Cd(string name) {
+		public bool IsSensitiveProperty(string name) {
 			string marker = CatalogueSlot(name, 9);
 			return DataConvert.EqualsIgnoreCase("PASSWORD", marker) || DataConvert.EqualsIgnoreCase("SENSITIVE", marker);
 		}
@@ -42,7 +42,7 @@ namespace App.Serialization {
 		/// The connection to the metadata cache store: the SQLite database of the CacheConnection
 		/// connection string, else the file metadata.db in the CacheLocation folder.
 		/// </summary>
-		public MetadataConnection uq(bool create) {
+		public MetadataConnection CreateCacheConnection(bool create) {
 			string cache = GetConnectionProperty("CacheConnection");
 			if (DataConvert.IsNullOrEmpty(cache)) {
 				cache = "Data Source=" + Path.Combine(GetConnectionProperty("CacheLocation"), "metadata.db");

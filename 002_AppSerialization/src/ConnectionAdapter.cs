@@ -30,9 +30,9 @@ namespace App.Serialization {
 
 		public ConnectionAdapter(string connectionString) {
 			foreach (string part in connectionString.Split(';')) {
-				int eq = part.IndexOf('=');
-				if (eq > 0) {
-					properties[part.Substring(0, eq).Trim()] = part.Substring(eq + 1).Trim();
+				int equalsIndex = part.IndexOf('=');
+				if (equalsIndex > 0) {
+					properties[part.Substring(0, equalsIndex).Trim()] = part.Substring(equalsIndex + 1).Trim();
 				}
 			}
 		}
@@ -67,7 +67,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>The value of a property typed as the settings catalogue declares it (bool, int, else the text).</summary>
-		public object n(string name) {
+		public object GetTypedProperty(string name) {
 			string value = GetConnectionProperty(name);
 			switch (CatalogueSlot(name, 2)) {
 				case "bool": return DataConvert.ToBoolean(value, false);
@@ -88,18 +88,18 @@ namespace App.Serialization {
 			return value == null ? defaultValue : Convert.ToString(value);
 		}
 
-		public int xm(string option, int defaultValue) {
+		public int GetIntOption(string option, int defaultValue) {
 			object value = GetDbOption(option);
 			return value == null ? defaultValue : Convert.ToInt32(value);
 		}
 
-		public bool xT(string option, bool defaultValue) {
+		public bool GetBooleanOption(string option, bool defaultValue) {
 			object value = GetDbOption(option);
 			return value == null ? defaultValue : DataConvert.ToBoolean(Convert.ToString(value), defaultValue);
 		}
 
 		public bool HasOption(string option) {
-			return xT(option, false);
+			return GetBooleanOption(option, false);
 		}
 
 		// ---- session, logging, parsing ----
@@ -126,9 +126,9 @@ namespace App.Serialization {
 			settings = new ProviderSettings();
 			settings.LogLevel = DataConvert.ToInt(GetConnectionProperty("Verbosity"), 1);
 			settings.DefaultDatabase = GetConnectionProperty("Database");
-			settings.cib = GetBooleanProperty("SlaveOK", false);
+			settings.SlaveOk = GetBooleanProperty("SlaveOK", false);
 			settings.BatchSize = DataConvert.ToInt(GetConnectionProperty("Pagesize"), 4096);
-			settings.q = settings.BatchSize;
+			settings.GetMoreBatchSize = settings.BatchSize;
 			settings.y = DataConvert.ToInt(GetConnectionProperty("RowScanDepth"), 100);
 			settings.UseFindCommand = GetBooleanProperty("UseFindAPI", false);
 			settings.FlattenObjects = GetBooleanProperty("FlattenObjects", true);
@@ -140,8 +140,8 @@ namespace App.Serialization {
 			BsonElement command = WireProtocol.Element(null, 3, null);
 			command.AddChild(WireProtocol.Element("buildInfo", 16, 1));
 			BsonElement version = context.RunCommand("admin", command).FindChildByName("versionArray");
-			settings.B.F = Convert.ToInt32(version.GetChildAt(0).Value);
-			settings.B.K = Convert.ToInt32(version.GetChildAt(1).Value);
+			settings.Version.Major = Convert.ToInt32(version.GetChildAt(0).Value);
+			settings.Version.Minor = Convert.ToInt32(version.GetChildAt(1).Value);
 			OpenDataAccess();
 		}
 
@@ -210,16 +210,16 @@ namespace App.Serialization {
 
 		/// <summary>A condition of the catalogue: empty, "Key=NotEmpty", or "Key=v1,v2" (the value of Key is one of them).</summary>
 		private bool ConditionHolds(string condition) {
-			int eq = condition.IndexOf('=');
-			if (eq < 0) {
+			int equalsIndex = condition.IndexOf('=');
+			if (equalsIndex < 0) {
 				return true;
 			}
-			string value = GetConnectionProperty(condition.Substring(0, eq));
-			string expected = condition.Substring(eq + 1);
+			string value = GetConnectionProperty(condition.Substring(0, equalsIndex));
+			string expected = condition.Substring(equalsIndex + 1);
 			if (expected == "NotEmpty") {
 				return !DataConvert.IsNullOrEmpty(value);
 			}
-			return value != null && DataConvert.tU(expected.Split(','), value) >= 0;
+			return value != null && DataConvert.IndexOfIgnoreCase(expected.Split(','), value) >= 0;
 		}
 
 		/// <summary>The SQL dialect of the provider's statements: none.</summary>
@@ -238,19 +238,19 @@ namespace App.Serialization {
 		public TableInfo[] GetTables(string catalog, string schema, string table) {
 			DataContext session = GetContext();
 			string database = schema != null ? schema : settings.DefaultDatabase;
-			QueryRequest request = new QueryRequest(database, WireProtocol.OpQuery, settings.cib);
-			request.Query = WireProtocol.i(settings.B.F);
+			QueryRequest request = new QueryRequest(database, WireProtocol.OpQuery, settings.SlaveOk);
+			request.Query = WireProtocol.ListCollectionsCommand(settings.Version.Major);
 			request.Limit = -1;
 			FieldSpec[] statusFields = FieldSpec.CreateMany("ok, code, errmsg, cursor.id", "ok, code, errmsg, cursor.id");
 			FieldSpec[] fields = FieldSpec.CreateMany(",,,,name,type", ",,,,name,type");
 			IResponseReader reader = new ResponseReader(session, request, new DocumentQuery(settings, ColumnQuery.FirstBatch, fields, statusFields), new DocumentQuery(settings, ColumnQuery.NextBatch, fields, statusFields), statusFields.Length - 1);
 			List<TableInfo> tables = new List<TableInfo>();
-			while (reader.Wz()) {
+			while (reader.Next()) {
 				if (!DataTypeMapper.IsOk(reader, 0)) {
-					throw new DataException("Command", string.Concat(reader.qm(2)));
+					throw new DataException("Command", string.Concat(reader.GetValue(2)));
 				}
-				string name = (string)reader.qm(4);
-				if (DataConvert.EqualsIgnoreCase("collection", (string)reader.qm(5)) && (table == null || DataConvert.EqualsIgnoreCase(table, name))) {
+				string name = (string)reader.GetValue(4);
+				if (DataConvert.EqualsIgnoreCase("collection", (string)reader.GetValue(5)) && (table == null || DataConvert.EqualsIgnoreCase(table, name))) {
 					tables.Add(new TableInfo(CatalogName, database, name, "TABLE", null, null, false, null));
 				}
 			}

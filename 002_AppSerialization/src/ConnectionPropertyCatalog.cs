@@ -20,7 +20,7 @@ namespace App.Serialization {
             // true/false flag, 9 a marker such as PASSWORD or SENSITIVE, 10 and 11 numeric
             // strings, 12 a condition, 13 a slot that is empty in every setting shown, 14 an
             // editor hint such as MULTILINE or FOLDERSELECTOR.
-            string[] Obb;
+            string[] properties;
             // Every slot holds a string, including numbers and flags, and an empty string means no
             // value for that field. Flags are written both as "true" and "True", and as "false"
             // and "False", so anything reading them must ignore case. The value type is usually
@@ -31,7 +31,7 @@ namespace App.Serialization {
             // Key=NotEmpty, where Key names another setting in this array. If a setting is
             // renamed, every condition that refers to it must be changed to match. Keys should
             // stay unique, because nothing here checks for duplicates.
-            Obb = new string[]
+            properties = new string[]
             {
                 "AuthDatabase",
                 "Auth Database",
@@ -2571,7 +2571,7 @@ namespace App.Serialization {
             };
             // Hands back the freshly built array; this method does no validation or lookup of its
             // own.
-            return Obb;
+            return properties;
         }
     }
 }

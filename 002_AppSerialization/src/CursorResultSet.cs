@@ -20,13 +20,13 @@ namespace App.Serialization {
 		/// Moves to the next row; a reply whose ok status is 0 is raised with its errmsg.
 		/// </summary>
 		public bool Next() {
-			if (closed || !reader.Wz()) {
+			if (closed || !reader.Next()) {
 				closed = true;
 				return false;
 			}
 			if (!DataTypeMapper.IsOk(reader, 0)) {
 				closed = true;
-				throw new DataException("Cursor", string.Concat(reader.qm(2)));
+				throw new DataException("Cursor", string.Concat(reader.GetValue(2)));
 			}
 			return true;
 		}
@@ -35,7 +35,7 @@ namespace App.Serialization {
 		/// as milliseconds since 1970), a document or array as JSON text.
 		/// </summary>
 		public object GetValue(int index) {
-			return reader.qm(statusCount + index);
+			return reader.GetValue(statusCount + index);
 		}
 		/// <summary>The value converted to a data type code (see DataConvert.ToDataType).</summary>
 		public object GetValue(int index, int dataType) {

@@ -144,9 +144,9 @@ namespace App.Serialization {
 		public BsonElement RunCommand(string database, BsonElement command) {
 			int requestId = NextRequestId();
 			if (options.LogLevel >= 3) {
-				LogRequest(requestId, database, WireProtocol.OpQuery, options.cib, 0, -1);
+				LogRequest(requestId, database, WireProtocol.OpQuery, options.SlaveOk, 0, -1);
 			}
-			BsonElement reply = Exchange(requestId, WireProtocol.Encode(requestId, database, WireProtocol.OpQuery, command, null, 0, -1, options.cib));
+			BsonElement reply = Exchange(requestId, WireProtocol.Encode(requestId, database, WireProtocol.OpQuery, command, null, 0, -1, options.SlaveOk));
 			BsonElement ok = reply.FindChildByName("ok");
 			if (ok == null || Convert.ToDouble(ok.Value, CultureInfo.InvariantCulture) == 0d) {
 				BsonElement errmsg = reply.FindChildByName("errmsg");
@@ -170,7 +170,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>Logs a getMore request.</summary>
-		public void G(int requestId, string database, string collection, long cursorId, int count) {
+		public void LogGetMore(int requestId, string database, string collection, long cursorId, int count) {
 			LogMessage(string.Format("Request {0}: getMore {1}.{2} (cursor {3}, {4})", requestId, database, collection, cursorId, count), 3);
 		}
 	}

@@ -24,7 +24,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Index of the text in the array ignoring case, or -1 (also for a null array).
 		/// </summary>
-		public static int tU(string[] values, string text) {
+		public static int IndexOfIgnoreCase(string[] values, string text) {
 			if (values == null) {
 				return -1;
 			}
@@ -51,7 +51,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// As ToInt, for 64-bit values.
 		/// </summary>
-		public static long tj(string text, long defaultValue) {
+		public static long ToLong(string text, long defaultValue) {
 			if (IsNullOrEmpty(text)) {
 				return defaultValue;
 			}
@@ -77,7 +77,7 @@ namespace App.Serialization {
 			}
 			return defaultValue;
 		}
-		public static string tF(int value) {
+		public static string IntToString(int value) {
 			return value.ToString(CultureInfo.InvariantCulture);
 		}
 		public static string GetExceptionMessage(Exception error) {
@@ -97,13 +97,13 @@ namespace App.Serialization {
 		/// <summary>
 		/// The UTF-8 bytes of the text.
 		/// </summary>
-		public static byte[] mj(string text) {
+		public static byte[] ToUtf8Bytes(string text) {
 			return Encoding.UTF8.GetBytes(text);
 		}
 		/// <summary>
 		/// Each byte as two hex digits, given as ASCII bytes; lower case unless upperCase is set.
 		/// </summary>
-		public static byte[] Gy(byte[] data, bool upperCase) {
+		public static byte[] ToHexBytes(byte[] data, bool upperCase) {
 			return Encoding.ASCII.GetBytes(upperCase ? Convert.ToHexString(data) : Convert.ToHexStringLower(data));
 		}
 		/// <summary>
@@ -134,7 +134,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// XML-escapes text for an element or a double-quoted attribute; null gives "".
 		/// </summary>
-		public static string Gj(string text) {
+		public static string EscapeXmlText(string text) {
 			if (text == null) {
 				return "";
 			}
@@ -170,7 +170,7 @@ namespace App.Serialization {
 		public static string GetFileName(string path) {
 			return path.Substring(Math.Max(path.LastIndexOf('/'), path.LastIndexOf('\\')) + 1);
 		}
-		public static string D(string directory, string fileName) {
+		public static string CombinePath(string directory, string fileName) {
 			return Path.Combine(directory, fileName);
 		}
 		public static void WriteFile(string content, string path) {

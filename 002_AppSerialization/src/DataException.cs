@@ -23,7 +23,7 @@ namespace App.Serialization {
 	internal sealed class CreateTableException : DataException {
 		public CreateTableException(string message, Exception inner) : base("CreateTable", message, inner) {
 		}
-		public static Exception k(Exception inner, string format, object[] args) {
+		public static Exception Create(Exception inner, string format, object[] args) {
 			return new CreateTableException(MessageFormatter.Format(format, args), inner);
 		}
 	}
@@ -32,8 +32,8 @@ namespace App.Serialization {
 		/// <summary>
 		/// The code becomes the error's category.
 		/// </summary>
-		public static Exception g(int code, string message) {
-			return new DataException(DataConvert.tF(code), message);
+		public static Exception Create(int code, string message) {
+			return new DataException(DataConvert.IntToString(code), message);
 		}
 	}
 }

@@ -39,7 +39,7 @@ namespace App.Serialization {
 
 		/// <summary>True when the reader's current row has a non-zero "ok" value at okIndex.</summary>
 		internal static bool IsOk(IResponseReader reader, int okIndex) {
-			object ok = reader.qm(okIndex);
+			object ok = reader.GetValue(okIndex);
 			return ok != null && Convert.ToDouble(ok, CultureInfo.InvariantCulture) != 0d;
 		}
 

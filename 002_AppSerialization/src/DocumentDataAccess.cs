@@ -48,10 +48,10 @@ namespace App.Serialization {
 		/// <summary>The collections (type TABLE) and views (type VIEW) of a database; no types given: both.</summary>
 		public override TableInfo[] GetTables(string catalog, string schema, string table, string[] tableTypes) {
 			List<TableInfo> tables = new List<TableInfo>();
-			if (tableTypes == null || DataConvert.tU(tableTypes, "TABLE") >= 0) {
+			if (tableTypes == null || DataConvert.IndexOfIgnoreCase(tableTypes, "TABLE") >= 0) {
 				tables.AddRange(connection.GetTables(catalog, schema, table));
 			}
-			if (tableTypes == null || DataConvert.tU(tableTypes, "VIEW") >= 0) {
+			if (tableTypes == null || DataConvert.IndexOfIgnoreCase(tableTypes, "VIEW") >= 0) {
 				tables.AddRange(connection.GetViews(catalog, schema, table));
 			}
 			return tables.ToArray();

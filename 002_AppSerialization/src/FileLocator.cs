@@ -3,8 +3,8 @@ using System.IO;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A path on disk and the questions asked about it: H exists, AA readable, Q absolute, A parent
-	/// folder, O name, g path, Am is a folder, AF the files in the folder (full paths, in name order).
+	/// A path on disk and the questions asked about it: H exists, CanRead readable, Q absolute, A parent
+	/// folder, O name, g path, IsDirectory is a folder, ListFiles the files in the folder (full paths, in name order).
 	/// </summary>
 	internal sealed class FileLocator {
 		private string path;
@@ -13,11 +13,11 @@ namespace App.Serialization {
 			this.path = path;
 		}
 
-		public bool H() {
+		public bool Exists() {
 			return File.Exists(path) || Directory.Exists(path);
 		}
 
-		public bool AA() {
+		public bool CanRead() {
 			try {
 				using (new FileStream(path, FileMode.Open, FileAccess.Read)) {
 				}
@@ -27,30 +27,30 @@ namespace App.Serialization {
 			}
 		}
 
-		public FileLocator Q() {
+		public FileLocator GetAbsoluteFile() {
 			return new FileLocator(Path.GetFullPath(path));
 		}
 
 		/// <summary>
 		/// The folder part of the path; empty or null when the path has none.
 		/// </summary>
-		public string A() {
+		public string GetParent() {
 			return Path.GetDirectoryName(path);
 		}
 
-		public string O() {
+		public string GetName() {
 			return Path.GetFileName(path);
 		}
 
-		public string g() {
+		public string GetPath() {
 			return path;
 		}
 
-		public bool Am() {
+		public bool IsDirectory() {
 			return Directory.Exists(path);
 		}
 
-		public string[] AF() {
+		public string[] ListFiles() {
 			string[] files = Directory.GetFiles(path);
 			Array.Sort(files, StringComparer.Ordinal);
 			return files;

@@ -40,7 +40,7 @@ namespace App.Serialization {
 					}
 					// The slot number is passed on as the iterator key so that concurrent iterators on
 					// one connection stay apart.
-					loadOptions.w("iterator@key", string.Concat(slot));
+					loadOptions.Put("iterator@key", string.Concat(slot));
 				}
 				if (source is IMetadataLoader) {
 					pager = provider.PullLoader(request, (IMetadataLoader)source, loadOptions, handler);
@@ -51,7 +51,7 @@ namespace App.Serialization {
 				if (pager!= null) {
 					// The queue size comes from the connection options and falls back to 5000 when
 					// unset.
-					pager.SetQueueSize(GetSession().xm(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
+					pager.SetQueueSize(GetSession().GetIntOption(EvdeFen.Sql.DbOptions.ParallelPageProviderQueueSize, 5000));
 					pager.SetFirstRow(1);
 					pager.SetMaxRows(-1);
 					if (handler is IPagerHandler) {

@@ -17,7 +17,7 @@ namespace App.Serialization {
 			lock (syncRoot) {
 				for (int index = 0; index < slots.GetItemCount(); index++) {
 					if (slots.GetItemAt(index) == Closed) {
-						closed.Add(DataConvert.tF(index));
+						closed.Add(DataConvert.IntToString(index));
 						// Once reported, a slot is not reused until CloseAll turns it back to
 						// closed.
 						slots.SetItemAt(index, Reported);

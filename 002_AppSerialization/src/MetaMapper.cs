@@ -64,9 +64,9 @@ namespace App.Serialization {
 				return null;
 			}
 			PropertyBagBuilder builder = new PropertyBagBuilder();
-			builder.R("/Root/Info");
-			builder.B(xml);
-			return builder.E();
+			builder.SetPath("/Root/Info");
+			builder.Parse(xml);
+			return builder.GetPropertyBag();
 		}
 		/// <summary>
 		/// Like BuildExtraInfo, but the Info entries under /Root/Info are collected into a list of
@@ -77,8 +77,8 @@ namespace App.Serialization {
 				return null;
 			}
 			ItemListBuilder builder = new ItemListBuilder();
-			builder.R("/Root/Info");
-			builder.B(xml);
+			builder.SetPath("/Root/Info");
+			builder.Parse(xml);
 			return builder.y();
 		}
 		/// <summary>
@@ -102,10 +102,10 @@ namespace App.Serialization {
 				// before they are written into the snippet.
 				xml.Append("<Info").Append(" name").Append("=")
 						.Append("\"")
-						.Append(DataConvert.Gj(name))
+						.Append(DataConvert.EscapeXmlText(name))
 						.Append("\"")
 						.Append(">");
-				xml.Append(DataConvert.Gj(value));
+				xml.Append(DataConvert.EscapeXmlText(value));
 				xml.Append("</Info>");
 			}
 			// The subclass hook runs after the generic Info elements and before the closing tag,

@@ -69,7 +69,7 @@ namespace App.Serialization {
       // An empty result adds nothing to the catalog cache but still records that the schema lookup
       // for this catalog was done.
       if(sis.Length>0) {
-        bool multipleCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
+        bool multipleCatalogs=connection.GetBooleanOption(DbOptions.SupportsMultipleCatalogs,false);
         session.SaveSchemas(catalogName,sis);
         // When no catalog is given, or the connection does not support multiple catalogs, the
         // schema list covers everything, so the catalog entry is marked complete; otherwise only
@@ -90,12 +90,12 @@ namespace App.Serialization {
         session.SaveTables(catalogName,schemaName,tableNamePattern,tis);
         // If full metadata is queried for "Tables", the table list is taken to reveal every
         // catalog and schema, so both are marked fully loaded.
-        if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Tables")>-1) {
+        if(DataConvert.IndexOfIgnoreCase((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Tables")>-1) {
           session.MarkCovered(MetadataRequest.Catalogs,null,null,null,RefreshMode.IncludesEverything);
           session.MarkCovered(MetadataRequest.Schemas,null,null,null,RefreshMode.IncludesEverything);
         } else {
-          bool multipleCatalogs=connection.xT(DbOptions.SupportsMultipleCatalogs,false);
-          bool multipleSchemas=connection.xT(DbOptions.SupportsMultipleSchemas,false);
+          bool multipleCatalogs=connection.GetBooleanOption(DbOptions.SupportsMultipleCatalogs,false);
+          bool multipleSchemas=connection.GetBooleanOption(DbOptions.SupportsMultipleSchemas,false);
           session.MarkCovered(MetadataRequest.Catalogs,null,null,null,multipleCatalogs ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
           session.MarkCovered(MetadataRequest.Schemas,catalogName,null,null,multipleSchemas ? RefreshMode.IncludesCatalog : RefreshMode.IncludesEverything);
         }
@@ -126,10 +126,10 @@ namespace App.Serialization {
       bool groupByTable;
       // With full column metadata, or when extra columns may be listed, the result may hold
       // columns of several tables, so it is split per table before caching.
-      if(DataConvert.tU((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Columns")>-1) {
+      if(DataConvert.IndexOfIgnoreCase((string[])connection.GetDbOption(DbOptions.QueryFullMetadata),"Columns")>-1) {
         groupByTable=true;
       } else {
-        groupByTable=connection.xT(DbOptions.AllowListExtraColumns,false);
+        groupByTable=connection.GetBooleanOption(DbOptions.AllowListExtraColumns,false);
       }
       if(groupByTable) {
         GetMatchingColumns(cis,session,catalogName,schemaName,tableName);
@@ -171,20 +171,20 @@ namespace App.Serialization {
     /// <summary>
     /// The key is the connection's base string plus the hash of every non-string property value,
     /// upper-cased. Properties named "_persist_*" and string values never affect it. Properties for
-    /// which Cd is true are skipped, except, when initiateoauth is OFF, those for which Cs is also
+    /// which IsSensitiveProperty is true are skipped, except, when initiateoauth is OFF, those for which IsOAuthProperty is also
     /// true.
     /// </summary>
     private string BuildCacheKey() {
-      string key=connection.Gm();
+      string key=connection.GetCacheKeyBase();
       bool oauthOff=DataConvert.EqualsIgnoreCase("OFF",connection.GetConnectionProperty("initiateoauth"));
       using(ItemEnumerator<string> propNames=connection.ListConnectionPropertyNames().CreateEnumerator())
       {
         while(propNames.MoveNext()) {
           string propName=propNames.Current;
           if(propName.StartsWith("_persist_")) continue;
-          bool isOAuthProperty=connection.Cs(propName);
-          if(connection.Cd(propName)&&!(oauthOff&&isOAuthProperty)) continue;
-          object propValue=connection.n(propName);
+          bool isOAuthProperty=connection.IsOAuthProperty(propName);
+          if(connection.IsSensitiveProperty(propName)&&!(oauthOff&&isOAuthProperty)) continue;
+          object propValue=connection.GetTypedProperty(propName);
           if(propValue is string) continue;
           key=key+";"+propName+"="+propValue.GetHashCode();
         }

@@ -33,14 +33,14 @@ namespace App.Serialization
         {
             // Servers older than 3.4, judging by the F and K version parts, return an empty list
             // without sending any request.
-            if (options.B.F < 3 || (3 == options.B.F && options.B.K < 4))
+            if (options.Version.Major < 3 || (3 == options.Version.Major && options.Version.Minor < 4))
             {
                 return new TableInfo[0];
             }
             else
             {
-                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, options.cib);
-                request.Query = WireProtocol.i(options.B.F);
+                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, options.SlaveOk);
+                request.Query = WireProtocol.ListCollectionsCommand(options.Version.Major);
                 request.Limit = -1;
 
                 // List of Views
@@ -60,22 +60,22 @@ namespace App.Serialization
                 // statusFields.Length - 1 is 3, the index of cursor.id, which the reader uses to
                 // fetch the following batches.
                 IResponseReader reader = new ResponseReader(context, request, firstQuery, nextQuery, (statusFields.Length - 1));
-                while (reader.Wz())
+                while (reader.Next())
                 {
                     // A row whose ok flag fails is passed to s.LogMessage with its code and message, and
                     // reading goes on instead of throwing.
                     if (!DataTypeMapper.IsOk(reader, 0))
                     {
-                        context.LogMessage(MessageFormatter.Format("Error code: [{0}] - \"{1}\".", reader.qm(1), reader.qm(2)), 0);
+                        context.LogMessage(MessageFormatter.Format("Error code: [{0}] - \"{1}\".", reader.GetValue(1), reader.GetValue(2)), 0);
                     }
                     else
                     {
-                        String tableType = (String)reader.qm(5);
+                        String tableType = (String)reader.GetValue(5);
                         // Only entries whose type is VIEW are kept; ordinary collections are left
                         // out.
                         if (DataConvert.EqualsIgnoreCase("VIEW", tableType))
                         {
-                            views.Add((String)reader.qm(4));
+                            views.Add((String)reader.GetValue(4));
                         }
                     }
                 }

@@ -70,7 +70,7 @@ namespace App.Serialization
 			SQLQuery query = statement.GetQuery();
 			SqlParser parser = query.GetQuery();
 			if (parser.GetSelect() == null)
-				throw ErrorFactory.g(400, MessageFormatter.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
+				throw ErrorFactory.Create(400, MessageFormatter.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
 			SqlQueryStatement select = parser.GetSelect();
 
 			//When dealing with select using metadata translation, we may need to evaluate functions. This builds the collection of ColumnInfo metadata 

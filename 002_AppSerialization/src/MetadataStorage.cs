@@ -32,8 +32,8 @@ namespace App.Serialization
                 // Reads and writes use two separate connections obtained the same way. A read
                 // issued while a write transaction is open on the other connection may therefore
                 // not see uncommitted rows.
-                this.readConnection = provider.uq(true);
-                this.writeConnection = provider.uq(true);
+                this.readConnection = provider.CreateCacheConnection(true);
+                this.writeConnection = provider.CreateCacheConnection(true);
                 this.logger = provider.GetLogger();
                 this.dataAccess = dataAccess;
             }
@@ -154,7 +154,7 @@ namespace App.Serialization
                     RowValues row = catalogMapper.ToRow(catalogInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(objectsInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -273,7 +273,7 @@ namespace App.Serialization
                     RowValues row = schemaMapper.ToRow(schemaInfo);
                     for (int j = 0; j < queryParameterCollection.Size(); j++)
                     {
-                        queryParameterCollection.Get(j).SetValue(row.t(j));
+                        queryParameterCollection.Get(j).SetValue(row.GetValue(j));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -435,7 +435,7 @@ namespace App.Serialization
                     RowValues row = tableMapper.ToRow(tableInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -543,7 +543,7 @@ namespace App.Serialization
                     RowValues row = procedureMapper.ToRow(spInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -640,7 +640,7 @@ namespace App.Serialization
                     RowValues row = columnMapper.ToRow(columnInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -732,7 +732,7 @@ namespace App.Serialization
                     RowValues row = parameterMapper.ToRow(spParameterInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -826,7 +826,7 @@ namespace App.Serialization
                     RowValues row = indexMapper.ToRow(indexInfo);
                     for (int k = 0; k < queryParameterCollection.Size(); k++)
                     {
-                        queryParameterCollection.Get(k).SetValue(row.t(k));
+                        queryParameterCollection.Get(k).SetValue(row.GetValue(k));
                     }
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), queryParameterCollection, 0);
                 }
@@ -892,7 +892,7 @@ namespace App.Serialization
                 result = cachedTypes.GetItemCount() > 0;
                 for (int i = 0; !allTypes && i < tableTypes.Length; i++)
                 {
-                    result = result && DataConvert.tU(cachedTypes.ToTypedArray(typeof(string)), tableTypes[i]) > -1;
+                    result = result && DataConvert.IndexOfIgnoreCase(cachedTypes.ToTypedArray(typeof(string)), tableTypes[i]) > -1;
                 }
                 return result;
             }

@@ -19,7 +19,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Decodes count bytes from offset and passes the characters on.
 		/// </summary>
-		public void s(byte[] buf, int offset, int count) {
+		public void Decode(byte[] buf, int offset, int count) {
 			while (count > 0) {
 				int bytesUsed;
 				int charsUsed;

@@ -10,7 +10,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Sets a value, replacing any value under that name.
 		/// </summary>
-		public void w(string name, object value) {
+		public void Put(string name, object value) {
 			this[name] = value;
 		}
 	}
@@ -25,13 +25,13 @@ namespace App.Serialization {
 		/// <summary>
 		/// Sets the element path, e.g. "/Root/Info".
 		/// </summary>
-		public void R(string path) {
+		public void SetPath(string path) {
 			this.path = path;
 		}
 		/// <summary>
 		/// Reads the snippet.
 		/// </summary>
-		public void B(string xml) {
+		public void Parse(string xml) {
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(xml);
 			foreach (XmlElement element in document.SelectNodes(path)) {
@@ -48,10 +48,10 @@ namespace App.Serialization {
 	/// Like ItemListBuilder, but the values read are given as a PropertyBag: name attribute -> element text.
 	/// </summary>
 	internal class PropertyBagBuilder : ItemListBuilder {
-		public PropertyBag E() {
+		public PropertyBag GetPropertyBag() {
 			PropertyBag bag = new PropertyBag();
 			for (int i = 0; i < y().GetItemCount(); i += 2) {
-				bag.w(y().GetItemAt(i), y().GetItemAt(i + 1));
+				bag.Put(y().GetItemAt(i), y().GetItemAt(i + 1));
 			}
 			return bag;
 		}

@@ -9,13 +9,13 @@ namespace App.Serialization {
 		/// <summary>The database of a table that names no schema.</summary>
 		public string DefaultDatabase;
 		/// <summary>The flag every query and getMore is encoded and logged with (false for eval): SlaveOk.</summary>
-		public bool cib;
+		public bool SlaveOk;
 		/// <summary>The batch size of a getMore request.</summary>
-		public int q;
+		public int GetMoreBatchSize;
 		/// <summary>The number of documents sampled for columns; -1 reads every document through a cursor.</summary>
 		public int y;
 		/// <summary>The server version.</summary>
-		public ServerVersion B = new ServerVersion();
+		public ServerVersion Version = new ServerVersion();
 		public int BatchSize;
 		public bool EnableAggregateCount;
 		public bool UseFindCommand;
@@ -33,7 +33,7 @@ namespace App.Serialization {
 	/// A server version: F is the major and K the minor number.
 	/// </summary>
 	internal sealed class ServerVersion {
-		public int F;
-		public int K;
+		public int Major;
+		public int Minor;
 	}
 }

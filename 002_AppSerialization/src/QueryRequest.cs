@@ -20,7 +20,7 @@ namespace App.Serialization {
 			this.batchSize = batchSize;
 		}
 
-		/// <summary>A request sent with the settings' query flag (ProviderSettings.cib).</summary>
+		/// <summary>A request sent with the settings' query flag (ProviderSettings.SlaveOk).</summary>
 		public QueryRequest(string database, string collection, bool flag) {
 			this.database = database;
 			this.collection = collection;

@@ -2,11 +2,11 @@ using System;
 
 namespace App.Serialization {
 	/// <summary>
-	/// Reads the rows of a query's replies: Wz moves to the next row, qm gives a value of the row.
+	/// Reads the rows of a query's replies: Next moves to the next row, GetValue gives a value of the row.
 	/// </summary>
 	internal interface IResponseReader {
-		bool Wz();
-		object qm(int index);
+		bool Next();
+		object GetValue(int index);
 	}
 
 	/// <summary>
@@ -40,7 +40,7 @@ namespace App.Serialization {
 		/// used up and the cursor is open. A reply without a batch (an error) gives one row of its
 		/// status values.
 		/// </summary>
-		public bool Wz() {
+		public bool Next() {
 			while (batch == null || position + 1 >= batch.GetItemCount()) {
 				BsonElement reply;
 				int requestId = context.NextRequestId();
@@ -54,14 +54,14 @@ namespace App.Serialization {
 				} else if (cursorId != 0 && next != null) {
 					current = next;
 					if (context.GetOptions().LogLevel >= 3) {
-						context.G(requestId, request.database, request.collection, cursorId, request.batchSize);
+						context.LogGetMore(requestId, request.database, request.collection, cursorId, request.batchSize);
 					}
-					reply = context.Exchange(requestId, WireProtocol.a(requestId, request.database, request.collection, cursorId, request.flag, request.batchSize));
+					reply = context.Exchange(requestId, WireProtocol.EncodeGetMore(requestId, request.database, request.collection, cursorId, request.flag, request.batchSize));
 				} else {
 					return false;
 				}
 				status = current.ReadStatus(reply);
-				cursorId = DataConvert.tj(string.Concat(status[cursorIdIndex]), 0L);
+				cursorId = DataConvert.ToLong(string.Concat(status[cursorIdIndex]), 0L);
 				BsonElement batchNode = current.FindBatch(reply);
 				if (batchNode == null) {
 					cursorId = 0;
@@ -77,7 +77,7 @@ namespace App.Serialization {
 			return true;
 		}
 
-		public object qm(int index) {
+		public object GetValue(int index) {
 			return row[index];
 		}
 	}

@@ -8,7 +8,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// The value at a position.
 		/// </summary>
-		public object t(int index) {
+		public object GetValue(int index) {
 			return GetItemAt(index);
 		}
 	}

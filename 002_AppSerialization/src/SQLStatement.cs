@@ -403,7 +403,7 @@ namespace App.Serialization
         {
         }
 
-        public static void SetRowResults(StatementExecutor statement_, MetadataRow[] retb, WrappedList<MetadataRow> results)
+        public static void SetRowResults(StatementExecutor statement_, MetadataRow[] insertedRows, WrappedList<MetadataRow> results)
         {
             if (!statement_.HasTable("LastResultInfo"))
             {
@@ -414,7 +414,7 @@ namespace App.Serialization
                     new ColumnInfo("ErrorStatusCode", DataTypeEnum.String, 2000), new ColumnInfo("ErrorDescription", DataTypeEnum.String, 2000)
                 });
             }
-            for (int i = 0; i < retb.Length; ++i)
+            for (int i = 0; i < insertedRows.Length; ++i)
             {
                 MetadataRow lastResult = null;
                 ItemEnumerator<MetadataRow> enumerator = results.CreateEnumerator();
@@ -454,7 +454,7 @@ namespace App.Serialization
                     returnable.SetString("Success", "true");
                     returnable.SetString("AffectedRows", "1");
                 }
-                returnable.SetString("_id", retb[i].GetString("_id"));
+                returnable.SetString("_id", insertedRows[i].GetString("_id"));
                 statement_.SetTable("LastResultInfo", returnable);
             }
 

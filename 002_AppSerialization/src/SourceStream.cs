@@ -2,14 +2,14 @@ using System.IO;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A source of bytes: cY(buffer) fills the buffer and gives the count read, or -1 at the end.
+	/// A source of bytes: Read(buffer) fills the buffer and gives the count read, or -1 at the end.
 	/// </summary>
 	internal interface IStreamSource {
-		int cY(byte[] buf);
+		int Read(byte[] buf);
 	}
 
 	/// <summary>
-	/// A file read in chunks; cY() closes it.
+	/// A file read in chunks; Read() closes it.
 	/// </summary>
 	internal sealed class SourceStream : IStreamSource {
 		private FileStream stream;
@@ -18,12 +18,12 @@ namespace App.Serialization {
 			this.stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 		}
 
-		public int cY(byte[] buf) {
+		public int Read(byte[] buf) {
 			int read = stream.Read(buf, 0, buf.Length);
 			return read > 0 ? read : -1;
 		}
 
-		public void cY() {
+		public void Close() {
 			stream.Dispose();
 		}
 	}

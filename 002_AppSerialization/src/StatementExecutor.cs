@@ -45,7 +45,7 @@ namespace App.Serialization {
 			ResultTable target = tables[table.GetName()];
 			MetadataRow row = RowFactory.Create();
 			for (int i = 0; i < values.GetItemCount(); i++) {
-				row.SetString(DataConvert.EscapeIdentifier(target.Columns[i].GetColumnName()), values.t(i) == null ? null : Convert.ToString(values.t(i), CultureInfo.InvariantCulture));
+				row.SetString(DataConvert.EscapeIdentifier(target.Columns[i].GetColumnName()), values.GetValue(i) == null ? null : Convert.ToString(values.GetValue(i), CultureInfo.InvariantCulture));
 			}
 			target.Rows.Add(row);
 		}

@@ -44,7 +44,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>A getMore request for a cursor: the getMore command on database.$cmd.</summary>
-		public static byte[] a(int requestId, string database, string collection, long cursorId, bool flag, int batchSize) {
+		public static byte[] EncodeGetMore(int requestId, string database, string collection, long cursorId, bool flag, int batchSize) {
 			BsonElement command = Element(null, 3, null);
 			command.AddChild(Element("getMore", 18, cursorId));
 			command.AddChild(Element("collection", 2, collection));
@@ -55,7 +55,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>The listCollections command (with a cursor, as servers from 3.0 take it).</summary>
-		public static BsonElement i(int serverMajor) {
+		public static BsonElement ListCollectionsCommand(int serverMajor) {
 			BsonElement command = Element(null, 3, null);
 			command.AddChild(Element("listCollections", 16, 1));
 			command.AddChild(Element("cursor", 3, null));

@@ -173,7 +173,7 @@ namespace App.Serialization
         {
             if (this.sqlQuery.GetQuery().GetStatementType() == StatementType.CREATE)
             {
-                throw CreateTableException.k((Exception) null, "The table [{0}] already exists.", new object[1]
+                throw CreateTableException.Create((Exception) null, "The table [{0}] already exists.", new object[1]
                 {
                     (object) this.sqlQuery.GetQuery().GetStatement().GetTableName()
                 });
@@ -320,7 +320,7 @@ namespace App.Serialization
         /// <summary>
         /// Builds a 12-byte id laid out as 4 bytes of time, 3 bytes of host-name hash, 2 bytes of
         /// process id and 3 bytes of counter. The time (seconds since 1970) is written high byte first,
-        /// the other fields low byte first. The result is then converted by DataConvert.Gy and read as
+        /// the other fields low byte first. The result is then converted by DataConvert.ToHexBytes and read as
         /// ASCII text.
         /// </summary>
         public static string GenerateObjectId()
@@ -352,7 +352,7 @@ namespace App.Serialization
             objectId[9] = (byte) (counter & (int) byte.MaxValue);
             objectId[10] = (byte) (counter >> 8 & (int) byte.MaxValue);
             objectId[11] = (byte) (counter >> 16 & (int) byte.MaxValue);
-            byte[] bytes = DataConvert.Gy(objectId, false);
+            byte[] bytes = DataConvert.ToHexBytes(objectId, false);
             return Encoding.ASCII.GetString(bytes);
         }
 
@@ -436,7 +436,7 @@ namespace App.Serialization
             byte[] numArray = new byte[0];
             try
             {
-                numArray = cryptoServiceProvider.ComputeHash(DataConvert.mj(res));
+                numArray = cryptoServiceProvider.ComputeHash(DataConvert.ToUtf8Bytes(res));
             }
             catch (Exception)
             {
@@ -583,19 +583,19 @@ namespace App.Serialization
         /// Follows only the first child spec at each level. "$ROOT" matches whatever node it
         /// reaches.
         /// </summary>
-        internal static BsonElement FindNodeFor(BsonElement pen, FieldSpec spec)
+        internal static BsonElement FindNodeFor(BsonElement node, FieldSpec spec)
         {
-            if (null == pen)
+            if (null == node)
                 return (BsonElement) null;
             if (null == spec.Children)
             {
-                if (spec.Name.Equals(pen.Name))
-                    return pen;
-                return spec.Name.Equals("$ROOT") ? pen : (BsonElement) null;
+                if (spec.Name.Equals(node.Name))
+                    return node;
+                return spec.Name.Equals("$ROOT") ? node : (BsonElement) null;
             }
 
             FieldSpec descr = spec.Children.GetItemAt(0);
-            return ValueAssigner.FindNodeFor(pen.FindChildByName(descr.Name), descr);
+            return ValueAssigner.FindNodeFor(node.FindChildByName(descr.Name), descr);
         }
     }
     internal sealed class NodeTreeHelper
@@ -604,14 +604,14 @@ namespace App.Serialization
         /// Leaf specs (N) set the value and type code. Other specs create any missing children by
         /// name and recurse, so existing children are reused.
         /// </summary>
-        public static void FillPenTree(FieldSpec desc, BsonElement pen, int typeCode, object value)
+        public static void FillPenTree(FieldSpec desc, BsonElement node, int typeCode, object value)
         {
             if (desc.Name != null)
-                pen.Name = desc.Name;
+                node.Name = desc.Name;
             if (desc.IsLeaf)
             {
-                pen.Value = value;
-                pen.TypeCode = (Byte) typeCode;
+                node.Value = value;
+                node.TypeCode = (Byte) typeCode;
             }
             else
             {
@@ -619,17 +619,17 @@ namespace App.Serialization
                 for (int index = 0; index < desc.Children.GetItemCount(); ++index)
                 {
                     FieldSpec descr = desc.Children.GetItemAt(index);
-                    BsonElement pen1 = pen.FindChildByName(descr.Name);
-                    if (pen1 == null)
+                    BsonElement child = node.FindChildByName(descr.Name);
+                    if (child == null)
                     {
-                        pen1 = new BsonElement();
-                        pen1.Name = descr.Name;
+                        child = new BsonElement();
+                        child.Name = descr.Name;
                         if (descr.Children != null && descr.Children.GetItemCount() > 0)
-                            pen1.TypeCode = !FieldSpec.IsArrayIndex(descr.Children.GetItemAt(0).Name) ? (byte) 3 : (byte) 4;
-                        pen.AddChild(pen1);
+                            child.TypeCode = !FieldSpec.IsArrayIndex(descr.Children.GetItemAt(0).Name) ? (byte) 3 : (byte) 4;
+                        node.AddChild(child);
                     }
 
-                    NodeTreeHelper.FillPenTree(descr, pen1, typeCode, value);
+                    NodeTreeHelper.FillPenTree(descr, child, typeCode, value);
                 }
             }
         }
@@ -640,19 +640,19 @@ namespace App.Serialization
         /// </summary>
         public static BsonElement CloneTree(BsonElement value)
         {
-            BsonElement pen1 = new BsonElement();
-            pen1.Parent = (BsonElement) null;
-            pen1.TypeCode = value.TypeCode;
-            pen1.Name = value.Name;
-            pen1.Value = value.Value;
+            BsonElement copy = new BsonElement();
+            copy.Parent = (BsonElement) null;
+            copy.TypeCode = value.TypeCode;
+            copy.Name = value.Name;
+            copy.Value = value.Value;
             for (int index = 0; index < value.GetChildCount(); ++index)
             {
-                BsonElement pen2 = NodeTreeHelper.CloneTree(value.GetChildAt(index));
-                pen2.Parent = pen1;
-                pen1.AddChild(pen2);
+                BsonElement childCopy = NodeTreeHelper.CloneTree(value.GetChildAt(index));
+                childCopy.Parent = copy;
+                copy.AddChild(childCopy);
             }
 
-            return pen1;
+            return copy;
         }
     }
     internal sealed class ConditionTypeValidator : ISqlQueryVisitor
