@@ -56,8 +56,8 @@ namespace DataAccess.Tests
 		public void BuildsPathTreesAndLooksUpValues()
 		{
 			BsonElement root = new BsonElement();
-			NodeTreeHelper.FillPenTree(FieldSpec.Create("a.b.c", "x"), root, 16, 5);
-			NodeTreeHelper.FillPenTree(FieldSpec.Create("a.list.0", "y"), root, 2, "first");
+			NodeTreeHelper.FillNodeTree(FieldSpec.Create("a.b.c", "x"), root, 16, 5);
+			NodeTreeHelper.FillNodeTree(FieldSpec.Create("a.list.0", "y"), root, 2, "first");
 			BsonElement copy = NodeTreeHelper.CloneTree(root);
 
 			BsonElement a = copy.FindChildByName("a");

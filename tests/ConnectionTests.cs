@@ -17,7 +17,7 @@ namespace DataAccess.Tests {
 			Assert.Null(connection.GetConnectionProperty("CreateTableOnInsert"));
 			using (ServerFixture fixture = new ServerFixture()) {
 				ProviderSettings settings = fixture.Open("Database=db").GetContext().GetOptions();
-				Assert.Equal(100, settings.y);
+				Assert.Equal(100, settings.RowScanDepth);
 				Assert.True(settings.FlattenObjects);
 				Assert.Equal("db", settings.DefaultDatabase);
 			}

@@ -34,7 +34,7 @@ namespace App.Serialization
             filter.Build(select);
 
             // create OP_QUERY
-            Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.OpQuery, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.SlaveOk);
+            Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.CommandCollection, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.SlaveOk);
             if (context.GetOptions().LogLevel >= 3)
             {
                 // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,

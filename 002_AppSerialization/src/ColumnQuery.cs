@@ -48,8 +48,8 @@ namespace App.Serialization {
 			IQueryBuilder filter = new WireQueryBuilder(null, settings);
 			filter.Build(select);
 			BsonElement command = filter.GetQuery();
-			if (settings.y > 0) {
-				command.AddChild(WireProtocol.Element("limit", 16, settings.y));
+			if (settings.RowScanDepth > 0) {
+				command.AddChild(WireProtocol.Element("limit", 16, settings.RowScanDepth));
 			}
 			command.AddChild(WireProtocol.Element("singleBatch", 8, true));
 			BsonElement batch = ValueAssigner.FindNodeFor(context.RunCommand(database, command), FirstBatch);

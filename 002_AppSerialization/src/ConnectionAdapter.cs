@@ -129,7 +129,7 @@ namespace App.Serialization {
 			settings.SlaveOk = GetBooleanProperty("SlaveOK", false);
 			settings.BatchSize = DataConvert.ToInt(GetConnectionProperty("Pagesize"), 4096);
 			settings.GetMoreBatchSize = settings.BatchSize;
-			settings.y = DataConvert.ToInt(GetConnectionProperty("RowScanDepth"), 100);
+			settings.RowScanDepth = DataConvert.ToInt(GetConnectionProperty("RowScanDepth"), 100);
 			settings.UseFindCommand = GetBooleanProperty("UseFindAPI", false);
 			settings.FlattenObjects = GetBooleanProperty("FlattenObjects", true);
 			settings.FlattenArrayCount = DataConvert.ToInt(GetConnectionProperty("FlattenArrays"), 0);
@@ -238,7 +238,7 @@ namespace App.Serialization {
 		public TableInfo[] GetTables(string catalog, string schema, string table) {
 			DataContext session = GetContext();
 			string database = schema != null ? schema : settings.DefaultDatabase;
-			QueryRequest request = new QueryRequest(database, WireProtocol.OpQuery, settings.SlaveOk);
+			QueryRequest request = new QueryRequest(database, WireProtocol.CommandCollection, settings.SlaveOk);
 			request.Query = WireProtocol.ListCollectionsCommand(settings.Version.Major);
 			request.Limit = -1;
 			FieldSpec[] statusFields = FieldSpec.CreateMany("ok, code, errmsg, cursor.id", "ok, code, errmsg, cursor.id");

@@ -144,9 +144,9 @@ namespace App.Serialization {
 		public BsonElement RunCommand(string database, BsonElement command) {
 			int requestId = NextRequestId();
 			if (options.LogLevel >= 3) {
-				LogRequest(requestId, database, WireProtocol.OpQuery, options.SlaveOk, 0, -1);
+				LogRequest(requestId, database, WireProtocol.CommandCollection, options.SlaveOk, 0, -1);
 			}
-			BsonElement reply = Exchange(requestId, WireProtocol.Encode(requestId, database, WireProtocol.OpQuery, command, null, 0, -1, options.SlaveOk));
+			BsonElement reply = Exchange(requestId, WireProtocol.Encode(requestId, database, WireProtocol.CommandCollection, command, null, 0, -1, options.SlaveOk));
 			BsonElement ok = reply.FindChildByName("ok");
 			if (ok == null || Convert.ToDouble(ok.Value, CultureInfo.InvariantCulture) == 0d) {
 				BsonElement errmsg = reply.FindChildByName("errmsg");

@@ -74,7 +74,7 @@ namespace App.Serialization {
 					filter.AddChild(WireQueryBuilder.Value("_id", values[i], "_id"));
 				} else {
 					BsonElement value = WireQueryBuilder.Value(null, values[i], names[i]);
-					NodeTreeHelper.FillPenTree(FieldSpec.Parse(names[i], names[i], ",", Options.ColumnDelimiters[0]), item, value.TypeCode, value.Value);
+					NodeTreeHelper.FillNodeTree(FieldSpec.Parse(names[i], names[i], ",", Options.ColumnDelimiters[0]), item, value.TypeCode, value.Value);
 				}
 			}
 			BsonElement push = WireProtocol.Element("$push", 3, null);
@@ -132,7 +132,7 @@ namespace App.Serialization {
 			BsonElement document = WireProtocol.Element(null, 3, null);
 			for (int i = 0; i < names.Length; i++) {
 				BsonElement value = WireQueryBuilder.Value(null, values[i], names[i]);
-				NodeTreeHelper.FillPenTree(FieldSpec.Parse(names[i], names[i], ",", options.ColumnDelimiters[0]), document, value.TypeCode, value.Value);
+				NodeTreeHelper.FillNodeTree(FieldSpec.Parse(names[i], names[i], ",", options.ColumnDelimiters[0]), document, value.TypeCode, value.Value);
 			}
 			return WithId(document);
 		}

@@ -79,7 +79,7 @@ namespace App.Serialization {
 			ItemListBuilder builder = new ItemListBuilder();
 			builder.SetPath("/Root/Info");
 			builder.Parse(xml);
-			return builder.y();
+			return builder.GetItems();
 		}
 		/// <summary>
 		/// Builds a "&lt;Root&gt;" snippet with one "&lt;Info name=\"...\"&gt;value&lt;/Info&gt;"
@@ -667,7 +667,7 @@ namespace App.Serialization {
 			SourceOptions options = new SourceOptions(connection, null, null, new ColumnInfo[0]);
 			// Functions are set not to be resolved by the source, so the executor works out any
 			// function in the select itself over the one-row table.
-			options.k(DbOptions.SourceResolvesFunctions, "Disable");
+			options.SetOption(DbOptions.SourceResolvesFunctions, "Disable");
 			QueryExecutor executor = new QueryExecutor(connection, query, rows, parameters);
 			executor.SetSourceMetadata(new MetadataWrapper(rows.GetMetadata()));
 			executor.SetOptions(options);

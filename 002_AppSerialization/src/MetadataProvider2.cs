@@ -39,7 +39,7 @@ namespace App.Serialization
             }
             else
             {
-                QueryRequest request = new QueryRequest(catalog, WireProtocol.OpQuery, options.SlaveOk);
+                QueryRequest request = new QueryRequest(catalog, WireProtocol.CommandCollection, options.SlaveOk);
                 request.Query = WireProtocol.ListCollectionsCommand(options.Version.Major);
                 request.Limit = -1;
 
@@ -105,7 +105,7 @@ namespace App.Serialization
             {
                 // When o.y is -1 the rows are read with the cursor-based reader, and any other
                 // value uses the plain ColumnQuery.
-                if (-1 == options.y)
+                if (-1 == options.RowScanDepth)
                 {
                     mapping = new ColumnBatchReader(context, cataNM, tableName) ;
                 }
@@ -132,7 +132,7 @@ namespace App.Serialization
             }
             else
             {
-                if (-1 == options.y)
+                if (-1 == options.RowScanDepth)
                 {
                     mapping = new ColumnBatchReader(context, catalog, sql.GetTableName(), sql.GetColumns());
                 }

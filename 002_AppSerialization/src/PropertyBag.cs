@@ -39,7 +39,7 @@ namespace App.Serialization {
 				items.Add(element.InnerText);
 			}
 		}
-		public WrappedList<string> y() {
+		public WrappedList<string> GetItems() {
 			return items;
 		}
 	}
@@ -50,8 +50,8 @@ namespace App.Serialization {
 	internal class PropertyBagBuilder : ItemListBuilder {
 		public PropertyBag GetPropertyBag() {
 			PropertyBag bag = new PropertyBag();
-			for (int i = 0; i < y().GetItemCount(); i += 2) {
-				bag.Put(y().GetItemAt(i), y().GetItemAt(i + 1));
+			for (int i = 0; i < GetItems().GetItemCount(); i += 2) {
+				bag.Put(GetItems().GetItemAt(i), GetItems().GetItemAt(i + 1));
 			}
 			return bag;
 		}

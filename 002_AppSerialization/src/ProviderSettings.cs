@@ -13,7 +13,7 @@ namespace App.Serialization {
 		/// <summary>The batch size of a getMore request.</summary>
 		public int GetMoreBatchSize;
 		/// <summary>The number of documents sampled for columns; -1 reads every document through a cursor.</summary>
-		public int y;
+		public int RowScanDepth;
 		/// <summary>The server version.</summary>
 		public ServerVersion Version = new ServerVersion();
 		public int BatchSize;

@@ -50,7 +50,7 @@ namespace App.Serialization {
 					if (context.GetOptions().LogLevel >= 3) {
 						context.LogRequest(requestId, request.database, request.collection, request.flag, 0, request.Limit);
 					}
-					reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.OpQuery, request.Query, request.Projection, 0, request.Limit, request.flag));
+					reply = context.Exchange(requestId, WireProtocol.Encode(requestId, request.database, WireProtocol.CommandCollection, request.Query, request.Projection, 0, request.Limit, request.flag));
 				} else if (cursorId != 0 && next != null) {
 					current = next;
 					if (context.GetOptions().LogLevel >= 3) {

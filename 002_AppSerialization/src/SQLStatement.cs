@@ -130,10 +130,10 @@ namespace App.Serialization
                 }
 
                 int requestId = context.NextRequestId();
-                byte[] buffer = WireProtocol.Encode(requestId, databaseName, WireProtocol.OpQuery, queryBuilder.GetQuery(), queryBuilder.GetProjection(), 0, -1, false);
+                byte[] buffer = WireProtocol.Encode(requestId, databaseName, WireProtocol.CommandCollection, queryBuilder.GetQuery(), queryBuilder.GetProjection(), 0, -1, false);
                 if (context.GetOptions().LogLevel >= 3)
                 {
-                    context.LogRequest(requestId, databaseName, WireProtocol.OpQuery, false, 0, -1);
+                    context.LogRequest(requestId, databaseName, WireProtocol.CommandCollection, false, 0, -1);
                 }
                 BsonElement document = context.Exchange(requestId, buffer);
                 BsonElement ok = ValueAssigner.FindNodeFor(document, FieldSpec.Create("ok", "ok"));
@@ -459,7 +459,7 @@ namespace App.Serialization
             }
 
         }
-        public static void SetRowResultsTable(StatementExecutor statement_, MetadataRow[] reborns, WrappedList<MetadataRow> results)
+        public static void SetRowResultsTable(StatementExecutor statement_, MetadataRow[] rows, WrappedList<MetadataRow> results)
         {
             SqlTable table = new SqlTable("LastResultInfo");
             if (!statement_.HasTable("LastResultInfo"))
@@ -472,7 +472,7 @@ namespace App.Serialization
 
                 statement_.AddTable("LastResultInfo", new ColumnInfo[] { col_id, col_Success, col_AffectedRows, col_code, col_errmsg });
             }
-            for (int i = 0; i < reborns.Length; ++i)
+            for (int i = 0; i < rows.Length; ++i)
             {
                 MetadataRow lastResult = null;
                 ItemEnumerator<MetadataRow> enumerator = results.CreateEnumerator();
@@ -500,7 +500,7 @@ namespace App.Serialization
 
                 // construct the result-it is basically a pseudo table and can use SQL statement to query it
                 RowValues values = new RowValues();
-                values.Add(reborns[i].GetString("_id"));
+                values.Add(rows[i].GetString("_id"));
                 if (lastResult != null)
                 {
                     values.Add("false");
@@ -620,8 +620,8 @@ namespace App.Serialization
                 else
                 { // no need to use aggregation apis, so just select as usual
                     SqlTable table = ((SqlQueryStatement)statement).GetTable();
-                    bool o = QueryHelpers.TableExists(connection, true, QueryHelpers.ResolveSchema(table, myExecutor.GetOptions()), table.GetName());
-                    if (o || myExecutor.GetOptions().UseFindCommand)
+                    bool tableExists = QueryHelpers.TableExists(connection, true, QueryHelpers.ResolveSchema(table, myExecutor.GetOptions()), table.GetName());
+                    if (tableExists || myExecutor.GetOptions().UseFindCommand)
                     {
                         result = new FindCursorCommand(connection, myExecutor, selectStmt, parameters);
                     }

@@ -25,7 +25,7 @@ namespace App.Serialization {
 		/// <summary>
 		/// Sets an evaluation option (e.g. SourceResolvesFunctions).
 		/// </summary>
-		public void k(string option, string value) {
+		public void SetOption(string option, string value) {
 			options[option] = value;
 		}
 

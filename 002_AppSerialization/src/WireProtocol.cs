@@ -12,7 +12,7 @@ namespace App.Serialization {
 	/// </summary>
 	internal static class WireProtocol {
 		/// <summary>The collection that commands are sent to.</summary>
-		public const string OpQuery = "$cmd";
+		public const string CommandCollection = "$cmd";
 		private const int OP_QUERY = 2004;
 		// OP_QUERY flag bit 2: a secondary may answer.
 		private const int SlaveOkFlag = 4;
@@ -51,7 +51,7 @@ namespace App.Serialization {
 			if (batchSize > 0) {
 				command.AddChild(Element("batchSize", 16, batchSize));
 			}
-			return Encode(requestId, database, OpQuery, command, null, 0, -1, flag);
+			return Encode(requestId, database, CommandCollection, command, null, 0, -1, flag);
 		}
 
 		/// <summary>The listCollections command (with a cursor, as servers from 3.0 take it).</summary>

@@ -604,7 +604,7 @@ namespace App.Serialization
         /// Leaf specs (N) set the value and type code. Other specs create any missing children by
         /// name and recurse, so existing children are reused.
         /// </summary>
-        public static void FillPenTree(FieldSpec desc, BsonElement node, int typeCode, object value)
+        public static void FillNodeTree(FieldSpec desc, BsonElement node, int typeCode, object value)
         {
             if (desc.Name != null)
                 node.Name = desc.Name;
@@ -629,7 +629,7 @@ namespace App.Serialization
                         node.AddChild(child);
                     }
 
-                    NodeTreeHelper.FillPenTree(descr, child, typeCode, value);
+                    NodeTreeHelper.FillNodeTree(descr, child, typeCode, value);
                 }
             }
         }
