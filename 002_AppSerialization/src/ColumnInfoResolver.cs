@@ -7,7 +7,7 @@ namespace App.Serialization
 	/// This class is used to create Datareader based ColumnInfo objects.  
 	/// These are different from those used with DataSets in that there is not as much information available.
 	/// The driver does not know the length and type information beforehand, so it is not set here
-	/// The hope is that the coltype check below will be enough to pass to the FormulaEvaluationContext 
+	/// The hope is that the columnSize check below will be enough to pass to the FormulaEvaluationContext 
 	/// so that EVAL can calc functions and constants.
 	/// </summary>
 	internal sealed class ColumnInfoResolver : ColumnInfoProviderBase

@@ -11,9 +11,8 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// Reads documents of a collection for column discovery. The short names are the ones
-	/// ColumnBatchReader uses: b the session, o the database, V the
-	/// collection, m the columns asked for (null: all), L the settings.
+	/// Reads documents of a collection for column discovery: the columns asked for are null for
+	/// all.
 	/// </summary>
 	internal class ColumnQuery : ColumnQueryBase {
 		internal static readonly FieldSpec FirstBatch = FieldSpec.Create("cursor.firstBatch", "cursor.firstBatch");

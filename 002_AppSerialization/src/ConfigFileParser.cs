@@ -461,7 +461,7 @@ namespace App.Serialization
         {
             FileLocator directory = new FileLocator(folder);
             String[] files;
-            // Each entry in the folder is included in the order dirs.ListFiles() returns them, and a
+            // Each entry in the folder is included in the order directory.ListFiles() returns them, and a
             // missing folder is skipped.
             if (directory.Exists() && directory.IsDirectory())
             {

@@ -7,7 +7,7 @@ using EvdeFen.Sql;
 namespace App.Serialization {
 	/// <summary>
 	/// Base of the document-database metadata providers: views of a database and columns of a
-	/// collection, read through the session s with its settings o; columnQuery is the column query that
+	/// collection, read through the session context with its settings options; columnQuery is the column query that
 	/// SetSource gave (null: each provider picks its own).
 	/// </summary>
 	internal abstract class DataTypeMapper {

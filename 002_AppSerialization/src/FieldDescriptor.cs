@@ -2,8 +2,8 @@ using System;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A column of a cache table: its name (a), its position (N), its data type code (h) and its
-	/// size (e).
+	/// A column of a cache table: its name, its position, its data type code and its
+	/// size.
 	/// </summary>
 	internal class FieldDescriptor {
 		public readonly string Name;

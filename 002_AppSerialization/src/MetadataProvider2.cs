@@ -31,7 +31,7 @@ namespace App.Serialization
         // override
         protected internal override TableInfo[] GetViews(String catalog)
         {
-            // Servers older than 3.4, judging by the F and K version parts, return an empty list
+            // Servers older than 3.4, judging by the Major and Minor version parts, return an empty list
             // without sending any request.
             if (options.Version.Major < 3 || (3 == options.Version.Major && options.Version.Minor < 4))
             {
@@ -96,14 +96,14 @@ namespace App.Serialization
         protected internal override ColumnInfo[] GetColumns(String cataNM, String tableName)
         {
             ColumnQueryBase mapping;
-            // A preset column query in columnQuery takes priority over the choice based on o.y.
+            // A preset column query in columnQuery takes priority over the choice based on options.RowScanDepth.
             if (null != columnQuery)
             {
                 mapping = columnQuery;
             }
             else
             {
-                // When o.y is -1 the rows are read with the cursor-based reader, and any other
+                // When options.RowScanDepth is -1 the rows are read with the cursor-based reader, and any other
                 // value uses the plain ColumnQuery.
                 if (-1 == options.RowScanDepth)
                 {

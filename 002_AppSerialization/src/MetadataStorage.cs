@@ -124,7 +124,7 @@ namespace App.Serialization
                 // Parameters are bound by position: parameter i receives value i of the mapper's
                 // row. The row layout must therefore follow the same order as GetColumns. For
                 // example, with three mapper columns the insert uses p0, p1 and p2, filled from
-                // row.t(0), row.t(1) and row.t(2).
+                // row.GetValue(0), row.GetValue(1) and row.GetValue(2).
                 sqlCollection.Add(new SqlGeneralColumn(descriptors[i].Name, new SqlValueExpression("p" + i, null)));
                 queryParameterCollection.Add(new QueryParameter("p" + i, null));
             }

@@ -6,7 +6,7 @@ using EvdeFen.Sql;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A virtual sys_* metadata table: its name (K), its columns (J) and its rows (GetRows), which it
+	/// A virtual sys_* metadata table: its name (Name), its columns (GetColumns) and its rows (GetRows), which it
 	/// reads from the connection's metadata through the data access that queries it. Column types
 	/// are type codes (16 string, 11 int, 3 bool); sizes come from TypeSizeMapper.
 	/// </summary>

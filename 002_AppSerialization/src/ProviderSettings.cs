@@ -1,8 +1,7 @@
 namespace App.Serialization {
 	/// <summary>
 	/// The settings of a document-database session (what DataContext.GetOptions() returns). The
-	/// short names are the ones the calling files use; the connection fills the values from its
-	/// properties.
+	/// connection fills the values from its properties.
 	/// </summary>
 	internal sealed class ProviderSettings {
 		public int LogLevel;
@@ -30,7 +29,7 @@ namespace App.Serialization {
 	}
 
 	/// <summary>
-	/// A server version: F is the major and K the minor number.
+	/// A server version: its major and minor numbers.
 	/// </summary>
 	internal sealed class ServerVersion {
 		public int Major;

@@ -45,7 +45,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>
-		/// Sets schema-only: f() then works out the result columns and reads no rows.
+		/// Sets schema-only: Execute() then works out the result columns and reads no rows.
 		/// </summary>
 		public void SetSchemaOnly(bool value) {
 			schemaOnly = value;

@@ -601,7 +601,7 @@ namespace App.Serialization
     internal sealed class NodeTreeHelper
     {
         /// <summary>
-        /// Leaf specs (N) set the value and type code. Other specs create any missing children by
+        /// Leaf specs (IsLeaf) set the value and type code. Other specs create any missing children by
         /// name and recurse, so existing children are reused.
         /// </summary>
         public static void FillNodeTree(FieldSpec desc, BsonElement node, int typeCode, object value)
