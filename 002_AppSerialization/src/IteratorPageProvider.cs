@@ -55,7 +55,7 @@ namespace App.Serialization {
 					pager.SetFirstRow(1);
 					pager.SetMaxRows(-1);
 					if (handler is IPagerHandler) {
-						pager.SetHandler((IPagerHandler)(object)handler);
+						pager.SetHandler((IPagerHandler)handler);
 					}
 				}
 			}

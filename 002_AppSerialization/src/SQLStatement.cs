@@ -42,7 +42,7 @@ namespace App.Serialization
         // override
         protected internal override IResultSet Execute()
         {
-            SqlSelectStatement selectStmt = new SqlSelectStatement((Dialect)null);
+            SqlSelectStatement selectStmt = new SqlSelectStatement(null);
 
             SqlValueExpression param1 = Statement.GetParameterList().Get(0);
             string tmpStr = param1.Evaluate().GetValueAsString("");
@@ -600,7 +600,7 @@ namespace App.Serialization
             if (statement is SqlQueryStatement)
             {
                 SqlQueryStatement selectStmt = (SqlQueryStatement)statement;
-                ColumnTable dbTree_ = MetadataProvider.GetColumnTable(connection, (string)null, QueryHelpers.ResolveSchema(selectStmt.GetTable(), myExecutor.GetOptions()), selectStmt.GetTable().GetName());
+                ColumnTable dbTree_ = MetadataProvider.GetColumnTable(connection, null, QueryHelpers.ResolveSchema(selectStmt.GetTable(), myExecutor.GetOptions()), selectStmt.GetTable().GetName());
 
                 ConditionTypeValidator listener2 = new ConditionTypeValidator(dbTree_);
                 selectStmt.Accept(listener2);
@@ -627,7 +627,7 @@ namespace App.Serialization
                     }
                     else
                     {
-                        result = new ViewSelectCommand(connection, myExecutor, (SqlStatement)selectStmt, parameters, recursiveEvalEnabled, false);
+                        result = new ViewSelectCommand(connection, myExecutor, selectStmt, parameters, recursiveEvalEnabled, false);
                     }
                 }
             }
@@ -743,12 +743,12 @@ namespace App.Serialization
             if (statement is SqlQueryStatement)
             {
                 SqlQueryStatement selectStmt = (SqlQueryStatement)statement;
-                ColumnTable dbTree_ = MetadataProvider.GetColumnTable(connection, (string)null, QueryHelpers.ResolveSchema(selectStmt.GetTable(), myExecutor.GetOptions()), selectStmt.GetTable().GetName());
+                ColumnTable dbTree_ = MetadataProvider.GetColumnTable(connection, null, QueryHelpers.ResolveSchema(selectStmt.GetTable(), myExecutor.GetOptions()), selectStmt.GetTable().GetName());
                 ConditionTypeValidator listener = null;
                 if (selectStmt.IsJoinQuery())
                 {
                     SqlTable joinTable = selectStmt.GetTable().GetJoin().GetTable();
-                    ColumnTable joinTree_ = MetadataProvider.GetColumnTable(connection, (string)null, QueryHelpers.ResolveSchema(joinTable, myExecutor.GetOptions()), joinTable.GetName());
+                    ColumnTable joinTree_ = MetadataProvider.GetColumnTable(connection, null, QueryHelpers.ResolveSchema(joinTable, myExecutor.GetOptions()), joinTable.GetName());
                     listener = new ConditionTypeValidator(dbTree_, joinTree_);
                 }
                 else

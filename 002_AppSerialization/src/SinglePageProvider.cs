@@ -15,7 +15,7 @@ namespace App.Serialization {
 			// null and GetResults yields an empty list.
 			if (definition != null || source is IMetadataLoader) {
 				this.collector = new RowCollector();
-				((LoadRequest)(object)request).GetListeners().AddListener(new RowListener(this.collector));
+				((LoadRequest)request).GetListeners().AddListener(new RowListener(this.collector));
 			}
 			if (source is IMetadataLoader) {
 				provider.RunLoader(request, (IMetadataLoader)source, options);

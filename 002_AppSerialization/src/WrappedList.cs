@@ -723,7 +723,7 @@ namespace App.Serialization
             // The proxy wraps the function-aware access. The statement is kept in dataStatement so
             // GetStatement returns the one that was last executed.
             IDataAccess access = new DataAccessProxy(connection, new TableValuedFunctionDataAccess(connection, null));
-            dataStatement = new MetadataStatement(connection, new SQLQuery(parser, GetCommandType(), (string)null, (string)null));
+            dataStatement = new MetadataStatement(connection, new SQLQuery(parser, GetCommandType(), null, null));
             return access.ExecuteQuery(dataStatement, parameters, GetMaxRows());
         }
 
