@@ -18,7 +18,6 @@ namespace App.Serialization
 		/// </summary>
 		public String[] GetPropertyMetadata()
 		{
-			String[] a;
 			// 2430 = 162 settings x 15 slots. Adding or removing a setting means changing this
 			// size by 15 and renumbering every later index, or the tail records shift and readers
 			// misalign.
@@ -2500,8 +2499,7 @@ namespace App.Serialization
 			b[2429] = "";
 			// The whole table is returned with no trimming, so empty trailing slots stay in place
 			// and the 15-slot stride holds for every record.
-			a = b;
-			return a;
+			return b;
 		}
 	}
 }

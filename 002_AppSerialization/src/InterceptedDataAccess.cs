@@ -291,8 +291,7 @@ namespace App.Serialization {
 			}
 		}
 		public EvdeFen.Sql.IDataAccess GetNext() {
-			EvdeFen.Sql.IDataAccess next = inner;
-			return next;
+			return inner;
 		}
 		/// <summary>
 		/// Repeats a delegate call after failures that carry a RetryableException somewhere in their
@@ -379,8 +378,7 @@ namespace App.Serialization {
 					}
 					System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
 				}
-				object value = result;
-				return value;
+				return result;
 			}
 			/// <summary>
 			/// Returns the first RetryableException from the exception down through its inner exceptions, or null
@@ -396,8 +394,7 @@ namespace App.Serialization {
 					}
 					current = current.InnerException;
 				}
-				RetryableException retryable = found;
-				return retryable;
+				return found;
 			}
 		}
 	}

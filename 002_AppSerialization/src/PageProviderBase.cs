@@ -19,8 +19,7 @@ namespace App.Serialization {
 			session = this.provider.GetSession();
 		}
 		public ConnectionAdapter GetSession() {
-			ConnectionAdapter current = session;
-			return current;
+			return session;
 		}
 	}
 }

@@ -23,7 +23,6 @@ namespace App.Serialization
 		/// </summary>
 		public string[] GetPropertyMetadata()
 		{
-			string[] array;
 			// The length must stay a multiple of 15. When adding or removing a setting, change the
 			// size by 15 and shift every later index, or the records after the change will be read
 			// with their fields out of step.
@@ -2609,8 +2608,7 @@ namespace App.Serialization
 			array2[2519] = "";
 			// The array is returned as built. No sorting happens here, so callers see records in
 			// this order: the visible settings roughly alphabetical, followed by the hidden ones.
-			array = array2;
-			return array;
+			return array2;
 		}
 	}
 }
