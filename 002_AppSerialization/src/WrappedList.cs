@@ -712,8 +712,7 @@ namespace App.Serialization
         {
             // Schema-only requests describe the result columns from the procedure metadata and
             // never execute the procedure.
-            bool schemaOnly = PermissionChecker.IsSchemaOnly(this.behavior);
-            if (schemaOnly)
+            if (PermissionChecker.IsSchemaOnly(this.behavior))
             {
                 SqlQueryStatement select = parser.GetSelect();
                 SqlCollection<SqlColumn> columns = select.GetColumns();
