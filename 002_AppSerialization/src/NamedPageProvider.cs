@@ -31,19 +31,14 @@ namespace App.Serialization {
 		}
 		public override WrappedList<MetadataRow> GetResults() {
 			WrappedList<MetadataRow> rows = new WrappedList<MetadataRow>();
-			WrappedList<MetadataRow> result;
-			if (pager == null) {
-				result = rows;
-			}
-			else {
+			if (pager != null) {
 				// Reads until the pager reports done or has no next row, draining every page into
 				// one list.
 				while (!pager.IsDone() && pager.MoveNext(-1)) {
 					rows.Add(pager.GetCurrent());
 				}
-				result = rows;
 			}
-			return result;
+			return rows;
 		}
 	}
 }

@@ -32,13 +32,10 @@ namespace App.Serialization {
 			if (this.collector != null) {
 				rows = this.collector.GetRows();
 			}
-			WrappedList<MetadataRow> result;
 			if (rows == null) {
-				result = new WrappedList<MetadataRow>();
-			} else {
-				result = rows;
+				rows = new WrappedList<MetadataRow>();
 			}
-			return result;
+			return rows;
 		}
 	}
 }
