@@ -436,7 +436,7 @@ namespace App.Serialization
                 {
                     if (enumerator != null)
                     {
-                        ((IDisposable)enumerator).Dispose();
+                        enumerator.Dispose();
                     }
                 }
 
@@ -494,7 +494,7 @@ namespace App.Serialization
                 {
                     if (enumerator != null)
                     {
-                        ((IDisposable)enumerator).Dispose();
+                        enumerator.Dispose();
                     }
                 }
 
@@ -544,7 +544,7 @@ namespace App.Serialization
                     {
                         if (enumerator != null)
                         {
-                            ((IDisposable)enumerator).Dispose();
+                            enumerator.Dispose();
                         }
                     }
                 }
