@@ -12,10 +12,10 @@ namespace App.Serialization
         {
             // A traffic type of zero with no flags means nothing was requested, so UpdateQOS is
             // skipped.
-            bool nothingRequested = trafficType == (short)0 && qosFlags == 0;
+            bool nothingRequested = trafficType == 0 && qosFlags == 0;
             if (!nothingRequested)
             {
-                NSSystem.UpdateQOS(socket, peerSocket, (EndPoint)null, ref qosHandle, trafficType, ref flowId, qosFlags);
+                NSSystem.UpdateQOS(socket, peerSocket, null, ref qosHandle, trafficType, ref flowId, qosFlags);
                 return;
             }
         }
@@ -23,8 +23,7 @@ namespace App.Serialization
         public static void CloseQosHandle(ref System.IntPtr qosHandle)
         {
             // A zero handle means none is open.
-            bool isZero = !(qosHandle != System.IntPtr.Zero);
-            if (!isZero)
+            if (qosHandle != System.IntPtr.Zero)
             {
                 NSSystem.QOSCloseHandle(qosHandle);
                 // Zeroing the handle after closing makes a repeated call a no-op, so the same
