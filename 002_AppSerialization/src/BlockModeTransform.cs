@@ -21,7 +21,7 @@ namespace App.Serialization {
         {
             // CFB and OFB feed the cipher output back into the stream, so they always run the
             // forward direction; only the block modes choose between the two primitives.
-            bool isBlockMode = chainingMode != CipherMode.CFB && !(chainingMode == CipherMode.OFB);
+            bool isBlockMode = chainingMode != CipherMode.CFB && chainingMode != CipherMode.OFB;
 
             if (!isBlockMode)
             {
