@@ -44,7 +44,7 @@ namespace App.Serialization
 
         public ConfigFileParser(IConfigSink configSink)
         {
-            sink = (IConfigSink)configSink;
+            sink = configSink;
             this.buffer = new ParseBuffer(1024, this);
             this.state = StateStart;  // Initial state.
             this.sectionCount = NoSection;
