@@ -31,8 +31,7 @@ namespace App.Serialization {
 		/// Always returns null, whatever the input.
 		/// </summary>
 		protected internal override string GetKeyName(string value) {
-			string normalized = null;
-			return normalized;
+			return null;
 		}
 	}
 }
