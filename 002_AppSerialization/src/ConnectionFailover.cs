@@ -61,7 +61,6 @@ namespace App.Serialization {
     }
 
     private static bool IsConnectionFailure(Exception error) {
-      bool result = false;
       // Walks the whole inner-exception chain, testing the message of each transport error in it.
       for(Exception ex = error; ex != null; ex = ex.InnerException) {
         if(ex is CategorizedException) {
@@ -77,7 +76,7 @@ namespace App.Serialization {
           }
         }
       }
-      return result;
+      return false;
     }
   }
 }
