@@ -48,8 +48,7 @@ namespace App.Serialization {
     /// Always reports the name as unusable.
     /// </summary>
     internal override bool CanUse(string name) {
-      bool result = false;
-      return result;
+      return false;
     }
 
     internal override void Release(Connection connection) { }
