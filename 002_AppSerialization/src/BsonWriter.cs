@@ -306,9 +306,9 @@ namespace App.Serialization
                 case 101:
                     if (MarkupParser.IsWhitespace(ch))
                         break;
-                    // 123 is '{' and 91 is '['. Each one replaces the root with a fresh object or
+                    // '{' and '[' each replace the root with a fresh object or
                     // array element.
-                    if ((int)ch == 123)
+                    if (ch == '{')
                     {
                         this.state = 201;
                         this.StartObject();
@@ -316,7 +316,7 @@ namespace App.Serialization
                     }
                     else
                     {
-                        if ((int)ch != 91)
+                        if (ch != '[')
                             break;
                         this.state = 501;
                         this.StartArray();
@@ -336,7 +336,7 @@ namespace App.Serialization
                     }
                     else
                     {
-                        if ((int)ch == 125)
+                        if (ch == '}')
                         {
                             // A closing brace where a key is expected ends the object, which
                             // covers both {} and a trailing comma before the closer.
@@ -351,7 +351,7 @@ namespace App.Serialization
                         goto case 202;
                     }
                 case 202:
-                    if (MarkupParser.IsQuote(ch) && (int)ch == (int)this.quoteChar)
+                    if (MarkupParser.IsQuote(ch) && ch == this.quoteChar)
                     {
                         this.currentKey = this.TakeBuffer();
                         this.state = 302;
@@ -362,7 +362,7 @@ namespace App.Serialization
                     {
                         // An unquoted key ends at the first colon. It then falls through to state
                         // 302, which consumes that same colon and moves on to the value.
-                        if (MarkupParser.IsColon(ch) && (int)this.quoteChar == 0)
+                        if (MarkupParser.IsColon(ch) && this.quoteChar == '\0')
                         {
                             this.currentKey = this.TakeBuffer();
                             this.state = 302;
@@ -391,7 +391,7 @@ namespace App.Serialization
                         break;
                     // A value that starts with a slash is scanned as a regex, so commas and braces
                     // inside it do not end the member.
-                    if ((int)ch == 47)
+                    if (ch == '/')
                         this.regexState = 1;
                     this.state = 402;
                     this.TakeBuffer();
@@ -402,7 +402,7 @@ namespace App.Serialization
                         bool[] found = new bool[1];
                         // The quote state is read before this character updates it, so the closing
                         // quote itself still counts as inside the quotes.
-                        bool inQuote = (int)this.quoteChar != 0;
+                        bool inQuote = this.quoteChar != '\0';
                         object obj = (object)null;
                         // Braces and brackets inside a quoted value are kept as text and never
                         // start a nested document.
@@ -417,24 +417,24 @@ namespace App.Serialization
                         {
                             if (MarkupParser.IsQuote(ch))
                             {
-                                if ((int)this.quoteChar == 0)
+                                if (this.quoteChar == '\0')
                                     this.quoteChar = ch;
-                                else if ((int)this.quoteChar == (int)ch)
+                                else if (this.quoteChar == ch)
                                     this.quoteChar = char.MinValue;
                             }
-                            else if ((int)ch == 40 && !inQuote)
+                            else if (ch == '(' && !inQuote)
                             {
                                 ++this.parenDepth;
                             }
                             else
                             {
-                                if ((int)ch == 41 && !inQuote)
+                                if (ch == ')' && !inQuote)
                                     --this.parenDepth;
                             }
                             // A comma ends the member only outside parentheses and quotes. For
                             // example, in Timestamp(1, 2) the inner comma has a depth of 1 and
                             // stays part of the value text.
-                            if ((int)ch == 44 && this.parenDepth == 0 && !inQuote)
+                            if (ch == ',' && this.parenDepth == 0 && !inQuote)
                             {
                                 this.state = 201;
                                 // A nested object or array parsed by TryParseNested wins over the
@@ -444,7 +444,7 @@ namespace App.Serialization
                                 this.pendingValue = (object)null;
                                 break;
                             }
-                            else if ((int)ch == 125 && this.parenDepth == 0 && !inQuote)
+                            else if (ch == '}' && this.parenDepth == 0 && !inQuote)
                             {
                                 this.state = 102;
                                 this.AddMember(this.currentKey, this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
@@ -467,9 +467,9 @@ namespace App.Serialization
                         // backslash does not escape the slash after it.
                         if (this.regexState == 2)
                         {
-                            if (!this.escaped && (int)ch == 47)
+                            if (!this.escaped && ch == '/')
                                 this.regexState = 0;
-                            if ((int)ch == 92)
+                            if (ch == '\\')
                                 this.escaped = !this.escaped;
                             else
                                 this.escaped = false;
@@ -484,12 +484,12 @@ namespace App.Serialization
                         break;
                     // A closing bracket where an item is expected ends the array, which covers
                     // both [] and a trailing comma before the closer.
-                    if ((int)ch == 93)
+                    if (ch == ']')
                     {
                         this.state = 102;
                         break;
                     }
-                    if ((int)ch == 47)
+                    if (ch == '/')
                         this.regexState = 1;
                     this.state = 502;
                     this.TakeBuffer();
@@ -502,7 +502,7 @@ namespace App.Serialization
                     bool[] foundItem = new bool[1];
                     // As in an object value, braces, brackets, commas and parentheses inside
                     // quotes are kept as text.
-                    bool inQuotedItem = (int)this.quoteChar != 0;
+                    bool inQuotedItem = this.quoteChar != '\0';
                     object obj1 = (object)null;
                     if (!inQuotedItem)
                         obj1 = this.TryParseNested(ch, foundItem);
@@ -515,30 +515,30 @@ namespace App.Serialization
                     {
                         if (MarkupParser.IsQuote(ch))
                         {
-                            if ((int)this.quoteChar == 0)
+                            if (this.quoteChar == '\0')
                                 this.quoteChar = ch;
-                            else if ((int)this.quoteChar == (int)ch)
+                            else if (this.quoteChar == ch)
                                 this.quoteChar = char.MinValue;
                         }
-                        else if ((int)ch == 40 && !inQuotedItem)
+                        else if (ch == '(' && !inQuotedItem)
                         {
                             ++this.parenDepth;
                         }
                         else
                         {
-                            if ((int)ch == 41 && !inQuotedItem)
+                            if (ch == ')' && !inQuotedItem)
                                 --this.parenDepth;
                         }
-                        // 44 is ',' and 93 is ']'. Only at parenthesis depth 0 and outside quotes
-                        // do they end the current item.
-                        if ((int)ch == 44 && this.parenDepth == 0 && !inQuotedItem)
+                        // ',' and ']' end the current item only at parenthesis depth 0 and outside
+                        // quotes.
+                        if (ch == ',' && this.parenDepth == 0 && !inQuotedItem)
                         {
                             this.state = 501;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
                             this.pendingValue = (object)null;
                             break;
                         }
-                        else if ((int)ch == 93 && this.parenDepth == 0 && !inQuotedItem)
+                        else if (ch == ']' && this.parenDepth == 0 && !inQuotedItem)
                         {
                             this.state = 102;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
@@ -562,8 +562,8 @@ namespace App.Serialization
         /// </summary>
         protected internal object TryParseNested(char ch, bool[] found)
         {
-            bool isObject = (int)ch == 123;
-            bool isArray = (int)ch == 91;
+            bool isObject = ch == '{';
+            bool isArray = ch == '[';
             object result;
             if (isObject || isArray)
             {
@@ -813,25 +813,24 @@ namespace App.Serialization
 
         private static bool IsColon(char ch)
         {
-            return (int)ch == 58;
+            return ch == ':';
         }
 
         private static bool IsWhitespace(char ch)
         {
-            // 32, 9, 10, 13 and 12 are space, tab, line feed, carriage return and form feed.
-            if ((int)ch != 32 && (int)ch != 9 && (int)ch != 10 && (int)ch != 13)
-                return (int)ch == 12;
+            if (ch != ' ' && ch != '\t' && ch != '\n' && ch != '\r')
+                return ch == '\f';
             return true;
         }
 
         private static bool IsSingleQuote(char ch)
         {
-            return (int)ch == 39;
+            return ch == '\'';
         }
 
         private static bool IsDoubleQuote(char ch)
         {
-            return (int)ch == 34;
+            return ch == '"';
         }
 
         private static bool IsQuote(char ch)
@@ -851,7 +850,7 @@ namespace App.Serialization
                 {
                     char first = text[0];
                     char last = text[text.Length - 1];
-                    return ((int)first == 39 || (int)first == 34) && (int)first == (int)last;
+                    return (first == '\'' || first == '"') && first == last;
                 }
                 else
                     return false;
@@ -885,7 +884,7 @@ namespace App.Serialization
                             throw new JsonMarkupException("Invalid JSON markup. The function expects an argument.");
                         char first = str[0];
                         char last = str[str.Length - 1];
-                        if ((int)first == (int)last && ((int)first == 39 || (int)last == 34))
+                        if (first == last && (first == '\'' || last == '"'))
                             str = TextHelper.Substring(str, 1, str.Length - 1);
                         parts[1] = str;
                         return true;
