@@ -247,11 +247,11 @@ namespace App.Serialization
         private int parenDepth = 0;
         private int regexState = 0;
         private bool escaped = false;
-        private BsonElement root = (BsonElement)null;
+        private BsonElement root = null;
         private int position = 0;
         private TextBuilder buffer = new TextBuilder();
-        private string currentKey = (string)null;
-        private object pendingValue = (object)null;
+        private string currentKey = null;
+        private object pendingValue = null;
 
         public MarkupParser(int options)
         {
@@ -403,7 +403,7 @@ namespace App.Serialization
                         // The quote state is read before this character updates it, so the closing
                         // quote itself still counts as inside the quotes.
                         bool inQuote = this.quoteChar != '\0';
-                        object obj = (object)null;
+                        object obj = null;
                         // Braces and brackets inside a quoted value are kept as text and never
                         // start a nested document.
                         if (!inQuote)
@@ -441,14 +441,14 @@ namespace App.Serialization
                                 // buffered text; otherwise the raw buffered characters become the
                                 // value and are typed later in CreateElement.
                                 this.AddMember(this.currentKey, this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
-                                this.pendingValue = (object)null;
+                                this.pendingValue = null;
                                 break;
                             }
                             else if (ch == '}' && this.parenDepth == 0 && !inQuote)
                             {
                                 this.state = 102;
                                 this.AddMember(this.currentKey, this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
-                                this.pendingValue = (object)null;
+                                this.pendingValue = null;
                                 break;
                             }
                             else
@@ -503,7 +503,7 @@ namespace App.Serialization
                     // As in an object value, braces, brackets, commas and parentheses inside
                     // quotes are kept as text.
                     bool inQuotedItem = this.quoteChar != '\0';
-                    object obj1 = (object)null;
+                    object obj1 = null;
                     if (!inQuotedItem)
                         obj1 = this.TryParseNested(ch, foundItem);
                     if (foundItem[0])
@@ -535,14 +535,14 @@ namespace App.Serialization
                         {
                             this.state = 501;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
-                            this.pendingValue = (object)null;
+                            this.pendingValue = null;
                             break;
                         }
                         else if (ch == ']' && this.parenDepth == 0 && !inQuotedItem)
                         {
                             this.state = 102;
                             this.AddArrayItem(this.pendingValue == null ? this.TakeBuffer() : this.pendingValue);
-                            this.pendingValue = (object)null;
+                            this.pendingValue = null;
                             break;
                         }
                         else
@@ -580,15 +580,15 @@ namespace App.Serialization
                 found[0] = true;
                 BsonElement element = parser.GetRoot();
                 if (isObject)
-                    element.TypeCode = (byte)3;
+                    element.TypeCode = 3;
                 else
-                    element.TypeCode = (byte)4;
-                result = (object)element;
+                    element.TypeCode = 4;
+                result = element;
             }
             else
             {
                 found[0] = false;
-                result = (object)null;
+                result = null;
             }
             return result;
         }
@@ -601,13 +601,13 @@ namespace App.Serialization
         private void StartObject()
         {
             this.root = new BsonElement();
-            this.root.TypeCode = (byte)3;
+            this.root.TypeCode = 3;
         }
 
         private void StartArray()
         {
             this.root = new BsonElement();
-            this.root.TypeCode = (byte)4;
+            this.root.TypeCode = 4;
         }
 
         private void AddArrayItem(object value)
@@ -650,8 +650,8 @@ namespace App.Serialization
                 value = str;
                 if (MarkupParser.ValueHelpers.IsQuoted(str))
                 {
-                    element.TypeCode = (byte)2;
-                    element.Value = (object)MarkupParser.ValueHelpers.Unquote(str);
+                    element.TypeCode = 2;
+                    element.Value = MarkupParser.ValueHelpers.Unquote(str);
                     return element;
                 }
                 else
@@ -663,34 +663,34 @@ namespace App.Serialization
                         string argument = parts[1];
                         if (functionName.Equals(MarkupParser.ObjectIdTag))
                         {
-                            element.TypeCode = (byte)7;
-                            element.Value = (object)argument;
+                            element.TypeCode = 7;
+                            element.Value = argument;
                         }
                         else if (functionName.Equals(MarkupParser.IsoDateTag))
                         {
-                            element.TypeCode = (byte)9;
+                            element.TypeCode = 9;
                             // The stored value is the text form of the parsed date, not the date
                             // object itself.
-                            element.Value = (object)string.Concat((object)BsonDateParser.ParseIsoDate(argument));
+                            element.Value = string.Concat((object)BsonDateParser.ParseIsoDate(argument));
                         }
                         else if (functionName.Equals(MarkupParser.TimestampTag))
                         {
-                            element.TypeCode = (byte)17;
-                            element.Value = (object)string.Concat((object)BsonDateParser.ParseTimestamp(argument));
+                            element.TypeCode = 17;
+                            element.Value = string.Concat((object)BsonDateParser.ParseTimestamp(argument));
                         }
                         else if (functionName.Equals(MarkupParser.NumberIntTag))
                         {
-                            element.TypeCode = (byte)16;
-                            element.Value = (object)argument;
+                            element.TypeCode = 16;
+                            element.Value = argument;
                         }
                         else if (functionName.Equals(MarkupParser.NumberLongTag))
                         {
-                            element.TypeCode = (byte)18;
-                            element.Value = (object)argument;
+                            element.TypeCode = 18;
+                            element.Value = argument;
                         }
                         else if (functionName.Equals(MarkupParser.BinDataTag))
                         {
-                            element.TypeCode = (byte)5;
+                            element.TypeCode = 5;
                             string[] strArray = TextHelper.Split(argument, ",");
                             // The first BinData argument must be an integer, or int.Parse throws;
                             // it is the subtype. The second argument, with its quotes removed,
@@ -698,7 +698,7 @@ namespace App.Serialization
                             int num = int.Parse(strArray[0]);
                             element.Subtype = (byte)num;
                             string data = strArray[1].Trim();
-                            element.Value = (object)MarkupParser.ValueHelpers.Unquote(data);
+                            element.Value = MarkupParser.ValueHelpers.Unquote(data);
                         }
                         else
                             throw new JsonMarkupException("The function is not defined.'" + functionName + "'");
@@ -706,16 +706,16 @@ namespace App.Serialization
                     }
                     else
                     {
-                        if (value.Equals((object)MarkupParser.NullLiteral))
+                        if (value.Equals(MarkupParser.NullLiteral))
                         {
-                            element.TypeCode = (byte)10;
-                            element.Value = (object)MarkupParser.NullLiteral;
+                            element.TypeCode = 10;
+                            element.Value = MarkupParser.NullLiteral;
                             return element;
                         }
-                        else if (value.Equals((object)MarkupParser.TrueLiteral) || value.Equals((object)MarkupParser.FalseLiteral))
+                        else if (value.Equals(MarkupParser.TrueLiteral) || value.Equals(MarkupParser.FalseLiteral))
                         {
-                            element.TypeCode = (byte)8;
-                            element.Value = (object)(string)value;
+                            element.TypeCode = 8;
+                            element.Value = (string)value;
                             return element;
                         }
                         else
@@ -728,8 +728,8 @@ namespace App.Serialization
                             try
                             {
                                 int.Parse((string)value);
-                                element.Value = (object)(string)value;
-                                element.TypeCode = (byte)16;
+                                element.Value = (string)value;
+                                element.TypeCode = 16;
                                 parsed = true;
                             }
                             catch (Exception)
@@ -740,8 +740,8 @@ namespace App.Serialization
                                 if (!parsed)
                                 {
                                     long.Parse((string)value);
-                                    element.Value = (object)(string)value;
-                                    element.TypeCode = (byte)18;
+                                    element.Value = (string)value;
+                                    element.TypeCode = 18;
                                     parsed = true;
                                 }
                             }
@@ -755,9 +755,9 @@ namespace App.Serialization
                                     // Invariant culture makes the decimal point always '.',
                                     // whatever the current thread culture is.
                                     NumberFormatInfo invariantNumberFormat = CultureInfo.InvariantCulture.NumberFormat;
-                                    double.Parse((string)value, (IFormatProvider)invariantNumberFormat);
-                                    element.TypeCode = (byte)1;
-                                    element.Value = (object)(string)value;
+                                    double.Parse((string)value, invariantNumberFormat);
+                                    element.TypeCode = 1;
+                                    element.Value = (string)value;
                                     parsed = true;
                                 }
                             }
@@ -768,13 +768,13 @@ namespace App.Serialization
                             {
                                 if (((string)value).Length >= 2 && ((string)value).StartsWith("/") && ((string)value).EndsWith("/"))
                                 {
-                                    element.TypeCode = (byte)11;
-                                    element.Value = (object)((string)value).Substring(1, ((string)value).Length - 2);
+                                    element.TypeCode = 11;
+                                    element.Value = ((string)value).Substring(1, ((string)value).Length - 2);
                                 }
                                 else
                                 {
-                                    element.TypeCode = (byte)2;
-                                    element.Value = (object)(string)value;
+                                    element.TypeCode = 2;
+                                    element.Value = (string)value;
                                 }
                             }
                             return element;
@@ -804,9 +804,9 @@ namespace App.Serialization
         {
             // The buffer is always emptied after reading, so each key or value starts from an
             // empty buffer.
-            string text = (string)null;
+            string text = null;
             if (this.buffer != null)
-                text = ((object)this.buffer).ToString();
+                text = this.buffer.ToString();
             this.buffer.SetLength(0);
             return text;
         }
@@ -902,7 +902,7 @@ namespace App.Serialization
     internal class ErrorCatalog : ErrorCatalogBase
     {
         public static ErrorCatalog Instance = new ErrorCatalog();
-        private NameTableMap<string, string> messages = (NameTableMap<string, string>)null;
+        private NameTableMap<string, string> messages = null;
 
         protected internal ErrorCatalog()
         {
