@@ -60,11 +60,11 @@ namespace App.Serialization
             {
                 throw MessageFormatter.CreateException((Exception) null, "The query '{0}' is not supported.", new object[1]
                 {
-                    (object) this.sqlQuery.GetQuery().GetOriginal()
+                    this.sqlQuery.GetQuery().GetOriginal()
                 });
             }
 
-            IDataCommand command = (IDataCommand) null;
+            IDataCommand command = null;
             // A non-null lookup sends SELECT and INSERT to the table commands. UPDATE and DELETE
             // on such a table throw.
             TableLookup outputDataMap = TableLookup.Find(this.statement.GetTable(), this.connection);
@@ -72,17 +72,17 @@ namespace App.Serialization
             {
                 SqlQueryStatement query = (SqlQueryStatement) this.statement;
                 if (outputDataMap != null)
-                    command = (IDataCommand) new SelectCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new SelectCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (QueryHelpers.HasColumnMatching(query, QueryHelpers.AggregateFunctionNames) || query.IsDistinct() ||
                          (query.GetGroupBy().Size() > 0))
                 {
-                    command = (IDataCommand) new DistinctCommand(this.connection, this.context, query, this.parameters);
+                    command = new DistinctCommand(this.connection, this.context, query, this.parameters);
                 }
                 else
                 {
                     // The "collection" setting is optional here. Without it the query goes
                     // straight to the view select.
-                    if (this.sqlQuery.GetSettings() != null && this.sqlQuery.GetSettings().ContainsKey((object) "collection"))
+                    if (this.sqlQuery.GetSettings() != null && this.sqlQuery.GetSettings().ContainsKey("collection"))
                     {
                         string collection = (string) this.sqlQuery.GetSettings().Get("collection");
                         // When the table has no schema, the connection's default (DefaultDatabase) is used,
@@ -92,41 +92,41 @@ namespace App.Serialization
                             : this.context.GetOptions().DefaultDatabase,
                             collection);
                         if (isWorkspace)
-                            return (IDataCommand) new FindCursorSimpleCommand(this.connection, this.context, this.statement, this.parameters);
+                            return new FindCursorSimpleCommand(this.connection, this.context, this.statement, this.parameters);
                     }
 
-                    command = (IDataCommand) new ViewSelectCommand(this.connection, this.context, (SqlStatement) query, this.parameters, true);
+                    command = new ViewSelectCommand(this.connection, this.context, query, this.parameters, true);
                 }
             }
             else if ((this.statement is SqlInsertStatement) || (this.statement is SqlXsertStatement))
             {
                 if (outputDataMap != null)
-                    command = (IDataCommand) new TableInsertCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new TableInsertCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (((SqlInsertStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new InsertSelectCommand(this.connection, this.context, this.statement);
+                    command = new InsertSelectCommand(this.connection, this.context, this.statement);
                 else
-                    command = (IDataCommand) new InsertValuesCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new InsertValuesCommand(this.connection, this.context, this.statement, this.parameters);
             }
             else if (this.statement is SqlUpdateStatement)
             {
                 if (outputDataMap != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlUpdateStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
+                    command = new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
                 else
-                    command = (IDataCommand) new UpdateCommand(this.connection, this.context, (SqlUpdateStatement) this.statement, this.parameters);
+                    command = new UpdateCommand(this.connection, this.context, (SqlUpdateStatement) this.statement, this.parameters);
             }
             else if (this.statement is SqlDeleteStatement)
             {
                 if (outputDataMap != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlDeleteStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
+                    command = new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
                 else
-                    command = (IDataCommand) new DeleteCommand(this.connection, this.context, (SqlDeleteStatement) this.statement, this.parameters);
+                    command = new DeleteCommand(this.connection, this.context, (SqlDeleteStatement) this.statement, this.parameters);
             }
             else if (this.statement is SqlDropStatement)
-                command = (IDataCommand) new DropTableCommand(this.connection, this.context, (SqlDropStatement) this.statement);
+                command = new DropTableCommand(this.connection, this.context, (SqlDropStatement) this.statement);
             // Null when the statement type matches none of the branches.
             return command;
         }
@@ -175,21 +175,21 @@ namespace App.Serialization
             {
                 throw CreateTableException.Create((Exception) null, "The table [{0}] already exists.", new object[1]
                 {
-                    (object) this.sqlQuery.GetQuery().GetStatement().GetTableName()
+                    this.sqlQuery.GetQuery().GetStatement().GetTableName()
                 });
             }
 
-            IDataCommand command = (IDataCommand) null;
+            IDataCommand command = null;
             TableLookup tableLookup = TableLookup.Find(this.statement.GetTable(), this.connection);
             if (this.statement is SqlQueryStatement)
             {
                 SqlQueryStatement query = (SqlQueryStatement) this.statement;
                 if (tableLookup != null)
-                    command = (IDataCommand) new SelectCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new SelectCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (QueryHelpers.HasColumnMatching(query, QueryHelpers.AggregateFunctionNames) || query.IsDistinct() ||
                          (query.GetGroupBy().Size() > 0))
                 {
-                    command = (IDataCommand) new DistinctCommand(this.connection, this.context, query, this.parameters);
+                    command = new DistinctCommand(this.connection, this.context, query, this.parameters);
                 }
                 else
                 {
@@ -199,39 +199,39 @@ namespace App.Serialization
                         ? this.statement.GetTable().GetSchema()
                         : this.context.GetOptions().DefaultDatabase, collection);
                     if (isWorkspace)
-                        return (IDataCommand) new FindCursorCommand(this.connection, this.context, this.statement, this.parameters);
-                    command = (IDataCommand) new ViewSelectCommand(this.connection, this.context, (SqlStatement) query, this.parameters);
+                        return new FindCursorCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new ViewSelectCommand(this.connection, this.context, query, this.parameters);
                 }
             }
             else if ((this.statement is SqlInsertStatement) || (this.statement is SqlXsertStatement))
             {
                 if (tableLookup != null)
-                    command = (IDataCommand) new TableInsertCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new TableInsertCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (((SqlInsertStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new InsertSelectCommand(this.connection, this.context, this.statement);
+                    command = new InsertSelectCommand(this.connection, this.context, this.statement);
                 else
-                    command = (IDataCommand) new InsertValuesCommand(this.connection, this.context, this.statement, this.parameters);
+                    command = new InsertValuesCommand(this.connection, this.context, this.statement, this.parameters);
             }
             else if (this.statement is SqlUpdateStatement)
             {
                 if (tableLookup != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlUpdateStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
+                    command = new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
                 else
-                    command = (IDataCommand) new UpdateCommand(this.connection, this.context, (SqlUpdateStatement) this.statement, this.parameters);
+                    command = new UpdateCommand(this.connection, this.context, (SqlUpdateStatement) this.statement, this.parameters);
             }
             else if (this.statement is SqlDeleteStatement)
             {
                 if (tableLookup != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlDeleteStatement) this.statement).GetSelect() != null)
-                    command = (IDataCommand) new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
+                    command = new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
                 else
-                    command = (IDataCommand) new DeleteCommand(this.connection, this.context, (SqlDeleteStatement) this.statement, this.parameters);
+                    command = new DeleteCommand(this.connection, this.context, (SqlDeleteStatement) this.statement, this.parameters);
             }
             else if (this.statement is SqlDropStatement)
-                command = (IDataCommand) new DropTableCommand(this.connection, this.context, this.statement);
+                command = new DropTableCommand(this.connection, this.context, this.statement);
             return command;
         }
     }
@@ -331,10 +331,10 @@ namespace App.Serialization
             // The seconds since 1970 are masked to their low 32 bits, so only those bits of the
             // value are kept.
             int timestamp = (int) (uint.MaxValue & (clock.GetUtcTicks() - epochTicks) / TimeSpan.TicksPerSecond);
-            objectId[3] = (byte) (timestamp & (int) byte.MaxValue);
-            objectId[2] = (byte) (timestamp >> 8 & (int) byte.MaxValue);
-            objectId[1] = (byte) (timestamp >> 16 & (int) byte.MaxValue);
-            objectId[0] = (byte) (timestamp >> 24 & (int) byte.MaxValue);
+            objectId[3] = (byte) (timestamp & byte.MaxValue);
+            objectId[2] = (byte) (timestamp >> 8 & byte.MaxValue);
+            objectId[1] = (byte) (timestamp >> 16 & byte.MaxValue);
+            objectId[0] = (byte) (timestamp >> 24 & byte.MaxValue);
             // Only the first three bytes of the MD5 hash are used. The hash comes back empty if
             // hashing throws, and then these reads throw.
             byte[] machineHash = QueryHelpers.HashMachineName(QueryHelpers.GetHostName());
@@ -344,14 +344,14 @@ namespace App.Serialization
             // Only the low 16 bits of the process id are kept, so two process ids that differ only
             // above bit 15 give the same bytes.
             int processId = QueryHelpers.GetProcessId();
-            objectId[7] = (byte) (processId & (int) byte.MaxValue);
-            objectId[8] = (byte) (processId >> 8 & (int) byte.MaxValue);
+            objectId[7] = (byte) (processId & byte.MaxValue);
+            objectId[8] = (byte) (processId >> 8 & byte.MaxValue);
             // Only the low 24 bits of the counter are kept. The counter starts at a random value,
             // so ids from separate runs rarely share counter bytes.
             int counter = QueryHelpers.NextCounter();
-            objectId[9] = (byte) (counter & (int) byte.MaxValue);
-            objectId[10] = (byte) (counter >> 8 & (int) byte.MaxValue);
-            objectId[11] = (byte) (counter >> 16 & (int) byte.MaxValue);
+            objectId[9] = (byte) (counter & byte.MaxValue);
+            objectId[10] = (byte) (counter >> 8 & byte.MaxValue);
+            objectId[11] = (byte) (counter >> 16 & byte.MaxValue);
             byte[] bytes = DataConvert.ToHexBytes(objectId, false);
             return Encoding.ASCII.GetString(bytes);
         }
@@ -371,9 +371,9 @@ namespace App.Serialization
             bool flag = false;
             TableInfo[] tableInfoArray = new TableInfo[0];
             if (isView)
-                tableInfoArray = connection.GetViews((string) null, filter, (string) null);
+                tableInfoArray = connection.GetViews(null, filter, null);
             else
-                tableInfoArray = connection.GetTables((string) null, filter, (string) null);
+                tableInfoArray = connection.GetTables(null, filter, null);
             foreach (TableInfo tableInfo in tableInfoArray)
             {
                 if (isView && !string.Equals("____SOURCE_VIEW", tableInfo.GetExtraInfo("____INTERNAL_TYPE")))
@@ -561,16 +561,16 @@ namespace App.Serialization
             if (null == root)
                 return;
             BsonElement node = ValueAssigner.FindNodeFor(root, spec);
-            object value = (object) null;
+            object value = null;
             if (node != null)
             {
                 // Nodes with type code 3 or 4 are converted through BsonJsonRenderer with both options. Other
                 // nodes give their raw Value.
-                if (node.TypeCode == (Byte) 3 || node.TypeCode == (Byte) 4)
+                if (node.TypeCode == 3 || node.TypeCode == 4)
                 {
-                    value = (object) new BsonJsonRenderer(firstOption, secondOption);
+                    value = new BsonJsonRenderer(firstOption, secondOption);
                     ((BsonJsonRenderer) value).Write(node);
-                    value = (object) ((BsonJsonRenderer) value).GetJson();
+                    value = ((BsonJsonRenderer) value).GetJson();
                 }
                 else
                     value = node.Value;
@@ -586,12 +586,12 @@ namespace App.Serialization
         internal static BsonElement FindNodeFor(BsonElement node, FieldSpec spec)
         {
             if (null == node)
-                return (BsonElement) null;
+                return null;
             if (null == spec.Children)
             {
                 if (spec.Name.Equals(node.Name))
                     return node;
-                return spec.Name.Equals("$ROOT") ? node : (BsonElement) null;
+                return spec.Name.Equals("$ROOT") ? node : null;
             }
 
             FieldSpec descr = spec.Children.GetItemAt(0);
@@ -641,7 +641,7 @@ namespace App.Serialization
         public static BsonElement CloneTree(BsonElement value)
         {
             BsonElement copy = new BsonElement();
-            copy.Parent = (BsonElement) null;
+            copy.Parent = null;
             copy.TypeCode = value.TypeCode;
             copy.Name = value.Name;
             copy.Value = value.Value;
@@ -779,7 +779,7 @@ namespace App.Serialization
             {
                 throw MessageFormatter.CreateException((Exception) null, "The table [{0}] does not exist.", new object[1]
                 {
-                    (object) table.GetName()
+                    table.GetName()
                 });
             }
         }
@@ -826,17 +826,17 @@ namespace App.Serialization
         {
             if (column.GetMetadata() != null)
                 return;
-            ColumnInfo columnInfo = (ColumnInfo) null;
+            ColumnInfo columnInfo = null;
             try
             {
-                columnInfo = MetadataProvider.GetColumnTable(this.connection, (string) null, this.behaviours, this.dataSetName).FindColumn(column.GetColumnName());
+                columnInfo = MetadataProvider.GetColumnTable(this.connection, null, this.behaviours, this.dataSetName).FindColumn(column.GetColumnName());
             }
             catch (Exception)
             {
                 columnInfo = new ColumnInfo(column.GetColumnName(), 16, 2000);
             }
 
-            column.SetMetadata((ISqlColumnMeta) new SqlColumnMeta(columnInfo));
+            column.SetMetadata(new SqlColumnMeta(columnInfo));
         }
 
         /// <summary>
