@@ -358,8 +358,7 @@ namespace App.Serialization
 
         public static string ResolveSchema(SqlTable table, ProviderSettings connection)
         {
-            string str = table.GetSchema() != null ? table.GetSchema() : connection.DefaultDatabase;
-            return str;
+            return table.GetSchema() != null ? table.GetSchema() : connection.DefaultDatabase;
         }
 
         /// <summary>
@@ -415,15 +414,12 @@ namespace App.Serialization
 
         private static string GetHostName()
         {
-            string hostName = Dns.GetHostName();
-            return hostName;
+            return Dns.GetHostName();
         }
 
         private static int GetProcessId()
         {
-            int num = 0;
-            num = Process.GetCurrentProcess().Id;
-            return num;
+            return Process.GetCurrentProcess().Id;
         }
 
         /// <summary>
