@@ -46,7 +46,7 @@ namespace App.Serialization {
 			select.GetColumns().Add(new SqlWildcardColumn());
 			WrappedList<MetadataRow> rows = definition.Table.GetRows(new MetadataQueryDataAccess(session), select, null);
 			for (int i = 0; i < rows.GetItemCount(); i++) {
-				((LoadRequest)(object)request).GetListeners().Publish(rows.GetItemAt(i));
+				((LoadRequest)request).GetListeners().Publish(rows.GetItemAt(i));
 			}
 		}
 		public void RunLoader(LoadContext request, IMetadataLoader loader, PropertyBag options) {
@@ -64,7 +64,7 @@ namespace App.Serialization {
 		}
 		private static RowPager Pull(LoadContext request, Action producer) {
 			RowPager pager = new RowPager(producer);
-			((LoadRequest)(object)request).GetListeners().AddListener(new RowListener(pager));
+			((LoadRequest)request).GetListeners().AddListener(new RowListener(pager));
 			return pager;
 		}
 	}
