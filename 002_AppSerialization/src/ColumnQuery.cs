@@ -41,7 +41,7 @@ namespace App.Serialization {
 		/// (RowScanDepth; 0 takes them all).
 		/// </summary>
 		protected internal virtual WrappedList<BsonElement> ReadRows() {
-			SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
+			SqlSelectStatement select = new SqlSelectStatement(null);
 			select.SetColumns(columns);
 			select.SetTable(new SqlTable(collection));
 			IQueryBuilder filter = new WireQueryBuilder(null, settings);

@@ -124,7 +124,7 @@ namespace App.Serialization {
 			registry.Register(requestId, request);
 			Send(message);
 			ResponseParser response = ResponseParser.Parse(request, requestId);
-			BsonWriter reply = new BsonWriter((ReadOptions)null);
+			BsonWriter reply = new BsonWriter(null);
 			ReplyReader.ReadDocuments(request, reply, buffer);
 			registry.Release(response.GetHeader().GetResponseTo());
 			if (options.LogLevel >= 3) {

@@ -56,7 +56,7 @@ namespace App.Serialization {
 		/// and limit with the child-table columns turned into their paths.
 		/// </summary>
 		internal SqlSelectStatement Rewrite(SqlQueryStatement statement) {
-			SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
+			SqlSelectStatement select = new SqlSelectStatement(null);
 			select.SetTable(new SqlTable(null, Database, Collection));
 			SqlCollection<SqlColumn> columns = new SqlCollection<SqlColumn>();
 			for (int i = 0; i < statement.GetColumns().Size(); i++) {
