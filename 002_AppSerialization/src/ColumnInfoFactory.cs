@@ -30,7 +30,7 @@ namespace App.Serialization {
 		/// string); size, precision and scale are numbers as text (empty reads as 0).
 		/// </summary>
 		public static ColumnInfo CreateColumn(string catalogName, string schemaName, string tableName, string columnName, string size, int ordinal, string typeName, bool isKey, bool isNullable, string description, string precision, string scale, string reference, bool isReadonly, string dataTypeName, bool isAutoIncrement) {
-			int dataType = 16;
+			int dataType = DataTypeEnum.String;
 			for (int i = 0; i < XsdTypes.Length; i += 2) {
 				if (string.Equals((string) XsdTypes[i + 1], typeName, StringComparison.OrdinalIgnoreCase)) {
 					dataType = (int) XsdTypes[i];

@@ -53,7 +53,7 @@ namespace App.Serialization {
 				command.Parameters.AddWithValue("@table", table);
 				using (SqliteDataReader reader = command.ExecuteReader()) {
 					while (reader.Read()) {
-						columns.Add(new ColumnInfo(reader.GetString(0), 16, 255));
+						columns.Add(new ColumnInfo(reader.GetString(0), DataTypeEnum.String, 255));
 					}
 				}
 			}
@@ -174,7 +174,7 @@ namespace App.Serialization {
 			public ColumnInfo[] GetMetadata() {
 				ColumnInfo[] columns = new ColumnInfo[reader.FieldCount];
 				for (int i = 0; i < columns.Length; i++) {
-					columns[i] = new ColumnInfo(reader.GetName(i), 16, 255);
+					columns[i] = new ColumnInfo(reader.GetName(i), DataTypeEnum.String, 255);
 				}
 				return columns;
 			}
