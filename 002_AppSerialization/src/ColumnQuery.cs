@@ -37,8 +37,8 @@ namespace App.Serialization {
 		}
 
 		/// <summary>
-		/// The sample: one batch of the find command on the collection, at most L.y documents
-		/// (RowScanDepth; 0 takes them all).
+		/// The sample: one batch of the find command on the collection, at most RowScanDepth documents
+		/// (0 takes them all).
 		/// </summary>
 		protected internal virtual WrappedList<BsonElement> ReadRows() {
 			SqlSelectStatement select = new SqlSelectStatement(null);

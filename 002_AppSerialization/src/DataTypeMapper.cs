@@ -125,7 +125,7 @@ namespace App.Serialization {
 			}
 		}
 
-		/// <summary>The BSON type name of a type code (the name DataTypeMapper.J reads back).</summary>
+		/// <summary>The BSON type name of a type code (the name DataTypeMapper.ToBsonType reads back).</summary>
 		private static string TypeName(int bsonType) {
 			switch (bsonType) {
 				case 1: return "double";

@@ -163,7 +163,7 @@ namespace App.Serialization {
 		}
 
 		/// <summary>
-		/// The stored list of a kind marked by d, filtered by the name pattern (and table types);
+		/// The stored list of a kind marked by MarkCovered, filtered by the name pattern (and table types);
 		/// null when nothing is stored, or when the list covers only part of it and nothing matches.
 		/// </summary>
 		private Array Covered(MetadataRequest request, string catalog, string schema, string pattern, Type type, params string[] types) {
