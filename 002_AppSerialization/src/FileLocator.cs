@@ -3,8 +3,8 @@ using System.IO;
 
 namespace App.Serialization {
 	/// <summary>
-	/// A path on disk and the questions asked about it: Exists exists, CanRead readable, GetAbsoluteFile absolute, GetParent parent
-	/// folder, GetName name, GetPath path, IsDirectory is a folder, ListFiles the files in the folder (full paths, in name order).
+	/// A path on disk and the questions asked about it; ListFiles gives the files in the folder (full paths, in name
+	/// order).
 	/// </summary>
 	internal sealed class FileLocator {
 		private string path;
