@@ -31,20 +31,20 @@ namespace App.Serialization
 
             SqlTable tableDef = query.GetQuery().GetStatement().GetTable();
             String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.GetOptions());
-            ColumnTable dBMetaCollection = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
+            ColumnTable columnTable = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
             // Filter operand types are checked against the original statement, before the clone
             // below is modified.
             if (query.GetQuery().GetSelect() != null)
             {
-                ConditionTypeValidator fromTableFixupQueryVisitor = new ConditionTypeValidator(dBMetaCollection);
-                query.GetQuery().GetStatement().Accept(fromTableFixupQueryVisitor);
+                ConditionTypeValidator validator = new ConditionTypeValidator(columnTable);
+                query.GetQuery().GetStatement().Accept(validator);
             }
 
-            QueryModifier dBTableMetaInfoBuilder = new QueryModifier(dBMetaCollection, str);
+            QueryModifier modifier = new QueryModifier(columnTable, str);
             // The parsed query is cloned, so QueryModifier changes only this factory's statement
             // and leaves the caller's query untouched.
             SqlParser sqlParser = (SqlParser) query.GetQuery().Clone();
-            dBTableMetaInfoBuilder.Modify(sqlParser);
+            modifier.Modify(sqlParser);
             this.statement = sqlParser.GetStatement();
         }
 
@@ -67,11 +67,11 @@ namespace App.Serialization
             IDataCommand command = null;
             // A non-null lookup sends SELECT and INSERT to the table commands. UPDATE and DELETE
             // on such a table throw.
-            TableLookup outputDataMap = TableLookup.Find(this.statement.GetTable(), this.connection);
+            TableLookup lookup = TableLookup.Find(this.statement.GetTable(), this.connection);
             if (this.statement is SqlQueryStatement)
             {
                 SqlQueryStatement query = (SqlQueryStatement) this.statement;
-                if (outputDataMap != null)
+                if (lookup != null)
                     command = new SelectCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (QueryHelpers.HasColumnMatching(query, QueryHelpers.AggregateFunctionNames) || query.IsDistinct() ||
                          (query.GetGroupBy().Size() > 0))
@@ -87,11 +87,11 @@ namespace App.Serialization
                         string collection = (string) this.sqlQuery.GetSettings().Get("collection");
                         // When the table has no schema, the connection's default (DefaultDatabase) is used,
                         // the same fallback as ResolveSchema.
-                        bool isWorkspace = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
+                        bool sourceViewExists = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
                             ? this.statement.GetTable().GetSchema()
                             : this.context.GetOptions().DefaultDatabase,
                             collection);
-                        if (isWorkspace)
+                        if (sourceViewExists)
                             return new FindCursorSimpleCommand(this.connection, this.context, this.statement, this.parameters);
                     }
 
@@ -100,7 +100,7 @@ namespace App.Serialization
             }
             else if ((this.statement is SqlInsertStatement) || (this.statement is SqlXsertStatement))
             {
-                if (outputDataMap != null)
+                if (lookup != null)
                     command = new TableInsertCommand(this.connection, this.context, this.statement, this.parameters);
                 else if (((SqlInsertStatement) this.statement).GetSelect() != null)
                     command = new InsertSelectCommand(this.connection, this.context, this.statement);
@@ -109,7 +109,7 @@ namespace App.Serialization
             }
             else if (this.statement is SqlUpdateStatement)
             {
-                if (outputDataMap != null)
+                if (lookup != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlUpdateStatement) this.statement).GetSelect() != null)
                     command = new UpdateSelectCommand(this.connection, this.context, (SqlUpdateStatement) this.statement);
@@ -118,7 +118,7 @@ namespace App.Serialization
             }
             else if (this.statement is SqlDeleteStatement)
             {
-                if (outputDataMap != null)
+                if (lookup != null)
                     throw MessageFormatter.CreateException((Exception) null, "This feature has not yet been implemented.", new object[0]);
                 if (((SqlDeleteStatement) this.statement).GetSelect() != null)
                     command = new DeleteSelectCommand(this.connection, this.context, (SqlDeleteStatement) this.statement);
@@ -151,16 +151,16 @@ namespace App.Serialization
 
             SqlTable tableDef = query.GetQuery().GetStatement().GetTable();
             String dbName = QueryHelpers.ResolveSchema(tableDef, mongoDBConnection.GetOptions());
-            ColumnTable dBMetaCollection = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
+            ColumnTable columnTable = MetadataProvider.GetColumnTable(this.connection, this.connection.GetCatalogName(), dbName, tableDef.GetName());
             if (query.GetQuery().GetSelect() != null)
             {
-                ConditionTypeValidator fromTableFixupQueryVisitor = new ConditionTypeValidator(dBMetaCollection);
-                query.GetQuery().GetStatement().Accept(fromTableFixupQueryVisitor);
+                ConditionTypeValidator validator = new ConditionTypeValidator(columnTable);
+                query.GetQuery().GetStatement().Accept(validator);
             }
 
-            QueryModifier dBTableMetaInfoBuilder = new QueryModifier(dBMetaCollection, str);
+            QueryModifier modifier = new QueryModifier(columnTable, str);
             SqlParser sqlParser = (SqlParser) query.GetQuery().Clone();
-            dBTableMetaInfoBuilder.Modify(sqlParser);
+            modifier.Modify(sqlParser);
             this.statement = sqlParser.GetStatement();
         }
 
@@ -195,10 +195,10 @@ namespace App.Serialization
                 {
                     // The setting is read without a ContainsKey check.
                     string collection = (string) this.sqlQuery.GetSettings().Get("collection");
-                    bool isWorkspace = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
+                    bool sourceViewExists = QueryHelpers.TableExists(this.connection, true, this.statement.GetTable().GetSchema() != null
                         ? this.statement.GetTable().GetSchema()
                         : this.context.GetOptions().DefaultDatabase, collection);
-                    if (isWorkspace)
+                    if (sourceViewExists)
                         return new FindCursorCommand(this.connection, this.context, this.statement, this.parameters);
                     command = new ViewSelectCommand(this.connection, this.context, query, this.parameters);
                 }
@@ -450,7 +450,7 @@ namespace App.Serialization
         }
 
         /// <summary>
-        /// Depth-first search; it stops at the first node whose name passes FieldSpec.k.
+        /// Depth-first search; it stops at the first node whose name passes FieldSpec.IsArrayIndex.
         /// </summary>
         private static bool ContainsMarker(FieldSpec descr)
         {
