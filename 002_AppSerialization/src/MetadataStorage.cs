@@ -52,9 +52,8 @@ namespace App.Serialization
         {
             // The status check comes first so that a missing objects table is never queried for a
             // list that was never saved.
-            bool flag = !this.StatusTableExists() || !IsCached(null, null, "Catalog", null);
             CatalogInfo[] result;
-            if (flag)
+            if (!this.StatusTableExists() || !IsCached(null, null, "Catalog", null))
             {
                 result = null;
             }
@@ -83,8 +82,7 @@ namespace App.Serialization
                 {
                     // The result set is closed even when reading throws. It stays null only if
                     // ExecuteQuery itself failed.
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -102,8 +100,7 @@ namespace App.Serialization
         {
             // The status table is created outside the transaction. It therefore remains even if
             // the inserts below are rolled back.
-            bool flag = this.StatusTableExists();
-            if (!flag)
+            if (!this.StatusTableExists())
             {
                 this.CreateStatusTable();
             }
@@ -141,8 +138,7 @@ namespace App.Serialization
                 // The status row is inserted before the objects table is checked. When the table
                 // has to be created, the create statement runs inside this same transaction.
                 this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), null, 0);
-                flag = this.ObjectsTableExists();
-                if (!flag)
+                if (!this.ObjectsTableExists())
                 {
                     this.CreateObjectsTable();
                 }
@@ -187,9 +183,8 @@ namespace App.Serialization
         /// </summary>
         public SchemaInfo[] GetSchemas(string catalog)
         {
-            bool flag = !this.StatusTableExists() || !IsCached(catalog, null, "Schema", null);
             SchemaInfo[] result;
-            if (flag)
+            if (!this.StatusTableExists() || !IsCached(catalog, null, "Schema", null))
             {
                 result = null;
             }
@@ -218,8 +213,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -234,8 +228,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveSchemas(string catalog, SchemaInfo[] schemas)
         {
-            bool flag = this.StatusTableExists();
-            if (!flag)
+            if (!this.StatusTableExists())
             {
                 this.CreateStatusTable();
             }
@@ -251,8 +244,7 @@ namespace App.Serialization
                 sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
                 sqlInsertStatement.SetColumns(sqlCollection);
                 this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), null, 0);
-                flag = this.ObjectsTableExists();
-                if (!flag)
+                if (!this.ObjectsTableExists())
                 {
                     this.CreateObjectsTable();
                 }
@@ -295,9 +287,8 @@ namespace App.Serialization
         /// </summary>
         public TableInfo[] GetTables(string catalog, string schema, string table, string[] tableTypes)
         {
-            bool flag = !this.StatusTableExists() || !IsCached(catalog, schema, "Table", tableTypes);
             TableInfo[] result;
-            if (flag)
+            if (!this.StatusTableExists() || !IsCached(catalog, schema, "Table", tableTypes))
             {
                 result = null;
             }
@@ -340,8 +331,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -358,8 +348,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveTables(string catalog, string schema, string table, string[] tableTypes, TableInfo[] tables)
         {
-            bool flag = this.StatusTableExists();
-            if (!flag)
+            if (!this.StatusTableExists())
             {
                 this.CreateStatusTable();
             }
@@ -407,8 +396,7 @@ namespace App.Serialization
                     sqlInsertStatement.SetColumns(sqlCollection);
                     this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), null, 0);
                 }
-                flag = this.ObjectsTableExists();
-                if (!flag)
+                if (!this.ObjectsTableExists())
                 {
                     this.CreateObjectsTable();
                 }
@@ -454,9 +442,8 @@ namespace App.Serialization
         /// </summary>
         public SpInfo[] GetProcedures(string catalog, string schema, string procedure)
         {
-            bool flag = !this.StatusTableExists() || !IsCached(catalog, schema, "Procedure", null);
             SpInfo[] result;
-            if (flag)
+            if (!this.StatusTableExists() || !IsCached(catalog, schema, "Procedure", null))
             {
                 result = null;
             }
@@ -487,8 +474,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -503,8 +489,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveProcedures(string catalog, string schema, string procedure, SpInfo[] procedures)
         {
-            bool flag = this.StatusTableExists();
-            if (!flag)
+            if (!this.StatusTableExists())
             {
                 this.CreateStatusTable();
             }
@@ -521,8 +506,7 @@ namespace App.Serialization
                 sqlInsertStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
                 sqlInsertStatement.SetColumns(sqlCollection);
                 this.writeConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlInsertStatement), 1)), null, 0);
-                flag = this.ObjectsTableExists();
-                if (!flag)
+                if (!this.ObjectsTableExists())
                 {
                     this.CreateObjectsTable();
                 }
@@ -563,9 +547,8 @@ namespace App.Serialization
         /// </summary>
         public ColumnInfo[] GetColumns(string catalog, string schema, string table)
         {
-            bool flag = !this.ColumnsTableExists();
             ColumnInfo[] result;
-            if (flag)
+            if (!this.ColumnsTableExists())
             {
                 result = null;
             }
@@ -598,8 +581,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -614,8 +596,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveColumns(string catalog, string schema, string table, ColumnInfo[] columns)
         {
-            bool flag = this.ColumnsTableExists();
-            if (!flag)
+            if (!this.ColumnsTableExists())
             {
                 this.CreateColumnsTable();
             }
@@ -659,9 +640,8 @@ namespace App.Serialization
         /// </summary>
         public SpParameterInfo[] GetProcedureParameters(string catalog, string schema, string procedure)
         {
-            bool flag = !this.ColumnsTableExists();
             SpParameterInfo[] result;
-            if (flag)
+            if (!this.ColumnsTableExists())
             {
                 result = null;
             }
@@ -690,8 +670,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -706,8 +685,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveProcedureParameters(string catalog, string schema, string procedure, SpParameterInfo[] parameters)
         {
-            bool flag = this.ColumnsTableExists();
-            if (!flag)
+            if (!this.ColumnsTableExists())
             {
                 this.CreateColumnsTable();
             }
@@ -751,9 +729,8 @@ namespace App.Serialization
         /// </summary>
         public IndexInfo[] GetIndexes(string catalog, string schema, string table)
         {
-            bool flag = !this.ColumnsTableExists();
             IndexInfo[] result;
-            if (flag)
+            if (!this.ColumnsTableExists())
             {
                 result = null;
             }
@@ -784,8 +761,7 @@ namespace App.Serialization
                 }
                 finally
                 {
-                    flag = (resultSet == null);
-                    if (!flag)
+                    if (resultSet != null)
                     {
                         resultSet.Close();
                     }
@@ -800,8 +776,7 @@ namespace App.Serialization
         /// </summary>
         public void SaveIndexes(string catalog, string schema, string table, IndexInfo[] indexes)
         {
-            bool flag = this.ColumnsTableExists();
-            if (!flag)
+            if (!this.ColumnsTableExists())
             {
                 this.CreateColumnsTable();
             }
@@ -845,9 +820,8 @@ namespace App.Serialization
         /// </summary>
         public long GetCapabilities()
         {
-            bool flag = this.readConnection is ExtendedConnection;
             long result;
-            if (flag)
+            if (this.readConnection is ExtendedConnection)
             {
                 result = CacheOptions.AllFlagsMask | CacheOptions.CacheEnabledFlag;
             }
@@ -883,8 +857,7 @@ namespace App.Serialization
                 while (resultSet.Next())
                 {
                     string tableType = (string)resultSet.GetValue(1);
-                    bool flag = DataConvert.EqualsIgnoreCase("F", (string)resultSet.GetValue(0)) && (tableType == null) == allTypes;
-                    if (flag)
+                    if (DataConvert.EqualsIgnoreCase("F", (string)resultSet.GetValue(0)) && (tableType == null) == allTypes)
                     {
                         cachedTypes.Add(tableType);
                     }
@@ -902,8 +875,7 @@ namespace App.Serialization
             }
             finally
             {
-                bool flag = resultSet != null;
-                if (flag)
+                if (resultSet != null)
                 {
                     // QueryStatus exceptions are not caught here. resultSet is null only if
                     // QueryStatus returned null.
@@ -937,11 +909,9 @@ namespace App.Serialization
                 schema,
                 elementType
             });
-            bool flag = elementType == "Table";
-            if (flag)
+            if (elementType == "Table")
             {
-                flag = (tableTypes != null && tableTypes.Length > 0);
-                if (flag)
+                if (tableTypes != null && tableTypes.Length > 0)
                 {
                     WrappedList<string> tableTypeColumns = new WrappedList<string>();
                     int typeCount = tableTypes.Length;
@@ -981,8 +951,7 @@ namespace App.Serialization
                     CatalogInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(CatalogInfo));
                     return result;
@@ -1007,8 +976,7 @@ namespace App.Serialization
                     SchemaInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(SchemaInfo));
                     return result;
@@ -1033,8 +1001,7 @@ namespace App.Serialization
                     TableInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(TableInfo));
                     return result;
@@ -1059,8 +1026,7 @@ namespace App.Serialization
                     SpInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(SpInfo));
                     return result;
@@ -1085,8 +1051,7 @@ namespace App.Serialization
                     ColumnInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(ColumnInfo));
                     return result;
@@ -1111,8 +1076,7 @@ namespace App.Serialization
                     IndexInfo item = mapper.FromResultSet(resultSet);
                     list.Add(item);
                 }
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(IndexInfo));
                     return result;
@@ -1138,8 +1102,7 @@ namespace App.Serialization
                     list.Add(item);
                 }
                 
-                bool flag = list.GetItemCount() > 0;
-                if (flag)
+                if (list.GetItemCount() > 0)
                 {
                     result = list.ToTypedArray(typeof(SpParameterInfo));
                     return result;
@@ -1163,8 +1126,7 @@ namespace App.Serialization
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.StatusTable);
-                bool flag = columns != null && columns.Length != 0;
-                if (flag)
+                if (columns != null && columns.Length != 0)
                 {
                     result = true;
                     return result;
@@ -1208,8 +1170,7 @@ namespace App.Serialization
             }
             finally
             {
-                bool flag = dataStatement != null;
-                if (flag)
+                if (dataStatement != null)
                 {
                     // The statement is closed even when the create fails, and the exception still
                     // propagates to the Save caller.
@@ -1224,8 +1185,7 @@ namespace App.Serialization
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.ObjectsTable);
-                bool flag = columns != null && columns.Length != 0;
-                if (flag)
+                if (columns != null && columns.Length != 0)
                 {
                     result = true;
                     return result;
@@ -1268,8 +1228,7 @@ namespace App.Serialization
             }
             finally
             {
-                bool flag = dataStatement != null;
-                if (flag)
+                if (dataStatement != null)
                 {
                     dataStatement.Close();
                 }
@@ -1282,8 +1241,7 @@ namespace App.Serialization
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.ColumnsTable);
-                bool flag = columns != null && columns.Length != 0;
-                if (flag)
+                if (columns != null && columns.Length != 0)
                 {
                     result = true;
                     return result;
@@ -1326,8 +1284,7 @@ namespace App.Serialization
             }
             finally
             {
-                bool flag = dataStatement != null;
-                if (flag)
+                if (dataStatement != null)
                 {
                     dataStatement.Close();
                 }
@@ -1340,8 +1297,7 @@ namespace App.Serialization
         /// </summary>
         private void EnsureConnected()
         {
-            bool hasValue = this.autoCommit.HasValue;
-            if (!hasValue)
+            if (!this.autoCommit.HasValue)
             {
                 this.writeConnection.Connect();
                 this.autoCommit = this.writeConnection.GetAutoCommit();
@@ -1354,9 +1310,8 @@ namespace App.Serialization
         private static SqlCollection<SqlColumn> ToSelectColumns(FieldDescriptor[] columns)
         {
             SqlCollection<SqlColumn> sqlCollection = new SqlCollection<SqlColumn>();
-            bool flag = columns == null || columns.Length == 0;
             SqlCollection<SqlColumn> result;
-            if (flag)
+            if (columns == null || columns.Length == 0)
             {
                 result = sqlCollection;
             }
@@ -1386,9 +1341,8 @@ namespace App.Serialization
         /// </summary>
         private static SqlConditionNode BuildCriteria(string[] columns, string[] values, SqlLogicalOperator op)
         {
-            bool flag = values == null || values.Length == 0;
             SqlConditionNode result;
-            if (flag)
+            if (values == null || values.Length == 0)
             {
                 result = null;
             }
@@ -1399,8 +1353,7 @@ namespace App.Serialization
                 {
                     string value = values[i];
                     string column = columns[i];
-                    flag = (value != null);
-                    if (flag)
+                    if (value != null)
                     {               
                         conditions.Add(new SqlCriteria(new SqlGeneralColumn(column), ComparisonType.EQUAL, new SqlValueExpression(SqlValueType.STRING, value)));
                     }
