@@ -154,8 +154,8 @@ namespace App.Serialization {
 		public override CatalogInfo FromResultSet(IResultSet resultSet) {
 			// A null catalog name is passed to the constructor as null; it is not replaced with an
 			// empty string.
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			CatalogInfo info = new CatalogInfo(catalogName, extraInfo);
 			return info;
 		}
@@ -187,9 +187,9 @@ namespace App.Serialization {
 			return row;
 		}
 		public override SchemaInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			SchemaInfo info = new SchemaInfo(catalogName, schemaName, (Hashtable) extraInfo);
 			return info;
 		}
@@ -231,15 +231,15 @@ namespace App.Serialization {
 			return row;
 		}
 		public override TableInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			string tableName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
-			string tableType = ReadStringOr(resultSet, TypeColumn.Ordinal, (string) null);
-			string properties = ReadStringOr(resultSet, PropertiesColumn.Ordinal, (string) null);
-			string remark = ReadStringOr(resultSet, RemarkColumn.Ordinal, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			string tableName = ReadStringOr(resultSet, NameColumn.Ordinal, null);
+			string tableType = ReadStringOr(resultSet, TypeColumn.Ordinal, null);
+			string properties = ReadStringOr(resultSet, PropertiesColumn.Ordinal, null);
+			string remark = ReadStringOr(resultSet, RemarkColumn.Ordinal, null);
 			// A missing IsHidden value reads as false.
 			bool isHidden = ReadBool(resultSet, IsHiddenColumn.Ordinal, false);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			TableInfo info = new TableInfo(catalogName, schemaName, tableName, tableType, properties, remark, isHidden, extraInfo);
 			return info;
 		}
@@ -307,10 +307,10 @@ namespace App.Serialization {
 		}
 		public override ColumnInfo FromResultSet(IResultSet resultSet) {
 			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, (string) null);
-			string columnName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, null);
+			string columnName = ReadStringOr(resultSet, NameColumn.Ordinal, null);
 			// Missing values fall back to fixed defaults: data type 16, size 255, precision 255,
 			// scale 0 and nullable true. A row with only a name set therefore reads back as a
 			// nullable column of size 255.
@@ -325,9 +325,9 @@ namespace App.Serialization {
 			bool isReadonly = ReadBool(resultSet, IsReadonlyColumn.Ordinal, false);
 			bool isKey = ReadBool(resultSet, IsKeyColumn.Ordinal, false);
 			bool isAutoIncrement = ReadBool(resultSet, IsAutoIncrementColumn.Ordinal, false);
-			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
-			string reference = ReadStringOr(resultSet, ReferenceColumn.Ordinal, (string) null);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, null);
+			string reference = ReadStringOr(resultSet, ReferenceColumn.Ordinal, null);
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			// As for schemas and indexes, the extra info comes back as a property bag and is passed
 			// on as a Hashtable.
 			ColumnInfo info = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, columnSize, precision, scale, isDbGenerated, isOwnedByDb, isHidden, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) extraInfo);
@@ -367,12 +367,12 @@ namespace App.Serialization {
 			return row;
 		}
 		public override SpInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			string procedureName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
-			string procedureType = ReadStringOr(resultSet, TypeColumn.Ordinal, (string) null);
-			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
-			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			string procedureName = ReadStringOr(resultSet, NameColumn.Ordinal, null);
+			string procedureType = ReadStringOr(resultSet, TypeColumn.Ordinal, null);
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, null);
+			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			// The list of extra info is passed as an IList<string>; a null snippet gives a null
 			// list.
 			SpInfo info = new SpInfo(catalogName, schemaName, procedureName, procedureType, description, (IList<string>) extraInfo);
@@ -430,11 +430,11 @@ namespace App.Serialization {
 		}
 		public override SpParameterInfo FromResultSet(IResultSet resultSet) {
 			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
-			string id = ReadStringOr(resultSet, IdColumn.Ordinal, (string) null);
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			string procedureName = ReadStringOr(resultSet, ProcedureNameColumn.Ordinal, (string) null);
-			string parameterName = ReadStringOr(resultSet, ParameterNameColumn.Ordinal, (string) null);
+			string id = ReadStringOr(resultSet, IdColumn.Ordinal, null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			string procedureName = ReadStringOr(resultSet, ProcedureNameColumn.Ordinal, null);
+			string parameterName = ReadStringOr(resultSet, ParameterNameColumn.Ordinal, null);
 			// A missing parameter type reads as 0.
 			int paramType = ReadInt(resultSet, ParamTypeColumn.Ordinal, 0);
 			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, 16);
@@ -445,9 +445,9 @@ namespace App.Serialization {
 			// IsRequired value reads as false.
 			bool isNullable = ReadBool(resultSet, IsNullableColumn.Ordinal, true);
 			bool isRequired = ReadBool(resultSet, IsRequiredColumn.Ordinal, false);
-			string dataTypeName = ReadStringOr(resultSet, DataTypeNameColumn.Ordinal, (string) null);
-			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, (string) null);
-			string extraInfoXml = ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null);
+			string dataTypeName = ReadStringOr(resultSet, DataTypeNameColumn.Ordinal, null);
+			string description = ReadStringOr(resultSet, DescriptionColumn.Ordinal, null);
+			string extraInfoXml = ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null);
 			WrappedList<string> extraInfo = BuildExtraInfoList(extraInfoXml);
 			SpParameterInfo info = new SpParameterInfo(ordinal, id, catalogName, schemaName, procedureName, parameterName, paramType, dataType, columnSize, precision, scale, isNullable, isRequired, dataTypeName, description, extraInfo);
 			return info;
@@ -511,19 +511,19 @@ namespace App.Serialization {
 			return row;
 		}
 		public override IndexInfo FromResultSet(IResultSet resultSet) {
-			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, (string) null);
-			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, (string) null);
-			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, (string) null);
-			string indexName = ReadStringOr(resultSet, NameColumn.Ordinal, (string) null);
-			string columnName = ReadStringOr(resultSet, ColumnNameColumn.Ordinal, (string) null);
+			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
+			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
+			string tableName = ReadStringOr(resultSet, TableNameColumn.Ordinal, null);
+			string indexName = ReadStringOr(resultSet, NameColumn.Ordinal, null);
+			string columnName = ReadStringOr(resultSet, ColumnNameColumn.Ordinal, null);
 			// A missing IsUnique value reads as true, so an index row without that value is taken
 			// as unique.
 			bool isUnique = ReadBool(resultSet, IsUniqueColumn.Ordinal, true);
 			bool isPrimary = ReadBool(resultSet, IsPrimaryColumn.Ordinal, false);
 			int type = ReadInt(resultSet, TypeColumn.Ordinal, 16);
-			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.Ordinal, (string) null);
+			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.Ordinal, null);
 			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
-			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, (string) null));
+			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, (Hashtable) extraInfo);
 			return info;
 		}
@@ -652,7 +652,7 @@ namespace App.Serialization {
 			SqlQueryStatement query = parser.GetSelect();
 			// The table name here is always "dual", whatever name the statement used. After the
 			// first call it does not matter, because the shared column list is already built.
-			ColumnTable dualColumns = GetDualColumns((string) null, (string) null, "dual");
+			ColumnTable dualColumns = GetDualColumns(null, null, "dual");
 			ColumnTable resultColumns = new ColumnTable();
 			// Each dual column is copied into a new column entry, with its table name given twice
 			// and its column name given twice.
@@ -699,7 +699,7 @@ namespace App.Serialization {
 					// Only the first caller fills the shared list, so the catalog, schema and
 					// table names passed on that first call are the ones every later caller sees,
 					// even when it passes different names.
-					DualColumns.Add(ColumnInfoFactory.CreateColumn(catalogName, schemaName, tableName, "DUMMY", "255", ordinal++, "string", false, true, (string) null, "", "", "", false, (string) null, false));
+					DualColumns.Add(ColumnInfoFactory.CreateColumn(catalogName, schemaName, tableName, "DUMMY", "255", ordinal++, "string", false, true, null, "", "", "", false, null, false));
 				}
 			}
 			// Each call returns a new ColumnTable over a copy of the shared list as an array, so
