@@ -87,9 +87,9 @@ namespace App.Serialization {
 		/// "&lt;Root&gt;&lt;/Root&gt;", not null.
 		/// </summary>
 		protected internal string BuildExtraInfoXml(TInfo item) {
-			// Casting through object lets any TInfo be tried as IExtraInfo. A null item gives
+			// The cast lets any TInfo be tried as IExtraInfo. A null item gives
 			// null; an item that does not implement IExtraInfo throws here.
-			IExtraInfo extraInfo = (IExtraInfo)((object) item);
+			IExtraInfo extraInfo = (IExtraInfo)item;
 			if (extraInfo == null) {
 				return null;
 			}
@@ -142,7 +142,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			CatalogInfo info = (CatalogInfo)((object) item);
+			CatalogInfo info = (CatalogInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetCatalogName());
 			row.Add(BuildExtraInfoXml(info));
@@ -177,7 +177,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			SchemaInfo info = (SchemaInfo)((object) item);
+			SchemaInfo info = (SchemaInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetCatalogName());
 			row.Add(info.GetSchemaName());
@@ -216,7 +216,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			TableInfo info = (TableInfo)((object) item);
+			TableInfo info = (TableInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetCatalogName());
 			row.Add(info.GetSchemaName());
@@ -281,7 +281,7 @@ namespace App.Serialization {
 		/// column rows apart from the index and parameter rows of the same table.
 		/// </summary>
 		public override RowValues ToRow(object item) {
-			ColumnInfo info = (ColumnInfo)((object) item);
+			ColumnInfo info = (ColumnInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetOrdinal());
 			row.Add(info.GetCatalogName());
@@ -355,7 +355,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			SpInfo info = (SpInfo)((object) item);
+			SpInfo info = (SpInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetCatalogName());
 			row.Add(info.GetSchemaName());
@@ -408,7 +408,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			SpParameterInfo info = (SpParameterInfo)((object) item);
+			SpParameterInfo info = (SpParameterInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetOrdinal());
 			row.Add(info.GetId());
@@ -493,7 +493,7 @@ namespace App.Serialization {
 			return columns;
 		}
 		public override RowValues ToRow(object item) {
-			IndexInfo info = (IndexInfo)((object) item);
+			IndexInfo info = (IndexInfo)item;
 			RowValues row = new RowValues();
 			row.Add(info.GetCatalogName());
 			row.Add(info.GetSchemaName());
@@ -640,12 +640,12 @@ namespace App.Serialization {
 			Table = GetTable();
 			// The map is built from the table name alone, with an empty catalog and schema and no
 			// joins.
-			this.tableColumns = CreateJoinMap("", "", Table.GetName(), (WrappedList<SqlJoin>) null);
+			this.tableColumns = CreateJoinMap("", "", Table.GetName(), null);
 			// The rewrite is skipped when the table name fails this check or when the statement
 			// has no select; in both cases the statement is left as parsed.
 			bool skipRewrite = DataConvert.IsNullOrEmpty(Table.GetName()) || parser.GetSelect() == null;
 			if (!skipRewrite) {
-				ReplaceParsedStatement(QueryRewriter.Rewrite(parser, (StatementBase) this));
+				ReplaceParsedStatement(QueryRewriter.Rewrite(parser, this));
 			}
 		}
 		protected internal override IResultSet ExecuteStatement() {
@@ -662,7 +662,7 @@ namespace App.Serialization {
 			// The dummy table always has exactly one row, and its single value is null. An
 			// expression such as 1+1 then yields one result row.
 			RowValues row = new RowValues();
-			row.Add((object) null);
+			row.Add(null);
 			IResultSet rows = new SelectBuilder(connection, null).AddRow(resultColumns.GetColumns(), row).GetResult();
 			SourceOptions options = new SourceOptions(connection, null, null, new ColumnInfo[0]);
 			// Functions are set not to be resolved by the source, so the executor works out any
@@ -675,7 +675,7 @@ namespace App.Serialization {
 			executor.Execute();
 			// The executor is itself returned as the result set, so it has to be fully set up
 			// above before it is handed back.
-			IResultSet result = (IResultSet)((object)executor);
+			IResultSet result = executor;
 			return result;
 		}
 		protected internal virtual NameTableMap<string, ColumnTable> CreateJoinMap(string catalogName, string schemaName, string tableName, WrappedList<SqlJoin> joins) {
