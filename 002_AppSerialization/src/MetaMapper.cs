@@ -190,7 +190,7 @@ namespace App.Serialization {
 			string catalogName = ReadStringOr(resultSet, CatalogNameColumn.Ordinal, null);
 			string schemaName = ReadStringOr(resultSet, SchemaNameColumn.Ordinal, null);
 			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
-			SchemaInfo info = new SchemaInfo(catalogName, schemaName, (Hashtable) extraInfo);
+			SchemaInfo info = new SchemaInfo(catalogName, schemaName, extraInfo);
 			return info;
 		}
     }
@@ -330,7 +330,7 @@ namespace App.Serialization {
 			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			// As for schemas and indexes, the extra info comes back as a property bag and is passed
 			// on as a Hashtable.
-			ColumnInfo info = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, columnSize, precision, scale, isDbGenerated, isOwnedByDb, isHidden, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, (Hashtable) extraInfo);
+			ColumnInfo info = new ColumnInfo(ordinal, catalogName, schemaName, tableName, columnName, dataType, columnSize, precision, scale, isDbGenerated, isOwnedByDb, isHidden, isNullable, isReadonly, isKey, isAutoIncrement, description, reference, extraInfo);
 			return info;
 		}
     }
@@ -375,7 +375,7 @@ namespace App.Serialization {
 			WrappedList<string> extraInfo = BuildExtraInfoList(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
 			// The list of extra info is passed as an IList<string>; a null snippet gives a null
 			// list.
-			SpInfo info = new SpInfo(catalogName, schemaName, procedureName, procedureType, description, (IList<string>) extraInfo);
+			SpInfo info = new SpInfo(catalogName, schemaName, procedureName, procedureType, description, extraInfo);
 			return info;
 		}
     }
@@ -524,7 +524,7 @@ namespace App.Serialization {
 			string sortOrder = ReadStringOr(resultSet, SortOrderColumn.Ordinal, null);
 			int ordinal = ReadInt(resultSet, OrdinalColumn.Ordinal, 0);
 			PropertyBag extraInfo = BuildExtraInfo(ReadStringOr(resultSet, ExtraInfoColumn.Ordinal, null));
-			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, (Hashtable) extraInfo);
+			IndexInfo info = new IndexInfo(catalogName, schemaName, tableName, indexName, columnName, isUnique, isPrimary, type, sortOrder, ordinal, extraInfo);
 			return info;
 		}
     }
