@@ -138,8 +138,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",2);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			CatalogInfo info = (CatalogInfo)item;
@@ -173,8 +172,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",3);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			SchemaInfo info = (SchemaInfo)item;
@@ -212,8 +210,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",8);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,NameColumn,TypeColumn,PropertiesColumn,RemarkColumn,IsHiddenColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			TableInfo info = (TableInfo)item;
@@ -273,8 +270,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",19);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		/// <summary>
 		/// The row has 20 values, matching the 20 columns in Columns; the ElementType "Column" keeps
@@ -351,8 +347,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",6);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,NameColumn,TypeColumn,DescriptionColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			SpInfo info = (SpInfo)item;
@@ -404,8 +399,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",15,16,65535);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,IdColumn,CatalogNameColumn,SchemaNameColumn,ProcedureNameColumn,ParameterNameColumn,ParamTypeColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsNullableColumn,IsRequiredColumn,DataTypeNameColumn,DescriptionColumn,ExtraInfoColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			SpParameterInfo info = (SpParameterInfo)item;
@@ -489,8 +483,7 @@ namespace App.Serialization {
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",11);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,ColumnNameColumn,IsUniqueColumn,IsPrimaryColumn,TypeColumn,SortOrderColumn,OrdinalColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
-			FieldDescriptor[] columns = Columns;
-			return columns;
+			return Columns;
 		}
 		public override RowValues ToRow(object item) {
 			IndexInfo info = (IndexInfo)item;
