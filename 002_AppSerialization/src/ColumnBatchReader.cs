@@ -27,7 +27,7 @@ namespace App.Serialization
             Int32 requestID = context.NextRequestId();
 
             // build select statement
-            SqlSelectStatement select = new SqlSelectStatement((Dialect)null);
+            SqlSelectStatement select = new SqlSelectStatement(null);
             select.SetColumns(columns);
             select.SetTable(new SqlTable(collection));
             IQueryBuilder filter = new WireQueryBuilder(null, settings);
