@@ -310,8 +310,7 @@ namespace App.Serialization
             {
                 // The base locator returns null; locking on null throws ArgumentNullException, so
                 // callers need a subclass that overrides this.
-                object key = null;
-                return key;
+                return null;
             }
             /// <summary>
             /// Returns the lock used for all cache write operations.
@@ -321,8 +320,7 @@ namespace App.Serialization
             /// </returns>
             public virtual object GetGlobalLockObject()
             {
-                object value = null;
-                return value;
+                return null;
             }
 
             /// <summary>
