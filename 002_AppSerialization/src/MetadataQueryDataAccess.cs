@@ -46,8 +46,7 @@ namespace App.Serialization
 		/// </summary>
 		public IDataConnection GetConnection()
 		{
-			IDataConnection result = m_connection;
-			return result;
+			return m_connection;
 		}
 
 		/// <summary>
