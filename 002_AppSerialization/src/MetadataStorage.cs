@@ -931,8 +931,7 @@ namespace App.Serialization
             sqlSelectStatement.SetColumns(sqlCollection);
             sqlSelectStatement.SetTable(new SqlTable(MetadataStorage.StatusTable));
             sqlSelectStatement.SetCriteria(whereConditions);
-            IResultSet result = this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), null, 0);
-            return result;
+            return this.readConnection.ExecuteQuery(this.dataAccess.CreateStatement(new SQLQuery(new SqlParser(sqlSelectStatement), 1)), null, 0);
         }
 
         /// <summary>
@@ -942,7 +941,6 @@ namespace App.Serialization
         /// </summary>
         private CatalogInfo[] ReadCatalogs(IResultSet resultSet, MetaMapper<CatalogInfo> mapper)
         {
-            CatalogInfo[] result;
             try
             {
                 WrappedList<CatalogInfo> list = new WrappedList<CatalogInfo>();
@@ -953,21 +951,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(CatalogInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(CatalogInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private SchemaInfo[] ReadSchemas(IResultSet resultSet, MetaMapper<SchemaInfo> mapper)
         {
-            SchemaInfo[] result;
             try
             {
                 WrappedList<SchemaInfo> list = new WrappedList<SchemaInfo>();
@@ -978,21 +973,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(SchemaInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(SchemaInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private TableInfo[] ReadTables(IResultSet resultSet, MetaMapper<TableInfo> mapper)
         {
-            TableInfo[] result;
             try
             {
                 WrappedList<TableInfo> list = new WrappedList<TableInfo>();
@@ -1003,21 +995,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(TableInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(TableInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private SpInfo[] ReadProcedures(IResultSet resultSet, MetaMapper<SpInfo> mapper)
         {
-            SpInfo[] result;
             try
             {
                 WrappedList<SpInfo> list = new WrappedList<SpInfo>();
@@ -1028,21 +1017,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(SpInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(SpInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private ColumnInfo[] ReadColumns(IResultSet resultSet, MetaMapper<ColumnInfo> mapper)
         {
-            ColumnInfo[] result;
             try
             {
                 WrappedList<ColumnInfo> list = new WrappedList<ColumnInfo>();
@@ -1053,21 +1039,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(ColumnInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(ColumnInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private IndexInfo[] ReadIndexes(IResultSet resultSet, MetaMapper<IndexInfo> mapper)
         {
-            IndexInfo[] result;
             try
             {
                 WrappedList<IndexInfo> list = new WrappedList<IndexInfo>();
@@ -1078,21 +1061,18 @@ namespace App.Serialization
                 }
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(IndexInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(IndexInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         private SpParameterInfo[] ReadProcedureParameters(IResultSet resultSet, MetaMapper<SpParameterInfo> mapper)
         {
-            SpParameterInfo[] result;
             try
             {
                 WrappedList<SpParameterInfo> list = new WrappedList<SpParameterInfo>();
@@ -1104,16 +1084,14 @@ namespace App.Serialization
                 
                 if (list.GetItemCount() > 0)
                 {
-                    result = list.ToTypedArray(typeof(SpParameterInfo));
-                    return result;
+                    return list.ToTypedArray(typeof(SpParameterInfo));
                 }
             }
             catch (System.Exception)
             {
                 // ignored
             }
-            result = null;
-            return result;
+            return null;
         }
 
         /// <summary>
@@ -1122,23 +1100,19 @@ namespace App.Serialization
         /// </summary>
         private bool StatusTableExists()
         {
-            bool result;
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.StatusTable);
                 if (columns != null && columns.Length != 0)
                 {
-                    result = true;
-                    return result;
+                    return true;
                 }
             }
             catch (System.Exception)
             {
-                result = false;
-                return result;
+                return false;
             }
-            result = false;
-            return result;
+            return false;
         }
 
         /// <summary>
@@ -1181,23 +1155,19 @@ namespace App.Serialization
 
         private bool ObjectsTableExists()
         {
-            bool result;
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.ObjectsTable);
                 if (columns != null && columns.Length != 0)
                 {
-                    result = true;
-                    return result;
+                    return true;
                 }
             }
             catch (System.Exception)
             {
-                result = false;
-                return result;
+                return false;
             }
-            result = false;
-            return result;
+            return false;
         }
 
         /// <summary>
@@ -1237,23 +1207,19 @@ namespace App.Serialization
 
         private bool ColumnsTableExists()
         {
-            bool result;
             try
             {
                 ColumnInfo[] columns = this.readConnection.GetColumns(null, null, MetadataStorage.ColumnsTable);
                 if (columns != null && columns.Length != 0)
                 {
-                    result = true;
-                    return result;
+                    return true;
                 }
             }
             catch (System.Exception)
             {
-                result = false;
-                return result;
+                return false;
             }
-            result = false;
-            return result;
+            return false;
         }
 
         /// <summary>
@@ -1330,8 +1296,7 @@ namespace App.Serialization
 
         private static SqlConditionNode BuildAndCriteria(string[] columns, string[] values)
         {
-            SqlConditionNode result = MetadataStorage.BuildCriteria(columns, values, SqlLogicalOperator.And);
-            return result;
+            return MetadataStorage.BuildCriteria(columns, values, SqlLogicalOperator.And);
         }
 
         /// <summary>
