@@ -161,14 +161,14 @@ namespace App.Serialization
                 // The log message comes from the original exception. If the rollback fails, that
                 // same message is logged a second time, and the rollback error itself is not
                 // recorded.
-                this.logger.Log(1, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
+                this.logger.Log(LOG_LEVEL.CRITICAL, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
                 try
                 {
                     this.writeConnection.RollbackTransaction();
                 }
                 catch (System.Exception)
                 {
-                    this.logger.Log(1, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
+                    this.logger.Log(LOG_LEVEL.CRITICAL, "DbMetadataStorage", DataConvert.GetExceptionMessage(ex));
                 }
                 // The caller always receives a DataException wrapping the original exception,
                 // whether or not the rollback succeeded.
