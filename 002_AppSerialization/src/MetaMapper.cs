@@ -16,7 +16,7 @@ namespace App.Serialization {
 		protected internal string ReadString(IResultSet resultSet, int index) {
 			// The value is cast straight to string; a column that holds anything other than a
 			// string or null throws an InvalidCastException.
-			string value = (string)resultSet.GetValue(index, 16);
+			string value = (string)resultSet.GetValue(index, DataTypeEnum.String);
 			return value;
 		}
 		protected internal object ReadValue(IResultSet resultSet, int index) {
@@ -134,7 +134,7 @@ namespace App.Serialization {
 		/// The ExtraInfo column takes two more arguments than the others, 16 and 65535; both are
 		/// written the same way in every mapper's ExtraInfo column.
 		/// </summary>
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",1,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",1,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",2);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
@@ -168,7 +168,7 @@ namespace App.Serialization {
 	internal sealed class SchemaMapper : MetaMapper<SchemaInfo>{
 		public static FieldDescriptor CatalogNameColumn = new FieldDescriptor("CatalogName", 0);
 		public static FieldDescriptor SchemaNameColumn = new FieldDescriptor("SchemaName",1);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",2,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",2,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",3);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
@@ -206,7 +206,7 @@ namespace App.Serialization {
 		public static FieldDescriptor PropertiesColumn = new FieldDescriptor("Properties",4);
 		public static FieldDescriptor RemarkColumn = new FieldDescriptor("Remark",5);
 		public static FieldDescriptor IsHiddenColumn = new FieldDescriptor("IsHidden",6);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",7,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",7,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",8);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,NameColumn,TypeColumn,PropertiesColumn,RemarkColumn,IsHiddenColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
@@ -266,7 +266,7 @@ namespace App.Serialization {
 		public static FieldDescriptor IsAutoIncrementColumn = new FieldDescriptor("IsAutoIncrement",15);
 		public static FieldDescriptor DescriptionColumn = new FieldDescriptor("Description",16);
 		public static FieldDescriptor ReferenceColumn = new FieldDescriptor("Reference",17);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",18,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",18,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",19);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsDbGeneratedColumn,IsOwnedByDbColumn,IsHiddenColumn,IsNullableColumn,IsReadonlyColumn,IsKeyColumn,IsAutoIncrementColumn,DescriptionColumn,ReferenceColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
@@ -310,7 +310,7 @@ namespace App.Serialization {
 			// Missing values fall back to fixed defaults: data type 16, size 255, precision 255,
 			// scale 0 and nullable true. A row with only a name set therefore reads back as a
 			// nullable column of size 255.
-			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, 16);
+			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, DataTypeEnum.String);
 			int columnSize = ReadInt(resultSet, ColumnSizeColumn.Ordinal, 255);
 			int precision = ReadInt(resultSet, PrecisionColumn.Ordinal, 255);
 			int scale = ReadInt(resultSet, ScaleColumn.Ordinal, 0);
@@ -343,7 +343,7 @@ namespace App.Serialization {
 		public static FieldDescriptor NameColumn = new FieldDescriptor("Name",2);
 		public static FieldDescriptor TypeColumn = new FieldDescriptor("Type",3);
 		public static FieldDescriptor DescriptionColumn = new FieldDescriptor("Description",4);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",5,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",5,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",6);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,NameColumn,TypeColumn,DescriptionColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
@@ -396,7 +396,7 @@ namespace App.Serialization {
 		public static FieldDescriptor IsRequiredColumn = new FieldDescriptor("IsRequired",12);
 		public static FieldDescriptor DataTypeNameColumn = new FieldDescriptor("DataTypeName",13);
 		public static FieldDescriptor DescriptionColumn = new FieldDescriptor("Description",14);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",15,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",15,DataTypeEnum.String,65535);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{OrdinalColumn,IdColumn,CatalogNameColumn,SchemaNameColumn,ProcedureNameColumn,ParameterNameColumn,ParamTypeColumn,DataTypeColumn,ColumnSizeColumn,PrecisionColumn,ScaleColumn,IsNullableColumn,IsRequiredColumn,DataTypeNameColumn,DescriptionColumn,ExtraInfoColumn};
 		public override FieldDescriptor[] GetColumns() {
 			return Columns;
@@ -431,7 +431,7 @@ namespace App.Serialization {
 			string parameterName = ReadStringOr(resultSet, ParameterNameColumn.Ordinal, null);
 			// A missing parameter type reads as 0.
 			int paramType = ReadInt(resultSet, ParamTypeColumn.Ordinal, 0);
-			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, 16);
+			int dataType = ReadInt(resultSet, DataTypeColumn.Ordinal, DataTypeEnum.String);
 			int columnSize = ReadInt(resultSet, ColumnSizeColumn.Ordinal, 255);
 			int precision = ReadInt(resultSet, PrecisionColumn.Ordinal, 255);
 			int scale = ReadInt(resultSet, ScaleColumn.Ordinal, 0);
@@ -479,7 +479,7 @@ namespace App.Serialization {
 		public static FieldDescriptor TypeColumn = new FieldDescriptor("Type",7);
 		public static FieldDescriptor SortOrderColumn = new FieldDescriptor("SortOrder",8);
 		public static FieldDescriptor OrdinalColumn = new FieldDescriptor("Ordinal",9);
-		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",10,16,65535);
+		public static FieldDescriptor ExtraInfoColumn = new FieldDescriptor("ExtraInfo",10,DataTypeEnum.String,65535);
 		public static FieldDescriptor ElementTypeColumn = new FieldDescriptor("ElementType",11);
 		public static FieldDescriptor[] Columns = new FieldDescriptor[]{CatalogNameColumn,SchemaNameColumn,TableNameColumn,NameColumn,ColumnNameColumn,IsUniqueColumn,IsPrimaryColumn,TypeColumn,SortOrderColumn,OrdinalColumn,ExtraInfoColumn,ElementTypeColumn};
 		public override FieldDescriptor[] GetColumns() {
