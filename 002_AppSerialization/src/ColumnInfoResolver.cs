@@ -128,7 +128,7 @@ namespace App.Serialization
                 {
                     // Unknown columns are reported with fixed type 16 and size 2000 only when
                     // includeResults is set, rather than dropped.
-                    return new EvdeFen.Sql.ColumnInfo(-1, "", "", tableName, colName, 16, 0, 2000, 0, 0, false, false, false, true, true, false, false, null, null, (IList<string>)null);
+                    return new EvdeFen.Sql.ColumnInfo(-1, "", "", tableName, colName, EvdeFen.Sql.DataTypeEnum.String, 0, 2000, 0, 0, false, false, false, true, true, false, false, null, null, (IList<string>)null);
                 }
 		    }
             // Null means the table was not processed, or the column is unknown and includeResults
