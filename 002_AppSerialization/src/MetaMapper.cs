@@ -668,8 +668,7 @@ namespace App.Serialization {
 			executor.Execute();
 			// The executor is itself returned as the result set, so it has to be fully set up
 			// above before it is handed back.
-			IResultSet result = executor;
-			return result;
+			return executor;
 		}
 		protected internal virtual NameTableMap<string, ColumnTable> CreateJoinMap(string catalogName, string schemaName, string tableName, WrappedList<SqlJoin> joins) {
 			NameTableMap<string, ColumnTable> map = new NameTableMap<string, ColumnTable>();
