@@ -23,7 +23,7 @@ namespace App.Serialization
         // override
         protected internal override WrappedList<BsonElement> ReadRows()
         {
-            // Each request gets a fresh ID from b, and b.Exchange reads the reply to that ID.
+            // Each request gets a fresh ID from context, and context.Exchange reads the reply to that ID.
             Int32 requestID = context.NextRequestId();
 
             // build select statement
@@ -37,14 +37,14 @@ namespace App.Serialization
             Byte[] query = WireProtocol.Encode(requestID, database, WireProtocol.CommandCollection, filter.GetQuery(), filter.GetProjection(), 0, -1, settings.SlaveOk);
             if (context.GetOptions().LogLevel >= 3)
             {
-                // Runs only when the level reported by b.GetOptions() is 3 or higher; it records the query,
+                // Runs only when the level reported by context.GetOptions() is 3 or higher; it records the query,
                 // and the rows are read the same way either way.
                 context.LogRequest(requestID, database, collection, settings.SlaveOk, 0, -1);
             }
             WrappedList<BsonElement> arrays = new WrappedList<BsonElement>();
             BsonElement reply = context.Exchange(requestID, query);
-            // The first reply keeps its rows under the ColumnQuery.g node, while the later replies
-            // use ColumnQuery.F.
+            // The first reply keeps its rows under the ColumnQuery.FirstBatch node, while the later replies
+            // use ColumnQuery.NextBatch.
             BsonElement firstBatchArray = ValueAssigner.FindNodeFor(reply, ColumnQuery.FirstBatch);
             BsonElement cursorInfo = ValueAssigner.FindNodeFor(reply, ColumnQuery.CursorId);
 
@@ -59,7 +59,7 @@ namespace App.Serialization
             }
 
             // cursor.id: cursorInfo is dereferenced here and below without a null check, so a reply
-            // that has a batch node must also carry the node at ColumnQuery.S.
+            // that has a batch node must also carry the node at ColumnQuery.CursorId.
             Int64 cursorId = DataConvert.ToLong(String.Concat(cursorInfo.Value), 0L);
             // A cursor ID of 0 means the server has no more rows; every other value is sent back
             // in the next getMore request.

@@ -62,7 +62,7 @@ namespace App.Serialization
                 IResponseReader reader = new ResponseReader(context, request, firstQuery, nextQuery, (statusFields.Length - 1));
                 while (reader.Next())
                 {
-                    // A row whose ok flag fails is passed to s.LogMessage with its code and message, and
+                    // A row whose ok flag fails is passed to context.LogMessage with its code and message, and
                     // reading goes on instead of throwing.
                     if (!DataTypeMapper.IsOk(reader, 0))
                     {
