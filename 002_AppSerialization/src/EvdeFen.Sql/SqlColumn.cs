@@ -52,10 +52,6 @@ namespace EvdeFen.Sql {
 			return table;
 		}
 
-		public void SetTable(SqlTable table) {
-			this.table = table;
-		}
-
 		public ISqlColumnMeta GetMetadata() {
 			return metadata;
 		}
